@@ -1,0 +1,57 @@
+namespace ElnoRa.Core;
+
+public static class ErrorCodes
+{
+    public const string ConfigInvalid = "OF-CONFIG-001";
+    public const string ExcelNotInstalled = "OF-ENGINE-001";
+    public const string IsolatedEngineFailed = "OF-ENGINE-004";
+    public const string WorkbookMissing = "OF-FILE-001";
+    public const string InputMissing = "OF-FILE-002";
+    public const string OutputNotWritable = "OF-FILE-003";
+    public const string ResourceBusy = "OF-FILE-004";
+    public const string CredentialMissing = "OF-CRED-001";
+    public const string InvalidPassword = "OF-CRED-002";
+    public const string MacroMissing = "OF-MACRO-001";
+    public const string MacroFailed = "OF-MACRO-002";
+    public const string VbaProjectAccessDenied = "OF-VBA-001";
+    public const string InlineVbaInvalid = "OF-VBA-002";
+    public const string DrareriaUiVbaCompileError = "DRARERIA_UI_VBA_COMPILE_ERROR";
+    public const string DrareriaUiVbaRuntimeError = "DRARERIA_UI_VBA_RUNTIME_ERROR";
+    public const string DrareriaUiVbaBreakMode = "DRARERIA_UI_VBA_BREAK_MODE";
+    public const string DrareriaUiVbaSecurityBlocked = "DRARERIA_UI_VBA_SECURITY_BLOCKED";
+    public const string DrareriaUiOfficeBusy = "DRARERIA_UI_OFFICE_BUSY";
+    public const string VbaModuleLibraryMissing = "OF-VBA-LIBRARY-001";
+    public const string VbaModuleLibraryIntegrityFailed = "OF-VBA-LIBRARY-002";
+    public const string VbaModuleLibraryCompatibilityFailed = "OF-VBA-LIBRARY-003";
+    public const string InactivityTimeout = "OF-WATCHDOG-001";
+    public const string MaxRuntimeTimeout = "OF-WATCHDOG-002";
+    public const string WorkerTerminationFailed = "OF-PROCESS-001";
+    public const string OfficeOwnershipUnknown = "OF-PROCESS-002";
+    public const string RecoveryFailed = "OF-RECOVERY-001";
+    public const string UnknownOutcome = "OF-OUTCOME-001";
+    public const string ManualReviewFailed = "OF-OUTCOME-002";
+    public const string ExternalActionInvalid = "OF-EXTERNAL-001";
+    public const string ExternalActionOutcomeUnknown = "OF-EXTERNAL-002";
+    public const string AutomaticRetryBlocked = "OF-RETRY-001";
+    public const string ResultInvalid = "OF-RESULT-001";
+    public const string ArtifactCommitFailed = "OF-RESULT-002";
+    public const string WorkflowArtifactBindingInvalid = "OF-RESULT-003";
+    public const string FolderQueueInvalidPath = "OF-FOLDER-001";
+    public const string FolderDialogTimeout = "OF-FOLDER-002";
+    public const string FolderSelectionFailed = "OF-FOLDER-003";
+    public const string ContinuePromptTimeout = "OF-FOLDER-004";
+    public const string UnsafeFolderPrompt = "OF-FOLDER-005";
+    public const string FolderQueueOfficeExited = "OF-FOLDER-006";
+    public const string PluginOutputSaveFailed = "OF-FOLDER-007";
+    public const string LicenseExecutionDenied = "OF-LIC-EXEC-001";
+    public const string SignedTaskAuthorizationDenied = "OF-SIGNED-AUTH-001";
+    public const string BinaryIntegrityFailed = "OF-INTEGRITY-100";
+    public const string PluginInvalid = "OF-PLUGIN-001";
+    public const string PluginMissing = "OF-PLUGIN-002";
+    public const string PluginDisabled = "OF-PLUGIN-003";
+    public const string PluginExecutionFailed = "OF-PLUGIN-004";
+    public const string PluginTimedOut = "OF-PLUGIN-005";
+    public const string PluginCancelled = "OF-PLUGIN-006";
+    public const string PluginInUse = "OF-PLUGIN-007";
+    public const string PluginIntegrityFailed = "OF-PLUGIN-008";
+}

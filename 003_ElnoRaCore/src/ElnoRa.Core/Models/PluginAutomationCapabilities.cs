@@ -1,0 +1,6 @@
+namespace ElnoRa.Core;
+
+public sealed record PluginAutomationCapabilities
+{
+    public bool FolderSelectionQueue { get; init; }
+}

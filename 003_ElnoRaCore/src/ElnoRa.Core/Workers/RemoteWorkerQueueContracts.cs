@@ -1,0 +1,46 @@
+using System;
+
+namespace ElnoRa.Core;
+
+/// <summary>
+/// Stable queue outcome reported back to Service by the UI process.
+/// The numeric values are part of the local IPC contract and must not be reused.
+/// </summary>
+public enum RemoteWorkerQueueOutcome
+{
+    Unknown = 0,
+    Queued = 1,
+    PreQueueFailed = 2,
+    Delivered = 3,
+    Expired = 4
+}
+
+/// <summary>
+/// A verified remote command package that the UI process can inspect and submit.
+/// This type contains no signing key, token secret, password, PasswordFile, or absolute PasswordFilePath.
+/// </summary>
+public sealed record RemoteWorkerQueueRequest
+{
+    public required Guid CommandId { get; init; }
+    public required string ControllerId { get; init; }
+    public required string DeviceId { get; init; }
+    public required Guid TaskDefinitionId { get; init; }
+    public required int ExpectedTaskVersion { get; init; }
+    public required string CommandDigest { get; init; }
+    public required DateTimeOffset IssuedAtUtc { get; init; }
+    public required DateTimeOffset ExpiresAtUtc { get; init; }
+    public required DateTimeOffset ReceivedAtUtc { get; init; }
+}
+
+/// <summary>
+/// Result returned only after TaskRunService.QueueRun succeeds or fails before queuing.
+/// RemoteWorkerQueueOutcome.Queued means a QueuedTaskRun exists, not that the regular worker accepted or leased it.
+/// </summary>
+public sealed record RemoteWorkerQueueResult
+{
+    public required RemoteWorkerQueueOutcome Outcome { get; init; }
+    public required Guid CommandId { get; init; }
+    public Guid? TaskRunId { get; init; }
+    public string ReasonCode { get; init; } = "";
+    public string Message { get; init; } = "";
+}

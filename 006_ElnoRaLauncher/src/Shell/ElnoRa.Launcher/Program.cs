@@ -1,0 +1,11 @@
+using System;
+using ElnoRa.Desktop;
+
+namespace ElnoRa.Launcher;
+
+public static class Program
+{
+    [STAThread]
+    public static int Main(string[] args)
+        => DesktopApplicationHost.Run(args, modelSourceFileName: "ElnoRa.exe", enableHotReloadMonitor: true);
+}

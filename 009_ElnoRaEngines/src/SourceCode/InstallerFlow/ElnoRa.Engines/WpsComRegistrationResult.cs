@@ -1,0 +1,9 @@
+namespace ElnoRa.Engines;
+
+public sealed record WpsComRegistrationResult(
+    bool Succeeded,
+    string Code,
+    string Detail,
+    bool RegistryChanged,
+    bool RolledBack,
+    WpsComRegistrationDiagnosis Diagnosis);

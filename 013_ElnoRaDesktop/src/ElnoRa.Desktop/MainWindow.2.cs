@@ -1,0 +1,247 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using ElnoRa.Contracts;
+using ElnoRa.Core;
+using ElnoRa.Infrastructure;
+using Microsoft.Win32;
+
+namespace ElnoRa.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    private UIElement RunsPage()
+    {
+        var root = new Grid();
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3, GridUnitType.Star) });
+        root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
+        _runs.SelectionChanged += (_, _) => RefreshSelectedRunDetails();
+        Grid.SetRow(_runs, 0); root.Children.Add(_runs);
+        _confirmReviewSucceeded = Button("Confirm succeeded", () => ResolveSelectedReview(NeedsReviewResolution.ConfirmedSucceeded));
+        _confirmReviewSucceeded.IsEnabled = false;
+        _confirmReviewFailed = Button("Confirm failed", () => ResolveSelectedReview(NeedsReviewResolution.ConfirmedFailed));
+        _confirmReviewFailed.IsEnabled = false;
+        var controls = Buttons(Button("Cancel gracefully", CancelRun),
+            _confirmReviewSucceeded,
+            _confirmReviewFailed,
+            Button("View failure reason", ShowFailureReason),
+            Button("View run result", ShowRunResult),
+            Button("Export diagnostic bundle", ExportRunDiagnostic),
+            Button("Open run folder", OpenRunDirectory),
+            Button("Refresh", RefreshAll));
+        controls.Margin = new Thickness(0, 8, 0, 8);
+        Grid.SetRow(controls, 1); root.Children.Add(controls);
+        var detail = new Grid();
+        detail.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(5, GridUnitType.Star) });
+        detail.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        detail.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4, GridUnitType.Star) });
+
+        var eventsPanel = new DockPanel();
+        var eventsHeader = new TextBlock
+        {
+            Text = "Run events",
+            FontWeight = FontWeights.SemiBold,
+            Margin = new Thickness(0, 0, 0, 6)
+        };
+        DockPanel.SetDock(eventsHeader, Dock.Top);
+        eventsPanel.Children.Add(eventsHeader);
+        eventsPanel.Children.Add(_events);
+        Grid.SetColumn(eventsPanel, 0);
+        detail.Children.Add(eventsPanel);
+
+        var splitter = new GridSplitter
+        {
+            Width = 8,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Stretch,
+            Background = System.Windows.Media.Brushes.Transparent
+        };
+        Grid.SetColumn(splitter, 1);
+        detail.Children.Add(splitter);
+
+        var externalActionPanel = BuildExternalActionPanel();
+        Grid.SetColumn(externalActionPanel, 2);
+        detail.Children.Add(externalActionPanel);
+
+        Grid.SetRow(detail, 2);
+        root.Children.Add(detail);
+        return root;
+    }
+
+    private UIElement BuildExternalActionPanel()
+    {
+        var panel = new DockPanel();
+
+        var header = new StackPanel { Margin = new Thickness(12, 0, 0, 0) };
+        header.Children.Add(new TextBlock
+        {
+            Text = "External actions · unattended monitoring",
+            FontWeight = FontWeights.Bold,
+            Foreground = new System.Windows.Media.SolidColorBrush(
+                System.Windows.Media.Color.FromRgb(30, 64, 175))
+        });
+        header.Children.Add(_externalActionSummary);
+        header.Children.Add(_externalActionGuidance);
+        DockPanel.SetDock(header, Dock.Top);
+        panel.Children.Add(header);
+
+        var technicalExpander = new Expander
+        {
+            Header = "Technical details (ActionId / idempotency key / request digest)",
+            IsExpanded = false,
+            Margin = new Thickness(12, 8, 0, 0),
+            Content = _externalActionTechnical
+        };
+        DockPanel.SetDock(technicalExpander, Dock.Bottom);
+        panel.Children.Add(technicalExpander);
+
+        _externalActions.Margin = new Thickness(12, 0, 0, 0);
+        panel.Children.Add(_externalActions);
+        return panel;
+    }
+
+    private UIElement EnginePage()
+    {
+        var page = DockPage(_engines);
+        page.Toolbar.Children.Add(Buttons(
+            Button("Read-only Excel environment probe", ProbeEngines),
+            Button("Excel registration repair assistant", () =>
+            {
+                new ExcelRegistrationRepairWindow(_paths) { Owner = this }.ShowDialog();
+                ProbeEngines();
+            }),
+            Button("Refresh", RefreshAll)));
+        return page.Panel;
+    }
+
+    private UIElement P2APage()
+    {
+        ConfigureDashboardGrid(_p2aMetricSnapshots,
+            ("Window", nameof(StabilityMetricSnapshot.Window), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Terminal runs", nameof(StabilityMetricSnapshot.TerminalRuns), DataGridLength.Auto),
+            ("Commit rate", nameof(StabilityMetricSnapshot.CommittedRate), DataGridLength.Auto),
+            ("Zero-touch rate", nameof(StabilityMetricSnapshot.ZeroTouchRate), DataGridLength.Auto),
+            ("Recovered/retried", nameof(StabilityMetricSnapshot.Recovery), DataGridLength.Auto),
+            ("Duplicate receipts", nameof(StabilityMetricSnapshot.DuplicateReceipts), DataGridLength.Auto),
+            ("False successes", nameof(StabilityMetricSnapshot.FalseSuccess), DataGridLength.Auto),
+            ("Process escape rate", nameof(StabilityMetricSnapshot.ProcessEscapeRate), DataGridLength.Auto),
+            ("Evidence status", nameof(StabilityMetricSnapshot.EvidenceReady), new DataGridLength(2, DataGridLengthUnitType.Star)));
+        ConfigureDashboardGrid(_p2aAttestations,
+            ("Environment", nameof(DashboardAttestationRow.Environment), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Matrix", nameof(DashboardAttestationRow.Matrix), DataGridLength.Auto),
+            ("Product version", nameof(DashboardAttestationRow.ProductVersion), DataGridLength.Auto),
+            ("Golden set", nameof(DashboardAttestationRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Result", nameof(DashboardAttestationRow.Result), DataGridLength.Auto),
+            ("Cases", nameof(DashboardAttestationRow.Cases), DataGridLength.Auto),
+            ("Finished", nameof(DashboardAttestationRow.FinishedAt), DataGridLength.Auto),
+            ("Evidence ID", nameof(DashboardAttestationRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
+        ConfigureDashboardGrid(_p2aMatrixReports,
+            ("Matrix", nameof(DashboardMatrixReportRow.Matrix), DataGridLength.Auto),
+            ("Product version", nameof(DashboardMatrixReportRow.ProductVersion), DataGridLength.Auto),
+            ("Golden set", nameof(DashboardMatrixReportRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Coverage", nameof(DashboardMatrixReportRow.Coverage), DataGridLength.Auto),
+            ("Result", nameof(DashboardMatrixReportRow.Result), DataGridLength.Auto),
+            ("Runtime authorization", nameof(DashboardMatrixReportRow.RuntimeAuthorization), DataGridLength.Auto),
+            ("Generated", nameof(DashboardMatrixReportRow.GeneratedAt), DataGridLength.Auto),
+            ("Evidence ID", nameof(DashboardMatrixReportRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
+        _p2aMetricSnapshots.Height = 160;
+        _p2aAttestations.Height = 180;
+        _p2aMatrixReports.Height = 150;
+
+        var page = new StackPanel { Margin = new Thickness(16) };
+        page.Children.Add(SectionTitle("P2-A · production stability and compatibility qualification evidence"));
+        page.Children.Add(new TextBlock
+        {
+            Margin = new Thickness(0, 5, 0, 10),
+            TextWrapping = TextWrapping.Wrap,
+            Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(71, 85, 105)),
+            Text = "This page only collects, verifies, and displays auditable evidence. Sufficient metrics or a passing matrix never enable DRARERIA automatically, and never widen external action permissions."
+        });
+        page.Children.Add(Buttons(
+            Button("Refresh 30-day metrics", GenerateP2AMetrics),
+            Button("Import qualification attestation", ImportCompatibilityAttestation),
+            Button("Import matrix report", ImportCompatibilityMatrixReport),
+            Button("Refresh", RefreshAll)));
+        _p2aMetricsSummary.Margin = new Thickness(0, 12, 0, 8);
+        page.Children.Add(_p2aMetricsSummary);
+        page.Children.Add(_p2aMetricSnapshots);
+        page.Children.Add(new TextBlock { Text = "Qualification Attestations", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 6) });
+        page.Children.Add(_p2aAttestations);
+        page.Children.Add(new TextBlock { Text = "Compatibility Matrix Reports", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 6) });
+        page.Children.Add(_p2aMatrixReports);
+        return new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = page };
+    }
+
+    private void GenerateP2AMetrics()
+    {
+        var now = DateTimeOffset.UtcNow;
+        _repository.CreateStabilityMetricsSnapshot(now.AddDays(-30), now, now, "local");
+        RefreshAll();
+    }
+
+    private void ImportCompatibilityAttestation()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = "Import ElnoRa compatibility qualification attestation",
+            Filter = "Qualification attestation JSON|*.json|All files|*.*",
+            Multiselect = true
+        };
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        foreach (var path in dialog.FileNames)
+        {
+            var attestation = ElnoRaJson.Deserialize<CompatibilityQualificationAttestation>(File.ReadAllText(path));
+            _repository.SaveCompatibilityAttestation(attestation);
+        }
+
+        RefreshAll();
+    }
+
+    private void ImportCompatibilityMatrixReport()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = "Import ElnoRa compatibility matrix report",
+            Filter = "Matrix report JSON|*.json|All files|*.*"
+        };
+        if (dialog.ShowDialog(this) != true)
+        {
+            return;
+        }
+
+        var report = ElnoRaJson.Deserialize<CompatibilityMatrixReport>(File.ReadAllText(dialog.FileName));
+        _repository.SaveCompatibilityMatrixReport(report);
+        RefreshAll();
+    }
+
+    private UIElement CredentialPage()
+    {
+        var page = new StackPanel { Margin = new Thickness(16), MaxWidth = 620 };
+        var id = new TextBox { Margin = new Thickness(0, 4, 0, 10) };
+        var secret = new PasswordBox { Margin = new Thickness(0, 4, 0, 10) };
+        page.Children.Add(new TextBlock { Text = "Credential ID (tasks store only this ID)" });
+        page.Children.Add(id);
+        page.Children.Add(new TextBlock { Text = "Password (stored in Windows Credential Manager)" });
+        page.Children.Add(secret);
+        page.Children.Add(Buttons(Button("Save/update", () =>
+        {
+            new WindowsCredentialStore().Save(id.Text.Trim(), secret.Password);
+            secret.Clear();
+            MessageBox.Show("Credential saved. Passwords are never written to the database or logs.", "ElnoRa");
+        }), Button("Delete", () =>
+        {
+            new WindowsCredentialStore().Delete(id.Text.Trim());
+            secret.Clear();
+            MessageBox.Show("Credential deleted.", "ElnoRa");
+        })));
+        page.Children.Add(new TextBlock { Margin = new Thickness(0, 18, 0, 0), TextWrapping = TextWrapping.Wrap, Text = "Security boundary: credentials never reach the command line, environment variables, context.json, SQLite, or logs. The Agent sends them only after the Worker handshake, over a current-user-only named pipe." });
+        return page;
+    }
+}
