@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         _dashboardLatestEvents = events
             .Where(item => item.TaskRunId is not null)
             .GroupBy(item => item.TaskRunId!.Value)
-            .ToDictionary(group => group.Key, group => group.OrderByDescending(item => item.CreatedAtUtc).First());
+            .ToDictionary(group => group.Key, group => group.OrderByDescending(item => item.TimestampUtc).First());
         var workflowRows = workflowRuns.Select(run => CreateWorkflowRow(run, nowUtc)).ToArray();
         _dashboardWorkflowRuns.ItemsSource = workflowRows;
         _dashboardWorkflowRuns.SelectedItem = workflowRows.FirstOrDefault(row => row.Run.Id == selectedWorkflowRunId)
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         var latestRuns = _dashboardRuns.Where(item => item.WorkflowRunId == selected.Run.Id)
-            .GroupBy(item => item.StepDefinitionId)
+            .GroupBy(item => item.WorkflowStepId)
             .ToDictionary(group => group.Key, group => group.OrderByDescending(item => item.CreatedAtUtc).First());
         var steps = selected.Workflow.Steps.OrderBy(item => item.Order).ToArray();
         var taskRows = new List<DashboardTaskRow>();

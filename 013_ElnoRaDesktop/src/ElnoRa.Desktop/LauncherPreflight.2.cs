@@ -87,7 +87,7 @@ public static class LauncherPreflight
             warnings.Add($"ElnoRa could not read the current user's Excel add-in registration: {exception.GetType().Name}.");
         }
 
-        return new LauncherPreflightResult(Code: null, Message: null, Warnings: warnings);
+        return new LauncherPreflightResult(FatalCode: null, FatalMessage: null, Warnings: warnings);
     }
 
     public static IReadOnlyList<string> ValidateRegistration(
@@ -208,7 +208,7 @@ public static class LauncherPreflight
     }
 
     private static LauncherPreflightResult Success()
-        => new(Code: null, Message: null, Warnings: []);
+        => new(FatalCode: null, FatalMessage: null, Warnings: []);
 
     private static LauncherPreflightResult Fatal(string code, string message, Exception? exception = null)
         => new(code, exception is null ? $"{code}: {message}" : $"{code}: {message} ({exception.GetType().Name})", []);

@@ -7,7 +7,7 @@ using ElnoRa.Core;
 
 namespace ElnoRa.Desktop;
 
-internal sealed class LocalPluginManifestWindow : Window
+internal sealed partial class LocalPluginManifestWindow : Window
 {
     private readonly string _executablePath;
     private readonly TextBox _id;

@@ -120,33 +120,33 @@ public sealed partial class MainWindow : Window
     private UIElement P2APage()
     {
         ConfigureDashboardGrid(_p2aMetricSnapshots,
-            ("Window", nameof(StabilityMetricSnapshot.Window), new DataGridLength(2, DataGridLengthUnitType.Star)),
-            ("Terminal runs", nameof(StabilityMetricSnapshot.TerminalRuns), DataGridLength.Auto),
-            ("Commit rate", nameof(StabilityMetricSnapshot.CommittedRate), DataGridLength.Auto),
-            ("Zero-touch rate", nameof(StabilityMetricSnapshot.ZeroTouchRate), DataGridLength.Auto),
-            ("Recovered/retried", nameof(StabilityMetricSnapshot.Recovery), DataGridLength.Auto),
-            ("Duplicate receipts", nameof(StabilityMetricSnapshot.DuplicateReceipts), DataGridLength.Auto),
-            ("False successes", nameof(StabilityMetricSnapshot.FalseSuccess), DataGridLength.Auto),
-            ("Process escape rate", nameof(StabilityMetricSnapshot.ProcessEscapeRate), DataGridLength.Auto),
-            ("Evidence status", nameof(StabilityMetricSnapshot.EvidenceReady), new DataGridLength(2, DataGridLengthUnitType.Star)));
+            ("Window", nameof(StabilityMetricsViewRow.Window), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Terminal runs", nameof(StabilityMetricsViewRow.TerminalRuns), DataGridLength.Auto),
+            ("Commit rate", nameof(StabilityMetricsViewRow.CommittedRate), DataGridLength.Auto),
+            ("Zero-touch rate", nameof(StabilityMetricsViewRow.ZeroTouchRate), DataGridLength.Auto),
+            ("Recovered/retried", nameof(StabilityMetricsViewRow.Recovery), DataGridLength.Auto),
+            ("Duplicate receipts", nameof(StabilityMetricsViewRow.DuplicateReceipts), DataGridLength.Auto),
+            ("False successes", nameof(StabilityMetricsViewRow.FalseSuccess), DataGridLength.Auto),
+            ("Process escape rate", nameof(StabilityMetricsViewRow.ProcessEscapeRate), DataGridLength.Auto),
+            ("Evidence status", nameof(StabilityMetricsViewRow.EvidenceReady), new DataGridLength(2, DataGridLengthUnitType.Star)));
         ConfigureDashboardGrid(_p2aAttestations,
-            ("Environment", nameof(DashboardAttestationRow.Environment), new DataGridLength(2, DataGridLengthUnitType.Star)),
-            ("Matrix", nameof(DashboardAttestationRow.Matrix), DataGridLength.Auto),
-            ("Product version", nameof(DashboardAttestationRow.ProductVersion), DataGridLength.Auto),
-            ("Golden set", nameof(DashboardAttestationRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
-            ("Result", nameof(DashboardAttestationRow.Result), DataGridLength.Auto),
-            ("Cases", nameof(DashboardAttestationRow.Cases), DataGridLength.Auto),
-            ("Finished", nameof(DashboardAttestationRow.FinishedAt), DataGridLength.Auto),
-            ("Evidence ID", nameof(DashboardAttestationRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
+            ("Environment", nameof(CompatibilityAttestationViewRow.Environment), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Matrix", nameof(CompatibilityAttestationViewRow.Matrix), DataGridLength.Auto),
+            ("Product version", nameof(CompatibilityAttestationViewRow.ProductVersion), DataGridLength.Auto),
+            ("Golden set", nameof(CompatibilityAttestationViewRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Result", nameof(CompatibilityAttestationViewRow.Result), DataGridLength.Auto),
+            ("Cases", nameof(CompatibilityAttestationViewRow.Cases), DataGridLength.Auto),
+            ("Finished", nameof(CompatibilityAttestationViewRow.FinishedAt), DataGridLength.Auto),
+            ("Evidence ID", nameof(CompatibilityAttestationViewRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
         ConfigureDashboardGrid(_p2aMatrixReports,
-            ("Matrix", nameof(DashboardMatrixReportRow.Matrix), DataGridLength.Auto),
-            ("Product version", nameof(DashboardMatrixReportRow.ProductVersion), DataGridLength.Auto),
-            ("Golden set", nameof(DashboardMatrixReportRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
-            ("Coverage", nameof(DashboardMatrixReportRow.Coverage), DataGridLength.Auto),
-            ("Result", nameof(DashboardMatrixReportRow.Result), DataGridLength.Auto),
-            ("Runtime authorization", nameof(DashboardMatrixReportRow.RuntimeAuthorization), DataGridLength.Auto),
-            ("Generated", nameof(DashboardMatrixReportRow.GeneratedAt), DataGridLength.Auto),
-            ("Evidence ID", nameof(DashboardMatrixReportRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
+            ("Matrix", nameof(CompatibilityMatrixViewRow.Matrix), DataGridLength.Auto),
+            ("Product version", nameof(CompatibilityMatrixViewRow.ProductVersion), DataGridLength.Auto),
+            ("Golden set", nameof(CompatibilityMatrixViewRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
+            ("Coverage", nameof(CompatibilityMatrixViewRow.Coverage), DataGridLength.Auto),
+            ("Result", nameof(CompatibilityMatrixViewRow.Result), DataGridLength.Auto),
+            ("Runtime authorization", nameof(CompatibilityMatrixViewRow.RuntimeAuthorization), DataGridLength.Auto),
+            ("Generated", nameof(CompatibilityMatrixViewRow.GeneratedAt), DataGridLength.Auto),
+            ("Evidence ID", nameof(CompatibilityMatrixViewRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
         _p2aMetricSnapshots.Height = 160;
         _p2aAttestations.Height = 180;
         _p2aMatrixReports.Height = 150;

@@ -145,7 +145,7 @@ public sealed partial class MainWindow : Window
         return true;
     }
 
-    private void EditWorkflow(WorkflowDefinition? workflow)
+    private void EditWorkflow(WorkflowDefinition? workflow = null)
     {
         // 受限编辑器不能表达 DAG/混合条件/重复边；打开再保存会静默改写生产流程。
         if (workflow is not null && !WorkflowEditorWindow.CanSafelyEdit(workflow))
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
         return false;
     }
 
-    private void EditSchedule(ScheduleDefinition? schedule)
+    private void EditSchedule(ScheduleDefinition? schedule = null)
     {
         var window = new ScheduleEditorWindow(_repository.ListTasks(), _repository.ListWorkflows(), schedule)
         {
@@ -291,7 +291,7 @@ public sealed partial class MainWindow : Window
         var dialog = new NeedsReviewResolutionWindow(run, resolution) { Owner = this };
         if (dialog.ShowDialog() != true)
             return;
-        bool succeeded = resolution == NeedsReviewResolution.ConfirmSucceeded;
+        bool succeeded = resolution == NeedsReviewResolution.ConfirmedSucceeded;
         if (!Confirm(succeeded
             ? "Please confirm: you have verified in the ERP, the target file or another external system that the business result of the task really succeeded. After you confirm, only the steps that have not started and are blocked by this unknown result are resumed."
             : "Please confirm: you have verified the business result and judged this task to have failed. After you confirm, the workflow is closed with a failed status.")) return;

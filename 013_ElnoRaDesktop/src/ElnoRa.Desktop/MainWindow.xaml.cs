@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var report = _repository.ReconcileSchedulerState(backup: true);
+        var report = _repository.ReconcileSchedulerState(createBackup: true);
         Program.StartAgent(_paths);
         RefreshAll();
         MessageBox.Show(

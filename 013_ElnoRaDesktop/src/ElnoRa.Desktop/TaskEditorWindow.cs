@@ -6,7 +6,7 @@ using ElnoRa.Core;
 
 namespace ElnoRa.Desktop;
 
-internal sealed class TaskEditorWindow : Window
+internal sealed partial class TaskEditorWindow : Window
 {
     private readonly TaskDefinition _original;
     private readonly IReadOnlyList<VbaModuleCatalogItem> _availableModules;

@@ -103,15 +103,16 @@ public sealed partial class MainWindow:Window {
   public System.Windows.Media.Brush StatusBrush{get;init;}=System.Windows.Media.Brushes.SlateGray;
  }
 
- sealed partial record DashboardTaskRow(
-  int Order,
-  string Name,
-  string Status,
-  string Process,
-  string Result,
-  string Duration,
-  string FinishedAt,
-  bool IsTerminal,
-  System.Windows.Media.Brush StatusBrush);
+ sealed partial record DashboardTaskRow{
+  public int Order{get;init;}
+  public string Name{get;init;}="";
+  public string Status{get;init;}="";
+  public string Process{get;init;}="";
+  public string Result{get;init;}="";
+  public string Duration{get;init;}="";
+  public string FinishedAt{get;init;}="";
+  public bool IsTerminal{get;init;}
+  public System.Windows.Media.Brush StatusBrush{get;init;}=System.Windows.Media.Brushes.SlateGray;
+ }
 
 }

@@ -8,24 +8,9 @@ using ElnoRa.Core;
 
 namespace ElnoRa.Desktop;
 
-/// <summary>A workflow-editor target is either an executable sub-task or a nested workflow.</summary>
-/// <param name="Key">Stable UI identity used to match the same target across both lists.</param>
-/// <param name="TaskDefinitionId">The executable sub-task, or <see langword="null"/> when the target is a nested workflow.</param>
-/// <param name="WorkflowDefinitionId">The nested workflow, or <see langword="null"/> when the target is a sub-task.</param>
-/// <param name="DisplayName">The target name shown in the lists.</param>
-/// <param name="Task">For executable sub-tasks, the definition used for result binding.</param>
-/// <param name="OriginalStep">The workflow step (retaining its identity and artifact bindings), or <see langword="null"/> while a target remains available.</param>
-internal sealed record WorkflowEditorItem(
-    string Key,
-    Guid? TaskDefinitionId,
-    Guid? WorkflowDefinitionId,
-    string DisplayName,
-    TaskDefinition? Task,
-    WorkflowStep? OriginalStep);
-
 // One-level workflow editor: choose a target on the left and add it to the ordered workflow group on the right,
 // either with the buttons or by dragging and dropping between the two lists.
-internal sealed class WorkflowEditorWindow : Window
+internal sealed partial class WorkflowEditorWindow : Window
 {
     private readonly WorkflowDefinition _original;
     private readonly IReadOnlyList<WorkflowEditorItem> _allTargets;
