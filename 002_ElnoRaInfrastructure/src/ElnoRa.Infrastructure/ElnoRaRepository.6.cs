@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 
 namespace ElnoRa.Infrastructure;
 

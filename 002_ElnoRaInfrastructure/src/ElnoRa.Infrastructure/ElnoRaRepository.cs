@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 using Native = ElnoRa.Infrastructure.NativeSqliteConnection;
 
 namespace ElnoRa.Infrastructure;

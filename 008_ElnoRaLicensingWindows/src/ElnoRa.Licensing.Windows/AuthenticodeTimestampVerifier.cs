@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 
 namespace ElnoRa.Licensing.Windows;
 

@@ -98,7 +98,7 @@ public sealed class LocalLicenseDecisionSource : ILicenseExecutionAuthority, ILi
     {
         var status = GetStatusDetails();
         if (status.Decision.Status == LicenseStatus.Unknown) return false;
-        if (status.Decision.Status == LicenseStatus.ValidationRequired || status.NextValidationAtUtc is null) return true;
+        if (status.Decision.Status == LicenseStatus.OnlineValidationRequired || status.NextValidationAtUtc is null) return true;
         return DateTimeOffset.UtcNow >= status.NextValidationAtUtc.Value;
     }
 
@@ -220,9 +220,9 @@ public sealed class LocalLicenseDecisionSource : ILicenseExecutionAuthority, ILi
     {
         LocalLicenseEnvelope? envelope;
         try { envelope = _state.Load(); }
-        catch (ProtectedStateException) { return Denied(LicenseStatus.Tampered, LicenseDenialReason.TrustedTimeRollback); }
+        catch (ProtectedStateException) { return Denied(LicenseStatus.TamperDetected, LicenseDenialReason.ClockRollbackDetected); }
         if (envelope is null) return Denied(LicenseStatus.Unknown, LicenseDenialReason.NoEntitlement);
-        if (_serverKeys is null) return Denied(LicenseStatus.Tampered, LicenseDenialReason.TrustedTimeRollback);
+        if (_serverKeys is null) return Denied(LicenseStatus.TamperDetected, LicenseDenialReason.ClockRollbackDetected);
         if (!string.Equals(envelope.DeviceKeyId, _deviceKey.KeyId, StringComparison.Ordinal))
             return Denied(LicenseStatus.DeviceMismatch, LicenseDenialReason.DeviceMismatch);
         var observed = TrustedTime.Evaluate(envelope.TrustedTime, new TrustedTimeObservation

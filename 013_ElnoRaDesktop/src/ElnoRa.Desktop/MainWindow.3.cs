@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
         var required = WorkflowLicenseFeatures.RequiredFor(tasks)
             .OrderBy(static feature => feature, StringComparer.OrdinalIgnoreCase).ToArray();
         var guardDecision = LicensePolicy.EnforceTask(decision, required, 0);
-        if (guardDecision.Reason is not LicenseDenialReason.MissingFeature) return true;
+        if (guardDecision.Reason is not LicenseDenialReason.FeatureNotGranted) return true;
         var missing = required.Where(feature => !decision.Features.Contains(feature))
             .Select(TaskLicenseFeatures.DisplayName).ToArray();
         var names = string.Join(", ", missing);

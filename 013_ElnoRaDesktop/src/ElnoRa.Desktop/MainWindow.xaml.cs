@@ -7,7 +7,7 @@ using System.Windows.Media;
 using ElnoRa.Core;
 using ElnoRa.Contracts;
 using ElnoRa.Infrastructure;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 using ElnoRa.Licensing.Windows;
 using ElnoRa.Engines;
 using Microsoft.Win32;

@@ -46,7 +46,7 @@ public static class Program
                 {
                     ApplicationIntegrityException => "BINARY_INTEGRITY_FAILED",
                     LicenseExecutionDeniedException denied
-                        when denied.Reason == LicenseDenialReason.ExecutionTicketReplayDetected
+                        when denied.Reason == LicenseDenialReason.TicketReplayDetected
                         => "TICKET_REPLAY_DETECTED",
                     LicenseExecutionDeniedException => "EXECUTION_TICKET_REJECTED",
                     _ => "WORKER_FAILED"

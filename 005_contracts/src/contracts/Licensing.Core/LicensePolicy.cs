@@ -35,7 +35,7 @@ public static class LicensePolicy
             && Exact(license.LicenseId, assertion.LicenseId)
             && Exact(license.DeviceId, assertion.DeviceId)
             && license.EntitlementRevision == assertion.EntitlementRevision
-            && Exact(license.Product, "ElnoRaDesktop")
+            && Exact(license.Product, LicenseProductConstants.ProductId)
             && Exact(license.MinimumClientVersion, assertion.MinimumClientVersion)
             && license.MinimumIntegrityProtocol == assertion.MinimumIntegrityProtocol
             && license.SecurityEpoch == assertion.SecurityEpoch;
@@ -132,7 +132,7 @@ public static class LicensePolicy
         {
             return Result(LicenseStatus.ExpiringSoon, LicenseDenialReason.None);
         }
-        return Result(string.Equals(license.LicenseType, "TRIAL", StringComparison.Ordinal) ? LicenseStatus.TrialActive : LicenseStatus.Active, LicenseDenialReason.None);
+        return Result(string.Equals(license.LicenseType, "TRIAL", StringComparison.Ordinal) ? LicenseStatus.Trial : LicenseStatus.Active, LicenseDenialReason.None);
 
         LicensePolicyDecision Result(
             LicenseStatus status,

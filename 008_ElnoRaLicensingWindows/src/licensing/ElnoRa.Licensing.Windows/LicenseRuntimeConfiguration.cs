@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 
 namespace ElnoRa.Licensing.Windows;
 

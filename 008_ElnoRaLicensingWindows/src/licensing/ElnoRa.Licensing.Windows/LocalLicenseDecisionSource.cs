@@ -1,4 +1,4 @@
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 
 namespace ElnoRa.Licensing.Windows;
 

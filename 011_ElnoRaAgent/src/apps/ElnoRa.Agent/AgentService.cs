@@ -354,17 +354,17 @@ public sealed partial class AgentService : IAsyncDisposable
     private static string LicenseWaitMessage(Licensing.LicensePolicyDecision decision, string feature)
         => decision.Reason switch
         {
-            Licensing.LicenseDenialReason.MissingRequiredFeature =>
+            Licensing.LicenseDenialReason.FeatureNotGranted =>
                 $"The current license does not grant the \"{feature}\" feature; the task will continue automatically after the entitlement is updated.",
-            Licensing.LicenseDenialReason.IntegrityCheckFailed =>
+            Licensing.LicenseDenialReason.TamperDetected =>
                 "The license or signature validation failed; the task will continue automatically after the license is restored.",
             Licensing.LicenseDenialReason.DeviceMismatch =>
                 "The license does not match the current device; the task will continue automatically after reactivation.",
             Licensing.LicenseDenialReason.OfflineGraceExpired =>
                 "The license offline grace period has ended; the task will continue automatically after online validation succeeds.",
-            Licensing.LicenseDenialReason.ClockAnomaly =>
+            Licensing.LicenseDenialReason.ClockRollbackDetected =>
                 "A system clock anomaly was detected; the task will continue automatically after the license is revalidated.",
-            Licensing.LicenseDenialReason.NotActivated =>
+            Licensing.LicenseDenialReason.NoEntitlement =>
                 "ElnoRa is not activated yet; the task will continue automatically after activation.",
             Licensing.LicenseDenialReason.Expired =>
                 "The license has expired; the task will continue automatically after the license is renewed.",

@@ -20,7 +20,7 @@ public sealed class LicenseSnapshotAdapter
     {
         var details = _license.GetStatusDetails();
         string? licenseId = null;
-        if (details.Decision.Status != LicenseStatus.MissingLicense)
+        if (details.Decision.Status != LicenseStatus.Unknown)
         {
             try { licenseId = _license.GetOnlineLicenseSnapshot().LicenseId; }
             catch (Exception ex) when (ex is InvalidOperationException or ProtectedStateException or LicenseTokenException) { }
@@ -41,19 +41,19 @@ public sealed class LicenseSnapshotAdapter
 
     public static ServiceCenterLicenseStatus MapStatus(LicenseStatus status) => status switch
     {
-        LicenseStatus.MissingLicense => ServiceCenterLicenseStatus.NotActivated,
+        LicenseStatus.Unknown => ServiceCenterLicenseStatus.NotActivated,
         LicenseStatus.Trial => ServiceCenterLicenseStatus.Trial,
         LicenseStatus.Active => ServiceCenterLicenseStatus.Active,
-        LicenseStatus.Expiring => ServiceCenterLicenseStatus.Expiring,
+        LicenseStatus.ExpiringSoon => ServiceCenterLicenseStatus.Expiring,
         LicenseStatus.Expired => ServiceCenterLicenseStatus.Expired,
-        LicenseStatus.Disabled or LicenseStatus.Revoked => ServiceCenterLicenseStatus.Disabled,
+        LicenseStatus.Suspended or LicenseStatus.Revoked => ServiceCenterLicenseStatus.Disabled,
         _ => ServiceCenterLicenseStatus.Error,
     };
 
     public static string StatusText(LicenseSnapshot snapshot) => snapshot.ReasonCode switch
     {
-        nameof(LicenseDenialReason.OfflineGrace) => "Offline grace period",
-        nameof(LicenseDenialReason.OnlineValidationRequired) => "Online validation required",
+        nameof(LicenseStatus.OfflineGrace) => "Offline grace period",
+        nameof(LicenseStatus.OnlineValidationRequired) => "Online validation required",
         nameof(LicenseDenialReason.TamperDetected) => "Integrity anomaly detected",
         nameof(LicenseDenialReason.DeviceMismatch) => "Device mismatch",
         _ => snapshot.Status switch
@@ -61,7 +61,7 @@ public sealed class LicenseSnapshotAdapter
             ServiceCenterLicenseStatus.NotActivated => "Not activated",
             ServiceCenterLicenseStatus.Trial => "Trial",
             ServiceCenterLicenseStatus.Active => "Active",
-            ServiceCenterLicenseStatus.Expiring => "Expiring",
+            ServiceCenterLicenseStatus.ExpiringSoon => "Expiring",
             ServiceCenterLicenseStatus.Expired => "Expired",
             ServiceCenterLicenseStatus.Disabled => "Disabled",
             _ => "Validation error"

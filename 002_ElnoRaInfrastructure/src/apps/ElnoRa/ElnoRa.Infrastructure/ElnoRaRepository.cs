@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using ElnoRa.Core;
 using ElnoRa.Contracts;
-using ElnoRa.Licensing.Core;
+using ElnoRa.Licensing;
 using System;
 using System.Collections.Generic;
 using System.IO;

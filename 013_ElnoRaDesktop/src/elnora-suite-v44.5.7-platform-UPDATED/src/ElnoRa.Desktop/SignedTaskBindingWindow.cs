@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using ElnoRa.Core;
 using ElnoRa.Infrastructure;
 using ElnoRa.Licensing;
-using ElnoRa.Licensing.Core;
 using ElnoRa.Licensing.Windows;
 
 namespace ElnoRa.Desktop;

@@ -13,7 +13,7 @@ public sealed record LicensePolicyDecision
     public bool CanStartNewTask =>
         Status is LicenseStatus.Trial
             or LicenseStatus.Active
-            or LicenseStatus.Grace
+            or LicenseStatus.ExpiringSoon
             or LicenseStatus.OfflineGrace;
 
     public bool CanExecuteRequestedTask =>

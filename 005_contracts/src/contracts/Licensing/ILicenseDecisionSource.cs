@@ -1,0 +1,6 @@
+namespace ElnoRa.Licensing;
+
+public interface ILicenseDecisionSource
+{
+    LicensePolicyDecision GetCurrentDecision();
+}

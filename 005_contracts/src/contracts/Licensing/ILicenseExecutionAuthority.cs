@@ -1,0 +1,6 @@
+namespace ElnoRa.Licensing;
+
+public interface ILicenseExecutionAuthority
+{
+    ExecutionAuthorizationMaterial CreateExecutionAuthorization(ExecutionAuthorizationRequest request);
+}
