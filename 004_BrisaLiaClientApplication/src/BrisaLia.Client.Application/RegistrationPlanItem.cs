@@ -1,0 +1,3 @@
+namespace BrisaLia.Client.Application;
+
+public sealed record RegistrationPlanItem(string View, string DllPath, string ProgIdKey, string ClassIdKey, string AddinKey);
