@@ -234,7 +234,7 @@ public static class LicensePublicKeys
     {
         if (!File.Exists(path)) return null;
         var file = JsonSerializer.Deserialize<LicensePublicKeyFile>(File.ReadAllText(path),
-            new() { PropertyNameCaseInsensitive = false, UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow });
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = false, UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow });
         if (file is null || file.SchemaVersion != 1 || file.Keys.Length == 0) throw new InvalidDataException("License public-key file is invalid.");
         return new(file.Keys);
     }
