@@ -40,8 +40,8 @@ public partial class MainWindow : Window {
         InstallStatusText.Text = status.Health switch {
             InstallationHealth.NotInstalled => "Not installed",
             InstallationHealth.Healthy => "Installed and complete",
-            InstallationHealth.Broken => "Installation damaged, repair required",
-            InstallationHealth.UpgradeRequired => "Trusted signed upgrade required",
+            InstallationHealth.Damaged => "Installation damaged, repair required",
+            InstallationHealth.TrustedUpgradeRequired => "Trusted signed upgrade required",
             _ => status.Health.ToString(),
         };
         DependenciesText.Text = FormatDependencies(status.Dependencies);
@@ -57,7 +57,7 @@ public partial class MainWindow : Window {
         RepairButton.IsEnabled = !_busy && !hostsRunning && status.Health != InstallationHealth.NotInstalled;
         UninstallButton.IsEnabled = !_busy && !hostsRunning && status.Health != InstallationHealth.NotInstalled;
         LaunchButton.IsEnabled = !_busy && status.Health == InstallationHealth.Healthy && _context.Installer.HasLaunchableApplication();
-        BlockedReasonText.Text = hostsRunning ? "Please save your files and manually close: " + status.Hosts.RunningSummary : status.Health == InstallationHealth.Broken ? "Damaged components or registration detected. Please click \"Repair\"." : string.Empty;
+        BlockedReasonText.Text = hostsRunning ? "Please save your files and manually close: " + status.Hosts.RunningSummary : status.Health == InstallationHealth.Damaged ? "Damaged components or registration detected. Please click \"Repair\"." : string.Empty;
         FooterText.Text = $"BrisaLia Client 0.5.1 · Logs: {status.LogDirectory}";
     }
 
