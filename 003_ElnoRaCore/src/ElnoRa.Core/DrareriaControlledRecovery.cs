@@ -109,8 +109,8 @@ public static class DrareriaControlledRecoveryPolicy
         if (!input.ExternalSideEffectsAbsent)
             failures.Add("gate.external-side-effects-unbounded");
 
-        if (input.TaskKind == DrareriaTaskKind.Vba &&
-            input.MacroRuntime == DrareriaMacroRuntimeKind.None &&
+        if (input.TaskKind == AutomationTaskKind.SpreadsheetAutomation &&
+            input.MacroRuntime == MacroRuntimeType.Vba &&
             input.Action != DrareriaControlledRecoveryAction.IsolateCurrentInput)
             failures.Add("gate.vba-automatic-recovery-fail-closed");
 

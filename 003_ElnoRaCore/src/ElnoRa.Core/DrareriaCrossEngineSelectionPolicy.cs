@@ -31,9 +31,9 @@ public static class DrareriaCrossEngineSelectionPolicy
         AddIf(hardAdmission?.Admitted != true, "gate.hard-admission-rejected");
         AddIf(request.Decision.RecommendedRouteId != request.Candidate.RouteId,
             "gate.route-not-recommended");
-        AddIf(request.Candidate.RiskLevel >= (int)DrareriaExecutionRiskLevel.R3,
+        AddIf(request.Candidate.RiskLevel >= (int)DrareriaRiskLevel.R3,
             "gate.r3-r4-forbidden");
-        AddIf(request.Candidate.RiskLevel == (int)DrareriaExecutionRiskLevel.R2
+        AddIf(request.Candidate.RiskLevel == (int)DrareriaRiskLevel.R2
             && (!request.R2Enabled || !request.RecoveryPointReceiptVerified),
             "gate.r2-recovery-point-required");
 

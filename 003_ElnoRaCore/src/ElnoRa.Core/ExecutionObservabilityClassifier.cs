@@ -14,7 +14,7 @@ public static class ExecutionObservabilityClassifier
         InputIterationMode iterationMode,
         InputPathHandlingMode inputPathHandlingMode = InputPathHandlingMode.ExpandFoldersIntoFiles)
     {
-        if (invocationMode == MacroInvocationMode.ElnoRaJsonV1)
+        if (invocationMode == MacroInvocationMode.ElnoRaProtocol)
         {
             return new ExecutionObservabilityProfile(
                 ExecutionObservabilityLevel.Cooperative,

@@ -14,7 +14,7 @@ public sealed record BoundRunSnapshot
     public string IntentSnapshotHash { get; init; } = "";
     public string CapabilityId { get; init; } = "";
     public string ActionId { get; init; } = "";
-    public ExecutionEnginePolicy EnginePolicy { get; init; } = ExecutionEnginePolicy.Any;
+    public ExecutionEnginePolicy EnginePolicy { get; init; } = new();
     public string Engine { get; init; } = "";
     public string ImplementationId { get; init; } = "";
     public string ImplementationVersion { get; init; } = "";

@@ -21,26 +21,6 @@ public sealed record OflIntentDocument
     [JsonExtensionData] public Dictionary<string, JsonElement>? ExtensionData { get; init; }
 }
 
-public sealed record OflDraftFormState
-{
-    public string SchemaVersion { get; init; } = "";
-    public string CapabilityId { get; init; } = "";
-    public string ActionId { get; init; } = "";
-    public string ParameterSchemaVersion { get; init; } = "";
-    public string ParameterDigest { get; init; } = "";
-    public string EnginePolicySchemaVersion { get; init; } = "";
-    public string EnginePolicyVersion { get; init; } = "";
-    public DrareriaEnginePolicyMode EngineMode { get; init; }
-    public string RequiredEngine { get; init; } = "";
-    public string AllowedEngines { get; init; } = "";
-    public string PreferredEngine { get; init; } = "";
-    public string InputDigest { get; init; } = "";
-    public string ExpectedOutcome { get; init; } = "";
-    public string ConstraintsDigest { get; init; } = "";
-    public string RiskLevel { get; init; } = "";
-    public string UpstreamArtifactReceiptIds { get; init; } = "";
-}
-
 public static class OflAdvancedAuthoring
 {
     public static OflDraftFormProjectionResult ProjectToForm(OflIntentDocument document)

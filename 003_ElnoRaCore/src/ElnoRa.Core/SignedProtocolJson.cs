@@ -138,10 +138,10 @@ public static class SignedProtocolJson
                 SignedProtocolValidator.Validate(key);
                 break;
             case SignedTaskBindingProfileV1 profile:
-                SignedTaskBindingAuthorizationValidator.Validate(profile, verifyIntegrity: false);
+                SignedTaskBindingAuthorizationValidator.Validate(profile, allowPlaceholderHash: true);
                 break;
             case SignedTaskAuthorizationV1 authorization:
-                SignedTaskBindingAuthorizationValidator.Validate(authorization, verifyIntegrity: false);
+                SignedTaskBindingAuthorizationValidator.Validate(authorization, allowPlaceholderHash: true);
                 break;
             case RemoteTaskRegistrationV1 registration:
                 SignedTaskBindingAuthorizationValidator.Validate(registration);

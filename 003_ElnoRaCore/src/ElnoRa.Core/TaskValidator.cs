@@ -17,8 +17,8 @@ public static partial class TaskValidator
             if(task.PluginVersionPolicy==PluginVersionPolicy.Exact&&!PluginManifestRules.TryParseVersion(task.PluginVersion,out _))issues.Add(new("pluginVersion","OF-PLUGIN-001","A pinned plugin version must use a semantic version."));
             ValidateFolderSelectionQueue(task,issues,requirePaths);ValidateTimeouts(task,issues);return issues;
         }
-        if(task.MacroRuntime==MacroRuntimeType.OfficeJs&&!MacroEntryPattern().IsMatch(task.MacroEntry))issues.Add(new("macroEntry","OF-CONFIG-001","The macro entry format is invalid."));
-        if(task.MacroSource==MacroSourceKind.CurrentWorkbook)
+        if(task.MacroRuntime==MacroRuntimeType.WpsJs&&!MacroEntryPattern().IsMatch(task.MacroEntry))issues.Add(new("macroEntry","OF-CONFIG-001","The macro entry format is invalid."));
+        if(task.MacroSource==MacroSourceKind.Workbook)
         {
             if(string.IsNullOrWhiteSpace(task.WorkbookPath))issues.Add(new("workbookPath","OF-FILE-001","The macro workbook must not be empty."));
             else
@@ -52,7 +52,7 @@ public static partial class TaskValidator
             issues.Add(new("openCredentialId","OF-CONFIG-001","Dynamic VBA does not currently read the workbook open password; please use a password-free workspace input copy."));
         if(task.MacroRuntime==MacroRuntimeType.Vba&&task.MacroSource is MacroSourceKind.InlineVba or MacroSourceKind.ModuleLibrary
            &&task.MacroInvocationMode==MacroInvocationMode.DirectNoArguments
-           &&task.InputIterationMode==InputIterationMode.RunOncePerExecution
+           &&task.InputIterationMode==InputIterationMode.RunOnce
            &&task.InputPathHandlingMode!=InputPathHandlingMode.FolderSelectionQueue
            &&task.InputPaths.Count>0)
             issues.Add(new("inputIterationMode","OF-CONFIG-001","If a zero-argument dynamic VBA macro should process input workbooks one by one, please select Run for each file; when the macro manages folder batches itself, please select Folder selection queue + RunOnce."));
@@ -63,7 +63,7 @@ public static partial class TaskValidator
             var currentWorkbookBatch=DynamicVbaExecutionRules.UsesActiveWorkbookBatch(task);
             if(!currentWorkbookBatch&&task.MacroInvocationMode is not(MacroInvocationMode.DirectWithInputPath or MacroInvocationMode.DirectWithInputAndOutputPath))
                 issues.Add(new("macroInvocationMode","OF-CONFIG-001","Run for each file must select a direct invocation mode that passes in the current file path."));
-            if(currentWorkbookBatch&&task.BackupPolicy!=WorkflowBackupPolicy.CopyToWorkspace)
+            if(currentWorkbookBatch&&task.BackupPolicy!=BackupPolicy.CopyToWorkspace)
                 issues.Add(new("backupPolicy","OF-CONFIG-001","The zero-argument per-file mode of dynamic VBA must select Copy to workspace; ElnoRa injects, runs and cleans up the module in the copy, and does not rewrite the source file directly."));
         }
         if(task.MacroInvocationMode is MacroInvocationMode.DirectWithInputPath or MacroInvocationMode.DirectWithInputAndOutputPath&&task.InputPaths.Count==0)issues.Add(new("inputPaths","OF-FILE-002","The current invocation mode requires at least one input path."));
@@ -85,9 +85,9 @@ public static partial class TaskValidator
         if(!batch.Enabled)return;
         if(task.InputPathHandlingMode==InputPathHandlingMode.FolderSelectionQueue)
             issues.Add(new("indexedWorkbookBatch","OF-CONFIG-001","Indexed workbook batching and the folder selection queue cannot be enabled at the same time."));
-        if(task.MacroSource!=MacroSourceKind.CurrentWorkbook||task.MacroInvocationMode!=MacroInvocationMode.DirectNoArguments||task.InputIterationMode!=InputIterationMode.RunOncePerExecution)
+        if(task.MacroSource!=MacroSourceKind.Workbook||task.MacroInvocationMode!=MacroInvocationMode.DirectNoArguments||task.InputIterationMode!=InputIterationMode.RunOnce)
             issues.Add(new("indexedWorkbookBatch","OF-CONFIG-001","Indexed batching only supports workbook macros, zero-argument direct invocation and the run once mode."));
-        if(task.BackupPolicy!=WorkflowBackupPolicy.CopyToWorkspace)
+        if(task.BackupPolicy!=BackupPolicy.CopyToWorkspace)
             issues.Add(new("backupPolicy","OF-CONFIG-001","Indexed batching must use the Copy to workspace policy to ensure the original workbook is not modified."));
         if(string.IsNullOrWhiteSpace(task.OutputPath))
             issues.Add(new("outputPath","OF-FILE-003","Indexed batching must configure a final output directory."));

@@ -18,7 +18,7 @@ public static class DynamicVbaExecutionRules
         MacroInvocationMode invocation)
     {
         return runtime == MacroRuntimeType.Vba
-            && source is MacroSourceKind.ExternalBasFile or MacroSourceKind.ManagedModule
+            && source is MacroSourceKind.InlineVba or MacroSourceKind.ModuleLibrary
             && iteration == InputIterationMode.ForEachMatchedFile
             && invocation == MacroInvocationMode.DirectNoArguments;
     }

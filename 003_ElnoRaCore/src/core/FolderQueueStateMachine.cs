@@ -74,8 +74,8 @@ public sealed class FolderQueueStateMachine
         {
             Require(FolderQueueState.WaitingForContinuePrompt);
             return _paths.Count > 0
-                ? FolderQueueContinueDecision.Continue
-                : FolderQueueContinueDecision.Complete;
+                ? FolderQueueContinueDecision.Yes
+                : FolderQueueContinueDecision.No;
         }
     }
 
@@ -86,14 +86,14 @@ public sealed class FolderQueueStateMachine
         {
             Require(FolderQueueState.WaitingForContinuePrompt);
             var required = _paths.Count > 0
-                ? FolderQueueContinueDecision.Continue
-                : FolderQueueContinueDecision.Complete;
+                ? FolderQueueContinueDecision.Yes
+                : FolderQueueContinueDecision.No;
 
             if (decision != required)
                 throw new InvalidOperationException(
                     "The continue selection decision does not match the remaining queue.");
 
-            _state = decision == FolderQueueContinueDecision.Continue
+            _state = decision == FolderQueueContinueDecision.Yes
                 ? FolderQueueState.WaitingForFolderDialog
                 : FolderQueueState.WaitingForMacroCompletion;
             return SnapshotUnsafe();

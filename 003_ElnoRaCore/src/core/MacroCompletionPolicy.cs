@@ -3,7 +3,7 @@ namespace ElnoRa.Core;
 public static class MacroCompletionPolicy
 {
     public static bool IsDirect(MacroInvocationMode invocationMode) =>
-        invocationMode != MacroInvocationMode.BridgeManaged;
+        invocationMode != MacroInvocationMode.ElnoRaProtocol;
 
     public static ParsedMacroResult Parse(
         MacroInvocationMode invocationMode,

@@ -19,7 +19,8 @@ public enum ExternalActionExecutionStatus
     Succeeded = 3,
     Failed = 4,
     NotExecuted = 5,
-    OutcomeUnknown = 6
+    OutcomeUnknown = 6,
+    ResultPendingConfirmation = 7
 }
 
 public static class DrareriaStageFivePolicyScopeCodes

@@ -353,8 +353,8 @@ public static class DrareriaStageFiveExecutionPlanner
     private static DrareriaStageFiveExecutionPlan Seal(DrareriaStageFiveExecutionPlan draft)
     {
         var hashInput = draft with { PlanId = "", ContentHash = "" };
-        hashInput.ReasonCodes = [.. draft.ReasonCodes.Distinct(StringComparer.Ordinal)
-            .OrderBy(item => item, StringComparer.Ordinal)];
+        hashInput = hashInput with { ReasonCodes = [.. draft.ReasonCodes.Distinct(StringComparer.Ordinal)
+            .OrderBy(item => item, StringComparer.Ordinal)] };
         var hash = DrareriaCanonicalDigest.Sha256(hashInput);
         return hashInput with { PlanId = "execution-plan-" + hash[7..23], ContentHash = hash };
     }

@@ -21,6 +21,6 @@ public sealed record ScheduleDefinition
     // ── 时区与执行状态 ──
     public string TimeZoneId { get; init; } = TimeZoneInfo.Local.Id;
     public DateTimeOffset? NextFireUtc { get; init; }
-    public MissedFirePolicy MissedPolicy { get; init; } = MissedFirePolicy.SkipMissed;
+    public MissedFirePolicy MissedPolicy { get; init; } = MissedFirePolicy.Skip;
     public bool Enabled { get; init; } = true;
 }

@@ -15,5 +15,5 @@ public enum RemoteWorkerQueueOutcome
     Queued = 0,
     Duplicate = 1,
     Rejected = 2,
-    CommandIdConflict = 3
+    Conflict = 3
 }

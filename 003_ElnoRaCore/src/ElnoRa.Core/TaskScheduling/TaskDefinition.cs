@@ -13,18 +13,18 @@ public sealed record TaskDefinition
     public string CapabilityStatus { get; init; } = "Available";
     public string Description { get; init; } = string.Empty;
     public AutomationTaskKind TaskKind { get; init; } = AutomationTaskKind.SpreadsheetAutomation;
-    public SpreadsheetEngineKind Engine { get; init; } = SpreadsheetEngineKind.HeadlessFileProcessing;
-    public MacroRuntimeType MacroRuntime { get; init; } = MacroRuntimeType.WpsVba;
-    public FallbackEngineKind FallbackEngine { get; init; } = FallbackEngineKind.OpenXmlSdk;
-    public EngineCompatibility Compatibility { get; init; } = EngineCompatibility.Unknown;
+    public SpreadsheetEngineKind Engine { get; init; } = SpreadsheetEngineKind.Excel;
+    public MacroRuntimeType MacroRuntime { get; init; } = MacroRuntimeType.Vba;
+    public FallbackEngineKind FallbackEngine { get; init; } = FallbackEngineKind.None;
+    public EngineCompatibility Compatibility { get; init; } = EngineCompatibility.ExcelOnly;
     public string WorkbookPath { get; init; } = string.Empty;
     public string MacroEntry { get; init; } = "ElnoRaExecute";
-    public MacroSourceKind MacroSource { get; init; } = MacroSourceKind.ExistingMacroName;
+    public MacroSourceKind MacroSource { get; init; } = MacroSourceKind.Workbook;
     public string InlineVbaCode { get; init; } = string.Empty;
     public bool InlineVbaRiskAccepted { get; init; }
     public IReadOnlyList<VbaModuleReference> VbaModules { get; init; } = Array.Empty<VbaModuleReference>();
     public Guid? VbaEntryModuleId { get; init; }
-    public MacroInvocationMode MacroInvocationMode { get; init; } = MacroInvocationMode.NamedMacro;
+    public MacroInvocationMode MacroInvocationMode { get; init; } = MacroInvocationMode.ElnoRaProtocol;
     public IReadOnlyList<WpsJsMacroArgument> WpsJsArguments { get; init; } = Array.Empty<WpsJsMacroArgument>();
     public WpsJsLibraryReference? WpsJsLibrary { get; init; }
     public WpsJsSaveMode WpsJsSaveMode { get; init; } = WpsJsSaveMode.DoNotSave;
@@ -32,8 +32,8 @@ public sealed record TaskDefinition
     public bool WpsJsVisible { get; init; }
     public WpsJsBatchDefinition WpsJsBatch { get; init; } = new();
     public WpsJsPopupHandlingDefinition WpsJsPopupHandling { get; init; } = new();
-    public InputIterationMode InputIterationMode { get; init; } = InputIterationMode.None;
-    public InputPathHandlingMode InputPathHandlingMode { get; init; } = InputPathHandlingMode.Standard;
+    public InputIterationMode InputIterationMode { get; init; } = InputIterationMode.RunOnce;
+    public InputPathHandlingMode InputPathHandlingMode { get; init; } = InputPathHandlingMode.ExpandFoldersIntoFiles;
     public FolderSelectionQueueDefinition FolderSelectionQueue { get; init; } = new();
     public string InputFilePatterns { get; init; } = "*.xlsx;*.xls;*.csv";
     public bool RecurseInputDirectories { get; init; }
@@ -44,7 +44,7 @@ public sealed record TaskDefinition
     public string PluginId { get; init; } = string.Empty;
     public string PluginActionId { get; init; } = string.Empty;
     public PluginVersionPolicy PluginVersionPolicy { get; init; }
-        = PluginVersionPolicy.LatestValidated;
+        = PluginVersionPolicy.CompatibleLatest;
     public string PluginVersion { get; init; } = string.Empty;
     public IReadOnlyDictionary<string, JsonElement> PluginParameters { get; init; }
         = new Dictionary<string, JsonElement>();

@@ -3,19 +3,6 @@ using System;
 namespace ElnoRa.Core;
 
 /// <summary>
-/// Stable queue outcome reported back to Service by the UI process.
-/// The numeric values are part of the local IPC contract and must not be reused.
-/// </summary>
-public enum RemoteWorkerQueueOutcome
-{
-    Unknown = 0,
-    Queued = 1,
-    PreQueueFailed = 2,
-    Delivered = 3,
-    Expired = 4
-}
-
-/// <summary>
 /// A verified remote command package that the UI process can inspect and submit.
 /// This type contains no signing key, token secret, password, PasswordFile, or absolute PasswordFilePath.
 /// </summary>

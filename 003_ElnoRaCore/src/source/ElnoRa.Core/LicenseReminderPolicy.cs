@@ -26,10 +26,9 @@ public static class LicenseReminderPolicy
     public static readonly IReadOnlyList<int> Thresholds = [30, 14, 7, 3, 1, 0];
 
     private static bool IsEligible(LicenseSnapshot snapshot) =>
-        snapshot.Status is ServiceCenterLicenseStatus.GracePeriod
+        snapshot.Status is ServiceCenterLicenseStatus.Expiring
             or ServiceCenterLicenseStatus.Expired
-            or ServiceCenterLicenseStatus.Suspended
-            or ServiceCenterLicenseStatus.Unknown
+            or ServiceCenterLicenseStatus.Disabled
             or ServiceCenterLicenseStatus.ValidationError;
 
     private static string CreateFingerprint(LicenseSnapshot snapshot)

@@ -21,7 +21,7 @@ public static class AutomaticRetrySafetyPolicy
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         // An Office macro can mutate arbitrary workbook/document state and cannot declare retry safety.
-        if (snapshot.Task.TaskKind == BuiltinFlowService.BuiltinOfficeMacro)
+        if (snapshot.Task.TaskKind == AutomationTaskKind.SpreadsheetAutomation)
         {
             return new AutomaticRetryDecision(
                 false,

@@ -33,7 +33,7 @@ public static class LicenseSnapshotFactory
         ArgumentException.ThrowIfNullOrWhiteSpace(clientVersion);
         ArgumentNullException.ThrowIfNull(entitlements);
         string normalizedLicenseId = (licenseId ?? "").Trim();
-        string normalizedPlanName = string.IsNullOrWhiteSpace(planName) ? status == ServiceCenterLicenseStatus.NotActivated
+        string normalizedPlanName = string.IsNullOrWhiteSpace(planName) ? status == ServiceCenterLicenseStatus.Unlicensed
             ? "Not activated" : "Unspecified plan" : planName.Trim();
         return new LicenseSnapshot
         {

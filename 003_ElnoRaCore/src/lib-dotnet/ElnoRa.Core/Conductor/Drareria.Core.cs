@@ -17,7 +17,7 @@ public sealed record DrareriaRouteDecisionInput
 public sealed record DrareriaDecisionRecord
 {
     public string DecisionId { get; init; } = "";
-    public int SchemaVersion { get; init; } = DrareriaSchema.V2;
+    public int SchemaVersion { get; init; } = DrareriaRouteDecisionAlgorithm.SchemaVersion;
     public DrareriaControlMode Mode { get; init; }
     public Guid RunId { get; init; }
     public Guid AttemptId { get; init; }

@@ -78,7 +78,7 @@ public static class DrareriaRouteDecisionAlgorithm
                 || value.BoundHash != value.Bound.ContentHash
                 || value.ModelHash != value.Model.ContentHash
                 || value.Candidates.Count == 0) return false;
-            var intent = new Shared.RunIntentSnapshot
+            var intent = new RunIntentSnapshot
             {
                 RunId = value.RunId,
                 ContentHash = value.IntentHash,
@@ -164,7 +164,7 @@ public static class DrareriaRouteDecisionAlgorithm
     }
 
     public static DrareriaAdmissionResult Admit(
-        Shared.RunIntentSnapshot intent,
+        RunIntentSnapshot intent,
         DrareriaCandidateRoute route)
     {
         ArgumentNullException.ThrowIfNull(intent);
@@ -203,7 +203,7 @@ public static class DrareriaRouteDecisionAlgorithm
     }
 
     public static DrareriaRouteScore Score(
-        Shared.ExecutionEnginePolicy enginePolicy,
+        ExecutionEnginePolicy enginePolicy,
         DrareriaCandidateRoute route,
         DrareriaRouteReliability? reliability,
         DrareriaScoringPolicy policy)
@@ -257,7 +257,7 @@ public static class DrareriaRouteDecisionAlgorithm
 
     private static void ValidateInput(DrareriaRouteDecisionInput input)
     {
-        if (input.Mode is not (DrareriaControlMode.Shadow or DrareriaControlMode.ShadowRecommended or DrareriaControlMode.Full))
+        if (input.Mode < DrareriaControlMode.Shadow)
             throw new ArgumentException("Route scoring requires shadow mode or higher.");
         if (input.Intent.RunId == Guid.Empty || input.Bound.RunId != input.Intent.RunId
             || input.Bound.AttemptId == Guid.Empty || input.Bound.IntentSnapshotHash != input.Intent.ContentHash)

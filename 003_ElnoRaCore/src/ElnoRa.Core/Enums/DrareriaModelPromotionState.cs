@@ -1,0 +1,7 @@
+namespace ElnoRa.Core;
+
+public enum DrareriaModelPromotionState
+{
+    Pending = 0,
+    Approved = 1
+}

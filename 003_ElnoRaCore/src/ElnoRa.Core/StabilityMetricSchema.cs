@@ -1,0 +1,6 @@
+namespace ElnoRa.Core;
+
+public static class StabilityMetricSchema
+{
+    public const int Version = 1;
+}
