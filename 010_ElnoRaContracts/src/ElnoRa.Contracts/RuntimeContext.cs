@@ -58,7 +58,7 @@ public sealed record RuntimeContext
     public MacroInvocationMode MacroInvocationMode { get; init; }
     public IReadOnlyList<WpsJsMacroArgument> WpsJsArguments { get; init; } = [];
     public WpsJsLibrarySnapshot? WpsJsLibrary { get; init; }
-    public WpsJsSaveMode WpsJsSaveMode { get; init; } = WpsJsSaveMode.None;
+    public WpsJsSaveMode WpsJsSaveMode { get; init; } = WpsJsSaveMode.DoNotSave;
     public string WpsJsSaveAsPath { get; init; } = "";
     public bool WpsJsVisible { get; init; }
     public WpsJsBatchDefinition WpsJsBatch { get; init; } = new();

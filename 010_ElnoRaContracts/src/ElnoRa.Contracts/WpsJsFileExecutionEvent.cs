@@ -6,7 +6,7 @@ public sealed record WpsJsFileExecutionEvent
 {
     public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
 
-    public EventLevel Level { get; init; } = EventLevel.Information;
+    public EventLevel Level { get; init; } = EventLevel.Info;
 
     public string EventCode { get; init; } = string.Empty;
 

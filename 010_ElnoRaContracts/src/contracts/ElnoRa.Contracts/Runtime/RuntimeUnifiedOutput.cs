@@ -22,7 +22,7 @@ public sealed record RuntimeVbaModule
 
     public MacroLibraryPlatform TargetPlatform { get; init; } = MacroLibraryPlatform.Windows;
 
-    public MacroLibraryEngineSupport SupportedEngines { get; init; } = MacroLibraryEngineSupport.Hybrid;
+    public MacroLibraryEngineSupport SupportedEngines { get; init; } = MacroLibraryEngineSupport.ExcelAndWps;
 
     public string MinimumHostVersion { get; init; } = string.Empty;
 }
