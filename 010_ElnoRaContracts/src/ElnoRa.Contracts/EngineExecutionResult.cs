@@ -23,4 +23,6 @@ public sealed record EngineExecutionResult
     public int PopupConfirmationCount { get; init; }
 
     public FolderQueueState FolderQueueState { get; init; } = FolderQueueState.Idle;
+
+    public IReadOnlyList<WpsJsFileExecutionResult> WpsJsFileResults { get; init; } = [];
 }

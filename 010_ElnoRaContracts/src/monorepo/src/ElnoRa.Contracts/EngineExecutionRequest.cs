@@ -25,4 +25,8 @@ public sealed record EngineExecutionRequest
     /// <summary>Optional callback for structured Office dialog runtime events.</summary>
     [JsonIgnore]
     public Action<OfficeDialogAutomationEvent>? OfficeDialogEventReported { get; init; }
+
+    /// <summary>Optional callback for structured per-file WPS JS runtime events.</summary>
+    [JsonIgnore]
+    public Action<WpsJsFileExecutionEvent>? WpsJsFileEventReported { get; init; }
 }
