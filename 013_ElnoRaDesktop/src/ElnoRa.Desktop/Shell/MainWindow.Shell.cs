@@ -233,7 +233,7 @@ public sealed partial class MainWindow : Window
         _events.ItemsSource = _repository.ListEvents(run.Id, 500);
         var actions = _repository.ListExternalActions(run.Id);
         var attempt = _repository.GetLatestAttempt(run.Id);
-        var attempts = attempt is null ? [] : _repository.ListExternalActionAttempts(run.Id, attempt.Id);
+        IReadOnlyList<ExternalActionAttemptRecord> attempts = attempt is null ? [] : _repository.ListExternalActionAttempts(run.Id, attempt.Id);
         AutomaticRetryDecision retry;
         try
         {
