@@ -185,7 +185,7 @@ public sealed partial class MainWindow : Window
                 TaskRunStatus.Succeeded => "Subworkflow finished",
                 TaskRunStatus.Skipped => "Subworkflow skipped by the dependency rules",
                 TaskRunStatus.Cancelled => "Subworkflow cancelled",
-                TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.Error or TaskRunStatus.ValidationFailed or TaskRunStatus.RequiresAttention =>
+                TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.FailedRecovery or TaskRunStatus.Blocked or TaskRunStatus.NeedsReview =>
                     Compact(SecretRedactor.Redact(string.Join(": ", new[] { step.ErrorCode, step.ErrorMessage }.Where(item => !string.IsNullOrWhiteSpace(item)))), 110),
                 _ => "Subworkflow in progress"
             };

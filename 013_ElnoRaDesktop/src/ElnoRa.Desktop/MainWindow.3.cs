@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         string macroCapability = _repository.DescribeMacroLibraryCapability(task);
         if (macroCapability.StartsWith("Missing capability: ", StringComparison.Ordinal))
             errors = [new ValidationIssue("macroLibrary", "OF-VBA-LIBRARY-001", macroCapability)];
-        if (errors.Count == 0 && task.MacroSource == MacroSourceKind.Library)
+        if (errors.Count == 0 && task.MacroSource == MacroSourceKind.ModuleLibrary)
         {
             try { _repository.ValidateMacroLibraryForTask(task); }
             catch (Exception exception) when (exception is InvalidOperationException or InvalidDataException or IOException or UnauthorizedAccessException or ArgumentException)
@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
                     "OF-VBA-LIBRARY-002", SecretRedactor.Redact(exception.Message))];
             }
         }
-        if (errors.Count == 0 && task.TaskKind == AutomationTaskKind.Plugin)
+        if (errors.Count == 0 && task.TaskKind == AutomationTaskKind.ExecutablePlugin)
         {
             var plugin = _repository.ResolvePluginForTask(task);
             if (plugin is null || !plugin.IsEnabled || plugin.ValidationStatus != PluginValidationStatus.Valid)
@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
                 }
             }
         }
-        if (errors.Count == 0 && task.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionFrozen)
+        if (errors.Count == 0 && task.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue)
         {
             try
             {
@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
         {
             var status = AtomicJsonFile.Read<AgentStatusDocument>(_paths.AgentStatusPath);
             var fresh = DateTimeOffset.UtcNow - status.UpdatedAtUtc < TimeSpan.FromSeconds(30);
-            var required = task.TaskKind == AutomationTaskKind.Plugin ? new Version(2, 0) : new Version(1, 2);
+            var required = task.TaskKind == AutomationTaskKind.ExecutablePlugin ? new Version(2, 0) : new Version(1, 2);
             var compatible = Version.TryParse(status.Version, out var version) && version >= required;
             if (fresh && !compatible)
             {
@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
             RefreshAll();
             return;
         }
-        if (run.Status is TaskRunStatus.Running or TaskRunStatus.Stalled or TaskRunStatus.CancelRequested)
+        if (run.Status is TaskRunStatus.Running or TaskRunStatus.Stalled or TaskRunStatus.Cancelling)
         {
             string directory = _repository.GetLatestAttempt(run.Id)?.RuntimeDirectory ??
                 _paths.RuntimeDirectory(run.Id);

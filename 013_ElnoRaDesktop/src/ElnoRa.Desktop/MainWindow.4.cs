@@ -162,7 +162,7 @@ internal sealed class WpsJsLibraryEditorWindow : Window
             if (string.IsNullOrWhiteSpace(name) || name.Length > 128)
                 throw new InvalidDataException("显示名称不能为空且不能超过 128 个字符。");
             var platform = (MacroLibraryPlatform)(_platform.SelectedItem ?? MacroLibraryPlatform.Windows);
-            MacroLibraryCompatibility.ValidateMetadata(platform, MacroLibraryEngineSupport.Wps, _minimumWpsVersion.Text, true);
+            MacroLibraryCompatibility.ValidateMetadata(platform, MacroLibraryEngineSupport.Wps, _minimumWpsVersion.Text);
             var parsed = WpsJsLibraryRules.Parse(_source.Text);
             var workbook = Path.GetFullPath(_workbook.Text.Trim());
             WpsJsLibraryRules.ValidateAndHashMacroWorkbook(workbook);

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        var plugin = service.InstallFromPackage(d.FileName, PluginSourceType.ImportedPackage);
+        var plugin = service.InstallFromPackage(d.FileName, PluginSourceType.Custom);
         MessageBox.Show($"Installed: {plugin.Name} v{plugin.Version}\nSource: {plugin.SourceLabel}",
             "ElnoRa");
         RefreshAll();
@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        var plugin = service.InstallFromDirectory(d.FolderName, PluginSourceType.ImportedPackage);
+        var plugin = service.InstallFromDirectory(d.FolderName, PluginSourceType.Custom);
         MessageBox.Show($"Installed: {plugin.Name} v{plugin.Version}", "ElnoRa");
         RefreshAll();
     }
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
         {
             EventCode = "TASK_CREATED",
             TaskName = editor.Value.Name,
-            Engine = SpreadsheetEngineKind.Plugin.ToString(),
+            Engine = SpreadsheetEngineKind.Executable.ToString(),
             Action = $"PLUGIN id={editor.Value.PluginId}; action={editor.Value.PluginActionId}; " +
                 $"policy={editor.Value.PluginVersionPolicy}"
         });
@@ -274,12 +274,12 @@ public sealed partial class MainWindow : Window
     };
     private static string TaskStatusText(TaskRunStatus status) => status switch
     {
-        TaskRunStatus.Waiting => "Waiting on dependencies",
+        TaskRunStatus.Pending => "Waiting on dependencies",
         TaskRunStatus.Ready => "Ready to run",
-        TaskRunStatus.WaitingResources => "Waiting for resources",
-        TaskRunStatus.WaitingLicenseRecovery => "Waiting for license recovery",
+        TaskRunStatus.WaitingForResource => "Waiting for resources",
+        TaskRunStatus.WaitingForLicense => "Waiting for license recovery",
         TaskRunStatus.Running => "Running",
-        TaskRunStatus.PossiblyStalled => "Possibly stalled",
+        TaskRunStatus.Stalled => "Possibly stalled",
         TaskRunStatus.Cancelling => "Cancelling",
         TaskRunStatus.Retrying => "Waiting to retry",
         TaskRunStatus.Succeeded => "Succeeded",
@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
         TaskRunStatus.TimedOut => "Timed out",
         TaskRunStatus.Skipped => "Skipped",
         TaskRunStatus.Cancelled => "Cancelled",
-        TaskRunStatus.RecoveryFailed => "Recovery failed",
+        TaskRunStatus.FailedRecovery => "Recovery failed",
         TaskRunStatus.Blocked => "Blocked",
         TaskRunStatus.NeedsReview => "Needs review",
         _ => status.ToString()
@@ -295,12 +295,12 @@ public sealed partial class MainWindow : Window
 
     private static string TaskProcessFallback(TaskRunStatus status) => status switch
     {
-        TaskRunStatus.Waiting => "Waiting for upstream subtasks to finish",
+        TaskRunStatus.Pending => "Waiting for upstream subtasks to finish",
         TaskRunStatus.Ready => "Queued for execution",
-        TaskRunStatus.WaitingResources => "Waiting for Office or file resources",
-        TaskRunStatus.WaitingLicenseRecovery => "The task continues automatically once the local license state recovers or the feature entitlement updates; subtasks need no separate activation",
+        TaskRunStatus.WaitingForResource => "Waiting for Office or file resources",
+        TaskRunStatus.WaitingForLicense => "The task continues automatically once the local license state recovers or the feature entitlement updates; subtasks need no separate activation",
         TaskRunStatus.Running => "Running",
-        TaskRunStatus.PossiblyStalled => "Checking for a stall",
+        TaskRunStatus.Stalled => "Checking for a stall",
         TaskRunStatus.Cancelling => "Cancelling safely",
         TaskRunStatus.Retrying => "Waiting for the next retry",
         TaskRunStatus.Succeeded => "Finished",
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
         TaskRunStatus.TimedOut => "Execution timed out",
         TaskRunStatus.Skipped => "Skipped by the workflow",
         TaskRunStatus.Cancelled => "Task cancelled",
-        TaskRunStatus.RecoveryFailed => "Recovery failed",
+        TaskRunStatus.FailedRecovery => "Recovery failed",
         TaskRunStatus.Blocked => "Task blocked",
         TaskRunStatus.NeedsReview => "The external result is uncertain and needs manual confirmation",
         _ => "Waiting for a status update"
@@ -317,10 +317,10 @@ public sealed partial class MainWindow : Window
     private static Brush TaskStatusBrush(TaskRunStatus status) => status switch
     {
         TaskRunStatus.Succeeded => Brushes.SeaGreen,
-        TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.RecoveryFailed or TaskRunStatus.Blocked => Brushes.Firebrick,
+        TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.FailedRecovery or TaskRunStatus.Blocked => Brushes.Firebrick,
         TaskRunStatus.NeedsReview => Brushes.DarkViolet,
-        TaskRunStatus.Running or TaskRunStatus.PossiblyStalled or TaskRunStatus.Cancelling or TaskRunStatus.Retrying
-            or TaskRunStatus.WaitingLicenseRecovery => Brushes.DarkOrange,
+        TaskRunStatus.Running or TaskRunStatus.Stalled or TaskRunStatus.Cancelling or TaskRunStatus.Retrying
+            or TaskRunStatus.WaitingForLicense => Brushes.DarkOrange,
         TaskRunStatus.Skipped or TaskRunStatus.Cancelled => Brushes.SlateGray,
         _ => Brushes.DodgerBlue
     };

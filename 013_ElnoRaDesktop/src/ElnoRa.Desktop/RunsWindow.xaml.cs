@@ -36,8 +36,8 @@ internal sealed class VbaModuleCatalogItem
 
         var defaultProcedures = ProceduresForVersion(definition.CurrentVersion);
         var defaultVersion = Versions.FirstOrDefault(item => item.Version == definition.CurrentVersion);
-        TargetPlatform = defaultVersion?.TargetPlatform ?? MacroLibraryPlatform.Any;
-        SupportedEngines = MacroLibraryEngineSupport.All;
+        TargetPlatform = defaultVersion?.TargetPlatform ?? MacroLibraryPlatform.Windows;
+        SupportedEngines = MacroLibraryEngineSupport.ExcelAndWps;
         MinimumHostVersion = defaultVersion?.MinimumHostVersion ?? "";
         PublicMacros = defaultProcedures.Count == 0 ? "(no public Sub/Function)" : string.Join(", ", defaultProcedures.Select(item => item.Name));
         var macroPreview = defaultProcedures.Count <= 4

@@ -70,10 +70,10 @@ internal sealed partial class TaskEditorWindow : Window
         _workbook.Text = _original.WorkbookPath;
         _macro.Text = _original.MacroEntry;
         _invocation.SelectedItem = _original.Name.Length == 0
-            ? MacroInvocationMode.OpenEvent
+            ? MacroInvocationMode.DirectNoArguments
             : _original.MacroInvocationMode;
         _iteration.SelectedItem = _original.InputIterationMode;
-        _expandInputFolders.IsChecked = _original.InputPathHandlingMode == InputPathHandlingMode.ExpandFolders;
+        _expandInputFolders.IsChecked = _original.InputPathHandlingMode == InputPathHandlingMode.ExpandFoldersIntoFiles;
         _folderSelectionQueue.IsChecked = _original.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue;
         _folderDialogTimeout.Text = _original.FolderSelectionQueue.FolderDialogTimeoutSeconds.ToString();
         _continuePromptTimeout.Text = _original.FolderSelectionQueue.ContinuePromptTimeoutSeconds.ToString();
@@ -116,36 +116,36 @@ internal sealed partial class TaskEditorWindow : Window
 
     private TaskDefinition Build()
     {
-        var source = (MacroSourceKind?)_source.SelectedItem ?? MacroSourceKind.WorkbookOnly;
+        var source = (MacroSourceKind?)_source.SelectedItem ?? MacroSourceKind.Workbook;
         var handlingMode = _folderSelectionQueue.IsChecked == true
             ? InputPathHandlingMode.FolderSelectionQueue
-            : InputPathHandlingMode.ExpandFolders;
+            : InputPathHandlingMode.ExpandFoldersIntoFiles;
         var iteration = handlingMode == InputPathHandlingMode.FolderSelectionQueue
-            ? InputIterationMode.OpenWorkbookEvent
-            : (InputIterationMode?)_iteration.SelectedItem ?? InputIterationMode.OpenWorkbookEvent;
+            ? InputIterationMode.RunOnce
+            : (InputIterationMode?)_iteration.SelectedItem ?? InputIterationMode.RunOnce;
         var selectedModules = _moduleList.SelectedItems.Cast<VbaModuleCatalogItem>().ToArray();
         var trackLatest = _trackLatest.IsChecked == true;
         var entryModuleId = (_entryModule.SelectedItem as VbaModuleCatalogItem)?.Id;
         return _original with
         {
             Name = _name.Text.Trim(),
-            Engine = (SpreadsheetEngineKind?)_engine.SelectedItem ?? SpreadsheetEngineKind.Automatic,
-            MacroRuntime = MacroRuntimeType.NativeExcelVba,
+            Engine = (SpreadsheetEngineKind?)_engine.SelectedItem ?? SpreadsheetEngineKind.Auto,
+            MacroRuntime = MacroRuntimeType.Vba,
             MacroSource = source,
-            WorkbookPath = source == MacroSourceKind.WorkbookOnly ? _workbook.Text.Trim() : "",
-            InlineVbaCode = source == MacroSourceKind.InlineCode ? _inlineCode.Text : "",
-            InlineVbaRiskAccepted = source is MacroSourceKind.InlineCode or MacroSourceKind.VbaModuleLibrary &&
+            WorkbookPath = source == MacroSourceKind.Workbook ? _workbook.Text.Trim() : "",
+            InlineVbaCode = source == MacroSourceKind.InlineVba ? _inlineCode.Text : "",
+            InlineVbaRiskAccepted = source is MacroSourceKind.InlineVba or MacroSourceKind.ModuleLibrary &&
                                     _inlineRiskAccepted.IsChecked == true,
-            VbaModules = source == MacroSourceKind.VbaModuleLibrary
+            VbaModules = source == MacroSourceKind.ModuleLibrary
                 ? selectedModules.Select(module => new VbaModuleReference
                 {
                     ModuleId = module.Id,
                     Version = trackLatest ? null : PinnedOrCurrentVersion(module)
                 }).ToArray()
                 : Array.Empty<VbaModuleReference>(),
-            VbaEntryModuleId = source == MacroSourceKind.VbaModuleLibrary ? entryModuleId : null,
+            VbaEntryModuleId = source == MacroSourceKind.ModuleLibrary ? entryModuleId : null,
             MacroEntry = _macro.Text.Trim(),
-            MacroInvocationMode = (MacroInvocationMode?)_invocation.SelectedItem ?? MacroInvocationMode.OpenEvent,
+            MacroInvocationMode = (MacroInvocationMode?)_invocation.SelectedItem ?? MacroInvocationMode.DirectNoArguments,
             InputIterationMode = iteration,
             InputPathHandlingMode = handlingMode,
             FolderSelectionQueue = new FolderSelectionQueueDefinition
@@ -159,7 +159,7 @@ internal sealed partial class TaskEditorWindow : Window
             InputFilePatterns = string.IsNullOrWhiteSpace(_patterns.Text)
                 ? "*.xlsx;*.xls;*.csv"
                 : _patterns.Text.Trim(),
-            RecurseInputDirectories = iteration == InputIterationMode.IndexedWorkbookSequence &&
+            RecurseInputDirectories = iteration == InputIterationMode.ForEachMatchedFile &&
                                       _recurse.IsChecked == true,
             InputPaths = _inputs.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToArray(),
             OutputPath = Empty(_output.Text),
@@ -184,7 +184,7 @@ internal sealed partial class TaskEditorWindow : Window
             InactivityTimeoutMinutes = Number(_inactivity.Text, 30),
             MaxRuntimeMinutes = Number(_maxRuntime.Text, 240),
             RetryCount = Number(_retry.Text, 0),
-            FailurePolicy = (FailurePolicy?)_failure.SelectedItem ?? FailurePolicy.StopQueue,
+            FailurePolicy = (FailurePolicy?)_failure.SelectedItem ?? FailurePolicy.StopWorkflow,
             AllowParallel = _parallel.IsChecked == true,
             Enabled = _enabled.IsChecked == true,
             Version = _original.Version + (_original.Name.Length == 0 ? 0 : 1)
@@ -193,14 +193,14 @@ internal sealed partial class TaskEditorWindow : Window
 
     private void UpdateModeUi()
     {
-        var inline = (MacroSourceKind?)_source.SelectedItem == MacroSourceKind.InlineCode;
-        var module = (MacroSourceKind?)_source.SelectedItem == MacroSourceKind.VbaModuleLibrary;
+        var inline = (MacroSourceKind?)_source.SelectedItem == MacroSourceKind.InlineVba;
+        var module = (MacroSourceKind?)_source.SelectedItem == MacroSourceKind.ModuleLibrary;
         var hostOwned = inline || module;
         var queue = _folderSelectionQueue.IsChecked == true;
         var indexed = !queue &&
-                      (InputIterationMode?)_iteration.SelectedItem == InputIterationMode.IndexedWorkbookSequence;
-        var invocation = (MacroInvocationMode?)_invocation.SelectedItem ?? MacroInvocationMode.OpenEvent;
-        var canRepeat = !hostOwned && !indexed && !queue && invocation == MacroInvocationMode.OpenEvent;
+                      (InputIterationMode?)_iteration.SelectedItem == InputIterationMode.ForEachMatchedFile;
+        var invocation = (MacroInvocationMode?)_invocation.SelectedItem ?? MacroInvocationMode.DirectNoArguments;
+        var canRepeat = !hostOwned && !indexed && !queue && invocation == MacroInvocationMode.DirectNoArguments;
         var repeatable = canRepeat && _indexedWorkbookBatch.IsChecked == true;
         _workbook.IsEnabled = !hostOwned;
         _macroRuntime.IsEnabled = false;
@@ -231,8 +231,8 @@ internal sealed partial class TaskEditorWindow : Window
             control.IsEnabled = repeatable;
         var observability = ExecutionObservabilityClassifier.For(
             invocation,
-            indexed ? InputIterationMode.IndexedWorkbookSequence : InputIterationMode.OpenWorkbookEvent,
-            queue ? InputPathHandlingMode.FolderSelectionQueue : InputPathHandlingMode.ExpandFolders);
+            indexed ? InputIterationMode.ForEachMatchedFile : InputIterationMode.RunOnce,
+            queue ? InputPathHandlingMode.FolderSelectionQueue : InputPathHandlingMode.ExpandFoldersIntoFiles);
         _observability.Text =
             $"Monitoring capability: {observability.DisplayName}. {observability.Detail}" +
             (repeatable ? " Index batching writes a durable checkpoint after each batch and restarts a dedicated Excel process." : "") +
@@ -292,7 +292,7 @@ internal sealed partial class TaskEditorWindow : Window
 
     private void OnSourceChanged(object _, SelectionChangedEventArgs __)
     {
-        if ((MacroSourceKind?)_source.SelectedItem == MacroSourceKind.InlineCode && string.IsNullOrWhiteSpace(_inlineCode.Text))
+        if ((MacroSourceKind?)_source.SelectedItem == MacroSourceKind.InlineVba && string.IsNullOrWhiteSpace(_inlineCode.Text))
         {
             _inlineCode.Text = "Option Explicit\r\n\r\nPublic Sub ElnoRaInlineEntry()\r\n    ' Write the processing code here\r\nEnd Sub\r\n";
             _macro.Text = "ElnoRaInlineEntry";
@@ -312,7 +312,7 @@ internal sealed partial class TaskEditorWindow : Window
 
     private void OnFolderSelectionQueueChecked(object _, RoutedEventArgs __)
     {
-        _iteration.SelectedItem = InputIterationMode.OpenWorkbookEvent;
+        _iteration.SelectedItem = InputIterationMode.RunOnce;
         _indexedWorkbookBatch.IsChecked = false;
         UpdateModeUi();
     }
@@ -351,7 +351,7 @@ internal sealed partial class TaskEditorWindow : Window
     private void UpdateModuleMacroEntries()
     {
         var current = _macro.Text.Trim();
-        if ((MacroSourceKind?)_source.SelectedItem != MacroSourceKind.VbaModuleLibrary)
+        if ((MacroSourceKind?)_source.SelectedItem != MacroSourceKind.ModuleLibrary)
         {
             _macro.ItemsSource = null;
             _macro.IsEditable = true;
@@ -390,7 +390,7 @@ internal sealed partial class TaskEditorWindow : Window
 
     private void EnsureMacroLibrarySelection()
     {
-        if ((MacroSourceKind?)_source.SelectedItem != MacroSourceKind.VbaModuleLibrary ||
+        if ((MacroSourceKind?)_source.SelectedItem != MacroSourceKind.ModuleLibrary ||
             _moduleList.SelectedItems.Count != 0 || _availableModules.Count <= 0) return;
         var defaultModule = _availableModules.FirstOrDefault(item =>
             item.ProceduresForVersion(_trackLatest.IsChecked == true

@@ -21,7 +21,7 @@ public sealed record LicenseReminderDecision
     public required bool StateChanged { get; init; }
 }
 
-public static class LicenseReminderPolicy
+public static partial class LicenseReminderPolicy
 {
     public static readonly IReadOnlyList<int> Thresholds = [30, 14, 7, 3, 1, 0];
 

@@ -41,13 +41,13 @@ public sealed class LicenseSnapshotAdapter
 
     public static ServiceCenterLicenseStatus MapStatus(LicenseStatus status) => status switch
     {
-        LicenseStatus.Unknown => ServiceCenterLicenseStatus.NotActivated,
+        LicenseStatus.Unknown => ServiceCenterLicenseStatus.Unlicensed,
         LicenseStatus.Trial => ServiceCenterLicenseStatus.Trial,
         LicenseStatus.Active => ServiceCenterLicenseStatus.Active,
         LicenseStatus.ExpiringSoon => ServiceCenterLicenseStatus.Expiring,
         LicenseStatus.Expired => ServiceCenterLicenseStatus.Expired,
         LicenseStatus.Suspended or LicenseStatus.Revoked => ServiceCenterLicenseStatus.Disabled,
-        _ => ServiceCenterLicenseStatus.Error,
+        _ => ServiceCenterLicenseStatus.ValidationError,
     };
 
     public static string StatusText(LicenseSnapshot snapshot) => snapshot.ReasonCode switch
@@ -58,10 +58,10 @@ public sealed class LicenseSnapshotAdapter
         nameof(LicenseDenialReason.DeviceMismatch) => "Device mismatch",
         _ => snapshot.Status switch
         {
-            ServiceCenterLicenseStatus.NotActivated => "Not activated",
+            ServiceCenterLicenseStatus.Unlicensed => "Not activated",
             ServiceCenterLicenseStatus.Trial => "Trial",
             ServiceCenterLicenseStatus.Active => "Active",
-            ServiceCenterLicenseStatus.ExpiringSoon => "Expiring",
+            ServiceCenterLicenseStatus.Expiring => "Expiring",
             ServiceCenterLicenseStatus.Expired => "Expired",
             ServiceCenterLicenseStatus.Disabled => "Disabled",
             _ => "Validation error"

@@ -35,7 +35,7 @@ internal sealed partial class WorkflowEditorWindow : Window
         bool isParallel = steps.All(step => step.DependsOnStepIds.Count == 0);
         bool isSequential = steps.Select((step, index) => (step, index)).All(item => item.index == 0
             ? item.step.DependsOnStepIds.Count == 0
-            : item.step.DependsOnStepIds.Count == 1 && item.step.DependsOnStepIds[0] == steps[item.index - 1].Id && item.step.DependencyCondition == DependencyCondition.Success);
+            : item.step.DependsOnStepIds.Count == 1 && item.step.DependsOnStepIds[0] == steps[item.index - 1].Id && item.step.DependencyCondition == DependencyCondition.OnSuccess);
         return isParallel || isSequential;
     }
 
@@ -172,7 +172,7 @@ internal sealed partial class WorkflowEditorWindow : Window
 
     private void EditArtifactBindings()
     {
-        if (_workflowList.SelectedItem is not WorkflowEditorItem target || target.Task?.TaskKind != AutomationTaskKind.Plugin)
+        if (_workflowList.SelectedItem is not WorkflowEditorItem target || target.Task?.TaskKind != AutomationTaskKind.ExecutablePlugin)
         {
             MessageBox.Show("Select an executable plugin task on the right first.", "ElnoRa Result Binding", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -226,7 +226,7 @@ internal sealed partial class WorkflowEditorWindow : Window
                 DependsOnStepIds = _parallel.IsChecked == true || previousStepId is not { } stepId
                     ? Array.Empty<Guid>()
                     : new[] { stepId },
-                DependencyCondition = target.OriginalStep?.DependencyCondition ?? DependencyCondition.Success,
+                DependencyCondition = target.OriginalStep?.DependencyCondition ?? DependencyCondition.OnSuccess,
                 AllowParallel = _parallel.IsChecked == true
             };
             steps.Add(step);
