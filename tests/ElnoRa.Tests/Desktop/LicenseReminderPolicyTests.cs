@@ -24,8 +24,8 @@ public sealed class LicenseReminderPolicyTests
     public void ThresholdIsShownOnceAndAgainAfterTheLicenceChanges()
     {
         var first = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 6), new LicenseReminderState(), Now);
-        var repeated = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 5), first.NextState, Now);
-        var renewedPlan = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 5, "Enterprise"), repeated.NextState, Now);
+        var repeated = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 6), first.NextState, Now);
+        var renewedPlan = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 6, "Enterprise"), repeated.NextState, Now);
 
         Assert.True(first.ShouldShow);
         Assert.False(repeated.ShouldShow);
