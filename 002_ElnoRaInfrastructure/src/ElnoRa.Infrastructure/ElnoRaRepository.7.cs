@@ -119,7 +119,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     {
         return _database.Query(
                 "SELECT action_id,COUNT(*) AS attempts,SUM(CASE WHEN status=" +
-                $"{(int)global::ElnoRa.Core.ExternalActionAttemptStatus.Succeeded} THEN 1 ELSE 0 END)" +
+                $"{(int)ExternalActionExecutionStatus.Succeeded} THEN 1 ELSE 0 END)" +
                 " AS succeeded FROM external_action_attempts WHERE task_run_id IN (" + ids + ") " +
                 "GROUP BY action_id;")
             .ToDictionary(

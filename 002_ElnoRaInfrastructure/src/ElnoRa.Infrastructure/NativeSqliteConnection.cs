@@ -19,6 +19,16 @@ internal sealed class NativeSqliteConnection : IDisposable
     private nint _database;
     private readonly object _gate = new();
 
+    static NativeSqliteConnection()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            NativeLibrary.SetDllImportResolver(
+                typeof(NativeSqliteConnection).Assembly,
+                static (name, _, _) => name == "winsqlite3.dll" && NativeLibrary.TryLoad("libsqlite3.so.0", out var handle) ? handle : nint.Zero);
+        }
+    }
+
     public NativeSqliteConnection(string path)
     {
         var fullPath = Path.GetFullPath(path);

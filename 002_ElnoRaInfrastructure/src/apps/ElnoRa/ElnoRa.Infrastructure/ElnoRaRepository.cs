@@ -257,7 +257,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             + " WHERE action.task_run_id=" + Q(taskRunId.ToString("D"))
             + " AND execution.attempt_id=" + Q(attemptId.ToString("D"))
             + " AND execution.fence_token=" + Q(fenceToken.ToString("D"))
-            + $" AND execution.status={(int)ExternalActionAttemptStatus.Committed}"
+            + $" AND execution.status={(int)ExternalActionExecutionStatus.Succeeded}"
             + " AND action.latest_attempt_id=" + Q(attemptId.ToString("D")) + ";");
         return I(committedRows.Single()["count"]) == actionCount;
     }
