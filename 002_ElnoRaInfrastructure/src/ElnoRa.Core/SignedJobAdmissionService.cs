@@ -111,9 +111,8 @@ public sealed class SignedJobAdmissionService
 
         var gate = _authorization.EvaluateAuthorization(
             authorization.AuthorizationId,
-            SignedTaskAuthorizationGateStage.LocalMaterialization,
-            context with { RequestedScope = SignedTaskExecutionScope.Remote },
-            requireRuntimeCredential: true);
+            SignedTaskAuthorizationGateStage.Enqueue,
+            context with { RequestedScope = SignedTaskExecutionScope.Remote });
         if (!gate.Allowed)
         {
             return Denied(gate.StableCode, gate.Reason);

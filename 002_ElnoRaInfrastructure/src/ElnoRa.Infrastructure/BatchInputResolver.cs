@@ -25,7 +25,7 @@ public static class BatchInputResolver
         }
 
         IReadOnlyList<string> resolved;
-        if (context.InputIterationMode == InputIterationMode.SingleRun)
+        if (context.InputIterationMode == InputIterationMode.RunOnce)
         {
             // SingleRun passes the original root through unexpanded. Expanding it here
             // would make SingleRun and BatchEach identical.
@@ -45,7 +45,7 @@ public static class BatchInputResolver
                         ? new[] { context.WorkbookPath } : Array.Empty<string>()],
                 scanProgress,
                 cancellationToken);
-            if (context.InputIterationMode == InputIterationMode.BatchEach && resolved.Count == 0)
+            if (context.InputIterationMode == InputIterationMode.ForEachMatchedFile && resolved.Count == 0)
                 throw new FileNotFoundException(
                     "No file in the input path matches the batch rules.");
         }
@@ -213,13 +213,13 @@ public static class WorkspaceSafetyService
     public static RuntimeContext Prepare(RuntimeContext context)
     {
         // This policy deliberately keeps the direct-input behaviour.
-        if (context.BackupPolicy == BackupPolicy.KeepAll) return context;
+        if (context.BackupPolicy == BackupPolicy.None) return context;
 
         if (context.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue)
         {
             // The queue inputs are not copied; only the output is staged for publishing.
             var queueContext = context;
-            if (context.BackupPolicy == BackupPolicy.Publish)
+            if (context.BackupPolicy == BackupPolicy.CopyToWorkspace)
             {
                 var queueOutput = Path.Combine(
                     context.RuntimeDirectory, "workspace", "output");
@@ -232,7 +232,7 @@ public static class WorkspaceSafetyService
             return queueContext;
         }
 
-        var backupDirectory = context.BackupPolicy == BackupPolicy.Publish
+        var backupDirectory = context.BackupPolicy == BackupPolicy.CopyToWorkspace
             ? Path.Combine(context.RuntimeDirectory, "workspace", "inputs")
             : Path.Combine(context.RecoveryDirectory, "inputs-backup");
         Directory.CreateDirectory(backupDirectory);
@@ -269,13 +269,13 @@ public static class WorkspaceSafetyService
                 }
             }
 
-            snapshottedInputs.Add(context.BackupPolicy == BackupPolicy.Publish
+            snapshottedInputs.Add(context.BackupPolicy == BackupPolicy.CopyToWorkspace
                 ? destinationRoot
                 : source);
         }
 
         var updated = context;
-        if (context.BackupPolicy == BackupPolicy.Publish)
+        if (context.BackupPolicy == BackupPolicy.CopyToWorkspace)
         {
             var outputRoot = Path.Combine(context.RuntimeDirectory, "workspace", "output");
             Directory.CreateDirectory(outputRoot);
@@ -296,7 +296,7 @@ public static class WorkspaceSafetyService
 
     public static void Publish(RuntimeContext context)
     {
-        if (context.BackupPolicy != BackupPolicy.Publish
+        if (context.BackupPolicy != BackupPolicy.CopyToWorkspace
             || string.IsNullOrWhiteSpace(context.FinalOutputPath)
             || string.IsNullOrWhiteSpace(context.OutputPath)
             || !Directory.Exists(context.OutputPath))

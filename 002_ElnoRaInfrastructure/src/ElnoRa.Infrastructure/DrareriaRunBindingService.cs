@@ -52,7 +52,7 @@ public static class DrareriaRunBindingService
         EnvironmentFingerprint fingerprint = BuildEnvironmentFingerprint(snapshot, engineCheck, assetHash);
         string signature = string.IsNullOrWhiteSpace(assetHash)
             ? "unverified"
-            : snapshot.ResolvedPlugin?.SourceType == PluginSourceType.BuiltIn
+            : snapshot.ResolvedPlugin?.SourceType == PluginSourceType.Official
                 ? "built-in-integrity-verified"
                 : snapshot.ResolvedPlugin is null
                     ? "unsigned-integrity-only"
@@ -85,7 +85,7 @@ public static class DrareriaRunBindingService
             WeightVersion = "expected-loss/1",
             ModelVersion = "beta-conservative/1",
             StagingPolicyVersion = "artifact-staging/1",
-            BackupPolicyVersion = intent.BackupPolicy.ToString(),
+            BackupPolicyVersion = snapshot.Task.BackupPolicy.ToString(),
             TimeoutPolicyVersion = context.DrareriaDynamicTimeoutEnabled ? "dynamic-soft-timeout/1" : "legacy-fixed-timeout/1",
             ArtifactValidatorVersion = "drareria-artifact-validator-set/1",
             CreatedAtUtc = createdAtUtc
@@ -122,7 +122,7 @@ public static class DrareriaRunBindingService
             BatchMode = task.InputIterationMode.ToString(),
             SavePolicy = task.BackupPolicy.ToString(),
             ConcurrencyMode = task.AllowParallel ? "parallel" : "exclusive",
-            ModifiesOriginal = task.BackupPolicy == BackupPolicy.Overwrite,
+            ModifiesOriginal = task.BackupPolicy == BackupPolicy.BackupBeforeInPlace,
             IsolationMode = task.BackupPolicy.ToString()
         };
         return DrareriaExecutionContractBuilder.Seal(fingerprint);
@@ -152,7 +152,7 @@ public static class DrareriaRunBindingService
             AssetHash = bound.AssetHash,
             ProtocolCompatible = true,
             SchemaCompatible = true,
-            Registered = snapshot.Task.TaskKind == AutomationTaskKind.Plugin ? snapshot.ResolvedPlugin is not null : !string.IsNullOrWhiteSpace(bound.EnvironmentFingerprint.OfficeVersion),
+            Registered = snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin ? snapshot.ResolvedPlugin is not null : !string.IsNullOrWhiteSpace(bound.EnvironmentFingerprint.OfficeVersion),
             AssetHashValid = !string.IsNullOrWhiteSpace(bound.AssetHash),
             SignatureValid = bound.SignatureStatus is "trusted-source-integrity-verified" or "built-in-integrity-verified",
             Authorized = bound.AuthorizationStatus == "license-preflight-authorized",
@@ -240,12 +240,12 @@ public static class DrareriaRunBindingService
             ImplementationId = implementationId,
             PluginVersion = implementationVersion,
             Engine = engine,
-            Idempotent = retrySafety.OperationType == PluginOperationType.Read || retrySafety.SupportsIdempotencyKey,
-            RetrySafe = retrySafety.SafeToRetry && (retrySafety.OperationType == PluginOperationType.Read || retrySafety.SupportsIdempotencyKey),
-            SideEffectLevel = retrySafety.OperationType == PluginOperationType.Read ? 0 : snapshot.Task.BackupPolicy == BackupPolicy.Overwrite ? 2 : 1,
+            Idempotent = retrySafety.OperationType == PluginOperationType.ReadOnly || retrySafety.SupportsIdempotencyKey,
+            RetrySafe = retrySafety.SafeToRetry && (retrySafety.OperationType == PluginOperationType.ReadOnly || retrySafety.SupportsIdempotencyKey),
+            SideEffectLevel = retrySafety.OperationType == PluginOperationType.ReadOnly ? 0 : snapshot.Task.BackupPolicy == BackupPolicy.BackupBeforeInPlace ? 2 : 1,
             SupportsCancellation = true,
             SupportsCheckpoint = snapshot.Task.IndexedWorkbookBatch.Enabled,
-            SupportsBatchSplit = snapshot.Task.InputIterationMode != InputIterationMode.None,
+            SupportsBatchSplit = snapshot.Task.InputIterationMode != InputIterationMode.RunOnce,
             ArtifactValidators = ["drareria-artifact-validator-set/1"],
             MinimumTimeoutSeconds = Math.Max(1, snapshot.Task.InactivityTimeoutMinutes) * 60,
             BuilderTestSuiteVersion = "platform-inferred/1",
@@ -254,16 +254,16 @@ public static class DrareriaRunBindingService
     }
 
     private static string CapabilityId(TaskDefinition task)
-        => task.TaskKind == AutomationTaskKind.Plugin ? "plugin:" + task.PluginId : "office:macro";
+        => task.TaskKind == AutomationTaskKind.ExecutablePlugin ? "plugin:" + task.PluginId : "office:macro";
 
     private static string ActionId(TaskDefinition task)
-        => task.TaskKind == AutomationTaskKind.Plugin ? task.PluginActionId : "macro:" + task.MacroEntry;
+        => task.TaskKind == AutomationTaskKind.ExecutablePlugin ? task.PluginActionId : "macro:" + task.MacroEntry;
 
     private static string ImplementationId(TaskRunSnapshot snapshot)
         => snapshot.ResolvedPlugin?.Id ?? (snapshot.Task.MacroSource switch
         {
-            MacroSourceKind.Inline => "inline-vba",
-            MacroSourceKind.ModuleReference => "vba-module-library",
+            MacroSourceKind.InlineVba => "inline-vba",
+            MacroSourceKind.ModuleLibrary => "vba-module-library",
             _ => "workbook-macro"
         });
 
@@ -277,7 +277,7 @@ public static class DrareriaRunBindingService
         => snapshot.Task.InputPaths.Append(snapshot.Task.WorkbookPath).Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
     private static int RiskLevel(TaskDefinition task)
-        => task.BackupPolicy == BackupPolicy.Overwrite ? 2 : 1;
+        => task.BackupPolicy == BackupPolicy.BackupBeforeInPlace ? 2 : 1;
 
     private static int CountBucket(int count) => count is <= 0 ? 0 : count <= 10 ? 1 : count <= 100 ? 2 : count <= 1000 ? 3 : 4;
 

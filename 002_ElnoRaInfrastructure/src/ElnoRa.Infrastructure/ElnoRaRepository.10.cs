@@ -169,7 +169,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     {
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(localValues);
-        SignedTaskBindingAuthorizationValidator.Validate(profile, requireSeal: false);
+        SignedTaskBindingAuthorizationValidator.Validate(profile, allowPlaceholderHash: true);
         if (!profile.Entries.Select(entry => entry.SlotKey).ToHashSet(StringComparer.Ordinal)
             .SetEquals(localValues.Keys)
             || localValues.Values.Any(string.IsNullOrWhiteSpace))
@@ -235,7 +235,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     public void SaveSignedTaskAuthorization(SignedTaskAuthorizationV1 authorization)
     {
         ArgumentNullException.ThrowIfNull(authorization);
-        SignedTaskBindingAuthorizationValidator.Validate(authorization, requireSeal: false);
+        SignedTaskBindingAuthorizationValidator.Validate(authorization, allowPlaceholderHash: true);
         lock (_transactionGate)
         {
             _database.Execute("SAVEPOINT save_signed_authorization;");

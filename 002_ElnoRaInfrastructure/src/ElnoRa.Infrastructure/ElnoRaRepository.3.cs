@@ -27,7 +27,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                 || !AutomaticRetrySafetyPolicy.Evaluate(snapshot).Allowed || drareriaV2Active) continue;
             var delay = DateTimeOffset.UtcNow.AddSeconds(snapshot.Task.RetryDelaySeconds);
             var changes = ExecuteAndCountChanges(
-                "UPDATE task_runs SET" + $" status={(int)TaskRunStatus.PendingRetry}," + " available_at_utc=" + Q(Iso(delay))
+                "UPDATE task_runs SET" + $" status={(int)TaskRunStatus.Ready}," + " available_at_utc=" + Q(Iso(delay))
                 + ",finished_at_utc=NULL, error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE id=" + Q(candidate.Id.ToString("D")) + $" AND status={(int)candidate.Status};");
             if (changes != 1) continue;
             AddEvent(new TaskEventRecord
@@ -73,14 +73,14 @@ public sealed partial class ElnoRaRepository : IDisposable
             }
             var runs = QueryRuns(
                 "WHERE workflow_run_id IN (SELECT id FROM workflow_runs WHERE root_run_id=" + rootId + ")"
-                + $" AND status={(int)TaskRunStatus.OutcomeUnknown}" + " AND error_code=" + Q("OF-OUTCOME-001")).ToArray();
+                + $" AND status={(int)TaskRunStatus.Blocked}" + " AND error_code=" + Q("OF-OUTCOME-001")).ToArray();
             changed += ExecuteAndCountChanges(
                 "UPDATE workflow_runs SET status='RUNNING',finished_at_utc=NULL,row_version=row_version+1 WHERE root_run_id=" + rootId
                 + " AND status='NEEDS_REVIEW';");
             changed += ExecuteAndCountChanges(
                 "UPDATE task_runs SET" + $" status={(int)TaskRunStatus.Pending},finished_at_utc=NULL,"
                 + "error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE workflow_run_id IN "
-                + "(SELECT id FROM workflow_runs WHERE root_run_id=" + rootId + ")" + $" AND status={(int)TaskRunStatus.OutcomeUnknown}" + " AND error_code=" + Q("OF-OUTCOME-001") + ";");
+                + "(SELECT id FROM workflow_runs WHERE root_run_id=" + rootId + ")" + $" AND status={(int)TaskRunStatus.Blocked}" + " AND error_code=" + Q("OF-OUTCOME-001") + ";");
             foreach (var run in runs)
                 AddEvent(new TaskEventRecord
                 {
@@ -91,7 +91,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             changed += ExecuteAndCountChanges(
                 "UPDATE workflow_step_runs SET" + $" status={(int)TaskRunStatus.Pending},finished_at_utc=NULL,"
                 + "error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE root_workflow_run_id=" + rootId
-                + $" AND status={(int)TaskRunStatus.OutcomeUnknown}" + " AND error_code=" + Q("OF-OUTCOME-001") + ";");
+                + $" AND status={(int)TaskRunStatus.Blocked}" + " AND error_code=" + Q("OF-OUTCOME-001") + ";");
         }
         return changed;
     }
@@ -133,10 +133,10 @@ public sealed partial class ElnoRaRepository : IDisposable
         var stepRuns = ListWorkflowStepRuns(run.Id);
         if (stepRuns.Any(step => step.Status == TaskRunStatus.NeedsReview)) return HoldWorkflowForReview(run, stepRuns);
         if (stepRuns.FirstOrDefault(step => IsFailedStepStatus(step.Status)
-            && step.FailurePolicy is FailurePolicy.HaltAndSkipPending or FailurePolicy.HaltAndCancelRunning) is not null)
+            && step.FailurePolicy is FailurePolicy.RetryThenStop or FailurePolicy.StopWorkflow) is not null)
             return StopWorkflowTreeInternal(run.RootRunId, null);
         var changed = 0;
-        var explicitlySkipped = stepRuns.Where(step => IsFailedStepStatus(step.Status) && step.FailurePolicy == FailurePolicy.SkipDownstream)
+        var explicitlySkipped = stepRuns.Where(step => IsFailedStepStatus(step.Status) && step.FailurePolicy == FailurePolicy.SkipDependents)
             .Select(step => step.WorkflowStepId).ToArray();
         if (explicitlySkipped.Length > 0) changed += SkipDependentSubgraph(run, definition, explicitlySkipped);
         stepRuns = ListWorkflowStepRuns(run.Id);
@@ -153,7 +153,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             foreach (var step in downstream)
             {
                 if (!statuses.TryGetValue(step.Id, out var status) || status != TaskRunStatus.Pending
-                    || step.DependencyCondition != DependencyCondition.AllMustSucceed) continue;
+                    || step.DependencyCondition != DependencyCondition.OnSuccess) continue;
                 var stepRun = runsByStep[step.Id];
                 changed += SkipWorkflowStep(stepRun, "WORKFLOW_DEPENDENCY_FAILED", out var applied);
                 if (!applied) continue;
@@ -169,12 +169,12 @@ public sealed partial class ElnoRaRepository : IDisposable
             {
                 if (stepRun.TaskRunId is not { } taskRunId) throw new InvalidDataException("The task step is missing its TaskRun.");
                 var taskCount = ExecuteAndCountChanges(
-                    "UPDATE task_runs SET" + $" status={(int)TaskRunStatus.PendingRetry},row_version=row_version+1"
+                    "UPDATE task_runs SET" + $" status={(int)TaskRunStatus.Ready},row_version=row_version+1"
                     + " WHERE id=" + Q(taskRunId.ToString("D")) + $" AND status={(int)TaskRunStatus.Pending};");
                 if (taskCount == 1)
                 {
                     changed += taskCount;
-                    changed += SetWorkflowStepStatus(stepRun.Id, TaskRunStatus.Pending, TaskRunStatus.PendingRetry);
+                    changed += SetWorkflowStepStatus(stepRun.Id, TaskRunStatus.Pending, TaskRunStatus.Ready);
                 }
             }
             else
@@ -206,7 +206,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     private static TaskRunStatus MapWorkflowStatusToStepStatus(string workflowStatus, TaskRunStatus current) =>
         workflowStatus switch
         {
-            "PENDING" => current is TaskRunStatus.PendingRetry or TaskRunStatus.Skipped or TaskRunStatus.Cancelled or TaskRunStatus.OutcomeUnknown ? current : TaskRunStatus.Pending,
+            "PENDING" => current is TaskRunStatus.Ready or TaskRunStatus.Skipped or TaskRunStatus.Cancelled or TaskRunStatus.Blocked ? current : TaskRunStatus.Pending,
             "RUNNING" => TaskRunStatus.Running,
             "CANCELLING" => TaskRunStatus.Cancelling,
             "FAILING" => TaskRunStatus.Running,
@@ -219,7 +219,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         };
 
     private static bool IsFailedStepStatus(TaskRunStatus status) =>
-        status is TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.FailedSkippedPredecessor or TaskRunStatus.OutcomeUnknown;
+        status is TaskRunStatus.Failed or TaskRunStatus.TimedOut or TaskRunStatus.Blocked;
 
     private int FinalizeWorkflowIfComplete(Guid workflowRunId, string expectedStatus)
     {
@@ -241,7 +241,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         if (changes == 1)
             AddEvent(new TaskEventRecord
             {
-                Level = status == "SUCCEEDED" ? EventLevel.Info : EventLevel.Warning,
+                Level = status == "SUCCEEDED" ? EventLevel.Info : EventLevel.Warn,
                 EventCode = status == "SUCCEEDED" ? "WORKFLOW_COMPLETED" : "WORKFLOW_FAILED",
                 WorkflowRunId = workflowRunId,
                 TaskName = ElnoRaJson.Deserialize<WorkflowDefinition>(run.SnapshotJson).Name,

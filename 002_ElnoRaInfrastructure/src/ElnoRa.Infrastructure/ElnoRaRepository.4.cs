@@ -71,11 +71,11 @@ public sealed partial class ElnoRaRepository : IDisposable
                     continue;
                 }
 
-                if (task.Status is ElnoRa.Core.TaskRunStatus.Planned or
-                    ElnoRa.Core.TaskRunStatus.Queued or
-                    ElnoRa.Core.TaskRunStatus.Rechecking or
+                if (task.Status is ElnoRa.Core.TaskRunStatus.Pending or
+                    ElnoRa.Core.TaskRunStatus.Ready or
+                    ElnoRa.Core.TaskRunStatus.WaitingForResource or
                     ElnoRa.Core.TaskRunStatus.Blocked or
-                    ElnoRa.Core.TaskRunStatus.BlockedBrowserRequired)
+                    ElnoRa.Core.TaskRunStatus.WaitingForLicense)
                 {
                     var skipTransition = Transition(task.Id, task.Status, ElnoRa.Core.TaskRunStatus.Skipped, "WORKFLOW_STOPPED", "The workflow stopped because another step failed.");
                     if (!skipTransition)
@@ -84,7 +84,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                     }
 
                     changes++;
-                    AddEvent(new ElnoRa.Core.TaskEventRecord { Level = ElnoRa.Core.EventLevel.Warning, EventCode = "TASK_SKIPPED", WorkflowRunId = workflowRun.Id, TaskRunId = task.Id, WorkflowStepRunId = step.Id, TaskName = task.TaskName, Engine = task.Engine.ToString(), ErrorCode = "WORKFLOW_STOPPED", ErrorMessage = "The workflow stopped because another step failed." });
+                    AddEvent(new ElnoRa.Core.TaskEventRecord { Level = ElnoRa.Core.EventLevel.Warn, EventCode = "TASK_SKIPPED", WorkflowRunId = workflowRun.Id, TaskRunId = task.Id, WorkflowStepRunId = step.Id, TaskName = task.TaskName, Engine = task.Engine.ToString(), ErrorCode = "WORKFLOW_STOPPED", ErrorMessage = "The workflow stopped because another step failed." });
                 }
                 else
                 {
@@ -131,13 +131,13 @@ public sealed partial class ElnoRaRepository : IDisposable
                     continue;
                 }
 
-                if (task.Status is ElnoRa.Core.TaskRunStatus.Planned or
-                    ElnoRa.Core.TaskRunStatus.Queued or
-                    ElnoRa.Core.TaskRunStatus.Rechecking or
+                if (task.Status is ElnoRa.Core.TaskRunStatus.Pending or
+                    ElnoRa.Core.TaskRunStatus.Ready or
+                    ElnoRa.Core.TaskRunStatus.WaitingForResource or
                     ElnoRa.Core.TaskRunStatus.Blocked or
-                    ElnoRa.Core.TaskRunStatus.BlockedBrowserRequired)
+                    ElnoRa.Core.TaskRunStatus.WaitingForLicense)
                 {
-                    var held = Transition(task.Id, task.Status, ElnoRa.Core.TaskRunStatus.NeedsReview, "OF-OUTCOME-001", "The workflow has unresolved unknown results.");
+                    var held = Transition(task.Id, task.Status, ElnoRa.Core.TaskRunStatus.Blocked, "OF-OUTCOME-001", "The workflow has unresolved unknown results.");
                     if (!held)
                     {
                         continue;
@@ -156,7 +156,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                 var child = GetWorkflowRun(childId);
                 if (child?.Status == "PENDING")
                 {
-                    changes += SetWorkflowStepStatus(step.Id, step.Status, ElnoRa.Core.TaskRunStatus.NeedsReview, "OF-OUTCOME-001", "The workflow has unresolved unknown results.");
+                    changes += SetWorkflowStepStatus(step.Id, step.Status, ElnoRa.Core.TaskRunStatus.Blocked, "OF-OUTCOME-001", "The workflow has unresolved unknown results.");
                 }
                 else if (child is not null && !IsWorkflowTerminal(child.Status))
                 {
@@ -220,11 +220,11 @@ public sealed partial class ElnoRaRepository : IDisposable
             var run = GetRun(stepTaskRunId);
             if (run is not null && !ElnoRa.Core.TaskStateMachine.IsTerminal(run.Status))
             {
-                if (run.Status is ElnoRa.Core.TaskRunStatus.Planned or
-                    ElnoRa.Core.TaskRunStatus.Queued or
-                    ElnoRa.Core.TaskRunStatus.Rechecking or
+                if (run.Status is ElnoRa.Core.TaskRunStatus.Pending or
+                    ElnoRa.Core.TaskRunStatus.Ready or
+                    ElnoRa.Core.TaskRunStatus.WaitingForResource or
                     ElnoRa.Core.TaskRunStatus.Blocked or
-                    ElnoRa.Core.TaskRunStatus.BlockedBrowserRequired)
+                    ElnoRa.Core.TaskRunStatus.WaitingForLicense)
                 {
                     if (Transition(run.Id, run.Status, ElnoRa.Core.TaskRunStatus.Skipped, reason, "The workflow dependency branch was skipped."))
                     {
@@ -259,7 +259,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     {
         var subtree = SqlGuidList(GetWorkflowSubtreeRunIds(workflowRunId));
         var tasks = QueryRuns("WHERE workflow_run_id IN (" + subtree + ")").ToArray();
-        if (tasks.Any(task => task.Status is ElnoRa.Core.TaskRunStatus.Running or ElnoRa.Core.TaskRunStatus.RegisteringArtifacts or ElnoRa.Core.TaskRunStatus.CancelRequested))
+        if (tasks.Any(task => task.Status is ElnoRa.Core.TaskRunStatus.Running or ElnoRa.Core.TaskRunStatus.Cancelling))
         {
             var cancellingChanges = 0;
             foreach (var task in tasks.Where(item => !ElnoRa.Core.TaskStateMachine.IsTerminal(item.Status)))
@@ -275,13 +275,13 @@ public sealed partial class ElnoRaRepository : IDisposable
                            $"finished_at_utc={Q(Now())}," +
                            "error_code=" + Q(reason) + ",error_message='The workflow branch did not start and was skipped'," +
                            "row_version=row_version+1 WHERE workflow_run_id IN (" + subtree + ")" +
-                           $" AND status IN ({(int)ElnoRa.Core.TaskRunStatus.Planned},{(int)ElnoRa.Core.TaskRunStatus.Queued},{(int)ElnoRa.Core.TaskRunStatus.Blocked},{(int)ElnoRa.Core.TaskRunStatus.BlockedBrowserRequired},{(int)ElnoRa.Core.TaskRunStatus.Rechecking});") +
+                           $" AND status IN ({(int)ElnoRa.Core.TaskRunStatus.Pending},{(int)ElnoRa.Core.TaskRunStatus.Ready},{(int)ElnoRa.Core.TaskRunStatus.Blocked},{(int)ElnoRa.Core.TaskRunStatus.WaitingForLicense},{(int)ElnoRa.Core.TaskRunStatus.WaitingForResource});") +
                 ExecuteAndCountChanges("UPDATE workflow_step_runs SET" +
                            $" status={(int)ElnoRa.Core.TaskRunStatus.Skipped}," +
                            $"finished_at_utc={Q(Now())}," +
                            "error_code=" + Q(reason) + ",error_message='The workflow branch did not start and was skipped'," +
                            "row_version=row_version+1 WHERE workflow_run_id IN (" + subtree + ")" +
-                           $" AND status IN ({(int)ElnoRa.Core.TaskRunStatus.Planned},{(int)ElnoRa.Core.TaskRunStatus.Queued});") +
+                           $" AND status IN ({(int)ElnoRa.Core.TaskRunStatus.Pending},{(int)ElnoRa.Core.TaskRunStatus.Ready});") +
                 ExecuteAndCountChanges("UPDATE workflow_runs SET status='SKIPPED',finished_at_utc=" + Q(Now()) + ",row_version=row_version+1 WHERE id IN (" + subtree + ") AND status IN ('PENDING','RUNNING');");
     }
 
@@ -298,7 +298,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                 continue;
             }
 
-            if (task.Status is ElnoRa.Core.TaskRunStatus.Planned or ElnoRa.Core.TaskRunStatus.Queued or ElnoRa.Core.TaskRunStatus.Rechecking or ElnoRa.Core.TaskRunStatus.Blocked or ElnoRa.Core.TaskRunStatus.BlockedBrowserRequired)
+            if (task.Status is ElnoRa.Core.TaskRunStatus.Pending or ElnoRa.Core.TaskRunStatus.Ready or ElnoRa.Core.TaskRunStatus.WaitingForResource or ElnoRa.Core.TaskRunStatus.Blocked or ElnoRa.Core.TaskRunStatus.WaitingForLicense)
             {
                 if (Transition(task.Id, task.Status, ElnoRa.Core.TaskRunStatus.Skipped, "WORKFLOW_STOPPED", "The root workflow stopped because a step failed."))
                 {

@@ -25,7 +25,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             if(step.WorkflowDefinitionId is { } childWorkflowId)
             {
                 if(!closure.TryGetValue(childWorkflowId,out var childWorkflow))throw new InvalidOperationException($"The child workflow does not exist: {childWorkflowId:D}");
-                InsertWorkflowStepRun(stepRunId,rootWorkflowRunId,workflowRunId,step,WorkflowStepKind.ChildWorkflow,childWorkflowId,null,null,TaskRunStatus.Queued,failurePolicy,now);
+                InsertWorkflowStepRun(stepRunId,rootWorkflowRunId,workflowRunId,step,WorkflowStepKind.Subworkflow,childWorkflowId,null,null,TaskRunStatus.Pending,failurePolicy,now);
                 var childRunId=Guid.NewGuid();
                 MaterializeWorkflowRun(childWorkflow,childRunId,rootWorkflowRunId,workflowRunId,stepRunId,depth+1,scheduleId,"PENDING",closure);
                 if(ExecuteAndCountChanges($"UPDATE workflow_step_runs SET child_workflow_run_id={Q(childRunId.ToString("D"))}, row_version=row_version+1 WHERE id={Q(stepRunId.ToString("D"))} AND child_workflow_run_id IS NULL;")!=1)throw new InvalidOperationException("The child workflow run could not be uniquely correlated with a parent step.");
@@ -33,8 +33,8 @@ public sealed partial class ElnoRaRepository : IDisposable
             else
             {
                 var task=GetTask(step.TaskDefinitionId) ?? throw new InvalidOperationException($"The workflow task does not exist: {step.TaskDefinitionId:D}");
-                var taskRunId=InsertTaskRun(task,workflowRunId,step.Id,scheduleId, TaskRunStatus.Queued);
-                InsertWorkflowStepRun(stepRunId,rootWorkflowRunId,workflowRunId,step,WorkflowStepKind.Task,step.TaskDefinitionId,taskRunId,null,TaskRunStatus.Queued,failurePolicy,now);
+                var taskRunId=InsertTaskRun(task,workflowRunId,step.Id,scheduleId, TaskRunStatus.Pending);
+                InsertWorkflowStepRun(stepRunId,rootWorkflowRunId,workflowRunId,step,WorkflowStepKind.Task,step.TaskDefinitionId,taskRunId,null,TaskRunStatus.Pending,failurePolicy,now);
             }
         }
         return workflowRunId;
@@ -54,10 +54,10 @@ public sealed partial class ElnoRaRepository : IDisposable
         task= task with{Engine=EnglishEditionPolicy.ResolveEngine(task.Engine),FallbackEngine=FallbackEngineKind.None};
         var id=Guid.NewGuid();
         var vbaSnapshots=ResolveVbaModules(task);
-        var plugin=task.TaskKind==AutomationTaskKind.PluginAction ? ResolvePluginForTask(task) : null;
+        var plugin=task.TaskKind==AutomationTaskKind.ExecutablePlugin ? ResolvePluginForTask(task) : null;
         // An invalid plugin task must be queued in a terminal state instead of being retried indefinitely.
         string? pluginBlockCode=null; string? pluginBlockMessage=null;
-        if(task.TaskKind==AutomationTaskKind.PluginAction)
+        if(task.TaskKind==AutomationTaskKind.ExecutablePlugin)
         {
             if(plugin is null) { pluginBlockCode="OF-PLUGIN-002"; pluginBlockMessage="Plugin is not installed: "+task.PluginId; }
             else if(!plugin.IsEnabled) { pluginBlockCode="OF-PLUGIN-003"; pluginBlockMessage="Plugin is disabled: "+plugin.Name+" "+plugin.Version; }
@@ -70,19 +70,19 @@ public sealed partial class ElnoRaRepository : IDisposable
                 // launch path rejects any plugin whose manifest requires administrator privileges.
                 else if(plugin.Manifest.RequiresAdmin) { pluginBlockCode="OF-PLUGIN-001"; pluginBlockMessage="A plugin that requires administrator privileges cannot be run silently by the background scheduler."; }
             }
-            if(pluginBlockCode is not null) status=TaskRunStatus.NeedsAttention;
+            if(pluginBlockCode is not null) status=TaskRunStatus.Blocked;
         }
         var snapshot=new TaskRunSnapshot{ TaskRunId=id,WorkflowRunId=workflowRunId,WorkflowStepId=workflowStepId,TaskDefinitionId=task.Id,Task=task,ResolvedVbaModules=vbaSnapshots,ResolvedPlugin=plugin is null ? null : new PluginExecutionSnapshot{ Id=plugin.Id,Version=plugin.Version,InstallPath=plugin.InstallPath,ManifestHash=plugin.ManifestHash,ContentHash=plugin.ContentHash,SourceType=plugin.SourceType,Manifest=plugin.Manifest}};
         var settingsForIntent=GetSettings();
         var queuedOflIntent=oflDocument is null?null:CompileQueuedOflIntent(snapshot,scheduleId,oflDocument);
         var requestedEngineForAdmission=DrareriaRunBindingService.EngineId(snapshot.Task);
-        if(queuedOflIntent is not null && ((queuedOflIntent.EnginePolicy.Mode==DrareriaEnginePolicyMode.Automatic) || (queuedOflIntent.EnginePolicy.Mode==DrareriaEnginePolicyMode.Allowed && DrareriaEngineIds.Normalize(queuedOflIntent.EnginePolicy.PreferredEngine)!=requestedEngineForAdmission)) && (int)settingsForIntent.DrareriaRouteDecisionMode<(int)DrareriaControlMode.Full) throw new InvalidDataException("DRARERIA_NO_ADMISSIBLE_ROUTE: OFL allowed/auto cannot be queued while route admission is disabled.");
+        if(queuedOflIntent is not null && ((queuedOflIntent.EnginePolicy.Mode==DrareriaEnginePolicyMode.Auto) || (queuedOflIntent.EnginePolicy.Mode==DrareriaEnginePolicyMode.Allowed && DrareriaEngineIds.Normalize(queuedOflIntent.EnginePolicy.PreferredEngine)!=requestedEngineForAdmission)) && (int)settingsForIntent.DrareriaRouteDecisionMode<(int)DrareriaControlMode.Controlled) throw new InvalidDataException("DRARERIA_NO_ADMISSIBLE_ROUTE: OFL allowed/auto cannot be queued while route admission is disabled.");
         var snapshotJson=ElnoRaJson.Serialize(snapshot);
         _database.Execute("INSERT INTO task_runs(id,workflow_run_id,workflow_step_id,schedule_id,task_name,engine,status,created_at_utc,available_at_utc,snapshot_json,error_code,error_message,finished_at_utc)"+
             $" VALUES({Q(id.ToString("D"))},{QG(workflowRunId)},{QG(workflowStepId)},"+
             $"{QG(scheduleId)},{Q(task.Name)},{(int)task.Engine},{(int)status},"+
             $"{Q(Now())},{Q(Now())},{Q(snapshotJson)},{QN(pluginBlockCode)},{QN(pluginBlockMessage)},"+
-            $"{(status==TaskRunStatus.NeedsAttention ? Q(Now()) : "NULL")});"+
+            $"{(status==TaskRunStatus.Blocked ? Q(Now()) : "NULL")});"+
             $"INSERT INTO task_run_snapshots(task_run_id,snapshot_json,created_at_utc)"+
             $" VALUES({Q(id.ToString("D"))},{Q(snapshotJson)},{Q(Now())});");
         if(queuedOflIntent is not null)
@@ -90,7 +90,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             AddDrareriaRunIntent(queuedOflIntent);
             AddEvent(new TaskEventRecord{EventCode="DRARERIA_INTENT_RECORDED",WorkflowRunId=workflowRunId,TaskRunId=id,TaskName=task.Name,Engine=task.Engine.ToString(),Action="source=ofl; intent="+queuedOflIntent.SnapshotId+"; "+"hash="+queuedOflIntent.ContentHash});
         }
-        else if(settingsForIntent.DrareriaRouteDecisionMode!=DrareriaControlMode.Disabled)
+        else if(settingsForIntent.DrareriaRouteDecisionMode!=DrareriaControlMode.Off)
         {
             try{var intent=DrareriaRunBindingService.BuildIntent(snapshot,scheduleId,snapshot.CreatedAtUtc);AddDrareriaRunIntent(intent);AddEvent(new TaskEventRecord{EventCode="DRARERIA_INTENT_RECORDED",WorkflowRunId=workflowRunId,TaskRunId=id,TaskName=task.Name,Engine=task.Engine.ToString(),Action="intent="+intent.SnapshotId+"; "+"hash="+intent.ContentHash});}
             catch(Exception ex) when(ex is ArgumentException or InvalidDataException or InvalidOperationException or IOException or UnauthorizedAccessException){}
@@ -131,7 +131,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     private static VbaModuleDefinition MapVbaModule(IReadOnlyDictionary<string,string> row)=>new VbaModuleDefinition{Id=Guid.Parse(row["id"]),Name=row["name"],CodeName=row["code_name"],Description=row["description"],CurrentVersion=I(row["current_version"]),IsArchived=I(row["is_archived"])!=0,CreatedAtUtc=ParseTime(row["created_at_utc"]),UpdatedAtUtc=ParseTime(row["updated_at_utc"])};
     private static VbaModuleVersion MapVbaModuleVersion(IReadOnlyDictionary<string,string> row)=>new VbaModuleVersion{ModuleId=Guid.Parse(row["module_id"]),Version=I(row["version"]),SourceCode=row["source_code"],Sha256=row["sha256"],ChangeNote=row["change_note"],TargetPlatform=(MacroLibraryPlatform)I(row["target_platform"]),SupportedEngines=(MacroLibraryEngineSupport)I(row["supported_engines"]),MinimumHostVersion=row["minimum_host_version"]??"",CreatedAtUtc=ParseTime(row["created_at_utc"])};
 
-    private static bool CanAdvanceExternalAction(ExternalActionExecutionStatus current,ExternalActionExecutionStatus next)=>current==next || !ExternalActionExecutionStates.IsTerminal(current) && (current==ExternalActionExecutionStatus.NotStarted || current==ExternalActionExecutionStatus.Prepared && next is ExternalActionExecutionStatus.OfficeReleased or ExternalActionExecutionStatus.ResultBlocked or ExternalActionExecutionStatus.ExpectedEffectUnknown or ExternalActionExecutionStatus.CompensationRequired or ExternalActionExecutionStatus.Abandoned || current==ExternalActionExecutionStatus.OfficeReleased && ExternalActionExecutionStates.IsTerminal(next));
+    private static bool CanAdvanceExternalAction(ExternalActionExecutionStatus current,ExternalActionExecutionStatus next)=>current==next || !ExternalActionExecutionStates.IsTerminal(current) && (current==ExternalActionExecutionStatus.Prepared || current==ExternalActionExecutionStatus.Launching && next is ExternalActionExecutionStatus.Executing or ExternalActionExecutionStatus.ResultPendingConfirmation or ExternalActionExecutionStatus.OutcomeUnknown or ExternalActionExecutionStatus.NotExecuted || current is ExternalActionExecutionStatus.Executing or ExternalActionExecutionStatus.ResultPendingConfirmation && ExternalActionExecutionStates.IsTerminal(next));
     private static ExternalActionRecord MapExternalAction(IReadOnlyDictionary<string,string> row)=>new ExternalActionRecord{ActionId=row["action_id"],TaskRunId=Guid.Parse(row["task_run_id"]),InvocationIndex=I(row["invocation_index"]),InvocationTotal=I(row["invocation_total"]),PluginId=row["plugin_id"],PluginVersion=row["plugin_version"],PluginActionId=row["plugin_action_id"],OperationType=(PluginOperationType)I(row["operation_type"]),IdempotencyKey=row["idempotency_key"],RequestHash=row["request_hash"],Status=(ExternalActionExecutionStatus)I(row["status"]),LatestAttemptId=ParseGuid(row["latest_attempt_id"]),CreatedAtUtc=ParseTime(row["created_at_utc"]),UpdatedAtUtc=ParseTime(row["updated_at_utc"])};
     private static ExternalActionAttemptRecord MapExternalActionAttempt(IReadOnlyDictionary<string,string> row)=>new(){ActionId=row["action_id"],TaskRunId=Guid.Parse(row["task_run_id"]),AttemptId=Guid.Parse(row["attempt_id"]),FenceToken=Guid.Parse(row["fence_token"]),Status=(ExternalActionExecutionStatus)I(row["status"]),ProcessId=string.IsNullOrWhiteSpace(row["process_id"])?null:I(row["process_id"]),ProcessStartTimeUtcTicks=string.IsNullOrWhiteSpace(row["process_start_ticks"])?null:L(row["process_start_ticks"]),ResultCode=row["result_code"],ResultMessage=row["result_message"],ExternalReference=row["external_reference"],EvidenceDigest=row["evidence_digest"],PreparedAtUtc=ParseTime(row["prepared_at_utc"]),StartedAtUtc=ParseNullableTime(row["started_at_utc"]),CompletedAtUtc=ParseNullableTime(row["completed_at_utc"])};
 

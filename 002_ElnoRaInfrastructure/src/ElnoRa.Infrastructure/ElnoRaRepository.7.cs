@@ -320,7 +320,7 @@ CREATE INDEX IF NOT EXISTS idx_remote_worker_commands_task
                         null,
                         null,
                         null,
-                        TaskRunStatus.Queued,
+                        TaskRunStatus.Ready,
                         null);
                     state = RemoteWorkerCommandState.Queued;
                 }

@@ -56,7 +56,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                   ?? throw new InvalidDataException("Allowed SignedJob admission requires a local task.");
                var runs = _database.Query("SELECT COUNT(*) AS total FROM signed_task_authorization_events WHERE authorization_id="
                   + Q(authorization.AuthorizationId) + " AND event_type="
-                  + ((int)SignedTaskAuthorizationEventType.RunCreated).ToString() + ";")
+                  + ((int)SignedTaskAuthorizationEventType.RunConsumed).ToString() + ";")
                   .Select(row => I(row["total"])).Single();
                if (authorization.MaxRuns is { } maxRuns && runs >= maxRuns)
                {
@@ -80,7 +80,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                      };
                   else
                   {
-                     taskRunId = InsertTaskRun(task, null, null, null, TaskRunStatus.Queued, null);
+                     taskRunId = InsertTaskRun(task, null, null, null, TaskRunStatus.Ready, null);
                      var snapshot = new SignedBoundRunSnapshotV1
                      {
                         TaskRunId = taskRunId.Value.ToString("D"),
@@ -92,20 +92,20 @@ public sealed partial class ElnoRaRepository : IDisposable
                         PackageHash = authorization.PackageHash,
                         DeviceId = authorization.DeviceId,
                         DeviceKeyId = authorization.DeviceKeyId,
-                        Scope = SignedTaskExecutionScope.RemoteJobCreate,
+                        Scope = SignedTaskExecutionScope.Remote,
                         CreatedAtUtc = request.ReceivedAtUtc
                      };
                      InsertSignedBoundRunSnapshot(snapshot);
                      InsertSignedTaskAuthorizationEvent(new SignedTaskAuthorizationEventV1
                      {
                         AuthorizationId = authorization.AuthorizationId,
-                        EventType = SignedTaskAuthorizationEventType.RunCreated,
+                        EventType = SignedTaskAuthorizationEventType.RunConsumed,
                         StableCode = "TASK_AUTHORIZATION_RUN_CONSUMED",
                         Reason = "One remote SignedJob run was atomically created.",
                         TaskRunId = taskRunId.Value.ToString("D"),
                         RecordedAtUtc = request.ReceivedAtUtc
                      });
-                     stableState = RemoteWorkerCommandState.Accepted;
+                     stableState = RemoteWorkerCommandState.Queued;
                   }
                }
             }
@@ -255,10 +255,10 @@ public sealed partial class ElnoRaRepository : IDisposable
             Message = "CommandId or JobId was replayed with different signed content."
          };
       }
-      var accepted = I(existing["status"]) == (int)RemoteWorkerCommandState.Accepted;
+      var accepted = I(existing["status"]) == (int)RemoteWorkerCommandState.Queued;
       return new RemoteWorkerQueueResult
       {
-         Outcome = accepted ? RemoteWorkerQueueOutcome.Replay : RemoteWorkerQueueOutcome.Rejected,
+         Outcome = accepted ? RemoteWorkerQueueOutcome.Duplicate : RemoteWorkerQueueOutcome.Rejected,
          CommandId = request.CommandId,
          TaskRunId = string.IsNullOrWhiteSpace(existing["task_run_id"])
             ? null : Guid.Parse(existing["task_run_id"]),

@@ -56,7 +56,7 @@ public sealed partial class ElnoRaRepository : IDisposable
                         && identities[0]["package_hash"] == submission.Manifest.PackageHash;
                     var receipt = BuildImportReceipt(
                         submission,
-                        duplicate ? SignedResultImportOutcomeV1.Duplicate : SignedResultImportOutcomeV1.DuplicateConflict,
+                        duplicate ? SignedResultImportOutcomeV1.Duplicate : SignedResultImportOutcomeV1.Conflict,
                         duplicate ? "SIGNED_RESULT_DUPLICATE" : "RESULT_DUPLICATE_CONFLICT",
                         recordedAtUtc);
                     if (duplicate)

@@ -153,9 +153,9 @@ public sealed partial class ElnoRaRepository
             " FROM vba_module_versions WHERE module_id=" + Q(moduleId.ToString("D")) + " AND version=" + version + ";")
             .Select(MapVbaModuleVersion).SingleOrDefault();
 
-    /// <summary>Runs that hold a live Worker: running, being cancelled, or awaiting a timeout kill.</summary>
+    /// <summary>Runs that hold a live Worker: running, stalled, or being cancelled.</summary>
     public IReadOnlyList<TaskRunRecord> ListActiveRuns() =>
-        QueryRuns($"WHERE status IN ({(int)TaskRunStatus.Running},{(int)TaskRunStatus.CancelRequested},{(int)TaskRunStatus.TimeoutTerminationPending}) ORDER BY created_at_utc");
+        QueryRuns($"WHERE status IN ({(int)TaskRunStatus.Running},{(int)TaskRunStatus.Stalled},{(int)TaskRunStatus.Cancelling}) ORDER BY created_at_utc");
 
     /// <summary>
     /// "Available" when every VBA module version the task references is present and usable,

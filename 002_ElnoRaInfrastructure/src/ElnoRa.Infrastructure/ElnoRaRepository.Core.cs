@@ -180,10 +180,10 @@ private IReadOnlyList<VbaModuleSnapshot> ResolveVbaModules(TaskDefinition task)
 
 public PluginRecord? ResolvePluginForTask(TaskDefinition task)
 {
-    if (task.TaskKind != AutomationTaskKind.Plugin)
+    if (task.TaskKind != AutomationTaskKind.ExecutablePlugin)
         return null;
 
-    if (task.PluginVersionPolicy == PluginVersionPolicy.ExactVersion)
+    if (task.PluginVersionPolicy == PluginVersionPolicy.Exact)
         return GetPlugin(task.PluginId, task.PluginVersion);
 
     var actionTask = !string.IsNullOrWhiteSpace(task.PluginActionId);

@@ -30,7 +30,7 @@ public sealed partial class ElnoRaRepository
                 if (!Transition(
                     taskRunId,
                     failureStatus,
-                    TaskRunStatus.RetryScheduled,
+                    TaskRunStatus.Retrying,
                     null,
                     null,
                     null))
@@ -42,7 +42,7 @@ public sealed partial class ElnoRaRepository
 
                 if (!TransitionWithEvent(
                     taskRunId,
-                    TaskRunStatus.RetryScheduled,
+                    TaskRunStatus.Retrying,
                     TaskRunStatus.Ready,
                     taskEvent,
                     availableAtUtc: availableAtUtc))
@@ -109,13 +109,13 @@ public sealed partial class ElnoRaRepository
                 if (!Transition(
                         taskRunId,
                         failureStatus,
-                        TaskRunStatus.RetryScheduled,
+                        TaskRunStatus.Retrying,
                         null,
                         null,
                         null) ||
                     !TransitionWithEvent(
                         taskRunId,
-                        TaskRunStatus.RetryScheduled,
+                        TaskRunStatus.Retrying,
                         TaskRunStatus.Ready,
                         taskEvent,
                         availableAtUtc: command.NotBeforeUtc))
@@ -242,7 +242,7 @@ public sealed partial class ElnoRaRepository
             try
             {
                 var run = GetRun(taskRunId);
-                if (run?.Status == TaskRunStatus.PendingHumanReview && alreadyDenied)
+                if (run?.Status == TaskRunStatus.NeedsReview && alreadyDenied)
                 {
                     _database.Execute("RELEASE SAVEPOINT deny_drareria_recovery_block;");
                     open = false;
@@ -277,7 +277,7 @@ public sealed partial class ElnoRaRepository
                 if (!TransitionWithEvent(
                         taskRunId,
                         TaskRunStatus.Ready,
-                        TaskRunStatus.PendingHumanReview,
+                        TaskRunStatus.NeedsReview,
                         taskEvent,
                         "OF-RETRY-001",
                         message))

@@ -28,7 +28,7 @@ public sealed partial class ElnoRaRepository
                         $" VALUES({Q(taskRunId.ToString("D"))},{QG(run.WorkflowRunId)},{Q(Now())},{Q(reason)});");
                     AddEvent(new TaskEventRecord
                     {
-                        Level = EventLevel.Warning,
+                        Level = EventLevel.Warn,
                         EventCode = "CANCEL_REQUESTED",
                         WorkflowRunId = run.WorkflowRunId,
                         TaskRunId = run.Id,
@@ -37,8 +37,8 @@ public sealed partial class ElnoRaRepository
                     });
                 }
 
-                if (run.Status is TaskRunStatus.Queued or TaskRunStatus.Ready
-                    or TaskRunStatus.UserActionPending or TaskRunStatus.RetryScheduled)
+                if (run.Status is TaskRunStatus.Pending or TaskRunStatus.Ready
+                    or TaskRunStatus.WaitingForLicense or TaskRunStatus.Retrying)
                 {
                     var transitioned = Transition(
                         taskRunId,
@@ -105,7 +105,7 @@ public sealed partial class ElnoRaRepository
                 if (!TransitionWithEvent(
                     taskRunId,
                     run.Status,
-                    TaskRunStatus.PendingHumanReview,
+                    TaskRunStatus.NeedsReview,
                     taskEvent,
                     "OF-OUTCOME-001",
                     message))
@@ -216,7 +216,7 @@ public sealed partial class ElnoRaRepository
             try
             {
                 var run = GetRun(taskRunId);
-                if (run is null || run.Status != TaskRunStatus.PendingHumanReview)
+                if (run is null || run.Status != TaskRunStatus.NeedsReview)
                 {
                     _database.Execute("RELEASE SAVEPOINT resolve_needs_review;");
                     transactionOpen = false;
@@ -228,7 +228,7 @@ public sealed partial class ElnoRaRepository
                     "INSERT INTO needs_review_resolutions(task_run_id,resolution,note,resolved_by,resolved_at_utc)" +
                     $" VALUES({Q(taskRunId.ToString("D"))},{(int)resolution},{Q(normalizedNote)},{Q(normalizedOperator)},{Q(Iso(resolvedAt))});");
 
-                var accepted = resolution == NeedsReviewResolution.AcceptedSuccessful;
+                var accepted = resolution == NeedsReviewResolution.ConfirmedSucceeded;
                 var status = accepted ? TaskRunStatus.Succeeded : TaskRunStatus.Failed;
                 var errorCode = accepted ? null : "OF-OUTCOME-002";
                 var errorMessage = accepted ? null : normalizedNote;
@@ -238,7 +238,7 @@ public sealed partial class ElnoRaRepository
                     $" status={(int)status},finished_at_utc={Q(Iso(resolvedAt))}," +
                     $" error_code={QN(errorCode)},error_message={QN(errorMessage)}," +
                     " row_version=row_version+1 WHERE id=" + Q(taskRunId.ToString("D")) +
-                    $" AND status={(int)TaskRunStatus.PendingHumanReview};") !=
+                    $" AND status={(int)TaskRunStatus.NeedsReview};") !=
                     1)
                 {
                     throw new InvalidOperationException(
@@ -246,7 +246,7 @@ public sealed partial class ElnoRaRepository
                 }
                 AddEvent(new TaskEventRecord
                 {
-                    Level = accepted ? EventLevel.Information : EventLevel.Warning,
+                    Level = accepted ? EventLevel.Info : EventLevel.Warn,
                     EventCode = accepted ? "TASK_REVIEW_CONFIRMED_SUCCEEDED" : "TASK_REVIEW_CONFIRMED_FAILED",
                     WorkflowRunId = run.WorkflowRunId,
                     TaskRunId = taskRunId,
@@ -308,7 +308,7 @@ public sealed partial class ElnoRaRepository
 
         _database.Execute(
             "UPDATE task_runs SET" +
-            $" status={(int)TaskRunStatus.RecoveryFailed},finished_at_utc={Q(Now())}," +
+            $" status={(int)TaskRunStatus.FailedRecovery},finished_at_utc={Q(Now())}," +
             " error_code=" + Q("OF-RECOVERY-001") + ", error_message=" + Q(SecretRedactor.Redact(message)) +
             ",row_version=row_version+1 WHERE id=" + Q(taskRunId.ToString("D")) +
             $" AND status={(int)run.Status};");

@@ -96,7 +96,7 @@ public static class ResultCommitService
                 publicationJournalPath);
         }
         var pluginStagingRoot = Path.Combine(runtimeRoot, "artifact-staging");
-        if (snapshot.Task.TaskKind == AutomationTaskKind.PluginTask && Directory.Exists(pluginStagingRoot))
+        if (snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin && Directory.Exists(pluginStagingRoot))
         {
             var pluginMarker = AtomicJsonFile.Read<WorkspaceStagingMarker>(Path.Combine(runtimeRoot, "artifact-staging.json"));
             if (pluginMarker.TaskRunId != snapshot.TaskRunId || pluginMarker.AttemptId != attempt.Id)
@@ -143,7 +143,7 @@ public static class ResultCommitService
                 CommittedPath = file.FullName,
                 SizeBytes = file.Length,
                 Sha256 = HashFile(file.FullName),
-                Status = TaskArtifactStatus.External,
+                Status = TaskArtifactStatus.ExternalReference,
                 CreatedAtUtc = now,
                 CommittedAtUtc = now
             });
@@ -240,7 +240,7 @@ public static class ResultCommitService
         string recoveryAction)
     {
         var managedArtifacts = artifacts
-            .Where(item => item.Status is TaskArtifactStatus.Committed or TaskArtifactStatus.Protected)
+            .Where(item => item.Status is TaskArtifactStatus.Committed or TaskArtifactStatus.RuntimeScoped)
             .ToArray();
         var validationResults = new List<DrareriaArtifactValidationResult>();
         var validatedBySource = new Dictionary<string, DrareriaValidatedArtifact>(StringComparer.OrdinalIgnoreCase);
@@ -291,7 +291,7 @@ public static class ResultCommitService
                 Status = item.Status switch
                 {
                     TaskArtifactStatus.Committed => DrareriaArtifactCommitStatus.Committed,
-                    TaskArtifactStatus.Protected => DrareriaArtifactCommitStatus.Protected,
+                    TaskArtifactStatus.RuntimeScoped => DrareriaArtifactCommitStatus.Protected,
                     _ => DrareriaArtifactCommitStatus.Discarded
                 }
             };
@@ -528,8 +528,8 @@ public static class ResultCommitService
             RecommendedAction = rule.RecommendedAction
         });
         // 回放时先应用同一安全策略，再用修正后的末状态校验 diagnostics。
-        var vbaAutomaticRetryBlocked = snapshot.Task.TaskKind == AutomationTaskKind.VbaTask
-            && snapshot.Task.MacroRuntime == MacroRuntimeType.BuiltInVba;
+        var vbaAutomaticRetryBlocked = snapshot.Task.TaskKind == AutomationTaskKind.SpreadsheetAutomation
+            && snapshot.Task.MacroRuntime == MacroRuntimeType.Vba;
         var replayCandidates = replayDecision.RecoveryCandidates.Select(item => !vbaAutomaticRetryBlocked || !item.Automatic
             ? item
             : item with
@@ -596,7 +596,7 @@ public static class ResultCommitService
 
     private static bool UsesManagedStaging(TaskDefinition task)
     {
-        return task.TaskKind == AutomationTaskKind.VbaTask && task.BackupPolicy == BackupPolicy.Enabled;
+        return task.TaskKind == AutomationTaskKind.SpreadsheetAutomation && task.BackupPolicy == BackupPolicy.CopyToWorkspace;
     }
 
     private static string? ResolveFinalRoot(string configuredOutputPath, string? managedWorkflowOutputRoot)
@@ -657,7 +657,7 @@ public static class ResultCommitService
                 CommittedPath = committedPath,
                 SizeBytes = file.Length,
                 Sha256 = sourceSha256,
-                Status = finalRoot is null ? TaskArtifactStatus.Protected : TaskArtifactStatus.Committed,
+                Status = finalRoot is null ? TaskArtifactStatus.RuntimeScoped : TaskArtifactStatus.Committed,
                 CreatedAtUtc = now,
                 CommittedAtUtc = now
             });

@@ -30,7 +30,7 @@ public sealed class SignedResultPackageService
         if (context.DeviceId != bound.DeviceId || context.DeviceSignerKeyId != bound.DeviceKeyId) throw new SignedProtocolException("RESULT_JOB_MISMATCH", "The live device identity differs from the sealed binding snapshot.");
         SignedJobResultSourceV1? source = _repository.GetSignedJobResultSource(taskRunId);
         IReadOnlyList<ExternalActionAttemptRecord> externalAttempts = _repository.ListExternalActionAttempts(taskRunId, attempt.Id);
-        bool uncertainExternalOutcome = externalAttempts.Any(static item => item.Status == ExternalActionExecutionStatus.Unknown);
+        bool uncertainExternalOutcome = externalAttempts.Any(static item => item.Status == ExternalActionExecutionStatus.OutcomeUnknown);
         var (status, code) = FinalOutcome(run, uncertainExternalOutcome);
         var resultId = "result-" + Guid.NewGuid().ToString("N");
         var artifacts = BuildArtifactSummaries(taskRunId, attempt.Id, resultId);
@@ -147,8 +147,8 @@ public sealed class SignedResultPackageService
     private static (string Status, string Code) FinalOutcome(TaskRunRecord run, bool uncertainExternalOutcome)
     {
         if (uncertainExternalOutcome) return ("ManualReviewRequired", "EXTERNAL_ACTION_OUTCOME_UNKNOWN");
-        var status = run.Status switch { TaskRunStatus.Succeeded => "Succeeded", TaskRunStatus.Cancelled => "Cancelled", TaskRunStatus.ManualReviewRequired => "ManualReviewRequired", TaskRunStatus.Skipped or TaskRunStatus.Blocked => "Rejected", _ => "Failed" };
-        var fallback = run.Status switch { TaskRunStatus.Succeeded => "TASK_SUCCEEDED", TaskRunStatus.Cancelled => "TASK_CANCELLED", TaskRunStatus.TimedOut => "TASK_TIMED_OUT", TaskRunStatus.ManualReviewRequired => "TASK_MANUAL_REVIEW_REQUIRED", TaskRunStatus.Skipped => "TASK_SKIPPED", TaskRunStatus.Blocked => "TASK_BLOCKED", TaskRunStatus.FailedRecovery => "TASK_FAILED_RECOVERY", _ => "TASK_FAILED" };
+        var status = run.Status switch { TaskRunStatus.Succeeded => "Succeeded", TaskRunStatus.Cancelled => "Cancelled", TaskRunStatus.NeedsReview => "ManualReviewRequired", TaskRunStatus.Skipped or TaskRunStatus.Blocked => "Rejected", _ => "Failed" };
+        var fallback = run.Status switch { TaskRunStatus.Succeeded => "TASK_SUCCEEDED", TaskRunStatus.Cancelled => "TASK_CANCELLED", TaskRunStatus.TimedOut => "TASK_TIMED_OUT", TaskRunStatus.NeedsReview => "TASK_MANUAL_REVIEW_REQUIRED", TaskRunStatus.Skipped => "TASK_SKIPPED", TaskRunStatus.Blocked => "TASK_BLOCKED", TaskRunStatus.FailedRecovery => "TASK_FAILED_RECOVERY", _ => "TASK_FAILED" };
         return (status, SafeCode(run.ErrorCode, fallback));
     }
 

@@ -176,13 +176,13 @@ public sealed partial class SignedTaskPackageService
             if (publisher is null)
             {
                 var quarantine = StoreQuarantineArchive(source, sourceHash);
-                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.Quarantined, "TASK_PACKAGE_PUBLISHER_UNTRUSTED", "Publisher key is not in the local trust store.", quarantine);
+                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.QuarantinedPublisherUnknown, "TASK_PACKAGE_PUBLISHER_UNTRUSTED", "Publisher key is not in the local trust store.", quarantine);
             }
 
             if (publisher.TrustState == SignedTaskPublisherTrustState.Revoked)
             {
                 var quarantine = StoreQuarantineArchive(source, sourceHash);
-                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.Blocked, "TASK_PACKAGE_PUBLISHER_REVOKED", "Publisher key is revoked.", quarantine);
+                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.QuarantinedPublisherRevoked, "TASK_PACKAGE_PUBLISHER_REVOKED", "Publisher key is revoked.", quarantine);
             }
 
             try
@@ -197,7 +197,7 @@ public sealed partial class SignedTaskPackageService
             catch (Exception error) when (error is CryptographicException or LicenseTokenException)
             {
                 var quarantine = StoreQuarantineArchive(source, sourceHash);
-                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.Invalid, "TASK_PACKAGE_SIGNATURE_INVALID", SecretRedactor.Redact(error.Message), quarantine);
+                return RecordResult(prepared, SignedTaskPackageImportOutcome.Quarantined, SignedTaskPackageState.QuarantinedSignatureInvalid, "TASK_PACKAGE_SIGNATURE_INVALID", SecretRedactor.Redact(error.Message), quarantine);
             }
 
             var existing = _repository.GetSignedTaskPackage(manifest.PackageHash);
@@ -205,7 +205,7 @@ public sealed partial class SignedTaskPackageService
             {
                 if (!InstalledPackageMatches(existing))
                 {
-                    return RecordResult(prepared, SignedTaskPackageImportOutcome.Blocked, existing.State, "TASK_PACKAGE_HASH_MISMATCH", "The installed immutable package no longer matches its ledger.", string.Empty);
+                    return RecordResult(prepared, SignedTaskPackageImportOutcome.Rejected, existing.State, "TASK_PACKAGE_HASH_MISMATCH", "The installed immutable package no longer matches its ledger.", string.Empty);
                 }
 
                 return RecordResult(prepared, SignedTaskPackageImportOutcome.Duplicate, existing.State, "DUPLICATE", "The identical signed task package is already installed.", existing.InstallPath);
@@ -216,13 +216,13 @@ public sealed partial class SignedTaskPackageService
                 .ToArray();
             if (conflicts.Length > 0)
             {
-                return RecordResult(prepared, SignedTaskPackageImportOutcome.Blocked, null, "TASK_PACKAGE_VERSION_CONFLICT", "The same package/task identity and version has different signed content.", string.Empty);
+                return RecordResult(prepared, SignedTaskPackageImportOutcome.Rejected, null, "TASK_PACKAGE_VERSION_CONFLICT", "The same package/task identity and version has different signed content.", string.Empty);
             }
 
             var compatibilityReason = CheckCompatibility(prepared, compatibility ?? BuildLocalCompatibilityContext());
             if (compatibilityReason is not null)
             {
-                return RecordResult(prepared, SignedTaskPackageImportOutcome.Blocked, null, "TASK_PACKAGE_DEPENDENCY_MISSING", compatibilityReason, string.Empty);
+                return RecordResult(prepared, SignedTaskPackageImportOutcome.Rejected, null, "TASK_PACKAGE_DEPENDENCY_MISSING", compatibilityReason, string.Empty);
             }
 
             var finalPath = ResolveInside(_paths.SignedTaskPackagesDirectory, manifest.PackageHash["sha256:".Length..]);
@@ -242,7 +242,7 @@ public sealed partial class SignedTaskPackageService
                 PackageHash = manifest.PackageHash,
                 PublisherId = manifest.PublisherId,
                 PublisherKeyId = manifest.PublisherKeyId,
-                State = SignedTaskPackageState.Imported,
+                State = SignedTaskPackageState.ImportedUnbound,
                 RiskLevel = manifest.RiskLevel,
                 ContainsExecutableAssets = manifest.ContainsExecutableAssets,
                 ArchiveSha256 = prepared.ArchiveSha256,
@@ -253,7 +253,7 @@ public sealed partial class SignedTaskPackageService
                 SignatureJson = prepared.SignatureJson,
                 ImportedAtUtc = now
             };
-            var evidence = CreateEvidence(prepared, SignedTaskPackageImportOutcome.Imported, SignedTaskPackageState.Imported, "IMPORTED_UNBOUND", "Signature verified; package installed disabled and unbound.", now);
+            var evidence = CreateEvidence(prepared, SignedTaskPackageImportOutcome.Imported, SignedTaskPackageState.ImportedUnbound, "IMPORTED_UNBOUND", "Signature verified; package installed disabled and unbound.", now);
             try
             {
                 _repository.SaveSignedTaskPackageImport(record, manifest.Files.Select(file => new SignedTaskPackageFileRecordV1
@@ -272,7 +272,7 @@ public sealed partial class SignedTaskPackageService
                 throw;
             }
 
-            return new SignedTaskPackageImportResultV1 { Outcome = SignedTaskPackageImportOutcome.Imported, State = SignedTaskPackageState.Imported, StableCode = "IMPORTED_UNBOUND", PackageHash = manifest.PackageHash, InstallPath = finalPath };
+            return new SignedTaskPackageImportResultV1 { Outcome = SignedTaskPackageImportOutcome.Imported, State = SignedTaskPackageState.ImportedUnbound, StableCode = "IMPORTED_UNBOUND", PackageHash = manifest.PackageHash, InstallPath = finalPath };
         }
         catch (Exception error) when (error is SignedProtocolException or InvalidDataException or IOException or UnauthorizedAccessException or System.Text.Json.JsonException or CryptographicException)
         {

@@ -32,7 +32,7 @@ public sealed class PortableTaskProjectionService
         string engine;
         PortableTaskStepV1 step;
         List<string> plugins = [], pluginActions = [];
-        if (task.TaskKind == AutomationTaskKind.PluginAction)
+        if (task.TaskKind == AutomationTaskKind.ExecutablePlugin)
         {
             var plugin = ResolvePlugin(task);
             var action = string.IsNullOrWhiteSpace(task.PluginActionId) ? "default" : task.PluginActionId;
@@ -77,16 +77,16 @@ public sealed class PortableTaskProjectionService
             TaskDefinitionId = $"task-{task.Id:N}",
             TaskVersion = $"{task.Version}.0",
             DisplayName = task.Name,
-            TaskKind = task.TaskKind == AutomationTaskKind.PluginAction
+            TaskKind = task.TaskKind == AutomationTaskKind.ExecutablePlugin
                 ? PortableTaskActionIdentifiers.PluginTaskKind
                 : PortableTaskActionIdentifiers.MacroTaskKind,
             RequiredEngine = engine,
-            RequiredCapabilities = task.TaskKind == AutomationTaskKind.PluginAction
+            RequiredCapabilities = task.TaskKind == AutomationTaskKind.ExecutablePlugin
                 ? [PortableTaskActionIdentifiers.PluginActionCapability, PortableTaskActionIdentifiers.TaskExecuteCapability]
                 : [PortableTaskActionIdentifiers.OfficeMacroCapability, PortableTaskActionIdentifiers.TaskExecuteCapability],
             RequiredPluginActions = pluginActions,
             RequiredExternalActionScopes = [],
-            RiskLevel = task.TaskKind == AutomationTaskKind.PluginAction || assetReferences.Count > 0 ? "High" : "Medium",
+            RiskLevel = task.TaskKind == AutomationTaskKind.ExecutablePlugin || assetReferences.Count > 0 ? "High" : "Medium",
             ResourceSlots = [.. slots.OrderBy(slot => slot.Key, StringComparer.Ordinal)],
             AssetReferences = [.. assetReferences.Order(StringComparer.Ordinal)],
             Definition = new PortableTaskBodyV1
@@ -157,20 +157,20 @@ public sealed class PortableTaskProjectionService
     {
         if (task.Parameters.Count > 0 || task.PluginParameters.Count > 0 ||
             !string.IsNullOrWhiteSpace(task.InlineVbaCode) ||
-            task.MacroSource == MacroSourceKind.GeneratedInitial ||
+            task.MacroSource == MacroSourceKind.InlineVba ||
             task.IndexedWorkbookBatch.Enabled ||
-            task.InputPathHandlingMode == InputPathHandlingMode.MirrorRelativeStructure)
+            task.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue)
         {
             Fail("The legacy task contains parameters, inline source, Save As, or advanced runtime state that signed-protocol v1 cannot represent safely.");
         }
-        if (task.TaskKind == AutomationTaskKind.PluginAction &&
+        if (task.TaskKind == AutomationTaskKind.ExecutablePlugin &&
             (string.IsNullOrWhiteSpace(task.PluginId) ||
              task.PluginVersionPolicy != PluginVersionPolicy.Exact ||
              string.IsNullOrWhiteSpace(task.PluginVersion)))
         {
             Fail("Plugin task export requires an exact installed plugin version.");
         }
-        if (task.TaskKind == AutomationTaskKind.OfficeMacro &&
+        if (task.TaskKind == AutomationTaskKind.SpreadsheetAutomation &&
             (string.IsNullOrWhiteSpace(task.MacroEntry) || task.MacroEntry.Length > 128 ||
              !char.IsLetter(task.MacroEntry[0]) || task.MacroEntry.Any(character =>
                  !char.IsLetterOrDigit(character) && character is not ('_' or '.' or '-'))))
@@ -284,7 +284,7 @@ public sealed class PortableTaskProjectionService
             }
             return;
         }
-        if (task.MacroSource != MacroSourceKind.ExistingWorkbook)
+        if (task.MacroSource != MacroSourceKind.Workbook)
             Fail("The macro source cannot be converted into a supported immutable asset reference.");
     }
 
@@ -340,7 +340,7 @@ public sealed class PortableTaskProjectionService
     }
 
     private static string RequiredEngine(TaskDefinition task) =>
-        EnglishEditionPolicy.ResolveEngine(task.Engine) == SpreadsheetEngineKind.ExcelVba
+        EnglishEditionPolicy.ResolveEngine(task.Engine) == SpreadsheetEngineKind.Excel
             ? "excel_vba"
             : throw NonPortable("Executable engine selection cannot be exported as a macro task.");
 

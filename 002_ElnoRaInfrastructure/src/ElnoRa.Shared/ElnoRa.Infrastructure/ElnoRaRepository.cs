@@ -180,8 +180,8 @@ public sealed partial class ElnoRaRepository : IDisposable
                 item.InvocationTotal <= 0 || item.InvocationIndex > item.InvocationTotal ||
                 !Enum.IsDefined(item.Status) || item.OccurredAtUtc == default ||
                 item.OccurredAtUtc > DateTimeOffset.UtcNow.AddMinutes(5) ||
-                (item.Status is ExternalActionExecutionStatus.Running or ExternalActionExecutionStatus.Succeeded
-                    or ExternalActionExecutionStatus.Failed or ExternalActionExecutionStatus.Indeterminate &&
+                (item.Status is ExternalActionExecutionStatus.Executing or ExternalActionExecutionStatus.Succeeded
+                    or ExternalActionExecutionStatus.Failed or ExternalActionExecutionStatus.OutcomeUnknown &&
                     (item.ProcessId is not > 0 || item.ProcessStartTimeUtcTicks is not > 0)) ||
                 ExternalActionProtocol.SealEvidence(item with { EvidenceDigest = "" }).EvidenceDigest !=
                     item.EvidenceDigest))

@@ -27,8 +27,8 @@ public sealed partial class ElnoRaRepository : IDisposable
                                                                !string.IsNullOrWhiteSpace(item.DrareriaDecisionId))
                                       ?? events.FirstOrDefault(item => !string.IsNullOrWhiteSpace(item.ErrorCode))
                                       ?? events.FirstOrDefault();
-        bool hasFailure = run.Status is TaskRunStatus.FAILED or TaskRunStatus.REJECTED or
-                          TaskRunStatus.KILLED or TaskRunStatus.CANCEL_FAILED or TaskRunStatus.FAILING;
+        bool hasFailure = run.Status is TaskRunStatus.Failed or TaskRunStatus.Blocked or
+                          TaskRunStatus.TimedOut or TaskRunStatus.FailedRecovery;
         return new TaskFailureExplanation
         {
             TaskRunId = taskRunId,
@@ -288,13 +288,13 @@ public sealed partial class ElnoRaRepository : IDisposable
             {
                 // Removes expired leases and any lock whose run is no longer dispatching, running or cancelling.
                 released = ExecuteAndCountChanges(
-                    $"DELETE FROM resource_locks WHERE lease_expires_utc<{Q(now)} OR task_run_id NOT IN (SELECT id FROM task_runs WHERE status IN ({(int)TaskRunStatus.DISPATCHING},{(int)TaskRunStatus.RUNNING},{(int)TaskRunStatus.CANCELLING}));");
+                    $"DELETE FROM resource_locks WHERE lease_expires_utc<{Q(now)} OR task_run_id NOT IN (SELECT id FROM task_runs WHERE status IN ({(int)TaskRunStatus.Running},{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Cancelling}));");
                 returnedAttempt = ExecuteAndCountChanges(
-                    $"UPDATE task_runs SET status={(int)TaskRunStatus.READY},available_at_utc={Q(now)}, error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE status={(int)TaskRunStatus.WAITING_RESOURCE};");
+                    $"UPDATE task_runs SET status={(int)TaskRunStatus.Ready},available_at_utc={Q(now)}, error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE status={(int)TaskRunStatus.WaitingForResource};");
                 returnedRetry = ExecuteAndCountChanges(
-                    $"UPDATE task_runs SET status={(int)TaskRunStatus.READY},row_version=row_version+1 WHERE status={(int)TaskRunStatus.WAITING_RETRY} AND available_at_utc<={Q(now)};");
+                    $"UPDATE task_runs SET status={(int)TaskRunStatus.Ready},row_version=row_version+1 WHERE status={(int)TaskRunStatus.Retrying} AND available_at_utc<={Q(now)};");
                 skippedWorkflowTask = ExecuteAndCountChanges(
-                    $"UPDATE task_runs SET status={(int)TaskRunStatus.SKIPPED},finished_at_utc={Q(now)}, error_code=NULL,error_message='The owning workflow has ended and was skipped during recovery.', row_version=row_version+1 WHERE workflow_run_id IN (SELECT id FROM workflow_runs WHERE status IN ('SUCCEEDED','FAILED','CANCELLED','SKIPPED')) AND status IN ({(int)TaskRunStatus.CREATED},{(int)TaskRunStatus.READY},{(int)TaskRunStatus.WAITING_RESOURCE},{(int)TaskRunStatus.WAITING_RETRY});");
+                    $"UPDATE task_runs SET status={(int)TaskRunStatus.Skipped},finished_at_utc={Q(now)}, error_code=NULL,error_message='The owning workflow has ended and was skipped during recovery.', row_version=row_version+1 WHERE workflow_run_id IN (SELECT id FROM workflow_runs WHERE status IN ('SUCCEEDED','FAILED','CANCELLED','SKIPPED')) AND status IN ({(int)TaskRunStatus.Pending},{(int)TaskRunStatus.Ready},{(int)TaskRunStatus.WaitingForResource},{(int)TaskRunStatus.Retrying});");
                 _database.Execute("COMMIT;");
             }
             catch { TryRollback(); throw; }

@@ -15,7 +15,7 @@ public sealed partial class ElnoRaRepository
         var json = ElnoRaJson.Serialize(settings); var now = Now();
         _database.Execute("INSERT OR IGNORE INTO app_settings(key,value,updated_at_utc)" + $" VALUES('global',{Q(json)},{Q(now)});UPDATE app_settings SET value=" + Q(json) + ",updated_at_utc=" + Q(now) + " WHERE key='global';");
     }
-    public Guid QueueTask(Guid taskId, Guid? scheduleId = null) { var t = GetTask(taskId) ?? throw new InvalidOperationException("The task does not exist."); return InsertTaskRun(t, null, null, scheduleId, TaskRunStatus.Queued, null); }
+    public Guid QueueTask(Guid taskId, Guid? scheduleId = null) { var t = GetTask(taskId) ?? throw new InvalidOperationException("The task does not exist."); return InsertTaskRun(t, null, null, scheduleId, TaskRunStatus.Ready, null); }
     public Guid QueueOflTask(Guid taskId, OflIntentDocument document, Guid? scheduleId = null)
     {
         ArgumentNullException.ThrowIfNull(document);
@@ -25,7 +25,7 @@ public sealed partial class ElnoRaRepository
             try
             {
                 var task = GetTask(taskId) ?? throw new InvalidOperationException("The task does not exist.");
-                var runId = InsertTaskRun(task, null, null, scheduleId, TaskRunStatus.Queued, document);
+                var runId = InsertTaskRun(task, null, null, scheduleId, TaskRunStatus.Ready, document);
                 _database.Execute("RELEASE SAVEPOINT queue_ofl_task;");
                 return runId;
             }
@@ -55,7 +55,7 @@ public sealed partial class ElnoRaRepository
                     var loaded = GetWorkflow(referencedId);
                     if (loaded is not null) closure[referencedId] = loaded;
                     return loaded;
-                }, maximumDepth: 8, maximumNodes: 2000, maximumSteps: 20_000);
+                }, maximumDepth: 8, maximumExpandedSteps: 2000, maximumExpandedDependencyEdges: 20_000);
                 var rootRunId = Guid.NewGuid();
                 MaterializeWorkflowRun(root, rootRunId, rootRunId, null, null, 0, scheduleId, "RUNNING", closure);
                 AdvanceWorkflowTreeInternal(rootRunId);
@@ -76,7 +76,7 @@ public sealed partial class ElnoRaRepository
             var schedule = ElnoRaJson.Deserialize<ScheduleDefinition>(row["json"]);
             var scheduled = ParseTime(row["next_fire_utc"]);
             var late = nowUtc - scheduled > TimeSpan.FromMinutes(1);
-            var eligible = !late || schedule.MissedPolicy == MissedFirePolicy.ExecuteOnce;
+            var eligible = !late || schedule.MissedPolicy == MissedFirePolicy.RunOnceOnStartup;
             var id = schedule.Id.ToString("D");
             lock (_transactionGate)
             {
@@ -100,7 +100,7 @@ public sealed partial class ElnoRaRepository
         }
         return queued;
     }
-    public IReadOnlyList<TaskRunRecord> ListReadyRuns(int limit = 100) => QueryRuns($"WHERE status={(int)TaskRunStatus.Queued} AND available_at_utc<={Q(Now())} ORDER BY created_at_utc LIMIT {Math.Clamp(limit, 1, 1000)}");
+    public IReadOnlyList<TaskRunRecord> ListReadyRuns(int limit = 100) => QueryRuns($"WHERE status={(int)TaskRunStatus.Ready} AND available_at_utc<={Q(Now())} ORDER BY created_at_utc LIMIT {Math.Clamp(limit, 1, 1000)}");
     public IReadOnlyList<TaskRunRecord> ListLicenseWaitingRuns(int limit = 100) => QueryRuns($"WHERE status={(int)TaskRunStatus.WaitingForLicense} ORDER BY created_at_utc LIMIT {Math.Clamp(limit, 1, 1000)}");
     public IReadOnlyList<TaskRunRecord> ListRuns(int limit = 500) => QueryRuns($"ORDER BY created_at_utc DESC LIMIT {Math.Clamp(limit, 1, 5000)}");
     public TimeSpan? GetDrareriaHistoricalP95(
@@ -166,8 +166,8 @@ public sealed partial class ElnoRaRepository
             var runIds = SqlGuidList(GetWorkflowSubtreeRunIds(current.Id));
             var nonterminal = I(_database.Query(
                 "SELECT COUNT(*) AS count FROM task_runs WHERE workflow_run_id IN (" + runIds + ") AND status IN (" +
-                $"{(int)TaskRunStatus.Running},{(int)TaskRunStatus.CancelRequested}," +
-                $"{(int)TaskRunStatus.TimeoutTerminationPending});").Single()["count"]);
+                $"{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Cancelling}," +
+                $"{(int)TaskRunStatus.Cancelling});").Single()["count"]);
             if (nonterminal >= definition.MaxConcurrency) return false;
         }
 
@@ -182,7 +182,7 @@ public sealed partial class ElnoRaRepository
         var run = GetRun(taskRunId);
         if (run is null || !TaskStateMachine.IsTerminal(run.Status)) return;
         var snapshot = GetSnapshot(taskRunId);
-        var taskHasInlineMacro = snapshot.Task.MacroSource == MacroSourceKind.InlineCode &&
+        var taskHasInlineMacro = snapshot.Task.MacroSource == MacroSourceKind.InlineVba &&
             !string.IsNullOrEmpty(snapshot.Task.InlineVbaCode);
         var snapshotHasModuleSources = snapshot.ResolvedVbaModules.Any(item => !string.IsNullOrEmpty(item.SourceCode));
         if (!taskHasInlineMacro && !snapshotHasModuleSources) return;

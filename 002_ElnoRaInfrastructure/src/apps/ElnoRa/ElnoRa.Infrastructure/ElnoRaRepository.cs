@@ -414,7 +414,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             }
 
             VerifyCommittedArtifact(artifact);
-            var value = binding.PathKind != WorkflowArtifactPathKind.Directory
+            var value = binding.PathKind != WorkflowArtifactPathKind.ParentDirectory
                 ? artifact.CommittedPath
                 : Path.GetDirectoryName(artifact.CommittedPath) ?? throw new WorkflowArtifactBindingException("Artifact parent directory is unavailable: " + artifact.RelativePath);
             parameters[binding.TargetParameter] = JsonSerializer.SerializeToElement(value);
