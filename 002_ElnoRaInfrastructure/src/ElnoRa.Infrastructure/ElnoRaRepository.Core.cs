@@ -145,7 +145,7 @@ private bool InspectVbaModuleCapability(TaskDefinition task)
 
 private IReadOnlyList<VbaModuleSnapshot> ResolveVbaModules(TaskDefinition task)
 {
-    if (task.MacroSource != MacroSourceKind.InlineVba) return [];
+    if (task.MacroSource != MacroSourceKind.ModuleLibrary) return [];
     var snapshots = new List<VbaModuleSnapshot>(task.VbaModules.Count);
     var codeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     var totalBytes = 0;
