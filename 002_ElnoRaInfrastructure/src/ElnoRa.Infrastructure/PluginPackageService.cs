@@ -146,7 +146,7 @@ public sealed class PluginPackageService
     public void Uninstall(PluginRecord plugin)
     {
         ArgumentNullException.ThrowIfNull(plugin);
-        var tasks = _repository.ListTasks().Where(task => task.Enabled && task.TaskKind == AutomationTaskKind.Plugin
+        var tasks = _repository.ListTasks().Where(task => task.Enabled && task.TaskKind == AutomationTaskKind.ExecutablePlugin
             && task.PluginId.Equals(plugin.Id, StringComparison.OrdinalIgnoreCase)
             && (string.IsNullOrWhiteSpace(task.PluginVersion) || task.PluginVersion == plugin.Version)).ToArray();
         if (tasks.Length > 0)
