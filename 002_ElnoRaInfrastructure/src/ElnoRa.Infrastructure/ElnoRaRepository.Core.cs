@@ -145,7 +145,7 @@ private bool InspectVbaModuleCapability(TaskDefinition task)
 
 private IReadOnlyList<VbaModuleSnapshot> ResolveVbaModules(TaskDefinition task)
 {
-    if (task.MacroSource != MacroSourceKind.InlineVba) return [];
+    if (task.MacroSource != MacroSourceKind.ModuleLibrary) return [];
     var snapshots = new List<VbaModuleSnapshot>(task.VbaModules.Count);
     var codeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     var totalBytes = 0;
@@ -180,10 +180,10 @@ private IReadOnlyList<VbaModuleSnapshot> ResolveVbaModules(TaskDefinition task)
 
 public PluginRecord? ResolvePluginForTask(TaskDefinition task)
 {
-    if (task.TaskKind != AutomationTaskKind.Plugin)
+    if (task.TaskKind != AutomationTaskKind.ExecutablePlugin)
         return null;
 
-    if (task.PluginVersionPolicy == PluginVersionPolicy.ExactVersion)
+    if (task.PluginVersionPolicy == PluginVersionPolicy.Exact)
         return GetPlugin(task.PluginId, task.PluginVersion);
 
     var actionTask = !string.IsNullOrWhiteSpace(task.PluginActionId);
