@@ -168,13 +168,22 @@ public sealed partial class MainWindow : Window
         var events = _repository.ListLatestTaskEvents();
         _tasks.ItemsSource = tasks;
         _tasks.SelectedItem = tasks.FirstOrDefault(item => item.Id == selectedTaskId);
-        _plugins.ItemsSource = _repository.ListPlugins();
+        var selectedPlugin = Selected<PluginRecord>(_plugins);
+        var plugins = _repository.ListPlugins();
+        _plugins.ItemsSource = plugins;
+        _plugins.SelectedItem = plugins.FirstOrDefault(item => item.Id == selectedPlugin?.Id && item.Version == selectedPlugin.Version);
         var selectedModuleId = (_vbaModules.SelectedItem as VbaModuleCatalogItem)?.Id;
         var modules = VbaModuleCatalog();
         _vbaModules.ItemsSource = modules;
         _vbaModules.SelectedItem = modules.FirstOrDefault(item => item.Id == selectedModuleId);
-        _workflows.ItemsSource = _repository.ListWorkflows();
-        _schedules.ItemsSource = _repository.ListSchedules();
+        var selectedWorkflowId = Selected<WorkflowDefinition>(_workflows)?.Id;
+        var workflows = _repository.ListWorkflows();
+        _workflows.ItemsSource = workflows;
+        _workflows.SelectedItem = workflows.FirstOrDefault(item => item.Id == selectedWorkflowId);
+        var selectedScheduleId = Selected<ScheduleDefinition>(_schedules)?.Id;
+        var schedules = _repository.ListSchedules();
+        _schedules.ItemsSource = schedules;
+        _schedules.SelectedItem = schedules.FirstOrDefault(item => item.Id == selectedScheduleId);
         _engines.ItemsSource = _repository.ListEngineCapabilities();
 
         var actionsByRun = _repository.ListExternalActionsForRuns(runs.Select(run => run.Id).ToArray())
@@ -269,7 +278,9 @@ public sealed partial class MainWindow : Window
 
     private void RefreshVbaVersions()
     {
-        _vbaVersions.ItemsSource = (_vbaModules.SelectedItem as VbaModuleCatalogItem)?.Versions
-            ?? Array.Empty<VbaModuleVersion>();
+        var selectedVersion = (_vbaVersions.SelectedItem as VbaModuleVersion)?.Version;
+        var versions = (_vbaModules.SelectedItem as VbaModuleCatalogItem)?.Versions ?? Array.Empty<VbaModuleVersion>();
+        _vbaVersions.ItemsSource = versions;
+        _vbaVersions.SelectedItem = versions.FirstOrDefault(item => item.Version == selectedVersion);
     }
 }
