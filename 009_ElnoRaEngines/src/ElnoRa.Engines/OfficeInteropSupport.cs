@@ -282,7 +282,7 @@ public static class ExcelNativeBinding
         }, 0);
     }
 
-    private static void TryQuit(object application)
+    internal static void TryQuit(object application)
     {
         try { SetPropertyIfPresent(application, "DisplayAlerts", false); Invoke(application, "Quit"); }
         catch (Exception) { }
@@ -309,27 +309,27 @@ public static class ExcelNativeBinding
         }
     }
 
-    private static object? GetProperty(object target, string name) =>
+    internal static object? GetProperty(object target, string name) =>
         target switch
         {
             RawComDispatch raw => raw.Get(name),
             _ => target.GetType().InvokeMember(name, BindingFlags.GetProperty, null, target, null, CultureInfo.InvariantCulture)
         };
-    private static object? GetIndexedProperty(object target, string name, params object[] arguments) =>
+    internal static object? GetIndexedProperty(object target, string name, params object[] arguments) =>
         target switch
         {
             RawComDispatch raw => raw.Get(name, arguments),
             _ => target.GetType().InvokeMember(name, BindingFlags.GetProperty, null, target, arguments, CultureInfo.InvariantCulture)
         };
-    private static void SetPropertyIfPresent(object target, string name, object? value) { switch (target) { case RawComDispatch raw: try { raw.Set(name, value); } catch (COMException) { break; } return; default: try { _ = target.GetType().InvokeMember(name, BindingFlags.SetProperty, null, target, [value], CultureInfo.InvariantCulture); } catch (Exception exception) when (exception is COMException or MissingMethodException) { } break; } }
-    private static object? Invoke(object target, string name, params object[] arguments) =>
+    internal static void SetPropertyIfPresent(object target, string name, object? value) { switch (target) { case RawComDispatch raw: try { raw.Set(name, value); } catch (COMException) { break; } return; default: try { _ = target.GetType().InvokeMember(name, BindingFlags.SetProperty, null, target, [value], CultureInfo.InvariantCulture); } catch (Exception exception) when (exception is COMException or MissingMethodException) { } break; } }
+    internal static object? Invoke(object target, string name, params object[] arguments) =>
         target switch
         {
             RawComDispatch raw => raw.Call(name, arguments),
             _ => target.GetType().InvokeMember(name, BindingFlags.InvokeMethod, null, target, arguments, CultureInfo.InvariantCulture)
         };
 
-    private static long ReadWindowHandle(object application) => GetProperty(application, "Hwnd") switch { int value => value, long value64 => value64, _ => 0 };
+    internal static long ReadWindowHandle(object application) => GetProperty(application, "Hwnd") switch { int value => value, long value64 => value64, _ => 0 };
     private static ProcessIdentity? ProcessIdentityFromWindow(long hwnd)
     {
         if (hwnd == 0) return null;
@@ -339,7 +339,7 @@ public static class ExcelNativeBinding
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Win32Exception) { return null; }
     }
 
-    private static void ReleaseCom(object? value)
+    internal static void ReleaseCom(object? value)
     {
         switch (value)
         {
