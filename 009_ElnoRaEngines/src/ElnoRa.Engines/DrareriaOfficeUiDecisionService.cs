@@ -56,8 +56,8 @@ public sealed record DrareriaOfficeUiDecisionContext
     /// control it only when a future acknowledgement-ledger executor supplies
     /// this explicit required capability.
     /// </summary>
-    public AutomationTaskKind TaskKind { get; init; } = AutomationTaskKind.ConvertFastenerFile;
-    public MacroRuntimeType MacroRuntime { get; init; } = MacroRuntimeType.VisualBasic;
+    public AutomationTaskKind TaskKind { get; init; } = AutomationTaskKind.ExecutablePlugin;
+    public MacroRuntimeType MacroRuntime { get; init; } = MacroRuntimeType.Vba;
     public bool UsesIsolatedWorkspace { get; init; } = true;
     public Guid TaskRunId { get; init; }
     public Guid AttemptId { get; init; }

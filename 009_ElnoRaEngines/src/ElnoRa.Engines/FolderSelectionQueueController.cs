@@ -87,7 +87,7 @@ public sealed partial class FolderSelectionQueueController : IDisposable
             return failure;
         }
         var snapshot = _machine.Snapshot();
-        if (_processExitCompletesTask && snapshot.State == FolderQueueState.WaitingMacro && snapshot.RemainingCount == 0 && !_adapter.IsProcessAlive(_office))
+        if (_processExitCompletesTask && snapshot.State == FolderQueueState.WaitingForContinuePrompt && snapshot.RemainingCount == 0 && !_adapter.IsProcessAlive(_office))
         {
             var promptNotShown = _machine.CommitContinue(FolderQueueContinueDecision.No);
             Report(
@@ -171,7 +171,7 @@ public sealed partial class FolderSelectionQueueController : IDisposable
                 Report(EventLevel.Info, "FOLDER_SELECTED", "Selected: " + snapshot.CurrentPath, selected, dialog, attempt);
                 return true;
             }
-            Report(EventLevel.Warning, "FOLDER_SELECTION_RETRY", "Folder selection failed, preparing to retry: " + result.Detail, _machine.Snapshot(), dialog, attempt, "OF-FOLDER-003", result.Detail);
+            Report(EventLevel.Warn, "FOLDER_SELECTION_RETRY", "Folder selection failed, preparing to retry: " + result.Detail, _machine.Snapshot(), dialog, attempt, "OF-FOLDER-003", result.Detail);
         }
         Fail("OF-FOLDER-003", $"Folder selection still failed after {attempts} attempts: {snapshot.CurrentPath}; {result.Detail}", dialog, true, attempts);
         return true;
@@ -305,6 +305,6 @@ public sealed partial class FolderSelectionQueueController : IDisposable
 
     private bool IsAwaitedFolderDialog(FolderQueueWindowEvidence window)
     {
-        return FolderQueueWindowClassifier.IsFolderDialog(window, _office.ProcessId, FolderQueueState.WaitingFolderDialog);
+        return FolderQueueWindowClassifier.IsFolderDialog(window, _office.ProcessId, FolderQueueState.WaitingForFolderDialog);
     }
 }

@@ -324,7 +324,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
             owned = true;
             return new OfficeSession(application, identity, hwnd, null);
         }
-        catch (Exception exception) when (exception is not ElnoRaEngineException && exception is ExternalException or TargetInvocationException or InvalidOperationException or ArgumentException)
+        catch (Exception exception) when (exception is ExternalException or TargetInvocationException or InvalidOperationException or ArgumentException)
         {
             if (application is not null)
             {

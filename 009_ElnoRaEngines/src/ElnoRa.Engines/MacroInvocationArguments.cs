@@ -12,11 +12,11 @@ public static class MacroInvocationArguments
         string macroPassword)
         => context.MacroInvocationMode switch
         {
-            MacroInvocationMode.EntryOnly => [invokedMacroEntry],
-            MacroInvocationMode.InputThenEntry => [invokedMacroEntry, currentInput],
-            MacroInvocationMode.InputThenOutputThenEntry =>
+            MacroInvocationMode.DirectNoArguments => [invokedMacroEntry],
+            MacroInvocationMode.DirectWithInputPath => [invokedMacroEntry, currentInput],
+            MacroInvocationMode.DirectWithInputAndOutputPath =>
                 [invokedMacroEntry, currentInput, context.OutputPath ?? ""],
-            MacroInvocationMode.TaskRunThenContextThenPasswordThenCredentialConsumed => [
+            MacroInvocationMode.ElnoRaProtocol => [
                 invokedMacroEntry,
                 context.TaskRunId.ToString("D"),
                 Path.Combine(context.RuntimeDirectory, "context.json"),

@@ -32,9 +32,9 @@ public sealed class WpsJsMacroRunner : ISpreadsheetEngine
     {
         var context = request.Context;
         if (context.Engine != SpreadsheetEngineKind.Wps ||
-            context.MacroRuntime != MacroRuntimeType.JavaScript ||
+            context.MacroRuntime != MacroRuntimeType.WpsJs ||
             !MacroSourceRules.UsesWorkbookHost(context.MacroSource) ||
-            context.MacroInvocationMode != MacroInvocationMode.ApplicationRun ||
+            context.MacroInvocationMode != MacroInvocationMode.ConfiguredArguments ||
             context.IndexedWorkbookBatch.Enabled)
         {
             throw new ElnoRaEngineException(
@@ -95,7 +95,7 @@ public sealed class WpsJsMacroRunner : ISpreadsheetEngine
             }
         }
 
-        return context.InputIterationMode == InputIterationMode.ProcessFileByFile
+        return context.InputIterationMode == InputIterationMode.ForEachMatchedFile
             ? ExecuteBatch(request, ownershipCaptured, progressReported, cancellationToken)
             : ExecuteSingle(request, ownershipCaptured, progressReported, cancellationToken);
     }
@@ -223,7 +223,7 @@ public sealed class WpsJsMacroRunner : ISpreadsheetEngine
                     var canRetry = attempt <= context.WpsJsBatch.RetryCount && IsRecoverableFileFailure(typed.Code);
                     request.WpsJsFileEventReported?.Invoke(new WpsJsFileExecutionEvent
                     {
-                        Level = canRetry ? EventLevel.Warning : EventLevel.Error,
+                        Level = canRetry ? EventLevel.Warn : EventLevel.Error,
                         EventCode = canRetry ? "WPS_JS_FILE_RETRYING" : "WPS_JS_FILE_FAILED",
                         Message = typed.Message,
                         FilePath = filePath,
@@ -249,7 +249,7 @@ public sealed class WpsJsMacroRunner : ISpreadsheetEngine
                         DurationMilliseconds = stopwatch.ElapsedMilliseconds
                     };
                     var unknownStop = typed.Code == "POPUP_UNKNOWN" &&
-                                      context.WpsJsPopupHandling.UnknownPopupPolicy == WpsJsUnknownPopupPolicy.Stop;
+                                      context.WpsJsPopupHandling.UnknownPopupPolicy == WpsJsUnknownPopupPolicy.StopTask;
                     if (!context.WpsJsBatch.ContinueOnFileError || unknownStop ||
                         IsFatalConfigurationFailure(typed.Code))
                     {

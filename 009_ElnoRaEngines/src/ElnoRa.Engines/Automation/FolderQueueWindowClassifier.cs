@@ -17,7 +17,7 @@ public static class FolderQueueWindowClassifier
 
     public static bool IsFolderDialog(FolderQueueWindowEvidence evidence, int expectedProcessId, Core.FolderQueueState state)
     {
-        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.Armed))
+        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.WaitingForFolderDialog))
         {
             return false;
         }
@@ -42,7 +42,7 @@ public static class FolderQueueWindowClassifier
 
     public static bool IsContinuePrompt(FolderQueueWindowEvidence evidence, int expectedProcessId, Core.FolderQueueState state, bool withinPromptWindow)
     {
-        if (!withinPromptWindow || !BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.PromptDetected))
+        if (!withinPromptWindow || !BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.WaitingForContinuePrompt))
         {
             return false;
         }
@@ -59,7 +59,7 @@ public static class FolderQueueWindowClassifier
 
     public static bool IsDangerousYesNoPrompt(FolderQueueWindowEvidence evidence, int expectedProcessId, Core.FolderQueueState state)
     {
-        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.PromptDetected) || !HasYesNoButtons(evidence))
+        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.WaitingForContinuePrompt) || !HasYesNoButtons(evidence))
         {
             return false;
         }
@@ -90,7 +90,7 @@ public static class FolderQueueWindowClassifier
 
     public static bool IsPluginSaveDialog(FolderQueueWindowEvidence evidence, int expectedProcessId, Core.FolderQueueState state)
     {
-        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.PromptDetected)
+        if (!BasicMatch(evidence, expectedProcessId, state == Core.FolderQueueState.WaitingForContinuePrompt)
             || !evidence.HasEditableValue
             || !evidence.HasTree
             || !evidence.HasList

@@ -44,9 +44,9 @@ public sealed class DefaultDrareriaOfficeUiDecisionPolicy : IDrareriaOfficeUiDec
 
         var trace = DrareriaRuntimeDecisionAlgorithm.Decide(ToInput(context), ToDescriptor(match));
         var controlledRecovery = EvaluateControlledIsolation(context, trace);
-        var vbaAutomaticRetryBlocked = context.TaskKind == AutomationTaskKind.UserMacro && context.MacroRuntime == MacroRuntimeType.Vba;
+        var vbaAutomaticRetryBlocked = context.TaskKind == AutomationTaskKind.SpreadsheetAutomation && context.MacroRuntime == MacroRuntimeType.Vba;
         var abort = trace.Quarantine
-            && context.ControlMode is DrareriaControlMode.IsolateControlledUnit or DrareriaControlMode.Enforce
+            && context.ControlMode is DrareriaControlMode.Controlled or DrareriaControlMode.Automatic
             && controlledRecovery.Allowed;
         var selectedRecovery = trace.SelectedRecovery;
         if (vbaAutomaticRetryBlocked
@@ -132,14 +132,14 @@ public sealed class DefaultDrareriaOfficeUiDecisionPolicy : IDrareriaOfficeUiDec
                 MaximumActionsPerRun = context.MaximumActionsPerRun,
                 ConsecutiveFailureThreshold = context.ConsecutiveFailureThreshold
             },
-            Action = DrareriaControlledRecoveryAction.IsolateInput,
-            RiskLevel = DrareriaRiskLevel.File,
+            Action = DrareriaControlledRecoveryAction.IsolateCurrentInput,
+            RiskLevel = DrareriaRiskLevel.R1,
             TaskKind = context.TaskKind,
             MacroRuntime = context.MacroRuntime,
             CurrentEngine = engine,
             TargetEngine = engine,
             AutomaticExecutionRequested = true,
-            ApprovedControlledUnit = context.ControlMode == DrareriaControlMode.Enforce,
+            ApprovedControlledUnit = context.ControlMode == DrareriaControlMode.Automatic,
             ReliabilityContractPresent = contractPresent,
             ContractAllowsAction = contractRequestsAction && exceptionAllowed,
             CreatesNewArtifactsOnly = true,
