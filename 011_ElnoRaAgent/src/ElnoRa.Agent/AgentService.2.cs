@@ -19,7 +19,7 @@ public sealed partial class AgentService : IAsyncDisposable
         }
         var current = _repository.GetRun(run.Id);
         if (current is null || TaskStateMachine.IsTerminal(current.Status)) return;
-        if (current.Status is TaskRunStatus.Queued or TaskRunStatus.Running)
+        if (current.Status is TaskRunStatus.Ready or TaskRunStatus.Running)
         {
             _repository.TransitionAttemptWithEvents(
                 run.Id,
@@ -29,7 +29,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 TaskRunStatus.Cancelling,
                 [new TaskEventRecord
                 {
-                    Level = EventLevel.Warning,
+                    Level = EventLevel.Warn,
                     EventCode = "TASK_CANCELLING",
                     WorkflowRunId = run.WorkflowRunId,
                     AttemptId = attempt.Id,
@@ -59,7 +59,7 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             var ownership = AtomicJsonFile.Read<AttemptOwnership>(ownershipPath);
             terminated = ownership.Worker == workerIdentity
-                ? (snapshot.Task.TaskKind == AutomationTaskKind.DrareriaDeveloper
+                ? (snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin
                     ? _terminator.TerminateWorkerTree(ownership.Worker)
                     : _terminator.TerminateOwned(ownership))
                 : new TerminationResult(false, false, false, "OF-PROCESS-002", "The Worker ownership record does not match.");
@@ -123,7 +123,7 @@ public sealed partial class AgentService : IAsyncDisposable
             TaskRunStatus.Cancelled,
             [new TaskEventRecord
             {
-                Level = terminated.Succeeded ? EventLevel.Info : EventLevel.Warning,
+                Level = terminated.Succeeded ? EventLevel.Info : EventLevel.Warn,
                 EventCode = terminated.Succeeded ? "PROCESS_TERMINATED" : "RECOVERY_FILES_PRESERVED",
                 WorkflowRunId = run.WorkflowRunId,
                 AttemptId = attempt.Id,
@@ -162,7 +162,7 @@ public sealed partial class AgentService : IAsyncDisposable
             return false;
         }
 
-        var pool = run.Engine == SpreadsheetEngineKind.ExcelVba ? "excel_vba" : "";
+        var pool = run.Engine == SpreadsheetEngineKind.Excel ? "excel_vba" : "";
         if (pool.Length == 0)
         {
             return true;
@@ -194,7 +194,7 @@ public sealed partial class AgentService : IAsyncDisposable
             return false;
         }
 
-        var pool = run.Engine == SpreadsheetEngineKind.ExcelVba ? "excel_vba" : "";
+        var pool = run.Engine == SpreadsheetEngineKind.Excel ? "excel_vba" : "";
         if (pool.Length == 0)
         {
             return true;
@@ -362,7 +362,7 @@ public sealed partial class AgentService : IAsyncDisposable
             {
                 RequireSignedTaskGate(
                     original.Id,
-                    SignedTaskAuthorizationGateStage.CompletionCommit);
+                    SignedTaskAuthorizationGateStage.TerminalCommit);
                 var authorizedDrareriaImplementationDigest = _repository
                     .GetDrareriaBoundSnapshot(snapshot.TaskRunId, attempt.Id)?
                     .EnvironmentFingerprint
@@ -392,7 +392,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 {
                     ResultCommitService.RecoverPublication(
                         attempt.RuntimeDirectory,
-                        runIsCompleted: false,
+                        receiptCommitted: false,
                         original.Id,
                         attempt.Id,
                         PublicationAllowedRoots(snapshot),
@@ -461,7 +461,7 @@ public sealed partial class AgentService : IAsyncDisposable
                     when (metadataException is IOException or UnauthorizedAccessException)
                 {
                     _log.Write(
-                        EventLevel.Warning,
+                        EventLevel.Warn,
                         "RESULT_METADATA_WRITE_FAILED",
                         $"run={original.Id:D}; the artifact was committed to the database, but writing the result.json metadata back failed: {metadataException.Message}");
                 }

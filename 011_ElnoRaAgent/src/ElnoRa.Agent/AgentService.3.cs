@@ -28,13 +28,13 @@ public sealed partial class AgentService : IAsyncDisposable
         var contractAllowsSameRoute = attempt is not null &&
                                       intent is not null &&
                                       boundSnapshot is not null &&
-                                      snapshot.Task.TaskKind == AutomationTaskKind.Deterministic &&
-                                      snapshot.ResolvedPlugin?.SourceType == PluginSourceType.Builtin &&
+                                      snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin &&
+                                      snapshot.ResolvedPlugin?.SourceType == PluginSourceType.Official &&
                                       DrareriaReliabilityContractValidator.AllowsSameRouteRetry(
                                           boundSnapshot.ReliabilityContract,
                                           currentEngine,
                                           digest,
-                                          preserveArtifact: true) &&
+                                          requireReadOnly: true) &&
                                       HasCertifiedRecoveryEvidence(boundSnapshot.ReliabilityContract);
         var input = new DrareriaControlledRecoveryInput
         {
@@ -48,7 +48,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 MaximumActionsPerRun = settings.DrareriaMaximumActionsPerRun,
                 ConsecutiveFailureThreshold = settings.DrareriaConsecutiveFailureThreshold
             },
-            Action = DrareriaControlledRecoveryAction.SameRouteRetry,
+            Action = DrareriaControlledRecoveryAction.RetrySameRouteDelayed,
             RiskLevel = contractAllowsSameRoute ? DrareriaRiskLevel.R0 : DrareriaRiskLevel.R4,
             TaskKind = snapshot.Task.TaskKind,
             MacroRuntime = snapshot.Task.MacroRuntime,
@@ -60,13 +60,13 @@ public sealed partial class AgentService : IAsyncDisposable
             ContractAllowsAction = contractAllowsSameRoute,
             ReadOnlyOperation = contractAllowsSameRoute,
             CreatesNewArtifactsOnly =
-                snapshot.Task.BackupPolicy == BackupPolicy.CreateBackup,
+                snapshot.Task.BackupPolicy == BackupPolicy.CopyToWorkspace,
             UsesIsolatedWorkspace =
-                snapshot.Task.BackupPolicy == BackupPolicy.CreateBackup,
+                snapshot.Task.BackupPolicy == BackupPolicy.CopyToWorkspace,
             ExternalSideEffectsAbsent = contractAllowsSameRoute,
             IdempotencyProven = contractAllowsSameRoute,
             SourceInputRemainsUntouched =
-                snapshot.Task.BackupPolicy != BackupPolicy.OverwriteOriginal,
+                snapshot.Task.BackupPolicy != BackupPolicy.None,
             ActionsAlreadyConsumed = ConsumedRecoveryActions(
                 original.Id,
                 ""),
@@ -80,7 +80,7 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             _repository.AddEvent(new TaskEventRecord
             {
-                Level = EventLevel.Warning,
+                Level = EventLevel.Warn,
                 EventCode = "TASK_RETRY_BLOCKED",
                 WorkflowRunId = original.WorkflowRunId,
                 TaskRunId = original.Id,
@@ -92,7 +92,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 DrareriaDecisionId = failureDiagnostic?.DrareriaDecisionId ?? "",
                 DrareriaReasonCodes = evaluation.ReasonCodes,
                 DrareriaSelectedRecovery =
-                    DrareriaControlledRecoveryAction.SameRouteRetry.ToString()
+                    DrareriaControlledRecoveryAction.RetrySameRouteDelayed.ToString()
             });
             return false;
         }
@@ -110,7 +110,7 @@ public sealed partial class AgentService : IAsyncDisposable
             SourceAttemptNumber = current.AttemptNumber,
             TargetAttemptNumber = current.AttemptNumber + 1,
             DecisionId = decisionId,
-            Action = DrareriaControlledRecoveryAction.SameRouteRetry,
+            Action = DrareriaControlledRecoveryAction.RetrySameRouteDelayed,
             Engine = currentEngine,
             ImplementationDigest = digest,
             IntentSnapshotHash = intent.ContentHash,
@@ -122,7 +122,7 @@ public sealed partial class AgentService : IAsyncDisposable
         });
         return _repository.ScheduleDrareriaRecovery(original.Id, failureStatus, command, new()
         {
-            Level = EventLevel.Warning,
+            Level = EventLevel.Warn,
             EventCode = "TASK_RETRYING",
             WorkflowRunId = original.WorkflowRunId,
             AttemptId = attempt.Id,

@@ -73,7 +73,7 @@ public sealed partial class AgentService : IAsyncDisposable
             return;
         }
         var settings = _repository.GetSettings();
-        if (settings.DrareriaRecoveryControlMode is DrareriaControlMode.BoundedFirstWave or DrareriaControlMode.Universal)
+        if (settings.DrareriaRecoveryControlMode is DrareriaControlMode.Controlled or DrareriaControlMode.Automatic)
         {
             ScheduleDrareriaSameRouteRecovery(run, snapshot, current, failureStatus, failureDiagnostic, settings);
             return;
@@ -244,7 +244,7 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             reasons.Add("dispatch.kill-switch-engaged");
         }
-        if (settings.DrareriaRecoveryControlMode is not (DrareriaControlMode.BoundedFirstWave or DrareriaControlMode.Universal))
+        if (settings.DrareriaRecoveryControlMode is not (DrareriaControlMode.Controlled or DrareriaControlMode.Automatic))
         {
             reasons.Add("dispatch.recovery-authority-disabled");
         }

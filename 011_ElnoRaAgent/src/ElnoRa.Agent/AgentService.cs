@@ -40,7 +40,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 + SecretRedactor.Redact(detail),
             new TaskEventRecord
             {
-                Level = EventLevel.Critical,
+                Level = EventLevel.Error,
                 EventCode = "TASK_NEEDS_REVIEW",
                 WorkflowRunId = run.WorkflowRunId,
                 AttemptId = command.SourceAttemptId,
@@ -90,7 +90,7 @@ public sealed partial class AgentService : IAsyncDisposable
         catch (Exception error)
         {
             _log.Write(
-                EventLevel.Critical,
+                EventLevel.Error,
                 "DRARERIA_CONTROLLED_ACTION_BLOCKED",
                 "DRARERIA " + boundary + " validation failed closed: "
                     + SecretRedactor.Redact(error.Message));
@@ -124,7 +124,7 @@ public sealed partial class AgentService : IAsyncDisposable
             denied,
             new TaskEventRecord
             {
-                Level = EventLevel.Critical,
+                Level = EventLevel.Error,
                 EventCode = "DRARERIA_CONTROLLED_ACTION_BLOCKED",
                 WorkflowRunId = run.WorkflowRunId,
                 AttemptId = command.SourceAttemptId,
@@ -180,11 +180,11 @@ public sealed partial class AgentService : IAsyncDisposable
         return command is { State: DrareriaRecoveryCommandState.Launched }
             ? command.Action switch
             {
-                DrareriaControlledRecoveryAction.SameRouteDelayedRetry
+                DrareriaControlledRecoveryAction.RetrySameRouteDelayed
                     => "drareria.retry.same-route-delayed",
-                DrareriaControlledRecoveryAction.CleanOwnedInstanceRetry
+                DrareriaControlledRecoveryAction.RetryCleanOwnedInstance
                     => "drareria.retry.clean-owned-instance",
-                DrareriaControlledRecoveryAction.TrustedCheckpointResume
+                DrareriaControlledRecoveryAction.ResumeTrustedCheckpoint
                     => "drareria.resume.trusted-checkpoint",
                 DrareriaControlledRecoveryAction.IsolateCurrentInput
                     => "drareria.isolate-current-input",
@@ -222,7 +222,7 @@ public sealed partial class AgentService : IAsyncDisposable
             }
 
             if (File.Exists(ownershipPath)
-                && run.Engine != SpreadsheetEngineKind.MicrosoftExcel
+                && run.Engine != SpreadsheetEngineKind.Excel
                 && TryGetResultio() is { } optimisticIo)
             {
                 var optimisticRepair = optimisticIo.Repair(
@@ -243,7 +243,7 @@ public sealed partial class AgentService : IAsyncDisposable
                         optimisticRepair.SafeDetail,
                         new TaskEventRecord
                         {
-                            Level = EventLevel.Critical,
+                            Level = EventLevel.Error,
                             EventCode = "RESULT_IO_REVIEW_REQUIRED",
                             WorkflowRunId = run.WorkflowRunId,
                             AttemptId = attempt.Id,
@@ -315,7 +315,7 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             var ownership = AtomicJsonFile.Read<AttemptOwnership>(ownershipPath);
             verified = ownership.Worker == workerIdentity
-                ? snapshot.Task.TaskKind == AutomationTaskKind.MacroJob
+                ? snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin
                     ? _terminator.TerminateWorkerTree(ownership.Worker)
                     : _terminator.TerminateOwned(ownership)
                 : new TerminationResult(
@@ -333,7 +333,7 @@ public sealed partial class AgentService : IAsyncDisposable
         var current = _repository.GetRun(run.Id);
         var recoveryEvent = new TaskEventRecord
         {
-            Level = EventLevel.Critical,
+            Level = EventLevel.Error,
             EventCode = "TASK_RESULT_REJECTED",
             WorkflowRunId = run.WorkflowRunId,
             AttemptId = attempt.Id,
@@ -434,7 +434,7 @@ public sealed partial class AgentService : IAsyncDisposable
                             + "but its external effect has no durable outcome receipt.",
                         new TaskEventRecord
                         {
-                            Level = EventLevel.Critical,
+                            Level = EventLevel.Error,
                             EventCode = "TASK_NEEDS_REVIEW",
                             WorkflowRunId = run.WorkflowRunId,
                             AttemptId = attempt.Id,
@@ -464,8 +464,8 @@ public sealed partial class AgentService : IAsyncDisposable
         }
 
         if (settings.DrareriaUiErrorControlMode
-                is not (DrareriaControlMode.BoundedFirstWave
-                    or DrareriaControlMode.Universal)
+                is not (DrareriaControlMode.Controlled
+                    or DrareriaControlMode.Automatic)
             || !settings.DrareriaFileIsolationEnabled)
         {
             reasons.Add("execution.ui-containment-authority-disabled");
@@ -531,22 +531,22 @@ public sealed partial class AgentService : IAsyncDisposable
             RiskLevel = runIntent is not null
                 && Enum.IsDefined(typeof(DrareriaRiskLevel), runIntent.RiskLevel)
                     ? runIntent.RiskLevel
-                    : DrareriaRiskLevel.PrivilegeOrSecuritySensitive,
+                    : DrareriaRiskLevel.R4,
             TaskKind = snapshot.Task.TaskKind,
             MacroRuntime = snapshot.Task.MacroRuntime,
             CurrentEngine = bound?.Engine ?? "",
             TargetEngine = bound?.Engine ?? "",
             AutomaticExecutionRequested = true,
             ApprovedControlledUnit = settings.DrareriaUiErrorControlMode
-                is DrareriaControlMode.BoundedFirstWave,
+                is DrareriaControlMode.Controlled,
             ReliabilityContractPresent = bound is not null,
             ContractAllowsAction = reliabilityAllows,
             ReadOnlyOperation = bound?.ReliabilityContract.SideEffectLevel
-                is DrareriaSideEffectLevel.ReadOnly,
+                == 0,
             CreatesNewArtifactsOnly =
-                snapshot.Task.BackupPolicy == BackupPolicy.IsolateInput,
+                snapshot.Task.BackupPolicy == BackupPolicy.CopyToWorkspace,
             UsesIsolatedWorkspace =
-                snapshot.Task.BackupPolicy == BackupPolicy.IsolateInput,
+                snapshot.Task.BackupPolicy == BackupPolicy.CopyToWorkspace,
             ExternalSideEffectsAbsent = true,
             IdempotencyProven = bound?.ReliabilityContract.Idempotent ?? false,
             ProcessOwnershipVerified = ownership?.OfficeOwnershipVerified ?? false,
@@ -554,7 +554,7 @@ public sealed partial class AgentService : IAsyncDisposable
             CurrentInputPresent = !string.IsNullOrWhiteSpace(request?.CurrentFile),
             CurrentInputIsolationSupported = true,
             SourceInputRemainsUntouched =
-                snapshot.Task.BackupPolicy == BackupPolicy.IsolateInput,
+                snapshot.Task.BackupPolicy == BackupPolicy.CopyToWorkspace,
             ActionsAlreadyConsumed = consumedActions,
             ConsecutiveRecoveryFailures = circuit?.ConsecutiveFailures ?? 0,
             CircuitOpen = circuit?.State == DrareriaCircuitState.Open
@@ -649,7 +649,7 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             Level = termination.Succeeded
                 ? EventLevel.Info
-                : EventLevel.Critical,
+                : EventLevel.Error,
             EventCode = termination.Succeeded
                 ? "PROCESS_TERMINATED"
                 : "DRARERIA_CONTROLLED_ACTION_BLOCKED",
@@ -680,7 +680,7 @@ public sealed partial class AgentService : IAsyncDisposable
         catch (Exception error)
         {
             _log.Write(
-                EventLevel.Critical,
+                EventLevel.Error,
                 "DRARERIA_CONTROLLED_ACTION_BLOCKED",
                 "DRARERIA live settings could not be read; treating kill switch as engaged: "
                     + SecretRedactor.Redact(error.Message));

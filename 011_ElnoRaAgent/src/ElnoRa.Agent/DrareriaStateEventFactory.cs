@@ -26,7 +26,7 @@ public static class DrareriaStateEventFactory
         new()
         {
             TimestampUtc = timestamp,
-            Level = state == "Quarantined" ? EventLevel.Error : EventLevel.Warning,
+            Level = state == "Quarantined" ? EventLevel.Error : EventLevel.Warn,
             EventCode = eventCode,
             WorkflowRunId = run.WorkflowRunId,
             AttemptId = diagnostic.AttemptId,

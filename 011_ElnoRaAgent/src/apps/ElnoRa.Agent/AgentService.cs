@@ -45,7 +45,7 @@ public sealed partial class AgentService : IAsyncDisposable
             // coordinator audits the same immutable intent, runtime facts, license decision,
             // and implementation declarations before any controlled cross-engine launch.
             if (_drareriaStageFivePlanProvider is not null
-                && settings.DrareriaRouteDecisionMode is DrareriaControlMode.ControlledLocalOflActive
+                && settings.DrareriaRouteDecisionMode is DrareriaControlMode.Controlled
                 && controlledByIntent)
             {
                 var planMaterial = _drareriaStageFivePlanProvider.GetMaterial(new DrareriaStageFivePlanProviderContext
@@ -180,24 +180,24 @@ public sealed partial class AgentService : IAsyncDisposable
                 });
                 throw new InvalidDataException($"DRARERIA_NO_ADMISSIBLE_ROUTE: {string.Join(',', denialCodes)}");
             }
-            if (controlledByIntent && settings.DrareriaRouteDecisionMode < DrareriaControlMode.ObserveOnly)
+            if (controlledByIntent && settings.DrareriaRouteDecisionMode < DrareriaControlMode.Observe)
             {
                 throw new InvalidDataException("DRARERIA_NO_ADMISSIBLE_ROUTE: an OFL allowed/auto policy requires the DRARERIA route admission gate.");
             }
             // Ordinary-user mode deliberately starts no shadow-observation coordinator. It
             // keeps the immutable run intent above while skipping the full active history audit.
-            if (settings.DrareriaRouteDecisionMode == DrareriaControlMode.Disabled && settings.DrareriaUiErrorControlMode < DrareriaControlMode.ActiveHardGateOnly)
+            if (settings.DrareriaRouteDecisionMode == DrareriaControlMode.Off && settings.DrareriaUiErrorControlMode < DrareriaControlMode.Advisory)
             {
-                _log.Write(EventLevel.Information, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
                 return context;
             }
-            if (settings.DrareriaRouteDecisionMode < DrareriaControlMode.ObserveOnly)
+            if (settings.DrareriaRouteDecisionMode < DrareriaControlMode.Observe)
             {
-                _log.Write(EventLevel.Information, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
                 return context;
             }
 
-            _log.Write(EventLevel.Information, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+            _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
             var actualRouteId = DrareriaRunBindingService.RouteId(bound);
             var model = DrareriaRunBindingService.BuildColdStartModel(actualRouteId, DateTimeOffset.UtcNow);
             _repository.SaveDrareriaModel(model);
@@ -227,9 +227,9 @@ public sealed partial class AgentService : IAsyncDisposable
         catch (Exception ex) when (ex is ArgumentException or InvalidDataException or InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             if (observeBinding) { throw; }
-            try { _repository.AddEvent(new TaskEventRecord { Level = EventLevel.Warning, EventCode = "DRARERIA_OBSERVATION_FAILED", WorkflowRunId = run.WorkflowRunId, TaskRunId = run.Id, AttemptId = context.AttemptId, TaskName = run.TaskName, Engine = run.Engine.ToString(), ErrorMessage = SecretRedactor.Redact(ex.Message) }); }
+            try { _repository.AddEvent(new TaskEventRecord { Level = EventLevel.Warn, EventCode = "DRARERIA_OBSERVATION_FAILED", WorkflowRunId = run.WorkflowRunId, TaskRunId = run.Id, AttemptId = context.AttemptId, TaskName = run.TaskName, Engine = run.Engine.ToString(), ErrorMessage = SecretRedactor.Redact(ex.Message) }); }
             catch (Exception recordException) when (recordException is IOException or UnauthorizedAccessException or InvalidOperationException) { }
-            try { _log.Write(EventLevel.Warning, "DRARERIA_OBSERVATION_FAILED", $"run={run.Id:D}; attempt={context.AttemptId:D}; {SecretRedactor.Redact(ex.Message)}"); }
+            try { _log.Write(EventLevel.Warn, "DRARERIA_OBSERVATION_FAILED", $"run={run.Id:D}; attempt={context.AttemptId:D}; {SecretRedactor.Redact(ex.Message)}"); }
             catch (Exception logException) when (logException is IOException or UnauthorizedAccessException) { }
         }
 
@@ -295,14 +295,14 @@ public sealed partial class AgentService : IAsyncDisposable
             var featureLabel = FeatureLabel(required);
             var decision = Licensing.LicensePolicy.EnforceTask(license, required, 0);
             if (!decision.CanExecuteRequestedTask) { continue; }
-            if (_repository.TransitionWithEvent(run.Id, TaskRunStatus.LicenseWaiting, TaskRunStatus.Ready,
+            if (_repository.TransitionWithEvent(run.Id, TaskRunStatus.WaitingForLicense, TaskRunStatus.Ready,
                 new TaskEventRecord
                 {
                     EventCode = "TASK_LICENSE_RESTORED", WorkflowRunId = run.WorkflowRunId, TaskName = run.TaskName,
                     Engine = run.Engine.ToString(), Action = "feature=" + featureLabel
                 }))
             {
-                _log.Write(EventLevel.Information, "TASK_LICENSE_RESTORED", $"run={run.Id:D}; task={run.TaskName}; feature={featureLabel}");
+                _log.Write(EventLevel.Info, "TASK_LICENSE_RESTORED", $"run={run.Id:D}; task={run.TaskName}; feature={featureLabel}");
             }
         }
     }
@@ -326,10 +326,10 @@ public sealed partial class AgentService : IAsyncDisposable
         if (!_repository.TransitionWithEvent(
             run.Id,
             TaskRunStatus.Ready,
-            TaskRunStatus.LicenseWaiting,
+            TaskRunStatus.WaitingForLicense,
             new TaskEventRecord
             {
-                Level = EventLevel.Warning,
+                Level = EventLevel.Warn,
                 EventCode = "TASK_WAITING_FOR_LICENSE",
                 WorkflowRunId = run.WorkflowRunId,
                 TaskName = run.TaskName,
@@ -345,7 +345,7 @@ public sealed partial class AgentService : IAsyncDisposable
         }
 
         _log.Write(
-            EventLevel.Warning,
+            EventLevel.Warn,
             "TASK_WAITING_FOR_LICENSE",
             $"run={run.Id:D}; task={run.TaskName}; feature={feature}; " +
             $"status={decision.Status}; reason={decision.Reason}");
