@@ -250,9 +250,9 @@ public sealed partial class AgentService : IAsyncDisposable
         }
         var hasNonterminalExternalAction = _repository.GetRun(original.Id)?.Status == TaskRunStatus.Cancelling
             && _repository.ListExternalActionAttempts(original.Id, attempt.Id)
-                .Any(item => item.Status is ExternalActionExecutionStatus.Planned
-                    or ExternalActionExecutionStatus.Started
-                    or ExternalActionExecutionStatus.NeedsReview);
+                .Any(item => item.Status is ExternalActionExecutionStatus.Prepared
+                    or ExternalActionExecutionStatus.Executing
+                    or ExternalActionExecutionStatus.OutcomeUnknown);
 
         CompleteFromResult(
             original,

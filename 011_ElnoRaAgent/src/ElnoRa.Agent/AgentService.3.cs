@@ -336,7 +336,7 @@ public sealed partial class AgentService : IAsyncDisposable
                    policyScope.Succeeded &&
                    StageFivePathsWithinBoundary(snapshot, context) &&
                    StageFiveUpstreamArtifactsCommitted(currentIntent) &&
-                   (plan.Candidate.RiskLevel != DrareriaRiskLevel.R2 ||
+                   (plan.Candidate.RiskLevel != (int)DrareriaRiskLevel.R2 ||
                     (settings.DrareriaCrossEngineR2Enabled &&
                      StageFiveRecoveryPointVerified(
                          material.RecoveryPointProof,

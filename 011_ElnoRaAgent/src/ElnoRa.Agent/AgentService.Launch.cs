@@ -25,12 +25,7 @@ public sealed partial class AgentService : IAsyncDisposable
         LicensePolicyDecision licenseDecision,
         DrareriaRecoveryCommand? scheduledRecovery)
     {
-        var attempt = new TaskAttemptRecord
-        {
-            TaskRunId = run.Id,
-            AttemptNumber = run.AttemptNumber + 1,
-            RuntimeDirectory = _paths.RuntimeAttemptDirectory(run.Id, Guid.Empty)
-        };
+        var attempt = new TaskAttemptRecord { TaskRunId = run.Id, AttemptNumber = run.AttemptNumber + 1 };
         attempt = attempt with { RuntimeDirectory = _paths.RuntimeAttemptDirectory(run.Id, attempt.Id) };
         if (!_repository.TryAcquireResources(run.Id, attempt.Id, attempt.FenceToken,
                 WindowsResourceKey.For(snapshot.Task), AttemptLeaseDuration, out _))
@@ -63,6 +58,17 @@ public sealed partial class AgentService : IAsyncDisposable
             return;
         }
         var current = _repository.GetRun(run.Id) ?? run;
+        if (scheduledRecovery is not null)
+        {
+            // Checked after the claim and before the target attempt exists, so a blocked launch is
+            // held as an ambiguous claim rather than replayed.
+            var claimed = _repository.GetDrareriaRecoveryCommand(run.Id, current.AttemptNumber);
+            if (claimed is null || !ValidateClaimedRecoveryAtLaunch(current, snapshot, claimed, "launch"))
+            {
+                ReleaseAttempt(current, attempt, null);
+                return;
+            }
+        }
         _repository.AddAttemptWithEvent(attempt, new TaskEventRecord
         {
             EventCode = "TASK_DISPATCHING",
@@ -80,15 +86,6 @@ public sealed partial class AgentService : IAsyncDisposable
             context = _runtimeFolders.Create(snapshot, attempt.Id, attempt.AttemptNumber, settings,
                 ConsumedRecoveryActions(run.Id), circuit?.ConsecutiveFailures ?? 0,
                 circuit?.State == DrareriaCircuitState.Open);
-            if (scheduledRecovery is not null)
-            {
-                var claimed = _repository.GetDrareriaRecoveryCommand(run.Id, attempt.AttemptNumber);
-                if (claimed is null || !ValidateClaimedRecoveryAtLaunch(current, snapshot, claimed, "launch"))
-                {
-                    ReleaseAttempt(current, attempt, context);
-                    return;
-                }
-            }
             context = RecordDrareriaBindingAndShadowDecision(current, snapshot, context, settings, licenseDecision);
             RequireSignedTaskGate(run.Id, SignedTaskAuthorizationGateStage.WorkerLaunch);
             if (context.ExternalActions.Count > 0
@@ -125,10 +122,9 @@ public sealed partial class AgentService : IAsyncDisposable
             worker = null;
             pipe = null;
         }
-        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException
-            or InvalidOperationException or ArgumentException or SignedProtocolException or EnglishEditionCapabilityException
-            or System.ComponentModel.Win32Exception)
+        catch (Exception exception)
         {
+            // The run already left Ready under this fence: whatever stopped the launch ends the attempt.
             FailLaunch(current, attempt, context, exception);
         }
         finally
@@ -416,7 +412,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 try
                 {
                     var heartbeat = AtomicJsonFile.Read<HeartbeatDocument>(heartbeatPath);
-                    if (heartbeat.UpdatedAtUtc > lastHeartbeat)
+                    if (heartbeat is not null && heartbeat.UpdatedAtUtc > lastHeartbeat)
                     {
                         lastHeartbeat = heartbeat.UpdatedAtUtc;
                         _repository.UpdateAttemptHeartbeat(attempt.Id, lastHeartbeat);

@@ -250,8 +250,8 @@ public sealed partial class AgentService : IAsyncDisposable
                             TaskName = run.TaskName,
                             Engine = run.Engine.ToString(),
                             WorkerPid = workerIdentity.ProcessId,
-                            ResultIoState = ResultIoState.NeedsReview.ToString(),
-                            ResultIoResultCode = optimisticRepair.ResultCode
+                            ErrorCode = optimisticRepair.ResultCode,
+                            Action = "resultIo=" + ResultIoState.NeedsReview
                         });
                     try
                     {
@@ -530,7 +530,7 @@ public sealed partial class AgentService : IAsyncDisposable
             Action = DrareriaControlledRecoveryAction.IsolateCurrentInput,
             RiskLevel = runIntent is not null
                 && Enum.IsDefined(typeof(DrareriaRiskLevel), runIntent.RiskLevel)
-                    ? runIntent.RiskLevel
+                    ? (DrareriaRiskLevel)runIntent.RiskLevel
                     : DrareriaRiskLevel.R4,
             TaskKind = snapshot.Task.TaskKind,
             MacroRuntime = snapshot.Task.MacroRuntime,

@@ -374,8 +374,7 @@ public sealed class RemoteWorkerCoordinator : IRemoteWorkerCoordinator, IAsyncDi
                     LicenseAllowsExecution =
                         authority.CanExecuteRequestedTask &&
                         authority.AllowsFeature("remote_worker"),
-                    RequestedScope =
-                        SignedTaskExecutionScope.LocalWorkstation | SignedTaskExecutionScope.RemoteWorker,
+                    RequestedScope = SignedTaskExecutionScope.Remote,
                     NowUtc = authority.EffectiveNowUtc
                 });
                 await _client.AcknowledgeAsync(

@@ -28,15 +28,15 @@ public sealed partial class AgentService : IAsyncDisposable
             observeBinding = intent.EnginePolicy.Source == "ofl";
             _repository.AddDrareriaRunIntent(intent);
 
-            var status = _repository.ListEngineCapabilities().FirstOrDefault(item => string.Equals(item.Engine, context.Engine.ToSpec(), StringComparison.Ordinal));
+            var status = _repository.ListEngineCapabilities().FirstOrDefault(item => string.Equals(item.EngineName, context.Engine.ToString(), StringComparison.OrdinalIgnoreCase));
             // The policy provider already verified the live spreadsheet manifest. Keep that
             // provenance unchanged; referencing the optional WPS manifest must not discard it.
             var bound = DrareriaRunBindingService.BuildBound(snapshot, intent, context, status, DateTimeOffset.UtcNow, true);
             context = context with { DrareriaBoundSnapshotHash = bound.ContentHash, DrareriaReliabilityContract = bound.ReliabilityContract };
             AtomicJsonFile.Write(Path.Combine(context.RuntimeDirectory, "context.json"), context);
 
-            var controlledByIntent = observeBinding && (intent.EnginePolicy.Mode == DrareriaEnginePolicyMode.Forced ||
-                (intent.EnginePolicy.Mode == DrareriaEnginePolicyMode.Preferred && DrareriaEngineIds.Normalize(intent.EnginePolicy.PreferredEngine) != bound.Engine));
+            var controlledByIntent = observeBinding && (intent.EnginePolicy.Mode == DrareriaEnginePolicyMode.Auto ||
+                (intent.EnginePolicy.Mode == DrareriaEnginePolicyMode.Allowed && DrareriaEngineIds.Normalize(intent.EnginePolicy.PreferredEngine) != bound.Engine));
             if (controlledByIntent && _drareriaStageFivePlanProvider is null)
             {
                 throw new InvalidDataException("DRARERIA_NO_ADMISSIBLE_ROUTE: no trusted stage-5 plan provider is configured.");
@@ -188,16 +188,16 @@ public sealed partial class AgentService : IAsyncDisposable
             // keeps the immutable run intent above while skipping the full active history audit.
             if (settings.DrareriaRouteDecisionMode == DrareriaControlMode.Off && settings.DrareriaUiErrorControlMode < DrareriaControlMode.Advisory)
             {
-                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.AuthorizationStatus}; hash={bound.ContentHash}");
                 return context;
             }
             if (settings.DrareriaRouteDecisionMode < DrareriaControlMode.Observe)
             {
-                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+                _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.AuthorizationStatus}; hash={bound.ContentHash}");
                 return context;
             }
 
-            _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.BindingStatus}; hash={bound.ContentHash}");
+            _log.Write(EventLevel.Info, "DRARERIA_RUN_BINDING_OBSERVED", $"run={run.Id:D}; attempt={context.AttemptId:D}; status={bound.AuthorizationStatus}; hash={bound.ContentHash}");
             var actualRouteId = DrareriaRunBindingService.RouteId(bound);
             var model = DrareriaRunBindingService.BuildColdStartModel(actualRouteId, DateTimeOffset.UtcNow);
             _repository.SaveDrareriaModel(model);
