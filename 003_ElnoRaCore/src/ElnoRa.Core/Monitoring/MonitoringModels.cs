@@ -41,4 +41,6 @@ public sealed record TaskEventRecord
     public string RecommendedState { get; init; } = "";
     public string RecommendedAction { get; init; } = "";
     public string RecoveryPath { get; init; } = "";
+    public string ResultIoState { get; init; } = "";
+    public string ResultIoResultCode { get; init; } = "";
 }
