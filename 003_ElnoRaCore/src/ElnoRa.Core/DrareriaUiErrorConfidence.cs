@@ -1,6 +1,6 @@
 namespace ElnoRa.Core;
 
-/// <summary>Confidence labels of a DRARERIA UI error classification (see DrareriaRuntimeDecisionAlgorithm).</summary>
+/// <summary>Confidence strata of a DRARERIA UI error match, as DrareriaRuntimeDecisionAlgorithm names them.</summary>
 public static class DrareriaUiErrorConfidence
 {
     public const string Confirmed = "confirmed";
