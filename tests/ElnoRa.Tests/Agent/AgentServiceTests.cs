@@ -1,0 +1,88 @@
+using ElnoRa.Contracts;
+using ElnoRa.Core;
+using ElnoRa.Infrastructure;
+
+namespace ElnoRa.Tests.Agent;
+
+public sealed class AgentServiceTests
+{
+    [Fact]
+    public async Task Unlicensed_cycle_moves_the_ready_run_to_licence_wait_and_writes_status()
+    {
+        using var home = new AgentTestHome();
+        var runId = home.QueueTask();
+
+        await using (var agent = home.CreateAgent())
+        {
+            await agent.RunOneCycleAsync();
+        }
+
+        Assert.Equal(TaskRunStatus.WaitingForLicense, home.Status(runId));
+        var waiting = Assert.Single(home.Repository.ListEvents(runId), item => item.EventCode == "TASK_WAITING_FOR_LICENSE");
+        Assert.Equal("OF-LIC-EXEC-001", waiting.ErrorCode);
+        Assert.Contains("not activated", waiting.ErrorMessage, StringComparison.OrdinalIgnoreCase);
+        var status = AtomicJsonFile.Read<AgentStatusDocument>(home.Home.Paths.AgentStatusPath)!;
+        Assert.Equal(("WAITING_FOR_LICENSE", Environment.ProcessId), (status.Status, status.ProcessId));
+        var health = AgentStatusHealth.Inspect(home.Home.Paths);
+        Assert.Equal(status.ProcessStartTimeUtcTicks, health.Status!.ProcessStartTimeUtcTicks);
+        Assert.True(DateTimeOffset.UtcNow - health.Status.UpdatedAtUtc < AgentStatusHealth.MaximumStatusAge);
+    }
+
+    [Fact]
+    public async Task Recover_completes_a_written_result_and_holds_a_lost_attempt_for_review()
+    {
+        using var home = new AgentTestHome();
+        var completedRun = home.QueueTask();
+        var lostRun = home.QueueTask(task => task with { Name = "Lost" });
+        var (attempt, context) = home.StartAttempt(completedRun, home.StartProcess(keepRunning: false), DateTimeOffset.UtcNow);
+        home.StartAttempt(lostRun, home.StartProcess(keepRunning: false), DateTimeOffset.UtcNow);
+        AtomicJsonFile.Write(Path.Combine(context.RuntimeDirectory, "result.json"), new ResultDocument
+        {
+            TaskRunId = completedRun, AttemptId = attempt.Id, Code = "OF-MACRO-002", Message = "The macro reported a failure."
+        });
+
+        await using (var agent = home.CreateAgent())
+        {
+            await agent.RecoverAsync();
+        }
+
+        Assert.Equal(TaskRunStatus.Failed, home.Status(completedRun));
+        Assert.Equal("OF-MACRO-002", home.Repository.GetRun(completedRun)!.ErrorCode);
+        Assert.Equal(TaskRunStatus.NeedsReview, home.Status(lostRun));
+        Assert.Contains(home.Repository.ListEvents(lostRun), item => item.EventCode == "TASK_NEEDS_REVIEW" && item.ErrorCode == "OF-OUTCOME-001");
+    }
+
+    [Fact]
+    public async Task Cancel_request_on_a_running_attempt_writes_cancel_request_and_cancels()
+    {
+        using var home = new AgentTestHome();
+        var runId = home.QueueTask();
+        var (_, context) = home.StartAttempt(runId, home.StartProcess(keepRunning: true), DateTimeOffset.UtcNow);
+        home.Repository.RequestTaskCancellation(runId, "USER");
+
+        await using var agent = home.CreateAgent();
+        await agent.RecoverAsync();
+
+        Assert.True(await AgentTestHome.WaitUntil(() => home.Status(runId) == TaskRunStatus.Cancelled));
+        Assert.True(File.Exists(Path.Combine(context.RuntimeDirectory, "cancel.request")));
+        Assert.Contains(home.Repository.ListEvents(runId), item => item.EventCode == "TASK_CANCELLING");
+    }
+
+    [Fact]
+    public async Task Attempt_past_its_inactivity_limit_is_stopped_and_held_for_review()
+    {
+        using var home = new AgentTestHome();
+        var runId = home.QueueTask(task => task with { InactivityTimeoutMinutes = 1 });
+        var longAgo = DateTimeOffset.UtcNow.AddMinutes(-5);
+        var (_, context) = home.StartAttempt(runId, home.StartProcess(keepRunning: true), longAgo);
+        AtomicJsonFile.Write(Path.Combine(context.RuntimeDirectory, "heartbeat.json"),
+            new HeartbeatDocument { TaskRunId = runId, UpdatedAtUtc = longAgo, CurrentStep = "Running the macro" });
+
+        await using var agent = home.CreateAgent();
+        await agent.RecoverAsync();
+
+        Assert.True(await AgentTestHome.WaitUntil(() => home.Status(runId) == TaskRunStatus.NeedsReview));
+        Assert.Contains(home.Repository.ListEvents(runId), item => item.EventCode == "STALL_DETECTED" && item.ErrorCode == "OF-WATCHDOG-001");
+        Assert.True(File.Exists(Path.Combine(context.RuntimeDirectory, "cancel.request")));
+    }
+}
