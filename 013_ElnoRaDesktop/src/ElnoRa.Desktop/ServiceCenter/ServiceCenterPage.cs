@@ -160,7 +160,7 @@ public sealed class ServiceCenterPage : IDisposable
             MessageBox.Show($"The request was not delivered ({exception.ErrorCode})." +
                             (exception.Retryable ? " Try again later." : ""), "ElnoRa Service Center", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-        catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or InvalidOperationException or TaskCanceledException)
+        catch (Exception exception) when (exception is HttpRequestException or InvalidDataException or InvalidOperationException or TaskCanceledException or IOException or System.Text.Json.JsonException)
         {
             MessageBox.Show(SecretRedactor.Redact(exception.Message), "ElnoRa Service Center", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
