@@ -285,11 +285,11 @@ public sealed partial class AgentService : IAsyncDisposable
         return reasons;
     }
 
-    /// <summary>The recorded Worker is still the same live process (PID and creation time).</summary>
+    /// <summary>The attempt's recorded Worker is still the same live process (PID and creation time).</summary>
     private static bool VerifyWorkerIdentity(ProcessIdentity identity, RuntimeContext context)
     {
-        using var worker = OpenWorker(identity);
-        return worker is not null && context.AttemptId != Guid.Empty;
+        using var worker = context.AttemptId == Guid.Empty ? null : OpenWorker(identity);
+        return worker is not null;
     }
 
     /// <summary>Moves the attempt's current (workspace) input into its recovery folder.</summary>

@@ -68,32 +68,45 @@ public sealed class AgentTrustTests
         using var controller = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var keys = new Es256KeySet([StrictJws.ExportPublicJwk("ctl-1", controller)]);
         var now = DateTimeOffset.UtcNow;
-        var job = new SignedJobV1
-        {
-            JobId = "job-1", IssuerId = "controller-a", SignerKeyId = "ctl-1",
-            Target = new SignedJobTargetV1 { DeviceId = "device-1" },
-            TaskRef = new SignedJobTaskReferenceV1 { TaskDefinitionId = "task-1", TaskVersion = "1", TaskDefinitionHash = "sha256:" + new string('a', 64) },
-            AuthorizationRef = new SignedJobAuthorizationReferenceV1 { AuthorizationId = "auth-1", BindingProfileId = "profile-1", BindingProfileHash = "sha256:" + new string('b', 64) },
-            Validity = new SignedJobValidityV1 { IssuedAt = Stamp(now), NotBefore = Stamp(now), ExpiresAt = Stamp(now.AddMinutes(5)) },
-            TransportExtension = new SignedJobTransportExtensionV1
-            {
-                Remote = new SignedJobRemoteExtensionV1 { TenantId = "tenant-1", ControllerId = "controller-a", CommandId = Guid.NewGuid().ToString("D") }
-            }
-        };
-        var jws = StrictJws.Sign(JsonSerializer.SerializeToElement(job, SignedProtocolJson.Options), SignedJobCommandVerifier.TokenType, "ctl-1", controller);
-        var verified = SignedJobCommandVerifier.Verify(jws, keys, "controller-a", "tenant-1", "device-1", now);
-        Assert.Equal("device-1", verified.DeviceId);
+        var job = Job(now, Guid.NewGuid());
+        var jws = Sign(job, controller);
+        Assert.Equal("device-1", SignedJobCommandVerifier.Verify(jws, keys, "controller-a", "tenant-1", "device-1", now).DeviceId);
 
         if (variant == "tampered")
         {
             var parts = jws.Split('.');
-            jws = parts[0] + "." + StrictJws.EncodeBase64Url(JsonSerializer.SerializeToUtf8Bytes(
-                JsonSerializer.SerializeToElement(job with { JobId = "job-2" }, SignedProtocolJson.Options))) + "." + parts[2];
+            jws = parts[0] + "." + Sign(job with { JobId = "job-2" }, controller).Split('.')[1] + "." + parts[2];
         }
         var refused = Assert.Throws<LicenseTokenException>(() => SignedJobCommandVerifier.Verify(
             jws, keys, "controller-a", "tenant-1", variant == "other-device" ? "device-2" : "device-1",
             variant == "expired" ? now.AddMinutes(20) : now));
         Assert.Equal(code, refused.ReasonCode);
+    }
+
+    [Fact]
+    public void Replayed_signed_job_command_is_answered_from_the_ledger_and_never_queued_again()
+    {
+        using var home = new AgentTestHome();
+        using var controller = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var keys = new Es256KeySet([StrictJws.ExportPublicJwk("ctl-1", controller)]);
+        var now = DateTimeOffset.UtcNow;
+        var commandId = Guid.NewGuid();
+        RemoteWorkerQueueResult Admit(SignedJobV1 job)
+        {
+            var verified = SignedJobCommandVerifier.Verify(Sign(job, controller), keys, "controller-a", "tenant-1", "device-1", now);
+            return new SignedJobAdmissionService(home.Repository).AcceptRemoteJob(
+                new SignedJobLedgerRequestV1 { Job = verified.Job, CommandId = verified.CommandId, JobContentHash = verified.JobContentHash, CommandDigest = verified.CommandDigest, ReceivedAtUtc = now },
+                new SignedTaskAuthorizationGateContextV1 { DeviceId = "device-1", DeviceKeyId = "key-1", RequestedScope = SignedTaskExecutionScope.Remote, NowUtc = now });
+        }
+
+        var first = Admit(Job(now, commandId));
+        var replay = Admit(Job(now, commandId));
+        var replaced = Admit(Job(now, commandId) with { TaskRef = Job(now, commandId).TaskRef with { TaskVersion = "2" } });
+
+        Assert.Equal((RemoteWorkerQueueOutcome.Rejected, "TASK_AUTHORIZATION_REQUIRED"), (first.Outcome, first.ReasonCode));
+        Assert.Equal((RemoteWorkerQueueOutcome.Rejected, first.ReasonCode), (replay.Outcome, replay.ReasonCode));
+        Assert.Equal((RemoteWorkerQueueOutcome.Conflict, "JOB_CONTENT_REPLACED"), (replaced.Outcome, replaced.ReasonCode));
+        Assert.Empty(home.Repository.ListReadyRuns());
     }
 
     [Theory]
@@ -169,6 +182,22 @@ public sealed class AgentTrustTests
             HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         AtomicJsonFile.Write(path, envelope with { Signature = StrictJws.EncodeBase64Url(signature) });
     }
+
+    private static SignedJobV1 Job(DateTimeOffset now, Guid commandId) => new()
+    {
+        JobId = "job-1", IssuerId = "controller-a", SignerKeyId = "ctl-1",
+        Target = new SignedJobTargetV1 { DeviceId = "device-1" },
+        TaskRef = new SignedJobTaskReferenceV1 { TaskDefinitionId = "task-1", TaskVersion = "1", TaskDefinitionHash = "sha256:" + new string('a', 64) },
+        AuthorizationRef = new SignedJobAuthorizationReferenceV1 { AuthorizationId = "auth-1", BindingProfileId = "profile-1", BindingProfileHash = "sha256:" + new string('b', 64) },
+        Validity = new SignedJobValidityV1 { IssuedAt = Stamp(now), NotBefore = Stamp(now), ExpiresAt = Stamp(now.AddMinutes(5)) },
+        TransportExtension = new SignedJobTransportExtensionV1
+        {
+            Remote = new SignedJobRemoteExtensionV1 { TenantId = "tenant-1", ControllerId = "controller-a", CommandId = commandId.ToString("D") }
+        }
+    };
+
+    private static string Sign(SignedJobV1 job, ECDsa key) =>
+        StrictJws.Sign(JsonSerializer.SerializeToElement(job, SignedProtocolJson.Options), SignedJobCommandVerifier.TokenType, "ctl-1", key);
 
     private static string Stamp(DateTimeOffset value) => value.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
 
