@@ -51,7 +51,7 @@ public static class Program
                     LicenseExecutionDeniedException => "EXECUTION_TICKET_REJECTED",
                     _ => "WORKER_FAILED"
                 };
-                WriteWorkerLog(context, EventLevel.error, logCode, redacted);
+                WriteWorkerLog(context, EventLevel.Error, logCode, redacted);
                 RedactRuntimeInlineSource(context);
             }
             else
@@ -69,7 +69,7 @@ public static class Program
         AuthorizeExecution(context, envelope, contextSha256);
         WriteWorkerLog(
             context,
-            EventLevel.info,
+            EventLevel.Info,
             "WORKER_EXECUTION_TICKET_VERIFIED",
             $"protocol={envelope.ProtocolVersion}; engine={context.Engine}; " +
             $"macroRuntime={context.MacroRuntime}");
@@ -79,15 +79,15 @@ public static class Program
             return 0;
         }
 
-        if (context.TaskKind == AutomationTaskKind.executablePlugin)
+        if (context.TaskKind == AutomationTaskKind.ExecutablePlugin)
         {
-            if (context.InputPathHandlingMode == InputPathHandlingMode.folderSelectionQueue)
+            if (context.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue)
             {
-                context = BatchInputResolver.Resolve(context, progressReported: null);
+                context = BatchInputResolver.Resolve(context, scanProgress: null);
             }
             return ExecutePlugin(context, envelope.PluginSecrets);
         }
-        if (context.MacroInvocationMode == MacroInvocationMode.procedure
+        if (context.MacroInvocationMode == MacroInvocationMode.ElnoRaProtocol
             && !string.IsNullOrWhiteSpace(context.MacroCredentialId)
             && string.IsNullOrEmpty(envelope.MacroPassword))
         {
@@ -129,7 +129,7 @@ public static class Program
             context.InputPathHandlingMode);
         WriteWorkerLog(
             context,
-            EventLevel.info,
+            EventLevel.Info,
             "WATCHDOG_PROFILE",
             $"level={observabilityProfile.Level}; name={observabilityProfile.DisplayName}; " +
             $"activeHeartbeat={observabilityProfile.SupportsActiveHeartbeat}; " +
@@ -145,9 +145,9 @@ public static class Program
             context,
             $"Starting {context.Engine} / {context.MacroRuntime}",
             MacroSourceRules.UsesWorkbookHost(context.MacroSource) ? context.WorkbookPath : "");
-        if (context.MacroSource is MacroSourceKind.inlineVba or MacroSourceKind.vbaModuleLibrary)
+        if (context.MacroSource is MacroSourceKind.InlineVba or MacroSourceKind.ModuleLibrary)
         {
-            var moduleSources = context.MacroSource == MacroSourceKind.inlineVba
+            var moduleSources = context.MacroSource == MacroSourceKind.InlineVba
                 ? $"ElnoRaInline@attempt{context.AttemptNumber}:{context.InlineVbaSha256}"
                 : string.Join(
                     ",",
@@ -155,9 +155,9 @@ public static class Program
                         $"{item.CodeName}@v{item.Version}:{item.Sha256}:{item.TargetPlatform}:{item.SupportedEngines}:min={item.MinimumHostVersion}"));
             WriteWorkerLog(
                 context,
-                EventLevel.info,
+                EventLevel.Info,
                 "VBA_MODULE_SOURCES",
-                $"count={(context.MacroSource == MacroSourceKind.inlineVba ? 1 : context.VbaModules.Count)}; modules={moduleSources}");
+                $"count={(context.MacroSource == MacroSourceKind.InlineVba ? 1 : context.VbaModules.Count)}; modules={moduleSources}");
         }
         var engine = EngineFactory.Create(context.Engine, context.MacroRuntime);
         if (context.IndexedWorkbookBatch.Enabled)
@@ -215,7 +215,7 @@ public static class Program
             failedCount: result.FailedCount);
         WriteWorkerLog(
             context,
-            parsed.Succeeded ? EventLevel.info : EventLevel.error,
+            parsed.Succeeded ? EventLevel.Info : EventLevel.Error,
             parsed.Succeeded ? "TASK_SUCCEEDED" : "TASK_FAILED",
             parsed.Code);
         RedactRuntimeInlineSource(context);
@@ -231,7 +231,7 @@ public static class Program
             $"Starting plugin {context.Plugin?.Manifest.Name ?? context.TaskName}",
             context.Plugin?.InstallPath ?? "");
         var folderQueue = context.InputPathHandlingMode ==
-            InputPathHandlingMode.folderSelectionQueue;
+            InputPathHandlingMode.FolderSelectionQueue;
         var pluginFolderPaths = folderQueue
             ? context.FolderSelectionQueuePaths.Select(path => path).ToArray()
             : [null];
@@ -244,7 +244,7 @@ public static class Program
             {
                 WriteWorkerLog(
                     context,
-                    EventLevel.info,
+                    EventLevel.Info,
                     "PLUGIN_FOLDER_INVOCATION_STARTED",
                     $"folder={index + 1}/{pluginFolderPaths.Length}; path={folderPath}");
             }
@@ -328,7 +328,7 @@ public static class Program
                             Office = targetIdentity,
                             OfficeOwnershipVerified = true,
                             OfficeProcessName = context.Plugin?.Manifest.EntryPoint ?? "plugin",
-                            Engine = SpreadsheetEngineKind.executablePlugin.ToString()
+                            Engine = SpreadsheetEngineKind.Executable.ToString()
                         });
                         WriteHeartbeat(
                             context,
@@ -364,8 +364,8 @@ public static class Program
                             folderEvent => ReportFolderQueueEvent(context, folderEvent),
                             null,
                             null,
-                            allowInjectOnlyForTestHarness: false,
-                            allowIndependentFallbackWindow: true,
+                            captureExistingWindows: true,
+                            processExitCompletesTask: true,
                             pluginOutputPath ?? "");
                         folderQueueController.Start();
                         confirmationDialogController = new OfficeConfirmationDialogController(
@@ -527,7 +527,7 @@ public static class Program
         var macroReturn = "";
         WriteWorkerLog(
             context,
-            EventLevel.info,
+            EventLevel.Info,
             "INDEXED_BATCH_RESUME",
             $"next={session.NextIndex}; first={batch.FirstIndex}; " +
             $"last={batch.LastIndex}; size={batch.BatchSize}; " +
@@ -608,7 +608,7 @@ public static class Program
                 totalCount);
             WriteWorkerLog(
                 context,
-                EventLevel.info,
+                EventLevel.Info,
                 "INDEXED_BATCH_COMMITTED",
                 $"range={range.StartIndex}-{range.EndIndex}; " +
                 $"next={session.NextIndex}; completed={completedCount}/{totalCount}; " +
@@ -626,7 +626,7 @@ public static class Program
             macroReturn);
         WriteWorkerLog(
             context,
-            EventLevel.info,
+            EventLevel.Info,
             "TASK_SUCCEEDED",
             $"indexedRange={batch.FirstIndex}-{batch.LastIndex}; " +
             $"completed={totalCount}/{totalCount}; " +
@@ -926,11 +926,11 @@ public static class Program
             // branch into a durable handoff clue. Warning, one closed channel
             // and unknown evidence remain context and must not replace a
             // better Worker-derived result.
-            var quarantined = dialogEvent.Level == EventLevel.error
+            var quarantined = dialogEvent.Level == EventLevel.Error
                 && diagnostic.DrareriaHardGatePassed
                 && string.Equals(
                     diagnostic.RecommendedState,
-                    nameof(DrareriaRecoveryState.Quarantined),
+                    nameof(DrareriaDynamicTimeoutState.Quarantined),
                     StringComparison.Ordinal);
             AtomicJsonFile.Write(
                 Path.Combine(
@@ -1047,7 +1047,7 @@ public static class Program
             {
                 WriteWorkerLog(
                     context,
-                    EventLevel.warning,
+                    EventLevel.Warn,
                     "FAILURE_DIAGNOSTIC_READ_FAILED",
                     ex.Message);
             }
