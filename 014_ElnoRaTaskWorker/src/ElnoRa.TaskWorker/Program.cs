@@ -370,16 +370,16 @@ public static class Program
                         folderQueueController.Start();
                         confirmationDialogController = new OfficeConfirmationDialogController(
                             targetIdentity,
-                            requestAddress: 0,
+                            officeHwnd: 0,
                             dialogEvent => ReportOfficeDialogEvent(context, dialogEvent),
-                            cancellationScheme: folderPath,
+                            currentFile: folderPath,
                             selectButton: evidence =>
                                 OfficeConfirmationDialogClassifier.SelectPluginCompletionButton(
                                     evidence,
                                     targetIdentity.ProcessId,
                                     folderQueueController!.Snapshot),
-                            allowInjectOnlyForTestHarness: false,
-                            allowIndependentFallbackWindow: true);
+                            captureExistingWindows: true,
+                            processExitCompletesTask: true);
                         confirmationDialogController.Start();
                     },
                     progress =>
