@@ -259,7 +259,7 @@ public sealed partial class ElnoRaRepository : IDisposable
     {
         var subtree = SqlGuidList(GetWorkflowSubtreeRunIds(workflowRunId));
         var tasks = QueryRuns("WHERE workflow_run_id IN (" + subtree + ")").ToArray();
-        if (tasks.Any(task => task.Status is ElnoRa.Core.TaskRunStatus.Running or ElnoRa.Core.TaskRunStatus.Cancelling))
+        if (tasks.Any(task => task.Status is ElnoRa.Core.TaskRunStatus.Running or ElnoRa.Core.TaskRunStatus.Stalled or ElnoRa.Core.TaskRunStatus.Cancelling))
         {
             var cancellingChanges = 0;
             foreach (var task in tasks.Where(item => !ElnoRa.Core.TaskStateMachine.IsTerminal(item.Status)))

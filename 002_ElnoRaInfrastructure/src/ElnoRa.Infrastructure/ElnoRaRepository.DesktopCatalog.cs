@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
 
@@ -59,7 +57,7 @@ public sealed partial class ElnoRaRepository
         ValidateVbaModule(module.Name, module.CodeName, sourceCode);
         MacroLibraryCompatibility.ValidateMetadata(targetPlatform, supportedEngines, minimumHostVersion.Trim());
         string key = Q(module.Id.ToString("D")), now = Q(Now());
-        var sha256 = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sourceCode))).ToLowerInvariant();
+        var sha256 = InlineVbaRules.Sha256(sourceCode);
         lock (_transactionGate)
         {
             _database.Execute("SAVEPOINT save_vba_module;");

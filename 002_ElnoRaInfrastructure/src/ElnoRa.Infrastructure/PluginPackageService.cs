@@ -14,7 +14,7 @@ namespace ElnoRa.Infrastructure;
 /// </summary>
 public sealed class PluginPackageService
 {
-    public const string ManifestFileName = "plugin.json";
+    private const string ManifestFileName = "plugin.json";
     private const long MaximumPackageBytes = 512L * 1024 * 1024;
 
     private readonly ElnoRaPaths _paths;
@@ -50,9 +50,6 @@ public sealed class PluginPackageService
         var issues = PluginManifestRules.ValidateManifest(manifest, root, ElnoRaVersion.Current, allowNoCapabilities: true);
         if (issues.Count > 0)
             throw new InvalidDataException("OF-PLUGIN-PKG-003: " + string.Join(" ", issues.Select(item => item.Message)));
-        var entry = Path.GetFullPath(Path.Combine(root, manifest.EntryPoint));
-        if (!IsInside(root, entry) || !File.Exists(entry))
-            throw new InvalidDataException("OF-PLUGIN-PKG-004: The plugin entry point must be a file inside the plugin folder.");
         return manifest;
     }
 

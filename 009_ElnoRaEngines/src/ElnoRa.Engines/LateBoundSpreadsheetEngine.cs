@@ -314,7 +314,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
             application = RawComDispatch.Wrap(Activator.CreateInstance(type)
                 ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} automation returned no instance."));
             var hwnd = ExcelNativeBinding.ReadWindowHandle(application);
-            var identity = OfficeProcessIsolation.IdentityFromWindow(hwnd)
+            var identity = ExcelNativeBinding.ProcessIdentityFromWindow(hwnd)
                 ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"The process of the {EngineName} automation instance cannot be identified.");
             if (existing.Contains(identity.ProcessId))
             {

@@ -330,7 +330,7 @@ public static class ExcelNativeBinding
         };
 
     internal static long ReadWindowHandle(object application) => GetProperty(application, "Hwnd") switch { int value => value, long value64 => value64, _ => 0 };
-    private static ProcessIdentity? ProcessIdentityFromWindow(long hwnd)
+    internal static ProcessIdentity? ProcessIdentityFromWindow(long hwnd)
     {
         if (hwnd == 0) return null;
         GetWindowThreadProcessId((nint)hwnd, out var pid);

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using ElnoRa.Contracts;
 
 namespace ElnoRa.Engines;
@@ -11,9 +10,6 @@ namespace ElnoRa.Engines;
 /// </summary>
 public static class OfficeProcessIsolation
 {
-    [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint GetWindowThreadProcessId(nint window, out uint processId);
-
     /// <summary>The process name of the identity, or null when that exact process no longer runs.</summary>
     public static string? ReadProcessName(ProcessIdentity identity)
     {
@@ -26,29 +22,6 @@ public static class OfficeProcessIsolation
                 : null;
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Win32Exception or NotSupportedException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>The identity of the process that owns a top-level window, or null.</summary>
-    internal static ProcessIdentity? IdentityFromWindow(long hwnd)
-    {
-        if (hwnd == 0)
-        {
-            return null;
-        }
-        GetWindowThreadProcessId((nint)hwnd, out var pid);
-        if (pid == 0 || pid > int.MaxValue)
-        {
-            return null;
-        }
-        try
-        {
-            using var process = Process.GetProcessById((int)pid);
-            return new ProcessIdentity { ProcessId = process.Id, StartTimeUtcTicks = process.StartTime.ToUniversalTime().Ticks };
-        }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or Win32Exception)
         {
             return null;
         }

@@ -166,7 +166,7 @@ public sealed partial class ElnoRaRepository
             var runIds = SqlGuidList(GetWorkflowSubtreeRunIds(current.Id));
             var nonterminal = I(_database.Query(
                 "SELECT COUNT(*) AS count FROM task_runs WHERE workflow_run_id IN (" + runIds + ") AND status IN (" +
-                $"{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Cancelling}," +
+                $"{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Stalled}," +
                 $"{(int)TaskRunStatus.Cancelling});").Single()["count"]);
             if (nonterminal >= definition.MaxConcurrency) return false;
         }
