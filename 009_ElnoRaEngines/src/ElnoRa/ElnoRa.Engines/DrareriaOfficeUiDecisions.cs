@@ -139,7 +139,7 @@ public sealed class DefaultDrareriaOfficeUiDecisionPolicy : IDrareriaOfficeUiDec
             CurrentEngine = engine,
             TargetEngine = engine,
             AutomaticExecutionRequested = true,
-            ApprovedControlledUnit = context.ControlMode == DrareriaControlMode.Automatic,
+            ApprovedControlledUnit = context.ControlMode == DrareriaControlMode.Controlled,
             ReliabilityContractPresent = contractPresent,
             ContractAllowsAction = contractRequestsAction && exceptionAllowed,
             CreatesNewArtifactsOnly = true,
