@@ -17,7 +17,7 @@ public static class ExternalActionPresentation {
 
         var succeeded = actions.Count(item => item.Status == ExternalActionExecutionStatus.Succeeded);
 
-        if (actions.Any(item => item.Status == ExternalActionExecutionStatus.ResultPendingConfirmation)) {
+        if (actions.Any(item => item.Status == ExternalActionExecutionStatus.OutcomeUnknown)) {
             return "! result pending confirmation";
         }
 
@@ -65,7 +65,7 @@ public static class ExternalActionPresentation {
             .ToArray();
 
         var hasPending = actions.Any(item =>
-            item.Status == ExternalActionExecutionStatus.ResultPendingConfirmation);
+            item.Status == ExternalActionExecutionStatus.OutcomeUnknown);
         var requiresManual = hasPending && !automaticRetry.Allowed;
         var hasExecuting = actions.Any(item =>
             item.Status is ExternalActionExecutionStatus.Launching or ExternalActionExecutionStatus.Executing);
@@ -181,7 +181,7 @@ public static class ExternalActionPresentation {
             ExternalActionExecutionStatus.Succeeded => "✓ succeeded",
             ExternalActionExecutionStatus.Failed => "× failed",
             ExternalActionExecutionStatus.NotExecuted => "○ not executed",
-            ExternalActionExecutionStatus.ResultPendingConfirmation => "! result pending confirmation",
+            ExternalActionExecutionStatus.OutcomeUnknown => "! result pending confirmation",
             _ => "? unknown status"
         };
     }

@@ -8,8 +8,8 @@ namespace ElnoRa.Desktop;
 /// </summary>
 public sealed class StartupRegistration
 {
-    public const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    public const string ValueName = "ElnoRa.Agent";
+    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string ValueName = "ElnoRa.Agent";
 
     public void Set(bool enabled, string agentExecutable, string dataRoot)
     {
@@ -28,6 +28,6 @@ public sealed class StartupRegistration
     }
 
     /// <summary>The Run-key command line; both paths are quoted so spaces in them never split arguments.</summary>
-    public static string Command(string agentExecutable, string dataRoot)
+    private static string Command(string agentExecutable, string dataRoot)
         => $"\"{agentExecutable}\" --home \"{dataRoot.TrimEnd('\\')}\"";
 }

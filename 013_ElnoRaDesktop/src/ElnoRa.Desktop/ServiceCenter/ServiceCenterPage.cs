@@ -6,12 +6,6 @@ using ElnoRa.Licensing.Windows;
 
 namespace ElnoRa.Desktop.ServiceCenter;
 
-/// <summary>Sends one prepared Service Center request and returns the service's receipt.</summary>
-public interface IServiceCenterRequestSender
-{
-    Task<ServiceCenterDeliveryReceipt> SendAsync(PreparedServiceCenterRequest request, CancellationToken cancellationToken = default);
-}
-
 /// <summary>
 /// The Service Center page: the licence snapshot the service would see, the local request form sent through
 /// <see cref="IServiceCenterRequestSender"/>, and the licence reminder shown when the main window opens.

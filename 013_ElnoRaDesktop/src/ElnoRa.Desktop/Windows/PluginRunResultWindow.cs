@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using ElnoRa.Contracts;
@@ -35,17 +34,9 @@ internal sealed class PluginRunResultWindow : Window
             ItemsSource = document.Artifacts, IsReadOnly = true, AutoGenerateColumns = true,
             SelectionMode = DataGridSelectionMode.Single, CanUserAddRows = false, Margin = new Thickness(0, 10, 0, 10)
         };
-        var open = new Button { Content = "Open artifact folder", Padding = new Thickness(10, 5, 10, 5), HorizontalAlignment = HorizontalAlignment.Left };
-        open.Click += (_, _) =>
-        {
-            if (artifacts.SelectedItem is ResultArtifactDocument artifact && Path.GetDirectoryName(artifact.Path) is { Length: > 0 } directory && Directory.Exists(directory))
-                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", ArgumentList = { directory }, UseShellExecute = true });
-        };
         var root = new DockPanel { Margin = new Thickness(16) };
         DockPanel.SetDock(summary, Dock.Top);
-        DockPanel.SetDock(open, Dock.Bottom);
         root.Children.Add(summary);
-        root.Children.Add(open);
         root.Children.Add(artifacts);
         Content = root;
     }

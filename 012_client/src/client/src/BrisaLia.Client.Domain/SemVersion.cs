@@ -16,10 +16,10 @@ public sealed partial class SemVersion : IComparable<SemVersion>, IEquatable<Sem
     }
 
     private string Text { get; }
-    public int Major { get; }
-    public int Minor { get; }
-    public int Patch { get; }
-    public IReadOnlyList<string> Prerelease { get; }
+    private int Major { get; }
+    private int Minor { get; }
+    private int Patch { get; }
+    private IReadOnlyList<string> Prerelease { get; }
 
     /// <exception cref="ArgumentException">The value is not a semantic version.</exception>
     public static SemVersion Parse(string value)
