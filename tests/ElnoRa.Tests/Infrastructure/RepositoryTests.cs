@@ -65,6 +65,23 @@ public sealed class RepositoryTests
     }
 
     [Fact]
+    public void Scheduler_recovery_keeps_the_locks_of_a_dispatching_run_and_releases_a_finished_one()
+    {
+        using var home = new InfrastructureTestHome();
+        var task = InfrastructureTestHome.ExcelTask();
+        home.Repository.SaveTask(task);
+        var dispatching = home.Repository.QueueTask(task.Id);
+        var finished = home.Repository.QueueTask(task.Id);
+        Assert.True(home.Repository.TryAcquireResources(dispatching, ["file:/data/a.xlsx"], TimeSpan.FromMinutes(5), out _));
+        Assert.True(home.Repository.TryAcquireResources(finished, ["file:/data/b.xlsx"], TimeSpan.FromMinutes(5), out _));
+        Assert.True(home.Repository.Transition(finished, TaskRunStatus.Ready, TaskRunStatus.Running));
+        Assert.True(home.Repository.Transition(finished, TaskRunStatus.Running, TaskRunStatus.Succeeded));
+
+        Assert.Equal(1, home.Repository.ReconcileSchedulerState(createBackup: false).ReleasedResourceLocks);
+        Assert.True(home.Repository.OwnsResources(dispatching, ["file:/data/a.xlsx"], DateTimeOffset.UtcNow));
+    }
+
+    [Fact]
     public void Due_schedule_enqueues_one_run_for_its_fire_time()
     {
         using var home = new InfrastructureTestHome();

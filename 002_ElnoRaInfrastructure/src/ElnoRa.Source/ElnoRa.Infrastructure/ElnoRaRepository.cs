@@ -288,7 +288,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             {
                 // Removes expired leases and any lock whose run is no longer dispatching, running or cancelling.
                 released = ExecuteAndCountChanges(
-                    $"DELETE FROM resource_locks WHERE lease_expires_utc<{Q(now)} OR task_run_id NOT IN (SELECT id FROM task_runs WHERE status IN ({(int)TaskRunStatus.Running},{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Cancelling}));");
+                    $"DELETE FROM resource_locks WHERE lease_expires_utc<{Q(now)} OR task_run_id NOT IN (SELECT id FROM task_runs WHERE status IN ({(int)TaskRunStatus.Ready},{(int)TaskRunStatus.Running},{(int)TaskRunStatus.Stalled},{(int)TaskRunStatus.Cancelling}));");
                 returnedAttempt = ExecuteAndCountChanges(
                     $"UPDATE task_runs SET status={(int)TaskRunStatus.Ready},available_at_utc={Q(now)}, error_code=NULL,error_message=NULL,row_version=row_version+1 WHERE status={(int)TaskRunStatus.WaitingForResource};");
                 returnedRetry = ExecuteAndCountChanges(
