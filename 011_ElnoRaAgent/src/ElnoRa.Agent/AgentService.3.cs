@@ -66,7 +66,7 @@ public sealed partial class AgentService : IAsyncDisposable
             ExternalSideEffectsAbsent = contractAllowsSameRoute,
             IdempotencyProven = contractAllowsSameRoute,
             SourceInputRemainsUntouched =
-                snapshot.Task.BackupPolicy != BackupPolicy.None,
+                snapshot.Task.BackupPolicy != BackupPolicy.BackupBeforeInPlace,
             ActionsAlreadyConsumed = ConsumedRecoveryActions(
                 original.Id,
                 ""),

@@ -400,16 +400,7 @@ public sealed partial class AgentService : IAsyncDisposable
         }
     }
 
-    /// <summary>Service messages wait while Workers drive Office, so no prompt lands in an automated session.</summary>
-    private void OnServiceMessagesPrompting(object? sender, ServiceCenterMessagePromptingEventArgs e)
-    {
-        if (!_controllers.IsEmpty)
-        {
-            e.Cancel = true;
-            _log.Write(EventLevel.Info, "SERVICE_CENTER_MESSAGES_DEFERRED", $"messages={e.Messages.Count}; activeWorkers={_controllers.Count}");
-            return;
-        }
+    private void OnServiceMessagesPrompting(object? sender, ServiceCenterMessagePromptingEventArgs e) =>
         _log.Write(EventLevel.Info, "SERVICE_CENTER_MESSAGES_PROMPTED",
             "ids=" + string.Join(",", e.Messages.Select(item => item.Id)));
-    }
 }

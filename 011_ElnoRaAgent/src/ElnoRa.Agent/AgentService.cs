@@ -250,8 +250,8 @@ public sealed partial class AgentService : IAsyncDisposable
                             TaskName = run.TaskName,
                             Engine = run.Engine.ToString(),
                             WorkerPid = workerIdentity.ProcessId,
-                            ErrorCode = optimisticRepair.ResultCode,
-                            Action = "resultIo=" + ResultIoState.NeedsReview
+                            ResultIoState = ResultIoState.NeedsReview.ToString(),
+                            ResultIoResultCode = optimisticRepair.ResultCode
                         });
                     try
                     {

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using ElnoRa.Core;
 using ElnoRa.Infrastructure;
 
@@ -10,8 +9,8 @@ public interface IServiceCenterMessageNotifier
     void Notify(IReadOnlyList<ServiceCenterMessage> messages);
 }
 
-/// <summary>Raised before messages are shown; a cancelled prompt is offered again on the next check.</summary>
-public sealed class ServiceCenterMessagePromptingEventArgs(IReadOnlyList<ServiceCenterMessage> messages) : CancelEventArgs
+/// <summary>Raised before messages are shown.</summary>
+public sealed class ServiceCenterMessagePromptingEventArgs(IReadOnlyList<ServiceCenterMessage> messages) : EventArgs
 {
     public IReadOnlyList<ServiceCenterMessage> Messages { get; } = messages;
 }
@@ -63,12 +62,7 @@ public sealed class ServiceCenterMessageMonitor : IDisposable
         {
             return prompts;
         }
-        var prompting = new ServiceCenterMessagePromptingEventArgs(prompts);
-        Prompting?.Invoke(this, prompting);
-        if (prompting.Cancel)
-        {
-            return [];
-        }
+        Prompting?.Invoke(this, new ServiceCenterMessagePromptingEventArgs(prompts));
         _notifier.Notify(prompts);
         _notificationState.Save(
             notified with

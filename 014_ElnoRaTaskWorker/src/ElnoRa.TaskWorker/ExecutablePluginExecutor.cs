@@ -11,14 +11,12 @@ namespace ElnoRa.TaskWorker;
 /// Runs one invocation of an installed executable plugin. The entry point gets the manifest's
 /// command line (<c>--elnora-action ID</c>, then each non-password parameter), secrets travel over the
 /// manifest's secret transport, and ELNORA_IDEMPOTENCY_KEY / ELNORA_ARTIFACT_STAGING_DIRECTORY are set.
-/// stdout and stderr are kept in the attempt's runtime folder; stdout lines that are JSON objects with
-/// <c>"type":"progress"</c> or <c>"type":"result"</c> are the plugin's protocol, any other line is plain text.
+/// stdout and stderr are kept in the attempt's runtime folder; a stdout JSON line with <c>"type":"progress"</c>
+/// reports progress, any other line is plain text. The exit code decides success (0) or failure.
 /// cancel.request, the caller's token and the effective manifest timeout end the plugin's process tree.
 /// </summary>
 public static class ExecutablePluginExecutor
 {
-    public const int MaximumLineCharacters = 65_536;
-    public const long MaximumLogCharacters = 64L * 1024 * 1024;
     public const string SecretEnvironmentPrefix = "ELNORA_SECRET_";
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(200);
     private static readonly JsonSerializerOptions ProtocolJson = new(JsonSerializerDefaults.Web);
@@ -73,7 +71,6 @@ public static class ExecutablePluginExecutor
             }
         }
 
-        var reported = new ReportedResult();
         var stopwatch = Stopwatch.StartNew();
         using var process = Process.Start(startInfo)
             ?? throw new InvalidDataException("The plugin process could not be started.");
@@ -82,7 +79,7 @@ public static class ExecutablePluginExecutor
             ProcessId = process.Id,
             StartTimeUtcTicks = process.StartTime.ToUniversalTime().Ticks
         };
-        var stdout = PumpAsync(process.StandardOutput, stdoutLogPath, line => ReadProtocolLine(line, reported, progress));
+        var stdout = PumpAsync(process.StandardOutput, stdoutLogPath, line => ReadProgressLine(line, progress));
         var stderr = PumpAsync(process.StandardError, stderrLogPath, null);
         string? stopCode = null;
         try
@@ -99,10 +96,6 @@ public static class ExecutablePluginExecutor
             {
                 await Task.WhenAny(exited, Task.Delay(PollInterval, CancellationToken.None)).ConfigureAwait(false);
                 if (exited.IsCompleted)
-                {
-                    break;
-                }
-                if (stdout.IsFaulted || stderr.IsFaulted)
                 {
                     break;
                 }
@@ -155,18 +148,9 @@ public static class ExecutablePluginExecutor
         }
         else
         {
-            if (exitCode != 0 && reported.Success == true)
-            {
-                throw new InvalidDataException(
-                    $"The plugin reported success but exited with code {exitCode}.");
-            }
-            succeeded = exitCode == 0 && reported.Success != false;
-            code = succeeded
-                ? "SUCCESS"
-                : string.IsNullOrWhiteSpace(reported.Code) ? ErrorCodes.PluginExecutionFailed : reported.Code;
-            message = !string.IsNullOrWhiteSpace(reported.Message)
-                ? reported.Message
-                : succeeded ? "" : $"The plugin exited with code {exitCode}.";
+            succeeded = exitCode == 0;
+            code = succeeded ? "SUCCESS" : ErrorCodes.PluginExecutionFailed;
+            message = succeeded ? "" : $"The plugin exited with code {exitCode}.";
             status = succeeded ? ExternalActionExecutionStatus.Succeeded : ExternalActionExecutionStatus.Failed;
         }
         log(succeeded ? EventLevel.Info : EventLevel.Error, "PLUGIN_PROCESS_EXITED",
@@ -182,9 +166,8 @@ public static class ExecutablePluginExecutor
             ExitCode = exitCode,
             DurationMilliseconds = stopwatch.ElapsedMilliseconds,
             // A plain invocation is one item: it succeeded or it failed.
-            ProcessedCount = reported.ProcessedCount ?? (succeeded ? 1 : 0),
-            FailedCount = reported.FailedCount ?? (succeeded ? 0 : 1),
-            ResultFiles = stopCode is null ? reported.Files : [],
+            ProcessedCount = succeeded ? 1 : 0,
+            FailedCount = succeeded ? 0 : 1,
             StdoutLogPath = stdoutLogPath,
             StderrLogPath = stderrLogPath,
             ExternalAction = plan is null
@@ -203,7 +186,6 @@ public static class ExecutablePluginExecutor
                     ProcessStartTimeUtcTicks = identity.StartTimeUtcTicks,
                     ResultCode = code,
                     ResultMessage = SecretRedactor.Redact(message),
-                    ExternalReference = reported.ExternalReference,
                     OccurredAtUtc = DateTimeOffset.UtcNow
                 })
         };
@@ -323,142 +305,46 @@ public static class ExecutablePluginExecutor
     {
         await using var writer = new StreamWriter(
             new FileStream(logPath, FileMode.Create, FileAccess.Write, FileShare.Read),
-            new UTF8Encoding(false));
-        var buffer = new char[4096];
-        var line = new StringBuilder();
-        long written = 0;
-        void Emit()
+            new UTF8Encoding(false)) { AutoFlush = true };
+        while (await reader.ReadLineAsync().ConfigureAwait(false) is { } line)
         {
-            var text = line.ToString();
-            line.Clear();
-            if (written < MaximumLogCharacters)
-            {
-                var redacted = SecretRedactor.Redact(text);
-                writer.WriteLine(redacted);
-                writer.Flush();
-                written += redacted.Length + 1;
-                if (written >= MaximumLogCharacters)
-                {
-                    writer.WriteLine("[log truncated by ElnoRa]");
-                    writer.Flush();
-                }
-            }
-            protocol?.Invoke(text);
-        }
-        int read;
-        while ((read = await reader.ReadAsync(buffer).ConfigureAwait(false)) > 0)
-        {
-            for (var index = 0; index < read; index++)
-            {
-                var character = buffer[index];
-                if (character == '\n')
-                {
-                    Emit();
-                    continue;
-                }
-                if (character == '\r')
-                {
-                    continue;
-                }
-                if (line.Length >= MaximumLineCharacters)
-                {
-                    if (protocol is not null)
-                    {
-                        throw new InvalidDataException(
-                            $"A plugin stdout line exceeds {MaximumLineCharacters} characters.");
-                    }
-                    Emit();
-                }
-                line.Append(character);
-            }
-        }
-        if (line.Length > 0)
-        {
-            Emit();
+            await writer.WriteLineAsync(SecretRedactor.Redact(line)).ConfigureAwait(false);
+            protocol?.Invoke(line);
         }
     }
 
-    private static void ReadProtocolLine(
-        string line,
-        ReportedResult reported,
-        Action<ExecutablePluginProgress> progress)
+    /// <summary>A JSON Lines progress report; a line that is not one stays plain text.</summary>
+    private static void ReadProgressLine(string line, Action<ExecutablePluginProgress> progress)
     {
         var text = line.Trim();
         if (!text.StartsWith('{'))
         {
             return;
         }
-        string? type;
+        ProgressLine? message;
         try
         {
-            using var document = JsonDocument.Parse(text);
-            type = document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("type", out var value)
-                && value.ValueKind == JsonValueKind.String
-                    ? value.GetString()
-                    : null;
+            message = JsonSerializer.Deserialize<ProgressLine>(text, ProtocolJson);
         }
         catch (JsonException)
         {
             return;
         }
-        if (type is not ("progress" or "result"))
+        if (message?.Type != "progress")
         {
             return;
         }
-        ProtocolLine message;
-        try
+        progress(new ExecutablePluginProgress
         {
-            message = JsonSerializer.Deserialize<ProtocolLine>(text, ProtocolJson)!;
-        }
-        catch (JsonException ex)
-        {
-            throw new InvalidDataException($"The plugin sent a malformed {type} line: {ex.Message}", ex);
-        }
-        if (type == "progress")
-        {
-            progress(new ExecutablePluginProgress
-            {
-                ProgressPercent = Math.Clamp(message.Percent ?? 0, 0, 100),
-                Message = message.Message ?? "",
-                CurrentFile = message.CurrentFile ?? "",
-                ProcessedCount = Math.Max(0, message.ProcessedCount ?? 0),
-                TotalCount = Math.Max(0, message.TotalCount ?? 0)
-            });
-            return;
-        }
-        if (reported.Received)
-        {
-            throw new InvalidDataException("The plugin reported more than one result line.");
-        }
-        var files = message.Files ?? [];
-        if (files.Any(path => string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path)))
-        {
-            throw new InvalidDataException("Every plugin result file must be an absolute path.");
-        }
-        reported.Code = message.Code ?? "";
-        reported.Message = message.Message ?? "";
-        reported.Files = files;
-        reported.ProcessedCount = message.ProcessedCount is { } processed ? Math.Max(0, processed) : null;
-        reported.FailedCount = message.FailedCount is { } failed ? Math.Max(0, failed) : null;
-        reported.ExternalReference = message.ExternalReference ?? "";
-        reported.Success = message.Success;
-        reported.Received = true;
+            ProgressPercent = Math.Clamp(message.Percent ?? 0, 0, 100),
+            Message = message.Message ?? "",
+            CurrentFile = message.CurrentFile ?? "",
+            ProcessedCount = Math.Max(0, message.ProcessedCount ?? 0),
+            TotalCount = Math.Max(0, message.TotalCount ?? 0)
+        });
     }
 
-    private sealed class ReportedResult
-    {
-        public bool Received { get; set; }
-        public bool? Success { get; set; }
-        public string Code { get; set; } = "";
-        public string Message { get; set; } = "";
-        public IReadOnlyList<string> Files { get; set; } = [];
-        public int? ProcessedCount { get; set; }
-        public int? FailedCount { get; set; }
-        public string ExternalReference { get; set; } = "";
-    }
-
-    private sealed record ProtocolLine
+    private sealed record ProgressLine
     {
         public string Type { get; init; } = "";
         public double? Percent { get; init; }
@@ -466,10 +352,5 @@ public static class ExecutablePluginExecutor
         public string? CurrentFile { get; init; }
         public int? ProcessedCount { get; init; }
         public int? TotalCount { get; init; }
-        public bool? Success { get; init; }
-        public string? Code { get; init; }
-        public IReadOnlyList<string>? Files { get; init; }
-        public int? FailedCount { get; init; }
-        public string? ExternalReference { get; init; }
     }
 }

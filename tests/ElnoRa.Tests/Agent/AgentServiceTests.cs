@@ -23,8 +23,11 @@ public sealed class AgentServiceTests
         Assert.Contains("not activated", waiting.ErrorMessage, StringComparison.OrdinalIgnoreCase);
         var status = AtomicJsonFile.Read<AgentStatusDocument>(home.Home.Paths.AgentStatusPath)!;
         Assert.Equal(("WAITING_FOR_LICENSE", Environment.ProcessId), (status.Status, status.ProcessId));
+        // Inspect is healthy only for a process named ElnoRa.Agent (not this test host): check the
+        // freshness and the PID/creation time it compares against.
         var health = AgentStatusHealth.Inspect(home.Home.Paths);
-        Assert.Equal(status.ProcessStartTimeUtcTicks, health.Status!.ProcessStartTimeUtcTicks);
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+        Assert.Equal(self.StartTime.ToUniversalTime().Ticks, health.Status!.ProcessStartTimeUtcTicks);
         Assert.True(DateTimeOffset.UtcNow - health.Status.UpdatedAtUtc < AgentStatusHealth.MaximumStatusAge);
     }
 

@@ -68,7 +68,7 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
             CancellationToken.None);
 
     [Fact]
-    public async Task PluginGetsItsCommandLineAndSecretAndReportsProgressAndFiles()
+    public async Task PluginGetsItsCommandLineAndSecretAndReportsProgress()
     {
         var context = Context("""
             [ "$*" = "--mode fast --verbose" ] || exit 3
@@ -77,7 +77,6 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
             echo plain text is kept
             echo '{"type":"progress","percent":50,"message":"half","processedCount":1,"totalCount":2}'
             echo out > "$ELNORA_ARTIFACT_STAGING_DIRECTORY/out.txt"
-            echo "{\"type\":\"result\",\"files\":[\"$ELNORA_ARTIFACT_STAGING_DIRECTORY/out.txt\"]}"
             """, secretTransport: "stdin");
         var progress = new List<ExecutablePluginProgress>();
         var started = new List<ProcessIdentity>();
@@ -86,7 +85,7 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
 
         Assert.True(result.Succeeded, result.Message);
         Assert.Equal(("SUCCESS", 0, 1, 0), (result.Code, result.ExitCode, result.ProcessedCount, result.FailedCount));
-        Assert.Equal(Path.Combine(context.RuntimeDirectory, "artifact-staging", "out.txt"), Assert.Single(result.ResultFiles));
+        Assert.True(File.Exists(Path.Combine(context.RuntimeDirectory, "artifact-staging", "out.txt")));
         Assert.True(File.Exists(Path.Combine(context.RuntimeDirectory, "artifact-staging.json")));
         Assert.Equal((50d, "half", 1, 2), (progress[0].ProgressPercent, progress[0].Message, progress[0].ProcessedCount, progress[0].TotalCount));
         Assert.True(Assert.Single(started).ProcessId > 0);
@@ -95,7 +94,6 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
 
     [Theory]
     [InlineData("echo broken >&2; exit 5", false, "OF-PLUGIN-004")]
-    [InlineData("echo '{\"type\":\"result\",\"success\":false,\"code\":\"ACME-9\",\"message\":\"no\"}'; exit 1", false, "ACME-9")]
     [InlineData("sleep 30", false, "OF-PLUGIN-005")]
     [InlineData("touch RUNTIME/cancel.request; sleep 30", true, "OF-PLUGIN-006")]
     public async Task FailureTimeoutAndCancelEndThePlugin(string body, bool cancelled, string code)
@@ -106,15 +104,5 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
         Assert.Equal((cancelled, code), (result.Cancelled, result.Code));
         Assert.Equal(0, result.ProcessedCount);
         Assert.Equal(1, result.FailedCount);
-    }
-
-    [Theory]
-    [InlineData("echo '{\"type\":\"result\",\"success\":true}'; exit 2")]
-    [InlineData("echo '{\"type\":\"progress\",\"percent\":\"half\"}'")]
-    [InlineData("echo '{\"type\":\"result\",\"files\":[\"relative.txt\"]}'")]
-    public async Task ProtocolViolationsAreRefused(string body)
-    {
-        var error = await Assert.ThrowsAsync<InvalidDataException>(() => Run(Context(body)));
-        Assert.Contains("plugin", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 }

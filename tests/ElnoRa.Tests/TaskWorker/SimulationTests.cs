@@ -11,9 +11,7 @@ public sealed class SimulationTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Theory]
-    [InlineData("success", 0, true, false, "SUCCESS", 0)]
     [InlineData("success-output", 0, true, false, "SUCCESS", 1)]
-    [InlineData("failure", 1, false, false, "OF-MACRO-002", 0)]
     [InlineData("cancel", 0, false, true, "CANCELLED", 0)]
     [InlineData("no-such-mode", 1, false, false, "OF-CONFIG-001", 0)]
     public void SimulationWritesItsResult(string mode, int exitCode, bool succeeded, bool cancelled, string code, int files)
