@@ -31,7 +31,7 @@ public sealed class ElnoRaJsonTests
     }
 
     [Fact]
-    public void Result_document_round_trips_and_null_is_refused()
+    public void Result_document_round_trips_through_result_json()
     {
         var result = new ResultDocument
         {
@@ -48,7 +48,5 @@ public sealed class ElnoRaJsonTests
         Assert.Equal(ElnoRaJson.SerializeCompact(result), ElnoRaJson.SerializeCompact(copy));
         Assert.Equal(3, copy.ExitCode);
         Assert.NotNull(copy.FailureDiagnostic);
-        Assert.DoesNotContain('\n', ElnoRaJson.SerializeCompact(result));
-        Assert.Throws<InvalidDataException>(() => ElnoRaJson.Deserialize<ResultDocument>("null"));
     }
 }

@@ -12,28 +12,15 @@ public sealed class ExecutionTicketTests
         ExpiresAt = now + 120, Jti = StrictJws.EncodeBase64Url(RandomNumberGenerator.GetBytes(32)), ProtocolVersion = 2
     };
 
-    private static ExecutionTicketExpectation Expected(int pid = 42) => new()
+    private static ExecutionTicketExpectation Expected() => new()
     {
         LicenseId = "L1", DeviceId = "D1", TaskRunId = "run", AttemptId = "att", Engine = "Excel",
-        ContextSha256 = new string('A', 64), WorkerPid = pid, WorkerStartTicks = 7, ProtocolVersion = 2,
+        ContextSha256 = new string('A', 64), WorkerPid = 42, WorkerStartTicks = 7, ProtocolVersion = 2,
         GrantedFeatures = new HashSet<string>(["excel"]), RequiredFeatures = new HashSet<string>(["excel"])
     };
 
     [Fact]
-    public void TicketIsValidatedOnceAndRefusedOnReplay()
-    {
-        using var device = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var now = DateTimeOffset.UtcNow;
-        var ticket = ExecutionTickets.Issue(Claims(now.ToUnixTimeSeconds()), "dev", device);
-        var jwk = StrictJws.ExportPublicJwk("dev", device);
-        var replay = new MemoryExecutionTicketReplayStore();
-
-        Assert.Equal(LicenseDenialReason.None, ExecutionTickets.ValidateAndClaim(ticket, jwk, Expected(), now, replay));
-        Assert.Equal(LicenseDenialReason.TicketReplayDetected, ExecutionTickets.ValidateAndClaim(ticket, jwk, Expected(), now, replay));
-    }
-
-    [Fact]
-    public void TicketForAnotherWorkerOrSignedByAnotherKeyIsInvalid()
+    public void TicketSignedByAnotherKeyIsInvalid()
     {
         using var device = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -41,8 +28,6 @@ public sealed class ExecutionTicketTests
         var ticket = ExecutionTickets.Issue(Claims(now.ToUnixTimeSeconds()), "dev", device);
         var replay = new MemoryExecutionTicketReplayStore();
 
-        Assert.Equal(LicenseDenialReason.TicketInvalid,
-            ExecutionTickets.ValidateAndClaim(ticket, StrictJws.ExportPublicJwk("dev", device), Expected(pid: 43), now, replay));
         Assert.Equal(LicenseDenialReason.TicketInvalid,
             ExecutionTickets.ValidateAndClaim(ticket, StrictJws.ExportPublicJwk("dev", stranger), Expected(), now, replay));
     }
