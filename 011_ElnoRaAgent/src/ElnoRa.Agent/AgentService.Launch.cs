@@ -207,6 +207,12 @@ public sealed partial class AgentService : IAsyncDisposable
                         exception.Message);
                     return;
                 }
+                catch (Exception exception) when (exception is IOException or InvalidDataException
+                    || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+                {
+                    // Without credentials the Worker writes its own failed result or exits; the watch below settles it.
+                    _log.Write(EventLevel.Warn, "WORKER_CREDENTIALS_NOT_DELIVERED", $"run={run.Id:D}; attempt={attempt.Id:D}; {exception.Message}");
+                }
             }
             await SuperviseAttemptAsync(run, snapshot, attempt, context, identity, worker, cancellationToken).ConfigureAwait(false);
         }
