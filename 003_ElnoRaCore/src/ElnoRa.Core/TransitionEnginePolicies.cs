@@ -61,7 +61,7 @@ public static class TaskStateMachine
     private static readonly IReadOnlyDictionary<TaskRunStatus, TaskRunStatus[]> Allowed = new Dictionary<TaskRunStatus, TaskRunStatus[]>
     {
         [TaskRunStatus.Pending] = [TaskRunStatus.Ready, TaskRunStatus.Skipped, TaskRunStatus.Cancelled, TaskRunStatus.Blocked],
-        [TaskRunStatus.Ready] = [TaskRunStatus.Running, TaskRunStatus.WaitingForResource, TaskRunStatus.WaitingForLicense, TaskRunStatus.Skipped, TaskRunStatus.Cancelled, TaskRunStatus.Blocked],
+        [TaskRunStatus.Ready] = [TaskRunStatus.Running, TaskRunStatus.WaitingForResource, TaskRunStatus.WaitingForLicense, TaskRunStatus.Skipped, TaskRunStatus.Cancelled, TaskRunStatus.Blocked, TaskRunStatus.NeedsReview],
         [TaskRunStatus.WaitingForResource] = [TaskRunStatus.Ready, TaskRunStatus.Skipped, TaskRunStatus.Cancelled, TaskRunStatus.Blocked],
         [TaskRunStatus.WaitingForLicense] = [TaskRunStatus.Ready, TaskRunStatus.Skipped, TaskRunStatus.Cancelled, TaskRunStatus.Blocked],
         [TaskRunStatus.Running] = [TaskRunStatus.Succeeded, TaskRunStatus.Failed, TaskRunStatus.Stalled, TaskRunStatus.Cancelling, TaskRunStatus.Cancelled, TaskRunStatus.NeedsReview],

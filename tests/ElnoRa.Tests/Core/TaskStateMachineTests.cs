@@ -7,6 +7,7 @@ public sealed class TaskStateMachineTests
     [Theory]
     [InlineData(TaskRunStatus.Pending, TaskRunStatus.Ready)]
     [InlineData(TaskRunStatus.Ready, TaskRunStatus.WaitingForLicense)]
+    [InlineData(TaskRunStatus.Ready, TaskRunStatus.NeedsReview)]
     [InlineData(TaskRunStatus.WaitingForLicense, TaskRunStatus.Ready)]
     [InlineData(TaskRunStatus.Running, TaskRunStatus.Stalled)]
     [InlineData(TaskRunStatus.Cancelling, TaskRunStatus.TimedOut)]
