@@ -23,6 +23,7 @@ public sealed class AgentServiceTests
         Assert.Contains("not activated", waiting.ErrorMessage, StringComparison.OrdinalIgnoreCase);
         var status = AtomicJsonFile.Read<AgentStatusDocument>(home.Home.Paths.AgentStatusPath)!;
         Assert.Equal(("WAITING_FOR_LICENSE", Environment.ProcessId), (status.Status, status.ProcessId));
+        Assert.True(Version.TryParse(status.Version, out var written) && written >= new Version(2, 0), status.Version);
         // Inspect is healthy only for a process named ElnoRa.Agent (not this test host): check the
         // freshness and the PID/creation time it compares against.
         var health = AgentStatusHealth.Inspect(home.Home.Paths);
