@@ -17,17 +17,9 @@ namespace ElnoRa.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private void RunTask()
+    /// <summary>The refusals Run now makes before it queues a task; "Test configuration" reports the same.</summary>
+    private IReadOnlyList<ValidationIssue> TaskStartIssues(TaskDefinition task)
     {
-        var task = Selected<TaskDefinition>(_tasks);
-        if (task is null) return;
-        if (!EnglishEditionPolicy.IsSupported(task))
-        {
-            MessageBox.Show("OF-EDITION-001: Legacy WPS capabilities are not supported by the ElnoRa English edition.",
-                "Task Cannot Run", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-
         var errors = TaskValidator.Validate(task, true);
         string macroCapability = _repository.DescribeMacroLibraryCapability(task);
         if (macroCapability.StartsWith("Missing capability: ", StringComparison.Ordinal))
@@ -78,6 +70,21 @@ public sealed partial class MainWindow : Window
                     SecretRedactor.Redact(exception.Message))];
             }
         }
+        return errors;
+    }
+
+    private void RunTask()
+    {
+        var task = Selected<TaskDefinition>(_tasks);
+        if (task is null) return;
+        if (!EnglishEditionPolicy.IsSupported(task))
+        {
+            MessageBox.Show("OF-EDITION-001: Legacy WPS capabilities are not supported by the ElnoRa English edition.",
+                "Task Cannot Run", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        var errors = TaskStartIssues(task);
         if (errors.Count > 0)
         {
             MessageBox.Show(string.Join(Environment.NewLine, errors.Select(issue => $"{issue.Code}: {issue.Message}")),

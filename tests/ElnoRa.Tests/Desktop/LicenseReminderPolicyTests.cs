@@ -2,7 +2,7 @@ using ElnoRa.Core;
 
 namespace ElnoRa.Tests.Desktop;
 
-/// <summary>The licence reminder the desktop shows when its main window opens.</summary>
+/// <summary>The license reminder the desktop shows when its main window opens.</summary>
 public sealed class LicenseReminderPolicyTests
 {
     private static readonly DateTimeOffset Now = new(2026, 12, 10, 12, 0, 0, TimeSpan.Zero);
@@ -11,6 +11,7 @@ public sealed class LicenseReminderPolicyTests
     [InlineData(ServiceCenterLicenseStatus.Expiring, 10, true, 14)]
     [InlineData(ServiceCenterLicenseStatus.Expiring, 45, false, null)]
     [InlineData(ServiceCenterLicenseStatus.Expired, 0, true, 0)]
+    [InlineData(ServiceCenterLicenseStatus.Unlicensed, 0, true, 0)]
     [InlineData(ServiceCenterLicenseStatus.Active, 5, false, null)]
     public void ReminderFollowsStatusAndRemainingDays(ServiceCenterLicenseStatus status, int days, bool shown, int? threshold)
     {
@@ -21,7 +22,7 @@ public sealed class LicenseReminderPolicyTests
     }
 
     [Fact]
-    public void ThresholdIsShownOnceAndAgainAfterTheLicenceChanges()
+    public void ThresholdIsShownOnceAndAgainAfterTheLicenseChanges()
     {
         var first = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 6), new LicenseReminderState(), Now);
         var repeated = LicenseReminderPolicy.Evaluate(Snapshot(ServiceCenterLicenseStatus.Expiring, 6), first.NextState, Now);

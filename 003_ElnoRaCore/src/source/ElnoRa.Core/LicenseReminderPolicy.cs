@@ -29,6 +29,7 @@ public static partial class LicenseReminderPolicy
         snapshot.Status is ServiceCenterLicenseStatus.Expiring
             or ServiceCenterLicenseStatus.Expired
             or ServiceCenterLicenseStatus.Disabled
+            or ServiceCenterLicenseStatus.Unlicensed
             or ServiceCenterLicenseStatus.ValidationError;
 
     private static string CreateFingerprint(LicenseSnapshot snapshot)

@@ -91,7 +91,7 @@ internal sealed class VbaModuleEditorWindow : Window
                 platform, engines, _minimumHostVersion.Text.Trim());
             DialogResult = true;
         }
-        catch (Exception exception) when (exception is InvalidDataException or ArgumentException)
+        catch (Exception exception) when (exception is InvalidDataException or ArgumentException or EnglishEditionCapabilityException)
         {
             MessageBox.Show(SecretRedactor.Redact(exception.Message), "Invalid VBA module", MessageBoxButton.OK, MessageBoxImage.Error);
         }
