@@ -10,7 +10,6 @@ public interface IFileSystem
     void DeleteFile(string path);
     void DeleteDirectory(string path, bool recursive);
     string ReadAllText(string path);
-    byte[] ReadAllBytes(string path);
     bool ContainsBytes(string path, byte[] sequence);
     void WriteAllTextAtomic(string path, string content);
     IEnumerable<string> EnumerateFiles(string root, bool recursive);

@@ -1,8 +1,8 @@
 namespace ElnoRa.Licensing.Windows;
 
 /// <summary>
-/// The TaskWorker's check before any engine runs: the licence and assertion verify against the pinned server keys
-/// and are bound to the device key that signed the ticket; the licence allows the required feature; the ticket is
+/// The TaskWorker's check before any engine runs: the license and assertion verify against the pinned server keys
+/// and are bound to the device key that signed the ticket; the license allows the required feature; the ticket is
 /// bound to this run, attempt, context and process, is fresh, and is claimed once.
 /// </summary>
 public static class WorkerExecutionAuthorization
@@ -33,7 +33,7 @@ public static class WorkerExecutionAuthorization
         }
         catch (Exception ex) when (ex is LicenseTokenException or ArgumentOutOfRangeException)
         {
-            throw Denied(LicenseDenialReason.TamperDetected, "The licence or validation assertion does not verify.");
+            throw Denied(LicenseDenialReason.TamperDetected, "The license or validation assertion does not verify.");
         }
 
         // The worker has no trusted-time state of its own: the signed server time of the assertion is its floor.

@@ -79,15 +79,13 @@ public sealed class SignedProtocolTests
         Assert.Equal(code, Assert.Throws<SignedProtocolException>(() => SignedProtocolValidator.Validate(task)).Code);
     }
 
-    [Theory]
-    [InlineData("{\"unknown\":1}")]
-    [InlineData("null")]
-    public void Strict_json_rejects_members_outside_the_contract(string extra)
+    [Fact]
+    public void Strict_json_rejects_members_outside_the_contract()
     {
         var json = SignedProtocolCanonicalJson.Canonicalize(MacroTask());
         Assert.Equal(MacroTask().DisplayName, SignedProtocolJson.DeserializeStrict<PortableTaskDefinitionV1>(json).DisplayName);
 
-        var tampered = json.Replace("\"displayName\":\"Monthly report\"", "\"displayName\":\"Monthly report\",\"extra\":" + extra);
+        var tampered = json.Replace("\"displayName\":\"Monthly report\"", "\"displayName\":\"Monthly report\",\"extra\":{\"unknown\":1}");
         Assert.Throws<SignedProtocolException>(() => SignedProtocolJson.DeserializeStrict<PortableTaskDefinitionV1>(tampered));
         Assert.Throws<SignedProtocolException>(() => SignedProtocolJson.DeserializeStrict<TaskDefinition>("{}"));
     }

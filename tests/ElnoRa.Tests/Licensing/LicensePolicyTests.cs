@@ -9,7 +9,7 @@ public sealed class LicensePolicyTests
     [Theory]
     [InlineData("TRIAL", 60, LicenseStatus.Trial)]
     [InlineData("ANNUAL", 10, LicenseStatus.ExpiringSoon)]
-    public void ValidLicenceIsAccepted(string type, int daysLeft, LicenseStatus expected)
+    public void ValidLicenseIsAccepted(string type, int daysLeft, LicenseStatus expected)
     {
         using var issuer = new LicenseTestIssuer();
         var (license, assertion) = issuer.Issue("dev", Now, type, Now.AddDays(daysLeft));
@@ -28,12 +28,12 @@ public sealed class LicensePolicyTests
     [InlineData("rollback", LicenseStatus.OnlineValidationRequired, LicenseDenialReason.ClockRollbackDetected)]
     [InlineData("product", LicenseStatus.TamperDetected, LicenseDenialReason.TamperDetected)]
     [InlineData("foreignKey", LicenseStatus.TamperDetected, LicenseDenialReason.TamperDetected)]
-    public void InvalidLicenceIsRefused(string fault, LicenseStatus status, LicenseDenialReason reason)
+    public void InvalidLicenseIsRefused(string fault, LicenseStatus status, LicenseDenialReason reason)
     {
         using var issuer = new LicenseTestIssuer();
         using var other = new LicenseTestIssuer();
         var (license, assertion) = issuer.Issue("dev", Now, "ANNUAL", fault == "expired" ? Now.AddHours(-1) : Now.AddDays(90),
-            fault == "product" ? "OtherProduct" : LicenseProductConstants.ProductId);
+            fault == "product" ? "OtherProduct" : "ElnoRaDesktop");
 
         var decision = LicensePolicy.Evaluate(license, assertion, fault == "foreignKey" ? other.Keys : issuer.Keys,
             LicenseTestIssuer.Issuer, LicenseProductConstants.Audience, fault == "device" ? "other-device" : "dev",
@@ -44,7 +44,7 @@ public sealed class LicensePolicyTests
     }
 
     [Fact]
-    public void TaskNeedingAFeatureTheLicenceLacksIsNotEntitled()
+    public void TaskNeedingAFeatureTheLicenseLacksIsNotEntitled()
     {
         using var issuer = new LicenseTestIssuer();
         var (license, assertion) = issuer.Issue("dev", Now, features: ["excel"]);

@@ -3,7 +3,7 @@ using ElnoRa.Licensing;
 
 namespace ElnoRa.Tests.Licensing;
 
-/// <summary>A licence issuer whose key exists only inside the test run.</summary>
+/// <summary>A license issuer whose key exists only inside the test run.</summary>
 internal sealed class LicenseTestIssuer : IDisposable
 {
     public const string Issuer = "https://issuer.test";
@@ -12,7 +12,7 @@ internal sealed class LicenseTestIssuer : IDisposable
     public Es256KeySet Keys => new([StrictJws.ExportPublicJwk("srv", _key)]);
 
     public (string License, string Assertion) Issue(string deviceThumbprint, DateTimeOffset now, string type = "TRIAL",
-        DateTimeOffset? expires = null, string product = LicenseProductConstants.ProductId, string[]? features = null)
+        DateTimeOffset? expires = null, string product = "ElnoRaDesktop", string[]? features = null)
     {
         var license = new ServerLicenseClaims
         {

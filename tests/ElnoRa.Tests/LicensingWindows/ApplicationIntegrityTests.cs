@@ -10,7 +10,7 @@ public sealed class ApplicationIntegrityTests
     [Fact]
     public void DevelopmentBuildWithoutIntegrityManifestStarts()
     {
-        ApplicationIntegrity.VerifyCurrentProcess("ElnoRa.TaskWorker.exe");
+        Assert.False(ApplicationIntegrity.VerifyInstallation(AppContext.BaseDirectory, "ElnoRa.TaskWorker.exe"));
     }
 
     [Theory]

@@ -69,7 +69,7 @@ public sealed class WorkerExecutionAuthorizationTests : IDisposable
     }
 
     [Fact]
-    public void TicketFromADeviceTheLicenceIsNotBoundToIsRefused()
+    public void TicketFromADeviceTheLicenseIsNotBoundToIsRefused()
     {
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var anonymous = StrictJws.ExportPublicJwk("x", stranger);

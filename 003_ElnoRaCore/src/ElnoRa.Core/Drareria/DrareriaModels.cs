@@ -19,8 +19,7 @@ public enum ExternalActionExecutionStatus
     Succeeded = 3,
     Failed = 4,
     NotExecuted = 5,
-    OutcomeUnknown = 6,
-    ResultPendingConfirmation = 7
+    OutcomeUnknown = 6
 }
 
 public static class DrareriaStageFivePolicyScopeCodes

@@ -3,8 +3,8 @@ namespace ElnoRa.Core;
 public static partial class LicenseReminderPolicy
 {
     /// <summary>
-    /// Decides whether the licence reminder is shown now: once per threshold of remaining days (30, 14, 7, 3, 1, 0)
-    /// while the licence is expiring or no longer usable, starting over when the licence changes.
+    /// Decides whether the license reminder is shown now: once per threshold of remaining days (30, 14, 7, 3, 1, 0)
+    /// while the license is expiring or no longer usable, starting over when the license changes.
     /// </summary>
     public static LicenseReminderDecision Evaluate(LicenseSnapshot snapshot, LicenseReminderState state, DateTimeOffset nowUtc)
     {
@@ -23,8 +23,8 @@ public static partial class LicenseReminderPolicy
             ShouldShow = true,
             ThresholdDays = threshold,
             Message = snapshot.Status == ServiceCenterLicenseStatus.Expiring
-                ? $"Your ElnoRa licence ({snapshot.PlanName}) expires in {remainingDays} day(s). Renew it on the License page so new tasks can keep starting."
-                : $"Your ElnoRa licence ({snapshot.PlanName}) is {snapshot.Status}. New tasks cannot start until it is renewed or validated on the License page; running tasks, logs and configuration stay available.",
+                ? $"Your ElnoRa license ({snapshot.PlanName}) expires in {remainingDays} day(s). Renew it on the License page so new tasks can keep starting."
+                : $"Your ElnoRa license ({snapshot.PlanName}) is {snapshot.Status}. New tasks cannot start until it is renewed or validated on the License page; running tasks, logs and configuration stay available.",
             NextState = current with { ShownThresholds = [.. current.ShownThresholds, threshold], LastShownAtUtc = nowUtc },
             StateChanged = true
         };

@@ -35,7 +35,7 @@ public static class LicensePolicy
             && Exact(license.LicenseId, assertion.LicenseId)
             && Exact(license.DeviceId, assertion.DeviceId)
             && license.EntitlementRevision == assertion.EntitlementRevision
-            && Exact(license.Product, LicenseProductConstants.ProductId)
+            && Exact(license.Product, "ElnoRaDesktop")
             && Exact(license.MinimumClientVersion, assertion.MinimumClientVersion)
             && license.MinimumIntegrityProtocol == assertion.MinimumIntegrityProtocol
             && license.SecurityEpoch == assertion.SecurityEpoch;

@@ -7,8 +7,8 @@ using ElnoRa.Licensing.Windows;
 namespace ElnoRa.Desktop.ServiceCenter;
 
 /// <summary>
-/// The Service Center page: the licence snapshot the service would see, the local request form sent through
-/// <see cref="IServiceCenterRequestSender"/>, and the licence reminder shown when the main window opens.
+/// The Service Center page: the license snapshot the service would see, the local request form sent through
+/// <see cref="IServiceCenterRequestSender"/>, and the license reminder shown when the main window opens.
 /// </summary>
 public sealed class ServiceCenterPage : IDisposable
 {
@@ -32,7 +32,7 @@ public sealed class ServiceCenterPage : IDisposable
     private readonly TextBox _appointment = new();
     private readonly TextBox _environment = new() { AcceptsReturn = true, Height = 60, TextWrapping = TextWrapping.Wrap };
     private readonly TextBox _note = new() { AcceptsReturn = true, Height = 100, TextWrapping = TextWrapping.Wrap };
-    private readonly CheckBox _includeLicense = new() { Content = "Include the licence snapshot shown above (masked licence ID)", Margin = new Thickness(0, 8, 0, 0) };
+    private readonly CheckBox _includeLicense = new() { Content = "Include the license snapshot shown above (masked license ID)", Margin = new Thickness(0, 8, 0, 0) };
     private readonly CheckBox _remoteBoundary = new() { Content = "Remote assistance only books an appointment; no control software is started", Margin = new Thickness(0, 4, 0, 0) };
     private readonly CheckBox _privacy = new() { Content = "I confirm the previewed content, including my contact details, is sent to the ElnoRa service system", Margin = new Thickness(0, 4, 0, 0) };
     private readonly TextBox _preview = new() { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 180, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -49,14 +49,14 @@ public sealed class ServiceCenterPage : IDisposable
 
     public UIElement Content { get; }
 
-    /// <summary>Shows the licence reminder the policy asks for now, once per threshold, and records that it was shown.</summary>
+    /// <summary>Shows the license reminder the policy asks for now, once per threshold, and records that it was shown.</summary>
     public void ShowLicenseReminder(Window owner)
     {
         var snapshot = RefreshLicense();
         var decision = LicenseReminderPolicy.Evaluate(snapshot, _reminders.Load(), DateTimeOffset.UtcNow);
         if (decision.StateChanged) _reminders.Save(decision.NextState);
         if (decision.ShouldShow)
-            MessageBox.Show(owner, decision.Message, "ElnoRa licence reminder", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(owner, decision.Message, "ElnoRa license reminder", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     public void Dispose()
@@ -69,8 +69,8 @@ public sealed class ServiceCenterPage : IDisposable
     private LicenseSnapshot RefreshLicense()
     {
         var snapshot = _snapshots.Capture();
-        _licenseStatus.Text = $"Licence: {LicenseSnapshotAdapter.StatusText(snapshot)}";
-        _licenseDetails.Text = $"Plan: {snapshot.PlanName}; licence ID: {snapshot.MaskedLicenseId}; " +
+        _licenseStatus.Text = $"License: {LicenseSnapshotAdapter.StatusText(snapshot)}";
+        _licenseDetails.Text = $"Plan: {snapshot.PlanName}; license ID: {snapshot.MaskedLicenseId}; " +
                                $"expires: {snapshot.ExpiresAtUtc?.ToLocalTime().ToString("yyyy-MM-dd") ?? "—"}" +
                                (snapshot.RemainingDays is { } days ? $" ({days} days left)" : "") + "; client " + snapshot.ClientVersion;
         return snapshot;
