@@ -329,5 +329,5 @@ public sealed partial class AgentService : IAsyncDisposable
 
     private ResultIoRepairService? TryGetResultio() => _resultIo;
 
-    private static ResultIoCapability AgentProcessCapability() => new(Environment.ProcessId, MayRemoveTemporaryFiles: true);
+    private static ResultIoCapability AgentProcessCapability() => new();
 }

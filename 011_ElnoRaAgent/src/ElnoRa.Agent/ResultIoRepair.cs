@@ -6,14 +6,12 @@ namespace ElnoRa.Agent;
 public enum ResultIoState
 {
     Clean = 0,
-    Repaired = 1,
     NeedsReview = 2
 }
 
 public enum ResultIoRepairAction
 {
     None = 0,
-    RemovedInterruptedWrites = 1,
     HoldForReview = 2
 }
 
@@ -24,7 +22,7 @@ public sealed record ResultIoContext(
     string RuntimeDirectory,
     DateTimeOffset ObservedAtUtc);
 
-public sealed record ResultIoCapability(int ProcessId, bool MayRemoveTemporaryFiles);
+public sealed record ResultIoCapability;
 
 public sealed record ResultIoRepairResult(
     ResultIoRepairAction Action,
@@ -34,12 +32,10 @@ public sealed record ResultIoRepairResult(
 
 /// <summary>
 /// Checks the result files of a running attempt: a result.json that belongs to another run is
-/// held for review; temporary files of result writes interrupted long ago are removed.
+/// held for review.
 /// </summary>
 public sealed class ResultIoRepairService
 {
-    private static readonly TimeSpan InterruptedWriteAge = TimeSpan.FromMinutes(5);
-
     public ResultIoRepairResult Repair(ResultIoContext context, ResultIoCapability capability)
     {
         ArgumentNullException.ThrowIfNull(context);
@@ -61,28 +57,6 @@ public sealed class ResultIoRepairService
                 // The Worker may still be replacing it; completion validates it once the Worker exits.
             }
         }
-        if (!capability.MayRemoveTemporaryFiles)
-        {
-            return new ResultIoRepairResult(ResultIoRepairAction.None, ResultIoState.Clean, "", "");
-        }
-        var removed = 0;
-        foreach (var temporary in Directory.EnumerateFiles(context.RuntimeDirectory, "result.json.*.tmp"))
-        {
-            try
-            {
-                if (context.ObservedAtUtc - File.GetLastWriteTimeUtc(temporary) > InterruptedWriteAge)
-                {
-                    File.Delete(temporary);
-                    removed++;
-                }
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            {
-            }
-        }
-        return removed == 0
-            ? new ResultIoRepairResult(ResultIoRepairAction.None, ResultIoState.Clean, "", "")
-            : new ResultIoRepairResult(ResultIoRepairAction.RemovedInterruptedWrites, ResultIoState.Repaired, "",
-                $"Removed {removed} interrupted result write(s).");
+        return new ResultIoRepairResult(ResultIoRepairAction.None, ResultIoState.Clean, "", "");
     }
 }
