@@ -151,7 +151,10 @@ public sealed partial class AgentService : IAsyncDisposable
         {
             RuntimePrivacyService.RedactInlineSource(context);
             _repository.RedactInlineSourceFromCompletedRun(run.Id);
-            _repository.ReleaseResources(run.Id, attempt.Id, attempt.FenceToken);
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                _repository.ReleaseResources(run.Id, attempt.Id, attempt.FenceToken);
+            }
         }
     }
 

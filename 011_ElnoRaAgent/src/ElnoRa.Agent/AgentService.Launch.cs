@@ -87,6 +87,12 @@ public sealed partial class AgentService : IAsyncDisposable
                 ConsumedRecoveryActions(run.Id), circuit?.ConsecutiveFailures ?? 0,
                 circuit?.State == DrareriaCircuitState.Open);
             context = RecordDrareriaBindingAndShadowDecision(current, snapshot, context, settings, licenseDecision);
+            if (context.DrareriaStageFivePlanRequired
+                && (_repository.GetDrareriaStageFiveExecutionPlan(run.Id, attempt.Id) is not { } plan
+                    || !StageFiveTrustedMaterialStillValid(current, snapshot, context, settings, plan, licenseDecision)))
+            {
+                throw new InvalidDataException("DRARERIA_NO_ADMISSIBLE_ROUTE: the stage-5 trusted material is no longer valid.");
+            }
             RequireSignedTaskGate(run.Id, SignedTaskAuthorizationGateStage.WorkerLaunch);
             if (context.ExternalActions.Count > 0
                 && !_repository.PrepareExternalActions(run.Id, attempt.Id, attempt.FenceToken, context.ExternalActions))
@@ -117,8 +123,10 @@ public sealed partial class AgentService : IAsyncDisposable
                 CompleteClaimedRecoveryCommand(current, attempt);
             }
             var (launchedContext, launchedWorker, launchedPipe, boundAttempt) = (context, worker, pipe, attempt);
+            var handedOver = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            _handoffs.Add(handedOver.Task);
             Track(run.Id, () => ControlAttemptAsync(current, snapshot, boundAttempt, launchedContext, identity,
-                launchedWorker, launchedPipe, _shutdown.Token));
+                launchedWorker, launchedPipe, handedOver, _shutdown.Token));
             worker = null;
             pipe = null;
         }
@@ -175,6 +183,7 @@ public sealed partial class AgentService : IAsyncDisposable
         ProcessIdentity identity,
         Process worker,
         NamedPipeServerStream pipe,
+        TaskCompletionSource handedOver,
         CancellationToken cancellationToken)
     {
         try
@@ -207,11 +216,14 @@ public sealed partial class AgentService : IAsyncDisposable
                         exception.Message);
                     return;
                 }
-                catch (Exception exception) when (exception is IOException or InvalidDataException
-                    || (exception is OperationCanceledException && !cancellationToken.IsCancellationRequested))
+                catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     // Without credentials the Worker writes its own failed result or exits; the watch below settles it.
                     _log.Write(EventLevel.Warn, "WORKER_CREDENTIALS_NOT_DELIVERED", $"run={run.Id:D}; attempt={attempt.Id:D}; {exception.Message}");
+                }
+                finally
+                {
+                    handedOver.TrySetResult();
                 }
             }
             await SuperviseAttemptAsync(run, snapshot, attempt, context, identity, worker, cancellationToken).ConfigureAwait(false);
@@ -219,7 +231,10 @@ public sealed partial class AgentService : IAsyncDisposable
         finally
         {
             worker.Dispose();
-            ReleaseAttempt(run, attempt, context);
+            if (!cancellationToken.IsCancellationRequested)
+            {
+                ReleaseAttempt(run, attempt, context);
+            }
         }
     }
 
@@ -295,9 +310,16 @@ public sealed partial class AgentService : IAsyncDisposable
     {
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var monitor = MonitorRecoveredAsync(run, attempt, identity, stop.Token);
-        var handled = await WatchAttemptAsync(run, snapshot, attempt, context, identity, monitor, cancellationToken).ConfigureAwait(false);
-        await monitor.ConfigureAwait(false);
-        if (!handled)
+        var watch = WatchAttemptAsync(run, snapshot, attempt, context, identity, monitor, cancellationToken);
+        try
+        {
+            await Task.WhenAll(monitor, watch).ConfigureAwait(false);
+        }
+        catch (ArgumentException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // The Worker was gone before Process.GetProcessById could open it.
+        }
+        if (!await watch.ConfigureAwait(false))
         {
             CompleteStoppedAttempt(run, snapshot, attempt, context);
         }
@@ -333,11 +355,13 @@ public sealed partial class AgentService : IAsyncDisposable
         if (!_repository.OwnsAttemptResources(run.Id, attempt.Id, attempt.FenceToken,
                 WindowsResourceKey.For(snapshot.Task), DateTimeOffset.UtcNow))
         {
+            ContainLostAttemptFence(run, snapshot, attempt, context, identity);
             return;
         }
         var exitCode = worker.HasExited ? worker.ExitCode : -1;
         var message = $"The Worker exited with code {exitCode} without writing result.json.";
-        if (!TryReconcileExternalActions(current, attempt, context, null, out var unsafeOutcome, out var error) || unsafeOutcome)
+        if (!TryReconcileExternalActions(current, attempt, context, null, out var unsafeOutcome, out var error) || unsafeOutcome
+            || ExecutionOutcomePolicy.RequiresReviewAfterUnexpectedWorkerLoss(snapshot.Task))
         {
             _repository.MarkNeedsReviewForAttempt(run.Id, attempt.Id, attempt.FenceToken, error ?? message, new TaskEventRecord
             {
@@ -348,7 +372,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 TaskName = run.TaskName,
                 Engine = run.Engine.ToString(),
                 WorkerPid = identity.ProcessId,
-                ErrorCode = "OF-EXTERNAL-002",
+                ErrorCode = error is null && !unsafeOutcome ? "OF-OUTCOME-001" : "OF-EXTERNAL-002",
                 ErrorMessage = error ?? message,
                 RecoveryPath = context.RecoveryDirectory
             });
@@ -399,7 +423,7 @@ public sealed partial class AgentService : IAsyncDisposable
             cancellationToken.ThrowIfCancellationRequested();
             if (monitor.IsCompleted)
             {
-                return false;
+                break;
             }
             using var worker = OpenWorker(identity);
             if (worker is null)
@@ -434,7 +458,7 @@ public sealed partial class AgentService : IAsyncDisposable
                 : now - lastHeartbeat > TimeSpan.FromMinutes(snapshot.Task.InactivityTimeoutMinutes)
                     ? "OF-WATCHDOG-001"
                     : null;
-            if (timeoutCode is not null && status == TaskRunStatus.Running)
+            if (timeoutCode is not null && status is TaskRunStatus.Running or TaskRunStatus.Stalled)
             {
                 _log.Write(EventLevel.Warn, "STALL_DETECTED", $"run={run.Id:D}; attempt={attempt.Id:D}; code={timeoutCode}");
                 await HandleStalledAttemptAsync(run, attempt, worker, timeoutCode, context, snapshot, cancellationToken,
@@ -451,6 +475,8 @@ public sealed partial class AgentService : IAsyncDisposable
                 lastRenewal = now;
             }
         }
+        // A monitor ended by shutdown leaves the attempt to the next start's recovery.
+        cancellationToken.ThrowIfCancellationRequested();
         return false;
     }
 

@@ -21,6 +21,7 @@ public sealed partial class AgentService : IAsyncDisposable
     private readonly ILicenseDecisionSource _license;
     private readonly string _workerExecutable;
     private readonly ConcurrentDictionary<Guid, Task> _controllers = new();
+    private readonly List<Task> _handoffs = [];
     private readonly CancellationTokenSource _shutdown = new();
     private readonly ServiceCenterMessageMonitor? _serviceMessageMonitor;
     private readonly IRemoteWorkerCoordinator? _remoteWorkerCoordinator;
@@ -131,25 +132,28 @@ public sealed partial class AgentService : IAsyncDisposable
 
     /// <summary>
     /// One scheduling pass: due schedules, licence gate, DRARERIA recovery commands, ready runs
-    /// launched, status written.
+    /// launched and their credentials handed over, status written.
     /// </summary>
-    public Task RunOneCycleAsync()
+    public async Task RunOneCycleAsync()
     {
         var settings = _repository.GetSettings();
         if (settings.SchedulerPaused)
         {
             WriteStatus("PAUSED");
-            return Task.CompletedTask;
+            return;
         }
         var now = DateTimeOffset.UtcNow;
-        _repository.EnqueueDueSchedules(now);
         var license = _license.GetCurrentDecision();
+        if (license.CanCreateScheduledRun)
+        {
+            _repository.EnqueueDueSchedules(now);
+        }
         RestoreLicenseWaitingRuns(license);
         if (!license.CanStartNewTask)
         {
             MoveReadyRunsToLicenseWait(license);
             WriteStatus("WAITING_FOR_LICENSE");
-            return Task.CompletedTask;
+            return;
         }
         foreach (var run in _repository.ListReadyRuns(100))
         {
@@ -171,8 +175,9 @@ public sealed partial class AgentService : IAsyncDisposable
                 _log.Write(EventLevel.Error, "TASK_DISPATCH_FAILED", $"run={run.Id:D}; {exception.Message}");
             }
         }
+        await Task.WhenAll(_handoffs).ConfigureAwait(false);
+        _handoffs.Clear();
         WriteStatus("RUNNING");
-        return Task.CompletedTask;
     }
 
     private void DispatchReadyRun(TaskRunRecord run, AppSettings settings, LicensePolicyDecision license, DateTimeOffset now)
@@ -308,7 +313,7 @@ public sealed partial class AgentService : IAsyncDisposable
 
     private void Track(Guid taskRunId, Func<Task> controller)
     {
-        var task = Task.Run(async () =>
+        var task = new Task<Task>(async () =>
         {
             try
             {
@@ -326,7 +331,8 @@ public sealed partial class AgentService : IAsyncDisposable
                 _controllers.TryRemove(taskRunId, out _);
             }
         });
-        _controllers[taskRunId] = task;
+        _controllers[taskRunId] = task.Unwrap();
+        task.Start(TaskScheduler.Default);
     }
 
     private async Task MaintainLicenseAsync(LocalLicenseDecisionSource license, CancellationToken cancellationToken)

@@ -1,6 +1,10 @@
+using System.Diagnostics;
+using System.Reflection;
+using ElnoRa.Agent;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
 using ElnoRa.Infrastructure;
+using ElnoRa.Tests.Infrastructure;
 
 namespace ElnoRa.Tests.Agent;
 
@@ -87,5 +91,74 @@ public sealed class AgentServiceTests
         Assert.True(await AgentTestHome.WaitUntil(() => home.Status(runId) == TaskRunStatus.NeedsReview));
         Assert.Contains(home.Repository.ListEvents(runId), item => item.EventCode == "STALL_DETECTED" && item.ErrorCode == "OF-WATCHDOG-001");
         Assert.True(File.Exists(Path.Combine(context.RuntimeDirectory, "cancel.request")));
+    }
+
+    [Fact]
+    public async Task Unlicensed_cycle_creates_no_run_for_a_due_schedule()
+    {
+        using var home = new AgentTestHome();
+        var task = InfrastructureTestHome.ExcelTask();
+        home.Repository.SaveTask(task);
+        home.Repository.SaveSchedule(new ScheduleDefinition
+        {
+            Name = "Once", TaskDefinitionId = task.Id, Kind = ScheduleKind.Once, TimeZoneId = "UTC", LocalStart = DateTime.UtcNow.AddMilliseconds(200)
+        });
+        await Task.Delay(400);
+
+        await using (var agent = home.CreateAgent())
+        {
+            await agent.RunOneCycleAsync();
+        }
+
+        Assert.Empty(home.Repository.ListRuns());
+    }
+
+    [Fact]
+    public async Task Once_style_recover_cycle_and_dispose_leave_the_running_attempt_its_lease()
+    {
+        using var home = new AgentTestHome();
+        var runId = home.QueueTask();
+        var (attempt, _) = home.StartAttempt(runId, home.StartProcess(keepRunning: true), DateTimeOffset.UtcNow);
+
+        await using (var agent = home.CreateAgent())
+        {
+            await agent.RecoverAsync();
+            await agent.RunOneCycleAsync();
+        }
+
+        Assert.Equal(TaskRunStatus.Running, home.Status(runId));
+        Assert.True(home.Repository.OwnsAttemptResources(runId, attempt.Id, attempt.FenceToken,
+            WindowsResourceKey.For(home.Repository.GetSnapshot(runId).Task), DateTimeOffset.UtcNow));
+    }
+
+    [Fact]
+    public async Task Plugin_worker_that_exits_without_a_result_is_held_for_review()
+    {
+        using var home = new AgentTestHome();
+        home.Repository.SavePlugin(new PluginRecord
+        {
+            Id = "demo.tool", Version = "1.0.0", Name = "Demo tool", ValidationStatus = PluginValidationStatus.Valid,
+            Manifest = new PluginManifest { Id = "demo.tool", Name = "Demo tool", Version = "1.0.0", EntryPoint = "tool.exe" }
+        });
+        var runId = home.QueueTask(task => task with
+        {
+            TaskKind = AutomationTaskKind.ExecutablePlugin, Engine = SpreadsheetEngineKind.Executable, PluginId = "demo.tool"
+        });
+        using var worker = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
+        var identity = new ProcessIdentity { ProcessId = worker.Id, StartTimeUtcTicks = worker.StartTime.ToUniversalTime().Ticks };
+        var (attempt, context) = home.StartAttempt(runId, identity, DateTimeOffset.UtcNow);
+        var snapshot = home.Repository.GetSnapshot(runId);
+        Assert.True(home.Repository.TryAcquireResources(runId, attempt.Id, attempt.FenceToken,
+            WindowsResourceKey.For(snapshot.Task), TimeSpan.FromMinutes(2), out _));
+        worker.Kill();
+        worker.WaitForExit();
+
+        // Supervision runs after the license gate and the credential hand-off: called directly.
+        await using var agent = home.CreateAgent();
+        var supervise = typeof(AgentService).GetMethod("SuperviseAttemptAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)supervise.Invoke(agent, [home.Repository.GetRun(runId), snapshot, attempt, context, identity, worker, CancellationToken.None])!;
+
+        Assert.Equal(TaskRunStatus.NeedsReview, home.Status(runId));
+        Assert.Contains(home.Repository.ListEvents(runId), item => item.EventCode == "TASK_NEEDS_REVIEW" && item.ErrorCode == "OF-OUTCOME-001");
     }
 }
