@@ -239,7 +239,7 @@ public sealed partial class AgentService : IAsyncDisposable
     }
 
     /// <summary>
-    /// READY from the Worker, then one JSON line: licence, execution ticket bound to the Worker's
+    /// READY from the Worker, then one JSON line: license, execution ticket bound to the Worker's
     /// PID, start time and the SHA-256 of context.json, and the task's credentials.
     /// </summary>
     private async Task SendCredentialsAsync(
@@ -261,7 +261,7 @@ public sealed partial class AgentService : IAsyncDisposable
         }
         if (_license is not ILicenseExecutionAuthority authority)
         {
-            throw new LicenseTokenException("OF-LIC-EXEC-001", "The licence source cannot issue execution tickets.");
+            throw new LicenseTokenException("OF-LIC-EXEC-001", "The license source cannot issue execution tickets.");
         }
         var contextSha256 = Convert.ToHexString(SHA256.HashData(
             await File.ReadAllBytesAsync(Path.Combine(context.RuntimeDirectory, "context.json"), cancellationToken).ConfigureAwait(false)));

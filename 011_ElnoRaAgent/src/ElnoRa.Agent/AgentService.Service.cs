@@ -131,7 +131,7 @@ public sealed partial class AgentService : IAsyncDisposable
     }
 
     /// <summary>
-    /// One scheduling pass: due schedules, licence gate, DRARERIA recovery commands, ready runs
+    /// One scheduling pass: due schedules, license gate, DRARERIA recovery commands, ready runs
     /// launched and their credentials handed over, status written.
     /// </summary>
     public async Task RunOneCycleAsync()

@@ -11,7 +11,7 @@ public interface IRemoteWorkerCoordinator : IAsyncDisposable
     Task RunCycleAsync(RemoteWorkerAgentState state, CancellationToken cancellationToken);
 }
 
-/// <summary>The device identity and licence decision a remote worker proves to its controller.</summary>
+/// <summary>The device identity and license decision a remote worker proves to its controller.</summary>
 public interface IRemoteWorkerDeviceAuthority
 {
     LicensePolicyDecision GetCurrentDecision();

@@ -11,7 +11,7 @@ namespace ElnoRa.Tests.Agent;
 public sealed class AgentServiceTests
 {
     [Fact]
-    public async Task Unlicensed_cycle_moves_the_ready_run_to_licence_wait_and_writes_status()
+    public async Task Unlicensed_cycle_moves_the_ready_run_to_license_wait_and_writes_status()
     {
         using var home = new AgentTestHome();
         var runId = home.QueueTask();

@@ -75,7 +75,7 @@ internal sealed class AgentTestHome : IDisposable
         Home.Dispose();
     }
 
-    /// <summary>What the licence source answers on a machine without a licence.</summary>
+    /// <summary>What the license source answers on a machine without a license.</summary>
     private sealed class UnlicensedSource : ILicenseDecisionSource
     {
         public LicensePolicyDecision GetCurrentDecision() => new()
