@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -8,33 +8,19 @@ using ElnoRa.Core;
 namespace ElnoRa.Engines;
 
 /// <summary>
-/// Runs one macro task in a dedicated Office instance through late binding: Excel is launched and bound
-/// by PID (<see cref="ExcelNativeBinding"/>), other hosts are activated by ProgID and verified by their
-/// window's process. Every instance it starts is verified, reported as owned, quit and released again.
+/// Runs one macro task in a dedicated Excel instance through late binding: Excel is launched and bound
+/// by PID (<see cref="ExcelNativeBinding"/>). Every instance it starts is verified, reported as owned,
+/// quit and released again.
 /// </summary>
 public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
 {
     private const int StandardModuleComponent = 1;
     private static readonly TimeSpan CancelPollInterval = TimeSpan.FromMilliseconds(500);
 
-    private readonly IReadOnlyList<string> _progIds;
-    private readonly bool _nativeExcelBinding;
-    private readonly IDrareriaOfficeUiDecisionPolicy _uiDecisions = new DefaultDrareriaOfficeUiDecisionPolicy();
-
-    /// <summary>Desktop Excel: started directly and bound to by PID, checked through its ProgIDs.</summary>
+    /// <summary>Desktop Excel: started directly and bound to by PID.</summary>
     protected LateBoundSpreadsheetEngine(string engineName)
     {
         EngineName = engineName;
-        _progIds = ExcelSpreadsheetEngine.AutomationProgIds;
-        _nativeExcelBinding = true;
-    }
-
-    /// <summary>A host activated through the first registered ProgID of <paramref name="progIds"/>.</summary>
-    protected LateBoundSpreadsheetEngine(string engineName, IReadOnlyList<string> progIds)
-    {
-        EngineName = engineName;
-        _progIds = progIds;
-        _nativeExcelBinding = false;
     }
 
     public string EngineName { get; }
@@ -43,7 +29,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
     {
         try
         {
-            return _nativeExcelBinding ? CheckExcel() : CheckProgIdHost();
+            return CheckExcel();
         }
         catch (Exception exception) when (exception is PlatformNotSupportedException or IOException
             or UnauthorizedAccessException or SecurityException or ExternalException or InvalidOperationException)
@@ -74,6 +60,8 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
             throw new ElnoRaEngineException("OF-FILE-001", "The macro workbook does not exist: " + context.WorkbookPath);
         }
         var perFile = context.InputIterationMode == InputIterationMode.ForEachMatchedFile;
+        var activeWorkbookBatch = DynamicVbaExecutionRules.UsesActiveWorkbookBatch(
+            context.MacroRuntime, context.MacroSource, context.InputIterationMode, context.MacroInvocationMode);
         IReadOnlyList<string> inputs = perFile ? context.ExecutionInputPaths : [context.ExecutionInputPaths.FirstOrDefault() ?? ""];
         if (inputs.Count == 0)
         {
@@ -108,16 +96,16 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
                 OfficeWasPreexisting = false,
                 Engine = EngineName
             });
-            if (!_nativeExcelBinding)
-            {
-                ExcelNativeBinding.SetPropertyIfPresent(session.Application, "Visible", context.WpsJsVisible);
-            }
 
             workbooks = ExcelNativeBinding.GetProperty(session.Application, "Workbooks")
                 ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} did not return its Workbooks collection.");
             workbook = workbookHost
                 ? OpenWorkbook(workbooks, context.WorkbookPath, request.OpenPassword)
-                : AddWorkbookWithModules(workbooks, context);
+                : activeWorkbookBatch ? null : AddWorkbookWithModules(workbooks, context);
+            if (workbookHost)
+            {
+                WriteCellOverrides(workbook!, context.WorkbookCellOverrides);
+            }
 
             if (context.InputPathHandlingMode == InputPathHandlingMode.FolderSelectionQueue && context.FolderSelectionQueuePaths.Count > 0)
             {
@@ -144,13 +132,20 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
                     ProcessedCount = processed,
                     TotalCount = inputs.Count
                 });
-                var arguments = BuildArguments(context, entry, input, request.MacroPassword);
+                if (activeWorkbookBatch)
+                {
+                    workbook = AddWorkbookWithModules(workbooks, context, input);
+                }
+                var arguments = MacroInvocationArguments.Build(context, entry, input, request.MacroPassword);
                 using var dialogs = new OfficeConfirmationDialogController(
                     session.Office,
                     session.Hwnd,
                     request.OfficeDialogEventReported,
                     input,
-                    decideUiError: (evidence, match) => _uiDecisions.Decide(DecisionContext(context, session.Office, evidence, match, input)));
+                    selectButton: folderQueue is { } queue
+                        ? evidence => OfficeConfirmationDialogClassifier.SelectPluginCompletionButton(evidence, session.Office.ProcessId, queue.Snapshot)
+                        : null,
+                    uiErrorContext: (evidence, match) => DecisionContext(context, session.Office, evidence, match, input));
                 dialogs.Start();
                 try
                 {
@@ -184,6 +179,11 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
                         failureCode = "OF-MACRO-002";
                         failureMessage = $"{message} ({input})";
                     }
+                    if (activeWorkbookBatch)
+                    {
+                        CloseWorkbook(workbook!);
+                        workbook = null;
+                    }
                     continue;
                 }
                 var afterRun = dialogs.Stop();
@@ -191,6 +191,12 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
                 if (afterRun is not null)
                 {
                     throw new ElnoRaEngineException(afterRun.Code, afterRun.Message);
+                }
+                if (activeWorkbookBatch)
+                {
+                    RemoveModules(workbook!, context);
+                    CloseWorkbook(workbook!);
+                    workbook = null;
                 }
                 processed++;
             }
@@ -212,8 +218,11 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
                 ProcessedCount = processed,
                 TotalCount = inputs.Count
             });
-            SaveAndClose(workbook, context, workbookHost);
-            workbook = null;
+            if (workbook is not null)
+            {
+                CloseWorkbook(workbook);
+                workbook = null;
+            }
             return new EngineExecutionResult
             {
                 MacroReturn = macroReturn,
@@ -263,84 +272,15 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
         };
     }
 
-    private EngineCheckResult CheckProgIdHost()
-    {
-        var diagnosis = WpsComRegistration.Inspect();
-        var progId = _progIds.FirstOrDefault(id => Type.GetTypeFromProgID(id, throwOnError: false) is not null) ?? "";
-        var registered = progId.Length > 0 || diagnosis.RegistrationComplete;
-        return new EngineCheckResult
-        {
-            EngineName = EngineName,
-            Installed = diagnosis.WpsInstalled,
-            AutomationRegistered = registered,
-            VbaLikelyAvailable = diagnosis.WpsInstalled && registered,
-            ProgId = progId.Length > 0 ? progId : diagnosis.RegistrationComplete ? WpsComRegistration.ProgId : "",
-            Version = diagnosis.Version,
-            Architecture = diagnosis.Architecture,
-            Detail = !diagnosis.WpsInstalled
-                ? $"{EngineName} was not found."
-                : registered
-                    ? $"{EngineName} found: {diagnosis.SpreadsheetExecutable}."
-                    : $"{EngineName} found: {diagnosis.SpreadsheetExecutable}; its automation registration is missing."
-        };
-    }
-
     private OfficeSession Activate(RuntimeContext context, CancellationToken cancellationToken)
     {
-        if (_nativeExcelBinding)
+        var executable = ExcelRegistrationRepair.Inspect().ExcelExecutable;
+        if (executable.Length == 0)
         {
-            var executable = ExcelRegistrationRepair.Inspect().ExcelExecutable;
-            if (executable.Length == 0)
-            {
-                throw new ElnoRaEngineException("OF-ENGINE-001", "Desktop Microsoft Excel was not found.");
-            }
-            var activation = ExcelNativeBinding.Launch(executable, context.RuntimeDirectory, cancellationToken);
-            return new OfficeSession(activation.Application, activation.Process, activation.Hwnd, activation);
+            throw new ElnoRaEngineException("OF-ENGINE-001", "Desktop Microsoft Excel was not found.");
         }
-
-        var type = _progIds.Select(id => Type.GetTypeFromProgID(id, throwOnError: false)).FirstOrDefault(item => item is not null)
-            ?? throw new ElnoRaEngineException("OF-ENGINE-001", $"{EngineName} automation is not registered ({string.Join(", ", _progIds)}).");
-        var existing = Process.GetProcesses().Select(process =>
-        {
-            using (process)
-            {
-                return process.Id;
-            }
-        }).ToHashSet();
-        object? application = null;
-        var owned = false;
-        try
-        {
-            application = RawComDispatch.Wrap(Activator.CreateInstance(type)
-                ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} automation returned no instance."));
-            var hwnd = ExcelNativeBinding.ReadWindowHandle(application);
-            var identity = ExcelNativeBinding.ProcessIdentityFromWindow(hwnd)
-                ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"The process of the {EngineName} automation instance cannot be identified.");
-            if (existing.Contains(identity.ProcessId))
-            {
-                // An instance the user already had open is never automated, quit or terminated.
-                throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} returned an instance that was already running; it is left untouched.");
-            }
-            owned = true;
-            return new OfficeSession(application, identity, hwnd, null);
-        }
-        catch (Exception exception) when (exception is ExternalException or TargetInvocationException or InvalidOperationException or ArgumentException)
-        {
-            if (application is not null)
-            {
-                if (owned)
-                {
-                    ExcelNativeBinding.TryQuit(application);
-                }
-                ExcelNativeBinding.ReleaseCom(application);
-            }
-            throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} could not be started: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
-        }
-        catch (ElnoRaEngineException)
-        {
-            ExcelNativeBinding.ReleaseCom(application);
-            throw;
-        }
+        var activation = ExcelNativeBinding.Launch(executable, context.RuntimeDirectory, cancellationToken);
+        return new OfficeSession(activation.Application, activation.Process, activation.Hwnd, activation);
     }
 
     private object OpenWorkbook(object workbooks, string path, string openPassword)
@@ -349,17 +289,18 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
         {
             // UpdateLinks=0, ReadOnly=false; the password is always passed so Office never prompts for it.
             return ExcelNativeBinding.Invoke(workbooks, "Open", Path.GetFullPath(path), 0, false, Type.Missing, openPassword ?? "")
-                ?? throw new ElnoRaEngineException("OF-FILE-001", $"{EngineName} did not open the macro workbook.");
+                ?? throw new ElnoRaEngineException("OF-FILE-001", $"{EngineName} did not open the workbook {path}.");
         }
         catch (Exception exception) when (exception is ExternalException or TargetInvocationException)
         {
-            throw new ElnoRaEngineException("OF-FILE-001", $"{EngineName} could not open the macro workbook: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
+            throw new ElnoRaEngineException("OF-FILE-001", $"{EngineName} could not open the workbook {path}: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
         }
     }
 
-    private object AddWorkbookWithModules(object workbooks, RuntimeContext context)
+    /// <summary>Puts the task's VBA modules into a new blank workbook, or into the opened <paramref name="input"/>.</summary>
+    private object AddWorkbookWithModules(object workbooks, RuntimeContext context, string input = "")
     {
-        var workbook = ExcelNativeBinding.Invoke(workbooks, "Add")
+        var workbook = (input.Length > 0 ? OpenWorkbook(workbooks, input, "") : ExcelNativeBinding.Invoke(workbooks, "Add"))
             ?? throw new ElnoRaEngineException("OF-ENGINE-004", $"{EngineName} did not create the host workbook for the VBA modules.");
         object? project = null;
         object? components = null;
@@ -378,10 +319,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
             {
                 throw new ElnoRaEngineException("OF-VBA-001", "Office returned no VBA project for the host workbook.");
             }
-            IEnumerable<(string Name, string Source)> modules = context.MacroSource == MacroSourceKind.InlineVba
-                ? [("ElnoRaInline", context.InlineVbaCode)]
-                : context.VbaModules.Select(module => (module.CodeName, module.SourceCode));
-            foreach (var (name, source) in modules)
+            foreach (var (name, source) in Modules(context))
             {
                 object? component = null;
                 object? code = null;
@@ -419,41 +357,76 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
         }
     }
 
-    private static object[] BuildArguments(RuntimeContext context, string entry, string input, string macroPassword)
-    {
-        if (context.MacroInvocationMode != MacroInvocationMode.ConfiguredArguments)
-        {
-            return MacroInvocationArguments.Build(context, entry, input, macroPassword);
-        }
-        if (!WpsJsArgumentRules.TryConvert(context.WpsJsArguments, out var converted, out var code, out var error))
-        {
-            throw new ElnoRaEngineException(code, error);
-        }
-        return [entry, .. converted.Select(value => value ?? DBNull.Value)];
-    }
+    private static IEnumerable<(string Name, string Source)> Modules(RuntimeContext context) =>
+        context.MacroSource == MacroSourceKind.InlineVba
+            ? [("ElnoRaInline", context.InlineVbaCode)]
+            : context.VbaModules.Select(module => (module.CodeName, module.SourceCode));
 
-    private void SaveAndClose(object workbook, RuntimeContext context, bool workbookHost)
+    private static void RemoveModules(object workbook, RuntimeContext context)
     {
+        object? project = null;
+        object? components = null;
         try
         {
-            if (workbookHost && context.WpsJsSaveMode == WpsJsSaveMode.Save)
+            project = ExcelNativeBinding.GetProperty(workbook, "VBProject")!;
+            components = ExcelNativeBinding.GetProperty(project, "VBComponents")!;
+            foreach (var (name, _) in Modules(context))
             {
-                ExcelNativeBinding.Invoke(workbook, "Save");
-            }
-            else if (workbookHost && context.WpsJsSaveMode == WpsJsSaveMode.SaveAs)
-            {
-                ExcelNativeBinding.Invoke(workbook, "SaveAs", Path.GetFullPath(context.WpsJsSaveAsPath));
+                var component = ExcelNativeBinding.Invoke(components, "Item", name)!;
+                ExcelNativeBinding.Invoke(components, "Remove", component);
+                ExcelNativeBinding.ReleaseCom(component);
             }
         }
         catch (Exception exception) when (exception is ExternalException or TargetInvocationException)
         {
-            TryCloseWithoutSaving(workbook);
-            ExcelNativeBinding.ReleaseCom(workbook);
-            throw new ElnoRaEngineException("OF-FILE-003", $"{EngineName} could not save the workbook: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
+            throw new ElnoRaEngineException("OF-VBA-002", $"The VBA modules could not be removed from the input workbook: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
         }
+        finally
+        {
+            ExcelNativeBinding.ReleaseCom(components);
+            ExcelNativeBinding.ReleaseCom(project);
+        }
+    }
+
+    /// <summary>Writes each batch index into the opened workbook before the macro runs.</summary>
+    private static void WriteCellOverrides(object workbook, IReadOnlyList<RuntimeWorkbookCellOverride> overrides)
+    {
+        foreach (var cell in overrides)
+        {
+            object? sheets = null;
+            object? sheet = null;
+            object? range = null;
+            object? written;
+            try
+            {
+                sheets = ExcelNativeBinding.GetProperty(workbook, "Worksheets")!;
+                sheet = ExcelNativeBinding.GetIndexedProperty(sheets, "Item", cell.WorksheetName)!;
+                range = ExcelNativeBinding.GetIndexedProperty(sheet, "Range", cell.CellAddress)!;
+                ExcelNativeBinding.SetPropertyIfPresent(range, "Value", cell.Value);
+                written = ExcelNativeBinding.GetProperty(range, "Value");
+            }
+            catch (Exception exception) when (exception is ExternalException or TargetInvocationException)
+            {
+                throw new ElnoRaEngineException("OF-CONFIG-001", $"The batch index cell {cell.WorksheetName}!{cell.CellAddress} cannot be written: {OfficeInteropErrorFormatter.Describe(exception)}", exception);
+            }
+            finally
+            {
+                ExcelNativeBinding.ReleaseCom(range);
+                ExcelNativeBinding.ReleaseCom(sheet);
+                ExcelNativeBinding.ReleaseCom(sheets);
+            }
+            if (Convert.ToString(written, CultureInfo.InvariantCulture) != cell.Value.ToString(CultureInfo.InvariantCulture))
+            {
+                throw new ElnoRaEngineException("OF-CONFIG-001", $"The batch index cell {cell.WorksheetName}!{cell.CellAddress} did not take the value {cell.Value}.");
+            }
+        }
+    }
+
+    private void CloseWorkbook(object workbook)
+    {
         try
         {
-            // Saving belongs to the macro or to the save mode above; closing never saves.
+            // Saving belongs to the macro; closing never saves.
             ExcelNativeBinding.Invoke(workbook, "Close", false);
         }
         catch (Exception exception) when (exception is ExternalException or TargetInvocationException)
@@ -482,19 +455,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
     {
         ExcelNativeBinding.TryQuit(session.Application);
         ExcelNativeBinding.ReleaseCom(session.Application);
-        if (session.Excel is not null)
-        {
-            ExcelNativeBinding.Cleanup(session.Excel);
-        }
-        else
-        {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-            for (var attempt = 0; attempt < 50 && OfficeProcessIsolation.ReadProcessName(session.Office) is not null; attempt++)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        ExcelNativeBinding.Cleanup(session.Excel);
         // The instance was started and verified for this attempt only; it must not outlive it.
         WindowsUiAutomationFolderQueueAdapter.TerminateVerifiedProcess(session.Office);
     }
@@ -550,6 +511,7 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
         AutomaticRetryConfigured = context.RemainingAutomaticRetries > 0,
         AutomaticRecoverySafe = context.DrareriaAutomaticRecoverySafe,
         CanIsolateCurrentInput = !string.IsNullOrWhiteSpace(currentFile),
+        UsesIsolatedWorkspace = context.BackupPolicy == BackupPolicy.CopyToWorkspace,
         ControlMode = context.DrareriaUiErrorControlMode,
         KillSwitchEngaged = context.DrareriaKillSwitchEngaged,
         SameEngineRecoveryEnabled = context.DrareriaSameEngineRecoveryEnabled,
@@ -570,5 +532,5 @@ public abstract class LateBoundSpreadsheetEngine : ISpreadsheetEngine
         ReliabilityContract = context.DrareriaReliabilityContract
     };
 
-    private sealed record OfficeSession(object Application, ProcessIdentity Office, long Hwnd, ExcelNativeActivation? Excel);
+    private sealed record OfficeSession(object Application, ProcessIdentity Office, long Hwnd, ExcelNativeActivation Excel);
 }

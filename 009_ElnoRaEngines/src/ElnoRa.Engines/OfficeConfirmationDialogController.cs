@@ -7,7 +7,8 @@ namespace ElnoRa.Engines;
 /// <summary>
 /// Watches the new top-level windows of one verified process while a macro or plugin runs. A dialog is
 /// answered only with the button that <c>selectButton</c> proves safe from its evidence; a recognised
-/// Office UI error is handed to DRARERIA; anything else is reported once and left alone.
+/// Office UI error is handed to DRARERIA, whose decision its diagnostic carries; anything else is reported
+/// once and left alone.
 /// </summary>
 public sealed class OfficeConfirmationDialogController : IDisposable
 {
@@ -21,7 +22,8 @@ public sealed class OfficeConfirmationDialogController : IDisposable
     private readonly string _currentFile;
     private readonly Func<OfficeConfirmationDialogEvidence, string?> _selectButton;
     private readonly bool _processExitCompletesTask;
-    private readonly Func<OfficeConfirmationDialogEvidence, OfficeUiErrorMatch, DrareriaOfficeUiDecision>? _decideUiError;
+    private readonly Func<OfficeConfirmationDialogEvidence, OfficeUiErrorMatch, DrareriaOfficeUiDecisionContext>? _uiErrorContext;
+    private readonly IDrareriaOfficeUiDecisionPolicy _uiDecisions = new DefaultDrareriaOfficeUiDecisionPolicy();
     private readonly Action<ProcessIdentity> _terminateOwnedOffice;
     private readonly WindowsUiAutomationFolderQueueAdapter _adapter = new();
     private readonly HashSet<long> _baselineHandles;
@@ -43,7 +45,7 @@ public sealed class OfficeConfirmationDialogController : IDisposable
         Func<OfficeConfirmationDialogEvidence, string?>? selectButton = null,
         bool captureExistingWindows = true,
         bool processExitCompletesTask = false,
-        Func<OfficeConfirmationDialogEvidence, OfficeUiErrorMatch, DrareriaOfficeUiDecision>? decideUiError = null,
+        Func<OfficeConfirmationDialogEvidence, OfficeUiErrorMatch, DrareriaOfficeUiDecisionContext>? uiErrorContext = null,
         Action<ProcessIdentity>? terminateOwnedOffice = null)
     {
         _office = office ?? throw new ArgumentNullException(nameof(office));
@@ -52,7 +54,7 @@ public sealed class OfficeConfirmationDialogController : IDisposable
         _currentFile = currentFile ?? "";
         _selectButton = selectButton ?? (evidence => OfficeConfirmationDialogClassifier.SelectConfirmationButton(evidence, office.ProcessId));
         _processExitCompletesTask = processExitCompletesTask;
-        _decideUiError = decideUiError;
+        _uiErrorContext = uiErrorContext;
         _terminateOwnedOffice = terminateOwnedOffice ?? WindowsUiAutomationFolderQueueAdapter.TerminateVerifiedProcess;
         _baselineHandles = captureExistingWindows ? [.. _adapter.CaptureTopLevelWindowHandles(office.ProcessId)] : [];
     }
@@ -178,9 +180,48 @@ public sealed class OfficeConfirmationDialogController : IDisposable
                 "A dialog appeared that cannot be answered safely; it is left open and no button is guessed.", evidence);
             return;
         }
+        HandleUiError(evidence, match);
+    }
+
+    private void HandleUiError(OfficeConfirmationDialogEvidence evidence, OfficeUiErrorMatch match)
+    {
+        var context = _uiErrorContext?.Invoke(evidence, match);
+        var decision = context is null ? null : _uiDecisions.Decide(context);
         var diagnostic = match.ToDiagnostic(evidence, _currentFile);
-        var decision = _decideUiError?.Invoke(evidence, match);
-        Report(EventLevel.Error, "OFFICE_UI_ERROR_DETECTED", match.Summary, evidence, errorCode: match.ErrorCode, diagnostic: diagnostic);
+        if (context is not null && decision is not null)
+        {
+            diagnostic = diagnostic with
+            {
+                Confidence = decision.Confidence,
+                DrareriaDecisionId = decision.DecisionId,
+                DrareriaInputDigest = decision.InputDigest,
+                DrareriaPolicyVersion = decision.PolicyVersion,
+                DrareriaScore = decision.Score,
+                DrareriaHardGatePassed = decision.HardGatePassed,
+                DrareriaStatePath = decision.StatePath,
+                DrareriaReasonCodes = decision.ReasonCodes,
+                DrareriaRecoveryCandidates = decision.RecoveryCandidates.Select(item => new DrareriaRecoveryCandidateDocument
+                {
+                    ActionId = item.ActionId,
+                    Eligible = item.Eligible,
+                    Automatic = item.Automatic,
+                    Score = item.Score,
+                    Reason = item.Reason
+                }).ToArray(),
+                DrareriaSelectedRecovery = decision.SelectedRecovery,
+                DrareriaAllowsAutomaticRetry = decision.AllowsAutomaticRetry,
+                DrareriaInput = DefaultDrareriaOfficeUiDecisionPolicy.ToInput(context),
+                RecommendedState = decision.RecommendedState,
+                DrareriaBaseRecommendedAction = match.RecommendedAction,
+                RecommendedAction = decision.RecommendedAction,
+                DrareriaControlledActionAuthorized = decision.ControlledRecovery.Allowed,
+                DrareriaControlledAction = decision.ControlledRecovery.Action.ToString(),
+                DrareriaControlledGateReasons = decision.ControlledRecovery.ReasonCodes
+            };
+        }
+        // Only a decision that ends the attempt is an error; an observed one is context for the Worker.
+        Report(decision is { ShouldFailAttempt: false } ? EventLevel.Warn : EventLevel.Error, "OFFICE_UI_ERROR_DETECTED",
+            match.Summary, evidence, errorCode: match.ErrorCode, diagnostic: diagnostic);
         if (decision?.ShouldFailAttempt == true)
         {
             lock (_sync)

@@ -1,3 +1,5 @@
+using System.Reflection;
+using ElnoRa.Contracts;
 using ElnoRa.Core;
 using ElnoRa.Engines;
 
@@ -72,5 +74,52 @@ public sealed class OfficeConfirmationDialogTests
         Assert.False(decision.ShouldRequestOwnedProcessTermination);
         Assert.False(decision.AllowsAutomaticRetry);
         Assert.Contains("control.ui-isolation-observe-only", decision.ReasonCodes);
+    }
+
+    [Fact]
+    public void DrareriaAbort_CarriesItsDecisionIntoTheWorkersResult()
+    {
+        var error = Dialog("Microsoft Visual Basic", ["Continue", "End", "Debug", "Help"], "Run-time error '9':", "Subscript out of range");
+        var context = new RuntimeContext
+        {
+            TaskRunId = Guid.NewGuid(),
+            AttemptId = Guid.NewGuid(),
+            RuntimeDirectory = Directory.CreateTempSubdirectory("elnora-dialog-").FullName
+        };
+        var worker = typeof(ElnoRa.TaskWorker.Program);
+        var terminated = new List<ProcessIdentity>();
+        using var controller = new OfficeConfirmationDialogController(
+            new ProcessIdentity { ProcessId = Pid },
+            0,
+            dialogEvent => worker.GetMethod("ReportOfficeDialogEvent", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [context, dialogEvent]),
+            "/in/a.xlsx",
+            captureExistingWindows: false,
+            uiErrorContext: (evidence, match) => new DrareriaOfficeUiDecisionContext
+            {
+                Match = match, Evidence = evidence, ExpectedProcessId = Pid, OfficeOwnershipVerified = true, DedicatedOfficeInstance = true,
+                CurrentFile = "/in/a.xlsx", CanIsolateCurrentInput = true, ControlMode = DrareriaControlMode.Controlled,
+                FileIsolationEnabled = true, TaskKind = AutomationTaskKind.SpreadsheetAutomation, TaskRunId = context.TaskRunId,
+                AttemptId = context.AttemptId, Engine = "Excel", ImplementationDigest = "A1", BoundSnapshotHash = "S1",
+                ReliabilityContract = new()
+                {
+                    ContractId = "isolate-input", ContractVersion = "1", CapabilityId = "vba", ActionId = "isolate.current-input",
+                    ImplementationId = "macro", Engine = "Excel", AssetHash = "A1", SideEffectLevel = 1,
+                    SupportsCancellation = true, ArtifactValidators = ["xlsx"]
+                }
+            },
+            terminateOwnedOffice: terminated.Add);
+
+        typeof(OfficeConfirmationDialogController).GetMethod("HandleUiError", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(controller, [error, OfficeUiErrorCatalog.Match(error, Pid)]);
+        var failure = controller.Failure!;
+        worker.GetMethod("WriteResult", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [context, false, false, failure.Code, failure.Message, .. Enumerable.Repeat(Type.Missing, 9)]);
+
+        var diagnostic = ElnoRaJson.Deserialize<ResultDocument>(File.ReadAllText(Path.Combine(context.RuntimeDirectory, "result.json"))).FailureDiagnostic!;
+        Assert.Equal((ErrorCodes.DrareriaUiVbaRuntimeError, failure.Diagnostic!.DrareriaDecisionId), (diagnostic.ErrorCode, diagnostic.DrareriaDecisionId));
+        Assert.Equal(("Quarantined", true, true), (diagnostic.RecommendedState, diagnostic.DrareriaHardGatePassed, diagnostic.DrareriaControlledActionAuthorized));
+        Assert.Equal(context.AttemptId, diagnostic.DrareriaInput.AttemptId);
+        Assert.Single(terminated);
+        Directory.Delete(context.RuntimeDirectory, recursive: true);
     }
 }
