@@ -12,11 +12,15 @@ namespace ElnoRa.TaskWorker;
 /// command line (<c>--elnora-action ID</c>, then each non-password parameter), secrets travel over the
 /// manifest's secret transport, and ELNORA_IDEMPOTENCY_KEY / ELNORA_ARTIFACT_STAGING_DIRECTORY are set.
 /// stdout and stderr are kept in the attempt's runtime folder; a stdout JSON line with <c>"type":"progress"</c>
-/// reports progress, any other line is plain text. The exit code decides success (0) or failure.
+/// reports progress, any other line is plain text. The exit code decides success (0) or failure; a stdout
+/// line over <see cref="MaximumLineCharacters"/> fails the attempt, and each log keeps its first
+/// <see cref="MaximumLogCharacters"/> characters.
 /// cancel.request, the caller's token and the effective manifest timeout end the plugin's process tree.
 /// </summary>
 public static class ExecutablePluginExecutor
 {
+    public const int MaximumLineCharacters = 65_536;
+    public const long MaximumLogCharacters = 64L * 1024 * 1024;
     public const string SecretEnvironmentPrefix = "ELNORA_SECRET_";
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(200);
     private static readonly JsonSerializerOptions ProtocolJson = new(JsonSerializerDefaults.Web);
@@ -79,7 +83,7 @@ public static class ExecutablePluginExecutor
             ProcessId = process.Id,
             StartTimeUtcTicks = process.StartTime.ToUniversalTime().Ticks
         };
-        var stdout = PumpAsync(process.StandardOutput, stdoutLogPath, line => ReadProgressLine(line, progress));
+        var stdout = PumpAsync(process.StandardOutput, stdoutLogPath, line => ReadProgressLine(line, progress, log));
         var stderr = PumpAsync(process.StandardError, stderrLogPath, null);
         string? stopCode = null;
         try
@@ -95,7 +99,7 @@ public static class ExecutablePluginExecutor
             while (!exited.IsCompleted)
             {
                 await Task.WhenAny(exited, Task.Delay(PollInterval, CancellationToken.None)).ConfigureAwait(false);
-                if (exited.IsCompleted)
+                if (exited.IsCompleted || stdout.IsFaulted || stderr.IsFaulted)
                 {
                     break;
                 }
@@ -306,15 +310,59 @@ public static class ExecutablePluginExecutor
         await using var writer = new StreamWriter(
             new FileStream(logPath, FileMode.Create, FileAccess.Write, FileShare.Read),
             new UTF8Encoding(false)) { AutoFlush = true };
-        while (await reader.ReadLineAsync().ConfigureAwait(false) is { } line)
+        var buffer = new char[4096];
+        var line = new StringBuilder();
+        long written = 0;
+        void Emit()
         {
-            await writer.WriteLineAsync(SecretRedactor.Redact(line)).ConfigureAwait(false);
-            protocol?.Invoke(line);
+            var text = line.ToString();
+            line.Clear();
+            if (written < MaximumLogCharacters)
+            {
+                var redacted = SecretRedactor.Redact(text);
+                writer.WriteLine(redacted);
+                written += redacted.Length + 1;
+                if (written >= MaximumLogCharacters)
+                {
+                    writer.WriteLine("[log truncated by ElnoRa]");
+                }
+            }
+            protocol?.Invoke(text);
+        }
+        int read;
+        while ((read = await reader.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+        {
+            for (var index = 0; index < read; index++)
+            {
+                var character = buffer[index];
+                if (character == '\n')
+                {
+                    Emit();
+                    continue;
+                }
+                if (character == '\r')
+                {
+                    continue;
+                }
+                if (line.Length >= MaximumLineCharacters)
+                {
+                    if (protocol is not null)
+                    {
+                        throw new InvalidDataException($"A plugin stdout line exceeds {MaximumLineCharacters} characters.");
+                    }
+                    Emit();
+                }
+                line.Append(character);
+            }
+        }
+        if (line.Length > 0)
+        {
+            Emit();
         }
     }
 
     /// <summary>A JSON Lines progress report; a line that is not one stays plain text.</summary>
-    private static void ReadProgressLine(string line, Action<ExecutablePluginProgress> progress)
+    private static void ReadProgressLine(string line, Action<ExecutablePluginProgress> progress, Action<EventLevel, string, string> log)
     {
         var text = line.Trim();
         if (!text.StartsWith('{'))
@@ -334,14 +382,22 @@ public static class ExecutablePluginExecutor
         {
             return;
         }
-        progress(new ExecutablePluginProgress
+        try
         {
-            ProgressPercent = Math.Clamp(message.Percent ?? 0, 0, 100),
-            Message = message.Message ?? "",
-            CurrentFile = message.CurrentFile ?? "",
-            ProcessedCount = Math.Max(0, message.ProcessedCount ?? 0),
-            TotalCount = Math.Max(0, message.TotalCount ?? 0)
-        });
+            progress(new ExecutablePluginProgress
+            {
+                ProgressPercent = Math.Clamp(message.Percent ?? 0, 0, 100),
+                Message = message.Message ?? "",
+                CurrentFile = message.CurrentFile ?? "",
+                ProcessedCount = Math.Max(0, message.ProcessedCount ?? 0),
+                TotalCount = Math.Max(0, message.TotalCount ?? 0)
+            });
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A heartbeat that cannot be written must not end the plugin or discard its result.
+            log(EventLevel.Warn, "PLUGIN_PROGRESS_NOT_RECORDED", ex.Message);
+        }
     }
 
     private sealed record ProgressLine

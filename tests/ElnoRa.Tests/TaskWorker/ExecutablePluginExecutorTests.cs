@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
@@ -104,5 +105,14 @@ public sealed class ExecutablePluginExecutorTests : IDisposable
         Assert.Equal((cancelled, code), (result.Cancelled, result.Code));
         Assert.Equal(0, result.ProcessedCount);
         Assert.Equal(1, result.FailedCount);
+    }
+
+    [Fact]
+    public async Task OversizedStdoutFailsTheAttemptWithItsCode()
+    {
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => Run(Context("head -c 70000 /dev/zero | tr '\\0' x")));
+
+        var code = typeof(Program).GetMethod("ErrorCodeFor", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [error]);
+        Assert.Equal(ErrorCodes.PluginInvalid, code);
     }
 }
