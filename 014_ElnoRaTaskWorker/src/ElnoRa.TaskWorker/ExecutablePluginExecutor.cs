@@ -13,14 +13,14 @@ namespace ElnoRa.TaskWorker;
 /// manifest's secret transport, and ELNORA_IDEMPOTENCY_KEY / ELNORA_ARTIFACT_STAGING_DIRECTORY are set.
 /// stdout and stderr are kept in the attempt's runtime folder; a stdout JSON line with <c>"type":"progress"</c>
 /// reports progress, any other line is plain text. The exit code decides success (0) or failure; a stdout
-/// line over <see cref="MaximumLineCharacters"/> fails the attempt, and each log keeps its first
+/// line over <see cref="MaximumLineCharacters"/> fails the attempt, and each log ends once it holds
 /// <see cref="MaximumLogCharacters"/> characters.
 /// cancel.request, the caller's token and the effective manifest timeout end the plugin's process tree.
 /// </summary>
 public static class ExecutablePluginExecutor
 {
-    public const int MaximumLineCharacters = 65_536;
-    public const long MaximumLogCharacters = 64L * 1024 * 1024;
+    private const int MaximumLineCharacters = 65_536;
+    private const long MaximumLogCharacters = 64L * 1024 * 1024;
     public const string SecretEnvironmentPrefix = "ELNORA_SECRET_";
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(200);
     private static readonly JsonSerializerOptions ProtocolJson = new(JsonSerializerDefaults.Web);
@@ -310,54 +310,23 @@ public static class ExecutablePluginExecutor
         await using var writer = new StreamWriter(
             new FileStream(logPath, FileMode.Create, FileAccess.Write, FileShare.Read),
             new UTF8Encoding(false)) { AutoFlush = true };
-        var buffer = new char[4096];
-        var line = new StringBuilder();
         long written = 0;
-        void Emit()
+        while (await reader.ReadLineAsync().ConfigureAwait(false) is { } line)
         {
-            var text = line.ToString();
-            line.Clear();
+            if (protocol is not null && line.Length > MaximumLineCharacters)
+            {
+                throw new InvalidDataException($"A plugin stdout line exceeds {MaximumLineCharacters} characters.");
+            }
             if (written < MaximumLogCharacters)
             {
-                var redacted = SecretRedactor.Redact(text);
-                writer.WriteLine(redacted);
-                written += redacted.Length + 1;
+                await writer.WriteLineAsync(SecretRedactor.Redact(line)).ConfigureAwait(false);
+                written += line.Length + 1;
                 if (written >= MaximumLogCharacters)
                 {
-                    writer.WriteLine("[log truncated by ElnoRa]");
+                    await writer.WriteLineAsync("[log truncated by ElnoRa]").ConfigureAwait(false);
                 }
             }
-            protocol?.Invoke(text);
-        }
-        int read;
-        while ((read = await reader.ReadAsync(buffer).ConfigureAwait(false)) > 0)
-        {
-            for (var index = 0; index < read; index++)
-            {
-                var character = buffer[index];
-                if (character == '\n')
-                {
-                    Emit();
-                    continue;
-                }
-                if (character == '\r')
-                {
-                    continue;
-                }
-                if (line.Length >= MaximumLineCharacters)
-                {
-                    if (protocol is not null)
-                    {
-                        throw new InvalidDataException($"A plugin stdout line exceeds {MaximumLineCharacters} characters.");
-                    }
-                    Emit();
-                }
-                line.Append(character);
-            }
-        }
-        if (line.Length > 0)
-        {
-            Emit();
+            protocol?.Invoke(line);
         }
     }
 
