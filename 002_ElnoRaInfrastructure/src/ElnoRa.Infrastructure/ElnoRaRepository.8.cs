@@ -454,7 +454,7 @@ public sealed partial class ElnoRaRepository : IDisposable
       => _database.Query(
          "SELECT task_run_id FROM signed_job_ledger WHERE task_run_id IS NOT NULL "
          + "AND task_run_id NOT IN (SELECT task_run_id FROM signed_result_packages) ORDER BY "
-         + "received_at_utc LIMIT " + Math.Clamp(limit, 1, 500) + ";")
+         + "received_at_utc;")
          .Select(row => Guid.Parse(row["task_run_id"]))
          .ToArray()
          .Where(id =>
@@ -463,6 +463,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             return run is not null && TaskStateMachine.IsTerminal(run.Status)
                && !ListEvents(id, 1000).Any(item => item.EventCode == "SIGNED_RESULT_SEAL_REJECTED");
          })
+         .Take(Math.Clamp(limit, 1, 500))
          .ToArray();
 
    public SignedResultImportReceiptV1 SaveSignedResult(
