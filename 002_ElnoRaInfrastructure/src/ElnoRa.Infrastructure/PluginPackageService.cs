@@ -60,25 +60,33 @@ public sealed class PluginPackageService
         var target = InstallDirectory(manifest);
         if (_repository.GetPlugin(manifest.Id, manifest.Version) is not null || Directory.Exists(target))
             throw new InvalidOperationException($"OF-PLUGIN-PKG-005: {manifest.Id} v{manifest.Version} is already installed; uninstall it first.");
-        CopyDirectory(source, target);
-        var now = DateTimeOffset.UtcNow;
-        _repository.SavePlugin(new PluginRecord
+        try
         {
-            Id = manifest.Id,
-            Version = manifest.Version,
-            Name = manifest.Name,
-            Publisher = manifest.Publisher,
-            Category = manifest.Category,
-            InstallPath = target,
-            ManifestHash = ManifestHash(target),
-            ContentHash = ContentHash(target),
-            SourceType = sourceType,
-            IsEnabled = true,
-            ValidationStatus = PluginValidationStatus.Valid,
-            InstalledAtUtc = now,
-            UpdatedAtUtc = now,
-            Manifest = manifest
-        });
+            CopyDirectory(source, target);
+            var now = DateTimeOffset.UtcNow;
+            _repository.SavePlugin(new PluginRecord
+            {
+                Id = manifest.Id,
+                Version = manifest.Version,
+                Name = manifest.Name,
+                Publisher = manifest.Publisher,
+                Category = manifest.Category,
+                InstallPath = target,
+                ManifestHash = ManifestHash(target),
+                ContentHash = ContentHash(target),
+                SourceType = sourceType,
+                IsEnabled = true,
+                ValidationStatus = PluginValidationStatus.Valid,
+                InstalledAtUtc = now,
+                UpdatedAtUtc = now,
+                Manifest = manifest
+            });
+        }
+        catch
+        {
+            DeleteDirectory(target);
+            throw;
+        }
         return ValidateInstalled(manifest.Id, manifest.Version);
     }
 
