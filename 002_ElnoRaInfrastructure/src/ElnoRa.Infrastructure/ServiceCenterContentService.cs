@@ -319,7 +319,7 @@ public sealed class ServiceCenterContentService : IDisposable
             {
                 continue;
             }
-            if (property.Name.EndsWith("Url", StringComparison.Ordinal)
+            if (property.Name.EndsWith("Url", StringComparison.OrdinalIgnoreCase)
                 && property.Value.ValueKind == JsonValueKind.String)
             {
                 if (Uri.TryCreate(property.Value.GetString(), UriKind.Absolute, out var url)
