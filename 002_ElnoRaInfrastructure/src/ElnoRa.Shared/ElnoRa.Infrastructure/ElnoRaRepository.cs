@@ -147,7 +147,8 @@ public sealed partial class ElnoRaRepository : IDisposable
                     _database.Execute("UPDATE external_actions SET" +
                         $" status={(int)ExternalActionExecutionStatus.Prepared}," +
                         "latest_attempt_id=" + Q(attemptId.ToString("D")) + ",updated_at_utc=" + Q(now) +
-                        " WHERE action_id=" + Q(plan.ActionId) + ";");
+                        " WHERE action_id=" + Q(plan.ActionId) +
+                        $" AND status IN ({(int)ExternalActionExecutionStatus.Prepared},{(int)ExternalActionExecutionStatus.NotExecuted});");
                 }
                 _database.Execute("RELEASE SAVEPOINT prepare_external_actions;");
                 needsRollback = false;
