@@ -55,7 +55,7 @@ public static class DrareriaDynamicTimeoutPolicy
             heartbeatFresh ? "signal.heartbeat-fresh" : "signal.heartbeat-stale"
         };
 
-        if (meaningfulProgress)
+        if (meaningfulProgress && input.PreviousState != DrareriaDynamicTimeoutState.Quarantined)
         {
             reasons.Add("signal.meaningful-progress");
             var recoveredState = input.PreviousState == DrareriaDynamicTimeoutState.Suspect
