@@ -108,9 +108,9 @@ public static class WpsJsArgumentRules
                 var text = source.GetString() ?? "";
                 value = runtimeVariables is null ? text : ReplaceRuntimeVariables(text, runtimeVariables);
                 return true;
-            case WpsJsArgumentType.Integer when source.TryGetInt32(out var number):
+            case WpsJsArgumentType.Integer when source.ValueKind == JsonValueKind.Number && source.TryGetInt32(out var number):
                 value = number; return true;
-            case WpsJsArgumentType.Double when source.TryGetDouble(out var number) && double.IsFinite(number):
+            case WpsJsArgumentType.Double when source.ValueKind == JsonValueKind.Number && source.TryGetDouble(out var number) && double.IsFinite(number):
                 value = number; return true;
             case WpsJsArgumentType.Boolean when source.ValueKind is JsonValueKind.True or JsonValueKind.False:
                 value = source.GetBoolean(); return true;
