@@ -13,7 +13,7 @@ public static class ServiceCenterSafeText
     {
         ArgumentNullException.ThrowIfNull(value);
         if (maximumLength < 1 || maximumLength > 20000 || value.Length > 20000) throw new InvalidDataException("Content text is outside its bounds.");
-        var withoutTags = HtmlTag.Replace(value, " ");
+        var withoutTags = HtmlTag.Replace(value.Normalize(NormalizationForm.FormKC), " ");
         var withoutLinks = MarkdownLink.Replace(withoutTags, "$1");
         var output = new StringBuilder(Math.Min(withoutLinks.Length, maximumLength));
         var normalized = withoutLinks.Normalize(NormalizationForm.FormKC);
