@@ -150,12 +150,14 @@ public static class ScheduleCalculator
 
     private static DateTime NextDaily(DateTime start, DateTime after)
     {
+        after = start > after ? start.AddTicks(-1) : after;
         var candidate = after.Date + start.TimeOfDay;
         return candidate > after ? candidate : candidate.AddDays(1);
     }
 
     private static DateTime NextWeekly(DateTime start, DateTime after, DayOfWeek day)
     {
+        after = start > after ? start.AddTicks(-1) : after;
         var delta = ((int)day - (int)after.DayOfWeek + 7) % 7;
         var candidate = after.Date.AddDays(delta) + start.TimeOfDay;
         return candidate > after ? candidate : candidate.AddDays(7);
@@ -167,6 +169,7 @@ public static class ScheduleCalculator
         {
             throw new ArgumentOutOfRangeException(nameof(day));
         }
+        after = start > after ? start.AddTicks(-1) : after;
         var candidate = InMonth(after.Year, after.Month, day, start.TimeOfDay);
         if (candidate <= after)
         {

@@ -13,6 +13,7 @@ public sealed class ScheduleCalculatorTests
     [Theory]
     [InlineData(ScheduleKind.Daily, "2026-03-10T10:00:00Z", "2026-03-11T09:00:00Z")]
     [InlineData(ScheduleKind.Daily, "2026-03-10T08:00:00Z", "2026-03-10T09:00:00Z")]
+    [InlineData(ScheduleKind.Daily, "2025-12-20T10:00:00Z", "2026-01-01T09:00:00Z")]
     [InlineData(ScheduleKind.Weekly, "2026-03-12T10:00:00Z", "2026-03-16T09:00:00Z")]
     [InlineData(ScheduleKind.Monthly, "2026-02-01T00:00:00Z", "2026-02-28T09:00:00Z")]
     [InlineData(ScheduleKind.FixedInterval, "2026-01-01T10:00:00Z", "2026-01-01T10:30:00Z")]
