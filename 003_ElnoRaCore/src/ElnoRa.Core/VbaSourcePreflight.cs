@@ -13,7 +13,7 @@ public static class VbaSourcePreflight
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static readonly Regex ValidOnError = new(
-        "^On\\s+Error\\s+(?:Resume\\s+Next|GoTo\\s+(?:0|[1-9][0-9]*|[A-Za-z_\\p{L}][A-Za-z0-9_\\p{L}]*))\\s*$",
+        "^On\\s+Error\\s+(?:Resume\\s+Next|GoTo\\s+(?:0|-1|[1-9][0-9]*|[A-Za-z_\\p{L}][A-Za-z0-9_\\p{L}]*))\\s*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     public static IReadOnlyList<VbaCallableProcedure> FindPublicCallableProcedures(string source)

@@ -15,6 +15,15 @@ public sealed class TaskValidationTests
     public void A_workbook_macro_task_passes()
         => Assert.Empty(TaskValidator.Validate(WorkbookMacro, requirePaths: false));
 
+    [Fact]
+    public void Inline_vba_that_resets_its_error_handler_passes()
+        => Assert.Empty(TaskValidator.Validate(WorkbookMacro with
+        {
+            MacroSource = MacroSourceKind.InlineVba,
+            InlineVbaRiskAccepted = true,
+            InlineVbaCode = "Public Sub ElnoRaExecute()\nOn Error GoTo -1\nEnd Sub"
+        }, requirePaths: false));
+
     public static TheoryData<string, string, string> Refusals => new()
     {
         { "no-name", "name", "OF-CONFIG-001" },
