@@ -110,7 +110,7 @@ public static class WpsJsSourceCatalog
             }
         }
         parts.Add((parameterStart, end));
-        if (parts.Count == 1 && string.IsNullOrWhiteSpace(source[parts[0].Start..parts[0].End]))
+        if (parts.Count == 1 && string.IsNullOrWhiteSpace(new string(masked[parts[0].Start..parts[0].End])))
         {
             return [];
         }
@@ -126,7 +126,7 @@ public static class WpsJsSourceCatalog
             }
 
             var equals = FindTopLevelEquals(masked, partStart, partEnd);
-            var name = source[partStart..(equals < 0 ? partEnd : equals)].Trim();
+            var name = new string(masked[partStart..(equals < 0 ? partEnd : equals)]).Trim();
             if (!IsIdentifier(name)) throw new InvalidDataException($"JS 顶层 function“{functionName}”的第 {position + 1} 个参数必须是简单命名参数，不能使用解构。");
             var defaultExpression = equals < 0 ? "" : source[(equals + 1)..partEnd].Trim();
             jsDoc.Parameters.TryGetValue(name, out var doc);
@@ -198,7 +198,7 @@ public static class WpsJsSourceCatalog
     { var cursor = functionIndex - 1; while (cursor >= 0 && char.IsWhiteSpace(source[cursor])) cursor--;
       if (cursor < 1 || source[cursor] != '/' || source[cursor - 1] != '*') return new JsDocInfo();
       var end = cursor + 1; var start = source.LastIndexOf("/**", cursor - 1, StringComparison.Ordinal);
-      if (start < 0) return new JsDocInfo(); var body = source[(start + "/**".Length)..(end - 2)];
+      if (start < 0 || start + "/**".Length > end - 2 || source.IndexOf("*/", start + "/**".Length, StringComparison.Ordinal) != end - 2) return new JsDocInfo(); var body = source[(start + "/**".Length)..(end - 2)];
       var description = new List<string>(); var parameters = new Dictionary<string, JsDocParameter>(StringComparer.Ordinal);
       var ignore = false; var recognized = false;
       foreach (var raw in body.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n'))
