@@ -137,7 +137,7 @@ public static class DrareriaArtifactValidationService
             if (BasicTextExtensions.Contains(extension)) { contentKind = "text"; ValidateText(path, sizeBytes, false); return Success("core.text", 1, relativePath); }
             contentKind = "generic"; return Success("core.generic", 1, relativePath);
         }
-        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or XmlException)
+        catch (Exception exception) when (exception is InvalidDataException or IOException or UnauthorizedAccessException or JsonException or XmlException or DecoderFallbackException)
         {
             var validatorId = OoxmlSpreadsheetExtensions.Contains(extension) || OoxmlDocumentExtensions.Contains(extension) || OoxmlPresentationExtensions.Contains(extension) ? "core.ooxml"
                 : extension.Equals(".json", StringComparison.OrdinalIgnoreCase) || extension.Equals(".jsonl", StringComparison.OrdinalIgnoreCase) || extension.Equals(".ndjson", StringComparison.OrdinalIgnoreCase) ? "core.json"
