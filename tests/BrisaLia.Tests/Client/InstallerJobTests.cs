@@ -32,6 +32,7 @@ public sealed class InstallerJobTests
     [InlineData("tampered", "PACKAGE_HASH_MISMATCH")]
     [InlineData("excel-running", "HOST_PROCESS_RUNNING")]
     [InlineData("unpinned-v3", "PACKAGE_SIGNATURE_INVALID")]
+    [InlineData("version-folder-taken", "INSTALL_DIRECTORY_NOT_WRITABLE")]
     public void Install_refuses(string situation, string code)
     {
         using var client = new ClientHarness();
@@ -41,13 +42,20 @@ public sealed class InstallerJobTests
             case "downgrade": Assert.True(client.Installer.Install(client.Package("1.1.0")).Succeeded); break;
             case "tampered": File.AppendAllText(Path.Combine(package, "backend", "Addin.xlam"), "!"); break;
             case "excel-running": client.Host.ExcelRunning = true; break;
+            case "version-folder-taken":
+                Assert.True(client.Installer.Install(package).Succeeded);
+                package = client.Package("1.1.0");
+                Directory.CreateDirectory(client.Paths.VersionDirectory("1.1.0"));
+                break;
             case "unpinned-v3":
                 using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256)) package = client.Package("1.0.0", 3, key);
                 break;
         }
         var result = client.Installer.Install(package);
         Assert.Equal((false, code), (result.Succeeded, result.Code));
-        Assert.Equal(situation == "downgrade" ? "1.1.0" : null, client.Installer.GetStatus().InstalledVersion);
+        var status = client.Installer.GetStatus();
+        Assert.Equal(situation switch { "downgrade" => "1.1.0", "version-folder-taken" => "1.0.0", _ => null }, status.InstalledVersion);
+        Assert.NotEqual(InstallationHealth.Damaged, status.Health);
     }
 
     [Theory]

@@ -262,6 +262,7 @@ public sealed class InstallerService
         }
         catch (ClientException ex)
         {
+            if (!committed) CleanupTransaction(transactionRoot);
             var rolledBack = !committed || TryRollbackInstall(manifestForRollback, registrySnapshot, previousState,
                 previousCurrent, committedVersion, committedCache, clientBackup, clientCreated, transactionRoot, correlationId);
             var code = committed ? (rolledBack ? "INSTALL_ROLLBACK_COMPLETED" : "INSTALL_ROLLBACK_FAILED") : ex.Code;
@@ -270,6 +271,7 @@ public sealed class InstallerService
         }
         catch (Exception ex)
         {
+            if (!committed) CleanupTransaction(transactionRoot);
             var rolledBack = !committed || TryRollbackInstall(manifestForRollback, registrySnapshot, previousState,
                 previousCurrent, committedVersion, committedCache, clientBackup, clientCreated, transactionRoot, correlationId);
             _log.Write(correlationId, "ERROR", ex.ToString());
@@ -351,6 +353,7 @@ public sealed class InstallerService
         }
         catch (Exception ex)
         {
+            if (!changed) CleanupTransaction(transactionRoot);
             var rolledBack = !changed || TryRollbackRepair(manifest, registrySnapshot, previousState, backups, transactionRoot, correlationId);
             var ce = ex as ClientException;
             _log.Write(correlationId, "ERROR", ex.ToString());
@@ -639,7 +642,8 @@ public sealed class InstallerService
         }
         catch (ClientException)
         {
-            return state is null ? null : LoadCachedManifest(state);
+            try { return state is null ? null : LoadCachedManifest(state); }
+            catch (ClientException) { return null; }
         }
     }
 
