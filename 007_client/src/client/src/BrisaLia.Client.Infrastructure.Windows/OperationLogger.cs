@@ -42,7 +42,7 @@ public sealed class FileOperationLogger : IOperationLogger
                 .ToArray();
             foreach (var file in files.Skip(10))
             {
-                if (file.LastWriteTimeUtc < cutoff || files.Length > 10)
+                if (file.LastWriteTimeUtc < cutoff)
                 {
                     file.Delete();
                 }
