@@ -95,11 +95,12 @@ public static class ExecutablePluginExecutor
             DeliverSecrets(process, transport, secrets, log);
 
             var exited = process.WaitForExitAsync(CancellationToken.None);
+            var running = Task.WhenAll(exited, stdout, stderr);
             var cancelPath = Path.Combine(context.RuntimeDirectory, "cancel.request");
-            while (!exited.IsCompleted)
+            while (!running.IsCompleted)
             {
-                await Task.WhenAny(exited, Task.Delay(PollInterval, CancellationToken.None)).ConfigureAwait(false);
-                if (exited.IsCompleted || stdout.IsFaulted || stderr.IsFaulted)
+                await Task.WhenAny(running, Task.Delay(PollInterval, CancellationToken.None)).ConfigureAwait(false);
+                if (running.IsCompleted || stdout.IsFaulted || stderr.IsFaulted)
                 {
                     break;
                 }
@@ -117,7 +118,7 @@ public static class ExecutablePluginExecutor
         }
         finally
         {
-            if (!process.HasExited)
+            if (!process.HasExited || !stdout.IsCompleted || !stderr.IsCompleted)
             {
                 try
                 {
