@@ -574,6 +574,18 @@ public static class Program
             var parsed = MacroCompletionPolicy.Parse(
                 context.MacroInvocationMode,
                 result.MacroReturn);
+            if (result.FailedCount > 0)
+            {
+                parsed = new ParsedMacroResult(
+                    false,
+                    false,
+                    string.IsNullOrWhiteSpace(result.FailureCode)
+                        ? "OF-MACRO-002"
+                        : result.FailureCode,
+                    string.IsNullOrWhiteSpace(result.FailureMessage)
+                        ? $"The execution engine reported {result.FailedCount}/{result.ProcessedCount} failed items."
+                        : result.FailureMessage);
+            }
             if (!parsed.Succeeded)
             {
                 WriteResult(
