@@ -153,17 +153,17 @@ public sealed partial class ReleaseManifestService
                     throw new FormatException(
                         "ExternalCommand must be a relative EXE path within the product.");
                 }
-                var processBase = Path.GetFullPath(Path.Combine(
+                var productRoot = Path.GetFullPath(Path.Combine(
                     Path.GetTempPath(), "BrisaLiaProductRoot"));
-                var x86Base = Path.GetFullPath(Path.Combine(processBase, "x86"));
+                var x86Base = Path.GetFullPath(Path.Combine(productRoot, "x86"));
                 var commandPath = Path.GetFullPath(Path.Combine(x86Base, externalCommand));
                 if (!commandPath.StartsWith(
-                    processBase + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    productRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new FormatException(
                         "ExternalCommand is outside the product version directory.");
                 }
-                var relativeTarget = Path.GetRelativePath(processBase, commandPath)
+                var relativeTarget = Path.GetRelativePath(productRoot, commandPath)
                     .Replace('\\', '/');
                 if (!manifest.Components.Any(component =>
                 {
@@ -482,8 +482,8 @@ public sealed partial class ReleaseManifestService
             {
                 throw new FormatException("Invalid component file name: " + component.Id);
             }
-            var fullPath = component.Path.Replace('\\', '/');
-            if (!componentPaths.Add(fullPath))
+            var normalizedPath = component.Path.Replace('\\', '/');
+            if (!componentPaths.Add(normalizedPath))
             {
                 throw new FormatException("Duplicate component path: " + component.Path);
             }

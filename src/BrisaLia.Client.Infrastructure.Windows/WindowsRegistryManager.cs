@@ -25,8 +25,8 @@ public sealed class WindowsRegistryManager : IRegistryManager
             if (!string.IsNullOrWhiteSpace(progClsid) && !progClsid.Equals(request.Manifest.ComAddin.ClassId, StringComparison.OrdinalIgnoreCase))
                 return $"{view}: ProgID points to another CLSID {progClsid}";
         }
-        using var base64 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-        var x86Clsid = ReadDefault(base64, $"{ExplicitX86ProgIdPath(request.Manifest)}\\CLSID");
+        using var explicitX86 = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+        var x86Clsid = ReadDefault(explicitX86, $"{ExplicitX86ProgIdPath(request.Manifest)}\\CLSID");
         if (!string.IsNullOrWhiteSpace(x86Clsid) && !x86Clsid.Equals(request.Manifest.ComAddin.ClassId, StringComparison.OrdinalIgnoreCase))
             return $"Registry32 explicit ProgID alias points to another CLSID {x86Clsid}";
         return null;
