@@ -33,7 +33,7 @@ public sealed class DiagnosticService
     public DiagnosticReport CreateReport(string packageRoot = null)
     {
         var status = _installer.GetStatus(packageRoot);
-        return new DiagnosticReport(1, DateTimeOffset.UtcNow, "0.5.1",
+        return new DiagnosticReport(1, DateTimeOffset.UtcNow, ClientIdentity.ClientVersion,
             status.ProductId, Environment.OSVersion.VersionString,
             Environment.Is64BitOperatingSystem ? "x64" : "x86", "<redacted>",
             _files.IsDirectoryWritable(_paths.Root),

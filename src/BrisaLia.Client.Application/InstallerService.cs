@@ -76,7 +76,7 @@ public sealed class InstallerService
         }
 
         return new ProductStatus(
-            "0.5.1",
+            ClientIdentity.ClientVersion,
             manifest?.Product.Id ?? state?.ProductId ?? _paths.ProductId,
             manifest?.Product.DisplayName ?? state?.DisplayName ?? _paths.ProductId,
             state?.InstalledVersion, health, host, dependencies, registration, issues,

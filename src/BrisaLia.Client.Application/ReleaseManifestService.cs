@@ -428,7 +428,7 @@ public sealed partial class ReleaseManifestService
         }
         SemVersion.Parse(manifest.Product.Version);
         var minimumClientVersion = SemVersion.Parse(manifest.Client.MinimumVersion);
-        if (SemVersion.Parse("0.5.1") < minimumClientVersion)
+        if (SemVersion.Parse(ClientIdentity.ClientVersion) < minimumClientVersion)
         {
             throw new FormatException(
                 "The client version is below the manifest requirement: "
