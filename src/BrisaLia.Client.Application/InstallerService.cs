@@ -110,8 +110,7 @@ public sealed class InstallerService
                     "Please reselect the correct release package or product ID.");
             }
 
-            var host = _hosts.Inspect();
-            EnsureHostsClosed(host);
+            EnsureHostsClosed(_hosts.Inspect());
             steps.Add(new OperationStep("Check Microsoft Excel process", true, "Microsoft Excel is not running"));
             if (!_files.IsDirectoryWritable(_paths.Root))
                 throw new ClientException("INSTALL_DIRECTORY_NOT_WRITABLE", "The current user's install directory is not writable.",
@@ -302,15 +301,14 @@ public sealed class InstallerService
             RecoverInterruptedUninstall(steps);
             state = ReadState() ?? throw new ClientException("NOT_INSTALLED",
                 "The product is not installed and cannot be repaired.", _paths.StatePath, "Please install from the customer release package.");
-            var host = _hosts.Inspect();
-            EnsureHostsClosed(host);
+            EnsureHostsClosed(_hosts.Inspect());
             var release = ResolveRepairSource(packageRoot, state);
             manifest = release.Manifest;
             steps.Add(new OperationStep("Read installation state and repair source", true, release.Root));
 
             var transactionId = Guid.NewGuid().ToString("N");
             transactionRoot = Path.Combine(_paths.TransactionsDirectory, transactionId);
-            _files.CreateDirectory(transactionRoot!);
+            _files.CreateDirectory(transactionRoot);
             previousState = _files.ReadAllText(_paths.StatePath);
             registrySnapshot = _registry.Capture(manifest);
             foreach (var component in state.Components)
@@ -318,7 +316,7 @@ public sealed class InstallerService
                 var needsRepair = !_files.FileExists(component.InstalledPath)
                     || !_files.ComputeSha256(component.InstalledPath).Equals(component.Sha256, StringComparison.OrdinalIgnoreCase);
                 if (!needsRepair) continue;
-                var backup = Path.Combine(transactionRoot!, $"backup-{backups.Count:D3}.bin");
+                var backup = Path.Combine(transactionRoot, $"backup-{backups.Count:D3}.bin");
                 var existed = _files.FileExists(component.InstalledPath);
                 if (existed) _files.CopyFile(component.InstalledPath, backup, true);
                 backups.Add((component.InstalledPath, backup, existed));

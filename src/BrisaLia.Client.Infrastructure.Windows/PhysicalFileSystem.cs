@@ -101,8 +101,7 @@ public sealed class PhysicalFileSystem : IFileSystem
     public string ComputeSha256(string path)
     {
         using var stream = File.OpenRead(path);
-        byte[] hash = SHA256.HashData(stream);
-        return Convert.ToHexString(hash);
+        return Convert.ToHexString(SHA256.HashData(stream));
     }
 
     public bool IsDirectoryWritable(string path)
