@@ -327,7 +327,7 @@ public sealed partial class AgentService : IAsyncDisposable
     private static string DrareriaCircuitKey(TaskRunSnapshot snapshot) =>
         $"{snapshot.TaskDefinitionId:D}:{DrareriaRunBindingService.EngineId(snapshot.Task)}";
 
-    private ResultIoRepairService? TryGetResultio() => _resultIo;
+    private ResultIoRepairService? TryGetResultIo() => _resultIo;
 
     private static ResultIoCapability AgentProcessCapability() => new();
 }

@@ -223,7 +223,7 @@ public sealed partial class AgentService : IAsyncDisposable
 
             if (File.Exists(ownershipPath)
                 && run.Engine != SpreadsheetEngineKind.Excel
-                && TryGetResultio() is { } optimisticIo)
+                && TryGetResultIo() is { } optimisticIo)
             {
                 var optimisticRepair = optimisticIo.Repair(
                     new ResultIoContext(

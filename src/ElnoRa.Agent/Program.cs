@@ -39,7 +39,7 @@ public static class Program
                 return 0;
             }
             using var license = LicenseRuntimeFactory.Create(paths.Root);
-            var serviceSecurityMonitor = new ServiceCenterMessageMonitor(
+            var serviceMessageMonitor = new ServiceCenterMessageMonitor(
                 paths,
                 new WindowsServiceCenterMessageNotifier(),
                 null);
@@ -59,7 +59,7 @@ public static class Program
                 paths,
                 worker,
                 license,
-                serviceSecurityMonitor,
+                serviceMessageMonitor,
                 drareriaStagePlanProvider,
                 remoteWorkerFactory);
             if (args.Any(item => item.Equals("--once", StringComparison.OrdinalIgnoreCase)))

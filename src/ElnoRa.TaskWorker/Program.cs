@@ -657,20 +657,20 @@ public static class Program
 
     private static WorkerCredentialEnvelope ReceiveCredentials(string pipeName)
     {
-        using var server = new System.IO.Pipes.NamedPipeClientStream(
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(
             ".",
             pipeName,
             System.IO.Pipes.PipeDirection.InOut,
             System.IO.Pipes.PipeOptions.CurrentUserOnly);
-        server.Connect(timeout: 30000);
+        pipe.Connect(timeout: 30000);
         using var reader = new StreamReader(
-            server,
+            pipe,
             new UTF8Encoding(false),
             detectEncodingFromByteOrderMarks: false,
             bufferSize: -1,
             leaveOpen: true);
         using var writer = new StreamWriter(
-            server,
+            pipe,
             new UTF8Encoding(false),
             bufferSize: -1,
             leaveOpen: true)
