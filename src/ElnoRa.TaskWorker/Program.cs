@@ -233,10 +233,9 @@ public static class Program
         var folderQueue = context.InputPathHandlingMode ==
             InputPathHandlingMode.FolderSelectionQueue;
         var pluginFolderPaths = folderQueue
-            ? context.FolderSelectionQueuePaths.Select(path => path).ToArray()
+            ? context.FolderSelectionQueuePaths.ToArray()
             : [null];
         var executions = new List<ExecutablePluginResult>(pluginFolderPaths.Length);
-        var expectedFolderCount = pluginFolderPaths.Length;
         for (var index = 0; index < pluginFolderPaths.Length; index++)
         {
             var folderPath = pluginFolderPaths[index];
@@ -265,7 +264,7 @@ public static class Program
         }
         var result = AggregatePluginExecutions(
             executions,
-            expectedFolderCount,
+            pluginFolderPaths.Length,
             folderQueue);
         WriteResult(
             context,
