@@ -1,6 +1,4 @@
-using System.Diagnostics;
-using System.IO.Pipes;
-using System.Text.Json;
+using System.Security.Principal;
 using ElnoRa.Contracts;
 using ElnoRa.Core;
 using ElnoRa.Engines;
@@ -10,238 +8,104 @@ using ElnoRa.Licensing.Windows;
 
 namespace ElnoRa.Agent;
 
-public sealed partial class AgentService : IAsyncDisposable
+public static class Program
 {
-    private async Task HandleStalledAttemptAsync(
-        TaskRunRecord run,
-        TaskAttemptRecord attempt,
-        Process worker,
-        string timeoutCode,
-        RuntimeContext context,
-        TaskRunSnapshot snapshot,
-        CancellationToken cancellationToken,
-        bool drareriaInitiated = false,
-        ProcessIdentity? workerIdentity = null)
+    public static async Task<int> Main(string[] args)
     {
-        _repository.TransitionAttemptWithEvents(
-            run.Id,
-            attempt.Id,
-            attempt.FenceToken,
-            TaskRunStatus.Running,
-            TaskRunStatus.Stalled,
-            new[]
-            {
-                new TaskEventRecord
-                {
-                    Level = EventLevel.Warn,
-                    EventCode = "STALL_DETECTED",
-                    WorkflowRunId = run.WorkflowRunId,
-                    AttemptId = attempt.Id,
-                    TaskName = run.TaskName,
-                    Engine = run.Engine.ToString(),
-                    WorkerPid = worker.Id,
-                    ErrorCode = timeoutCode
-                }
-            },
-            timeoutCode,
-            "The watchdog detected that the task was inactive or exceeded the maximum time.");
-        _runtimeFolders.RequestCancel(context);
-        _repository.TransitionAttemptWithEvents(
-            run.Id,
-            attempt.Id,
-            attempt.FenceToken,
-            TaskRunStatus.Stalled,
-            TaskRunStatus.Cancelling,
-            new[]
-            {
-                new TaskEventRecord
-                {
-                    Level = EventLevel.Warn,
-                    EventCode = "CANCEL_REQUESTED",
-                    WorkflowRunId = run.WorkflowRunId,
-                    AttemptId = attempt.Id,
-                    TaskName = run.TaskName,
-                    Engine = run.Engine.ToString(),
-                    WorkerPid = worker.Id
-                }
-            });
-        var resultPath = Path.Combine(context.RuntimeDirectory, "result.json");
-        var deadline = DateTimeOffset.UtcNow.AddSeconds(snapshot.Task.GracefulCancelSeconds);
-        while (DateTimeOffset.UtcNow < deadline && !worker.HasExited)
+        var configuredHome = Option(args, "--home");
+        var paths = new ElnoRaPaths(configuredHome
+            ?? ElnoRaPaths.CreateDefault().Root);
+        paths.EnsureCreated();
+        try
         {
-            if (File.Exists(resultPath))
+            ApplicationIntegrity.VerifyCurrentProcess("ElnoRa.Agent.exe");
+            if (args.Any(item => item.Equals("probe", StringComparison.OrdinalIgnoreCase)))
             {
-                CompleteFromResultFile(run, attempt, resultPath);
-                return;
+                using var repository = new ElnoRaRepository(paths);
+                repository.Initialize();
+                var probes = EngineFactory.ProbeAll();
+                foreach (var item in probes)
+                {
+                    repository.SaveEngineCapability(item);
+                }
+                Console.WriteLine(ElnoRaJson.Serialize(probes));
+                return probes.Any(item => item.Installed) ? 0 : 3;
             }
-            await Task.Delay(250, cancellationToken).ConfigureAwait(false);
-        }
-
-        if (File.Exists(resultPath))
-        {
-            CompleteFromResultFile(run, attempt, resultPath);
-            return;
-        }
-
-        if (drareriaInitiated && DrareriaKillSwitchEngagedFailClosed())
-        {
-            _repository.TransitionAttemptWithEvents(
-                run.Id,
-                attempt.Id,
-                attempt.FenceToken,
-                TaskRunStatus.Cancelling,
-                TaskRunStatus.NeedsReview,
-                new[]
-                {
-                    new TaskEventRecord
-                    {
-                        Level = EventLevel.Warn,
-                        EventCode = "DRARERIA_CONTROLLED_ACTION_BLOCKED",
-                        WorkflowRunId = run.WorkflowRunId,
-                        AttemptId = attempt.Id,
-                        TaskName = run.TaskName,
-                        Engine = run.Engine.ToString(),
-                        WorkerPid = workerIdentity!.ProcessId,
-                        ErrorCode = "OF-RETRY-001",
-                        ErrorMessage = "DRARERIA kill switch engaged before timeout containment; no process was terminated.",
-                        DrareriaReasonCodes = ["execution.kill-switch-engaged-before-timeout-containment"]
-                    }
-                },
-                timeoutCode,
-                "DRARERIA kill switch engaged before timeout containment; no process was terminated.");
-            _repository.AddEvent(new TaskEventRecord
+            var worker = Option(args, "--worker") ?? Path.Combine(AppContext.BaseDirectory, "ElnoRa.TaskWorker.exe");
+            var userSegment = WindowsIdentity.GetCurrent().User?.Value?.Replace("-", "_", StringComparison.Ordinal) ?? "CurrentUser";
+            using var singleAgent = new Mutex(true, "Local\\ElnoRa.Agent." + userSegment, out var createdNew);
+            if (!createdNew)
             {
-                Level = EventLevel.Error,
-                EventCode = "TASK_RETRY_BLOCKED",
-                WorkflowRunId = run.WorkflowRunId,
-                TaskRunId = run.Id,
-                AttemptId = attempt.Id,
-                TaskName = run.TaskName,
-                Engine = run.Engine.ToString(),
-                ErrorCode = "OF-RETRY-001",
-                ErrorMessage = "DRARERIA kill switch engaged before timeout containment; no process was terminated.",
-                DrareriaReasonCodes = ["execution.kill-switch-engaged-before-timeout-containment"]
-            });
-            return;
-        }
-
-        var ownershipPath = Path.Combine(context.RuntimeDirectory, "ownership.json");
-        TerminationResult termination;
-        if (File.Exists(ownershipPath))
-        {
-            var ownership = AtomicJsonFile.Read<AttemptOwnership>(ownershipPath);
-            termination = ownership.Worker != workerIdentity
-                ? new TerminationResult(false, false, false, "OF-PROCESS-002", "The Worker ownership record does not match.")
-                : snapshot.Task.TaskKind == AutomationTaskKind.ExecutablePlugin
-                    ? _terminator.TerminateWorkerTree(ownership.Worker)
-                    : _terminator.TerminateOwned(ownership);
-        }
-        else if (worker.HasExited)
-        {
-            termination = new TerminationResult(true, false, false, "SUCCESS", "The Worker exited on its own.");
-        }
-        else
-        {
-            termination = new TerminationResult(false, false, false, "OF-PROCESS-002", "The Office HWND/PID ownership record is missing, no process was terminated.");
-        }
-
-        if (!TryReconcileExternalActions(
-                run,
-                attempt,
-                context,
-                null,
-                out _,
-                out var externalActionTimeoutDetail))
-        {
-            _repository.MarkNeedsReviewForAttempt(
-                run.Id,
-                attempt.Id,
-                attempt.FenceToken,
-                externalActionTimeoutDetail!,
-                new TaskEventRecord
-                {
-                    Level = EventLevel.Error,
-                    EventCode = "EXTERNAL_ACTION_EVIDENCE_REJECTED",
-                    WorkflowRunId = run.WorkflowRunId,
-                    TaskName = run.TaskName,
-                    Engine = run.Engine.ToString(),
-                    ErrorCode = "OF-EXTERNAL-001",
-                    ErrorMessage = externalActionTimeoutDetail,
-                    RecoveryPath = context.RecoveryDirectory
-                });
-            return;
-        }
-        var finalExternalActions = _repository.ListExternalActionAttempts(run.Id, attempt.Id);
-        var planById = context.ExternalActions.ToDictionary(
-            item => item.ActionId,
-            StringComparer.Ordinal);
-        // Only plugin invocations are recorded as external actions (ExternalActionProtocol.AttachPlans).
-        if (finalExternalActions.Any(item =>
-            !planById.TryGetValue(item.ActionId, out var plan)
-                || !HasReplaySafeExternalOutcome(item, plan)))
-        {
-            _repository.MarkNeedsReviewForAttempt(
-                run.Id,
-                attempt.Id,
-                attempt.FenceToken,
-                "Timeout containment left an external action with an outcome that cannot be replayed safely.",
-                new TaskEventRecord
-                {
-                    Level = EventLevel.Error,
-                    EventCode = "TASK_NEEDS_REVIEW",
-                    WorkflowRunId = run.WorkflowRunId,
-                    TaskName = run.TaskName,
-                    Engine = run.Engine.ToString(),
-                    ErrorCode = "OF-EXTERNAL-002",
-                    ErrorMessage = "Timeout containment left an external action with an outcome that cannot be replayed safely.",
-                    RecoveryPath = context.RecoveryDirectory
-                });
-            return;
-        }
-
-        _repository.TransitionAttemptWithEvents(
-            run.Id,
-            attempt.Id,
-            attempt.FenceToken,
-            TaskRunStatus.Cancelling,
-            TaskRunStatus.NeedsReview,
-            new[]
+                return 0;
+            }
+            using var license = LicenseRuntimeFactory.Create(paths.Root);
+            var serviceMessageMonitor = new ServiceCenterMessageMonitor(
+                paths,
+                new WindowsServiceCenterMessageNotifier(),
+                null);
+            var drareriaStagePlanProvider = new LocalDrareriaStageFivePlanProvider(
+                paths.DrareriaStageFiveMaterialsDirectory,
+                new WindowsMachineDrareriaStageFiveTrustedKeyResolver());
+            var remoteWorkerConfiguration = RemoteWorkerRuntimeConfiguration.Load(
+                AppContext.BaseDirectory);
+            Func<ElnoRaRepository, IRemoteWorkerCoordinator>? remoteWorkerFactory =
+                remoteWorkerConfiguration.Enabled
+                    ? repository => RemoteWorkerCoordinator.Create(
+                        remoteWorkerConfiguration,
+                        repository,
+                        license)
+                    : null;
+            await using var service = new AgentService(
+                paths,
+                worker,
+                license,
+                serviceMessageMonitor,
+                drareriaStagePlanProvider,
+                remoteWorkerFactory);
+            if (args.Any(item => item.Equals("--once", StringComparison.OrdinalIgnoreCase)))
             {
-                new TaskEventRecord
-                {
-                    Level = termination.Succeeded ? EventLevel.Error : EventLevel.Warn,
-                    EventCode = termination.Succeeded ? "PROCESS_TERMINATED" : "RECOVERY_FILES_PRESERVED",
-                    WorkflowRunId = run.WorkflowRunId,
-                    AttemptId = attempt.Id,
-                    TaskName = run.TaskName,
-                    Engine = run.Engine.ToString(),
-                    WorkerPid = workerIdentity!.ProcessId,
-                    ErrorCode = termination.Code,
-                    ErrorMessage = termination.Detail,
-                    RecoveryPath = context.RecoveryDirectory
-                }
-            },
-            timeoutCode,
-            termination.Detail);
-        if (termination.Succeeded)
-        {
-            ApplyRetryOrFailurePolicy(run, snapshot, TaskRunStatus.NeedsReview);
-        }
-        else
-        {
-            _repository.AddEvent(new TaskEventRecord
+                await service.RecoverAsync().ConfigureAwait(false);
+                await service.RunOneCycleAsync().ConfigureAwait(false);
+                return 0;
+            }
+            using var stop = new CancellationTokenSource();
+            Console.CancelKeyPress += (_, eventArgs) =>
             {
-                Level = EventLevel.Error,
-                EventCode = "TASK_RETRY_BLOCKED",
-                WorkflowRunId = run.WorkflowRunId,
-                TaskRunId = run.Id,
-                AttemptId = attempt.Id,
-                TaskName = run.TaskName,
-                Engine = run.Engine.ToString(),
-                ErrorCode = "OF-RETRY-001",
-                ErrorMessage = "Owned process exit was not confirmed; retry is fail-closed.",
-                DrareriaReasonCodes = ["retry.prior-worker-exit-unconfirmed"]
-            });
+                eventArgs.Cancel = true;
+                stop.Cancel();
+            };
+            try
+            {
+                await service.RunAsync(stop.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            return 0;
         }
+        catch (Exception exception)
+        {
+            var eventCode = exception is ApplicationIntegrityException
+                ? "BINARY_INTEGRITY_FAILED"
+                : "AGENT_START_FAILED";
+            new StructuredFileLogger(paths, "security").Write(
+                EventLevel.Error,
+                eventCode,
+                exception.Message);
+            Console.Error.WriteLine(SecretRedactor.Redact(exception.ToString()));
+            return 1;
+        }
+    }
+
+    private static string? Option(IReadOnlyList<string> args, string name)
+    {
+        for (var index = 0; index < args.Count - 1; index++)
+        {
+            if (args[index].Equals(name, StringComparison.OrdinalIgnoreCase))
+            {
+                return args[index + 1];
+            }
+        }
+        return null;
     }
 }

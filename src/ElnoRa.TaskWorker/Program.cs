@@ -233,10 +233,9 @@ public static class Program
         var folderQueue = context.InputPathHandlingMode ==
             InputPathHandlingMode.FolderSelectionQueue;
         var pluginFolderPaths = folderQueue
-            ? context.FolderSelectionQueuePaths.Select(path => path).ToArray()
+            ? context.FolderSelectionQueuePaths.ToArray()
             : [null];
         var executions = new List<ExecutablePluginResult>(pluginFolderPaths.Length);
-        var expectedFolderCount = pluginFolderPaths.Length;
         for (var index = 0; index < pluginFolderPaths.Length; index++)
         {
             var folderPath = pluginFolderPaths[index];
@@ -265,7 +264,7 @@ public static class Program
         }
         var result = AggregatePluginExecutions(
             executions,
-            expectedFolderCount,
+            pluginFolderPaths.Length,
             folderQueue);
         WriteResult(
             context,
@@ -657,20 +656,20 @@ public static class Program
 
     private static WorkerCredentialEnvelope ReceiveCredentials(string pipeName)
     {
-        using var server = new System.IO.Pipes.NamedPipeClientStream(
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(
             ".",
             pipeName,
             System.IO.Pipes.PipeDirection.InOut,
             System.IO.Pipes.PipeOptions.CurrentUserOnly);
-        server.Connect(timeout: 30000);
+        pipe.Connect(timeout: 30000);
         using var reader = new StreamReader(
-            server,
+            pipe,
             new UTF8Encoding(false),
             detectEncodingFromByteOrderMarks: false,
             bufferSize: -1,
             leaveOpen: true);
         using var writer = new StreamWriter(
-            server,
+            pipe,
             new UTF8Encoding(false),
             bufferSize: -1,
             leaveOpen: true)
