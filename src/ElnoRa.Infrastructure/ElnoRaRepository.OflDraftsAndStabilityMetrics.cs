@@ -334,7 +334,7 @@ public sealed partial class ElnoRaRepository : IDisposable
             UpdatedAtUtc = ParseTime(row["updated_at_utc"])
         };
     }
-    private void ApplyP2AMigration()
+    private void ApplyStabilityEvidenceMigration()
     {
         ApplyAdditiveMigration(21,
             "CREATE TABLE IF NOT EXISTS stability_metric_snapshots(" +

@@ -102,7 +102,7 @@ CREATE TABLE IF NOT EXISTS schema_migrations(
         var externalActionReady = _database.Query(
                 "SELECT 1 AS found FROM schema_migrations WHERE version=20;")
             .Count > 0;
-        var p2aReady = _database.Query(
+        var stabilityEvidenceReady = _database.Query(
                 "SELECT 1 AS found FROM schema_migrations WHERE version=21;")
             .Count > 0;
         var remoteWorkerReady = _database.Query(
@@ -149,7 +149,7 @@ CREATE TABLE IF NOT EXISTS schema_migrations(
              !drareriaModelGovernanceReady ||
              !attemptFencingReady ||
              !externalActionReady ||
-             !p2aReady ||
+             !stabilityEvidenceReady ||
              !remoteWorkerReady ||
              !signedTaskPackageReady ||
              !signedTaskBindingAuthorizationReady ||
@@ -473,7 +473,7 @@ INSERT OR IGNORE INTO schema_migrations(version, applied_at_utc)
         ApplyDrareriaModelGovernanceMigration();
         ApplyAttemptFencingMigration();
         ApplyExternalActionMigration();
-        ApplyP2AMigration();
+        ApplyStabilityEvidenceMigration();
         ApplyRemoteWorkerMigration();
         ApplySignedTaskPackageMigration();
         ApplySignedTaskBindingAuthorizationMigration();
