@@ -41,7 +41,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         public ElnoRa.Core.WorkflowDefinition workflow;
         internal bool TaskExists(System.Guid taskId)
         {
-            return (object)this.repository.GetTask(taskId) != null;
+            return this.repository.GetTask(taskId) != null;
         }
 
         internal ElnoRa.Core.WorkflowDefinition ResolveWorkflow(System.Guid referencedId)
@@ -57,7 +57,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         public System.Collections.Generic.Dictionary<System.Guid, ElnoRa.Core.TaskDefinition> tasks;
         internal bool TaskExists(System.Guid taskId)
         {
-            return (object)this.repository.GetTask(taskId) != null;
+            return this.repository.GetTask(taskId) != null;
         }
 
         internal ElnoRa.Core.WorkflowDefinition ResolveWorkflow(System.Guid childId)
@@ -89,7 +89,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         public System.Guid taskRunId;
         internal bool IsInvalid(ElnoRa.Core.TaskArtifactRecord item)
         {
-            if (item.TaskRunId == this.taskRunId && item.AttemptId != System.Guid.Empty && item.SizeBytes >= 0L && !string.IsNullOrWhiteSpace(item.RelativePath) && !string.IsNullOrWhiteSpace(item.Sha256) && item.Sha256.Length == CapabilityCatalogCacheLimit && !System.Linq.Enumerable.Any<char>((System.Collections.Generic.IEnumerable<char>)item.Sha256, (System.Func<char, bool>)((System.Char character) => !System.Uri.IsHexDigit(character))) && !string.IsNullOrWhiteSpace(item.CommittedPath) && System.IO.Path.IsPathFullyQualified(item.CommittedPath))
+            if (item.TaskRunId == this.taskRunId && item.AttemptId != System.Guid.Empty && item.SizeBytes >= 0L && !string.IsNullOrWhiteSpace(item.RelativePath) && !string.IsNullOrWhiteSpace(item.Sha256) && item.Sha256.Length == CapabilityCatalogCacheLimit && !System.Linq.Enumerable.Any<char>(item.Sha256, (System.Char character) => !System.Uri.IsHexDigit(character)) && !string.IsNullOrWhiteSpace(item.CommittedPath) && System.IO.Path.IsPathFullyQualified(item.CommittedPath))
             {
                 return !System.Enum.IsDefined<ElnoRa.Core.TaskArtifactStatus>(item.Status);
             }
