@@ -89,7 +89,7 @@ public sealed partial class ElnoRaRepository : IDisposable
         public System.Guid taskRunId;
         internal bool IsInvalid(ElnoRa.Core.TaskArtifactRecord item)
         {
-            if (item.TaskRunId == this.taskRunId && item.AttemptId != System.Guid.Empty && item.SizeBytes >= 0L && !string.IsNullOrWhiteSpace(item.RelativePath) && !string.IsNullOrWhiteSpace(item.Sha256) && item.Sha256.Length == CapabilityCatalogCacheLimit && !System.Linq.Enumerable.Any<char>(item.Sha256, (System.Char character) => !System.Uri.IsHexDigit(character)) && !string.IsNullOrWhiteSpace(item.CommittedPath) && System.IO.Path.IsPathFullyQualified(item.CommittedPath))
+            if (item.TaskRunId == this.taskRunId && item.AttemptId != System.Guid.Empty && item.SizeBytes >= 0L && !string.IsNullOrWhiteSpace(item.RelativePath) && !string.IsNullOrWhiteSpace(item.Sha256) && item.Sha256.Length == 64 && !System.Linq.Enumerable.Any<char>(item.Sha256, (System.Char character) => !System.Uri.IsHexDigit(character)) && !string.IsNullOrWhiteSpace(item.CommittedPath) && System.IO.Path.IsPathFullyQualified(item.CommittedPath))
             {
                 return !System.Enum.IsDefined<ElnoRa.Core.TaskArtifactStatus>(item.Status);
             }
