@@ -47,7 +47,7 @@ public sealed record CompatibilityMatrixViewRow
     public string EvidenceId { get; init; } = "";
 }
 
-public static class P2APresentation
+public static class EvidencePresentation
 {
     public static StabilityMetricsViewRow Metrics(StabilityMetricsSnapshot value)
     {

@@ -117,9 +117,9 @@ public sealed partial class MainWindow : Window
         return page.Panel;
     }
 
-    private UIElement P2APage()
+    private UIElement EvidencePage()
     {
-        ConfigureDashboardGrid(_p2aMetricSnapshots,
+        ConfigureDashboardGrid(_stabilityMetricSnapshots,
             ("Window", nameof(StabilityMetricsViewRow.Window), new DataGridLength(2, DataGridLengthUnitType.Star)),
             ("Terminal runs", nameof(StabilityMetricsViewRow.TerminalRuns), DataGridLength.Auto),
             ("Commit rate", nameof(StabilityMetricsViewRow.CommittedRate), DataGridLength.Auto),
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
             ("False successes", nameof(StabilityMetricsViewRow.FalseSuccess), DataGridLength.Auto),
             ("Process escape rate", nameof(StabilityMetricsViewRow.ProcessEscapeRate), DataGridLength.Auto),
             ("Evidence status", nameof(StabilityMetricsViewRow.EvidenceReady), new DataGridLength(2, DataGridLengthUnitType.Star)));
-        ConfigureDashboardGrid(_p2aAttestations,
+        ConfigureDashboardGrid(_compatibilityAttestations,
             ("Environment", nameof(CompatibilityAttestationViewRow.Environment), new DataGridLength(2, DataGridLengthUnitType.Star)),
             ("Matrix", nameof(CompatibilityAttestationViewRow.Matrix), DataGridLength.Auto),
             ("Product version", nameof(CompatibilityAttestationViewRow.ProductVersion), DataGridLength.Auto),
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window
             ("Cases", nameof(CompatibilityAttestationViewRow.Cases), DataGridLength.Auto),
             ("Finished", nameof(CompatibilityAttestationViewRow.FinishedAt), DataGridLength.Auto),
             ("Evidence ID", nameof(CompatibilityAttestationViewRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
-        ConfigureDashboardGrid(_p2aMatrixReports,
+        ConfigureDashboardGrid(_compatibilityMatrixReports,
             ("Matrix", nameof(CompatibilityMatrixViewRow.Matrix), DataGridLength.Auto),
             ("Product version", nameof(CompatibilityMatrixViewRow.ProductVersion), DataGridLength.Auto),
             ("Golden set", nameof(CompatibilityMatrixViewRow.GoldenSet), new DataGridLength(2, DataGridLengthUnitType.Star)),
@@ -147,9 +147,9 @@ public sealed partial class MainWindow : Window
             ("Runtime authorization", nameof(CompatibilityMatrixViewRow.RuntimeAuthorization), DataGridLength.Auto),
             ("Generated", nameof(CompatibilityMatrixViewRow.GeneratedAt), DataGridLength.Auto),
             ("Evidence ID", nameof(CompatibilityMatrixViewRow.EvidenceId), new DataGridLength(2, DataGridLengthUnitType.Star)));
-        _p2aMetricSnapshots.Height = 160;
-        _p2aAttestations.Height = 180;
-        _p2aMatrixReports.Height = 150;
+        _stabilityMetricSnapshots.Height = 160;
+        _compatibilityAttestations.Height = 180;
+        _compatibilityMatrixReports.Height = 150;
 
         var page = new StackPanel { Margin = new Thickness(16) };
         page.Children.Add(SectionTitle("P2-A · production stability and compatibility qualification evidence"));
@@ -161,21 +161,21 @@ public sealed partial class MainWindow : Window
             Text = "This page only collects, verifies, and displays auditable evidence. Sufficient metrics or a passing matrix never enable DRARERIA automatically, and never widen external action permissions."
         });
         page.Children.Add(Buttons(
-            Button("Refresh 30-day metrics", GenerateP2AMetrics),
+            Button("Refresh 30-day metrics", GenerateStabilityMetrics),
             Button("Import qualification attestation", ImportCompatibilityAttestation),
             Button("Import matrix report", ImportCompatibilityMatrixReport),
             Button("Refresh", RefreshAll)));
-        _p2aMetricsSummary.Margin = new Thickness(0, 12, 0, 8);
-        page.Children.Add(_p2aMetricsSummary);
-        page.Children.Add(_p2aMetricSnapshots);
+        _stabilityMetricsSummary.Margin = new Thickness(0, 12, 0, 8);
+        page.Children.Add(_stabilityMetricsSummary);
+        page.Children.Add(_stabilityMetricSnapshots);
         page.Children.Add(new TextBlock { Text = "Qualification Attestations", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 6) });
-        page.Children.Add(_p2aAttestations);
+        page.Children.Add(_compatibilityAttestations);
         page.Children.Add(new TextBlock { Text = "Compatibility Matrix Reports", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 14, 0, 6) });
-        page.Children.Add(_p2aMatrixReports);
+        page.Children.Add(_compatibilityMatrixReports);
         return new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = page };
     }
 
-    private void GenerateP2AMetrics()
+    private void GenerateStabilityMetrics()
     {
         var now = DateTimeOffset.UtcNow;
         _repository.CreateStabilityMetricsSnapshot(now.AddDays(-30), now, now, "local");

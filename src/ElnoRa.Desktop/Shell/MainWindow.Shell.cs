@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
     private readonly TextBlock _externalActionSummary = new() { FontSize = 15, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 6, 0, 0), TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _externalActionGuidance = new() { Margin = new Thickness(0, 4, 0, 8), TextWrapping = TextWrapping.Wrap };
     private readonly TextBox _externalActionTechnical = new() { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 180, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, FontFamily = new FontFamily("Consolas") };
-    private readonly TextBlock _p2aMetricsSummary = new() { TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock _stabilityMetricsSummary = new() { TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _metricTotalRuns = MetricText();
     private readonly TextBlock _metricTotalUsage = MetricText();
     private readonly TextBlock _metricActiveRuns = MetricText();
@@ -55,9 +55,9 @@ public sealed partial class MainWindow : Window
     private readonly DataGrid _events = GridView();
     private readonly DataGrid _externalActions = ExternalActionGridView();
     private readonly DataGrid _engines = GridView();
-    private readonly DataGrid _p2aMetricSnapshots = GridView();
-    private readonly DataGrid _p2aAttestations = GridView();
-    private readonly DataGrid _p2aMatrixReports = GridView();
+    private readonly DataGrid _stabilityMetricSnapshots = GridView();
+    private readonly DataGrid _compatibilityAttestations = GridView();
+    private readonly DataGrid _compatibilityMatrixReports = GridView();
     private readonly DataGrid _dashboardWorkflowRuns = GridView();
     private readonly DataGrid _dashboardWorkflowTasks = GridView();
     private readonly DataGrid _dashboardRecentTasks = GridView();
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
                 Tab("Schedules", SchedulePage()),
                 Tab("Runs", RunsPage()),
                 Tab("Engines", EnginePage()),
-                Tab("P2-A evidence", P2APage()),
+                Tab("P2-A evidence", EvidencePage()),
                 Tab("Signed results", _signedResultPage.Content),
                 Tab("Credentials", CredentialPage()),
                 Tab("Settings", new ScrollViewer { Content = SettingsPage(), VerticalScrollBarVisibility = ScrollBarVisibility.Auto }),
@@ -204,10 +204,10 @@ public sealed partial class MainWindow : Window
         _runs.SelectedItem = runRows.FirstOrDefault(row => row.Run.Id == selectedRunId);
 
         var snapshots = _repository.ListStabilityMetricsSnapshots();
-        _p2aMetricsSummary.Text = P2APresentation.Summary(snapshots.FirstOrDefault());
-        _p2aMetricSnapshots.ItemsSource = snapshots.Select(P2APresentation.Metrics).ToArray();
-        _p2aAttestations.ItemsSource = _repository.ListCompatibilityAttestations().Select(P2APresentation.Attestation).ToArray();
-        _p2aMatrixReports.ItemsSource = _repository.ListCompatibilityMatrixReports().Select(P2APresentation.Matrix).ToArray();
+        _stabilityMetricsSummary.Text = EvidencePresentation.Summary(snapshots.FirstOrDefault());
+        _stabilityMetricSnapshots.ItemsSource = snapshots.Select(EvidencePresentation.Metrics).ToArray();
+        _compatibilityAttestations.ItemsSource = _repository.ListCompatibilityAttestations().Select(EvidencePresentation.Attestation).ToArray();
+        _compatibilityMatrixReports.ItemsSource = _repository.ListCompatibilityMatrixReports().Select(EvidencePresentation.Matrix).ToArray();
 
         RefreshDashboard(tasks, runs, events, _repository.ListWorkflowRuns(), _repository.GetTaskUsageSummary(nowUtc), nowUtc);
         RefreshSelectedRunDetails();
