@@ -7,5 +7,5 @@ public static class Program
 {
     [STAThread]
     public static int Main(string[] args)
-        => DesktopApplicationHost.Run(args, modelSourceFileName: "ElnoRa.exe", enableHotReloadMonitor: true);
+        => DesktopApplicationHost.Run(args, executableFileName: "ElnoRa.exe", enableHotReloadMonitor: true);
 }

@@ -11,13 +11,13 @@ namespace ElnoRa.Desktop;
 /// </summary>
 public static class DesktopApplicationHost
 {
-    public static int Run(string[] args, string modelSourceFileName, bool autoStartAgent = true, bool enableHotReloadMonitor = false)
+    public static int Run(string[] args, string executableFileName, bool autoStartAgent = true, bool enableHotReloadMonitor = false)
     {
         ArgumentNullException.ThrowIfNull(args);
         var paths = new ElnoRaPaths(Option(args, "--home") ?? ElnoRaPaths.CreateDefault().Root);
         try
         {
-            ApplicationIntegrity.VerifyCurrentProcess(modelSourceFileName);
+            ApplicationIntegrity.VerifyCurrentProcess(executableFileName);
             var preflight = LauncherPreflight.Run(paths,
                 integrityManagedLayout: File.Exists(Path.Combine(AppContext.BaseDirectory, "app-integrity.jws")));
             if (!preflight.Succeeded)
