@@ -74,7 +74,7 @@ public static class EvidencePresentation
         ArgumentNullException.ThrowIfNull(value);
         if (!CompatibilityQualificationPolicy.Verify(value))
             throw new InvalidDataException("The compatibility qualification attestation failed validation.");
-        var result = new CompatibilityAttestationViewRow
+        return new CompatibilityAttestationViewRow
         {
             Environment = value.EnvironmentLabel,
             Matrix = value.MatrixId,
@@ -85,7 +85,6 @@ public static class EvidencePresentation
             FinishedAt = Local(value.FinishedAtUtc).ToString("yyyy-MM-dd HH:mm"),
             EvidenceId = value.AttestationId
         };
-        return result;
     }
     public static CompatibilityMatrixViewRow Matrix(CompatibilityMatrixReport value)
     {

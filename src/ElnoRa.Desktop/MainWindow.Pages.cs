@@ -293,8 +293,7 @@ public sealed partial class MainWindow : Window
             $"Effective time: {decision.EffectiveNowUtc:O}" + Environment.NewLine +
             "Expires: " + (decision.ExpiresAtUtc?.ToString("O") ?? "Perpetual or not activated") + Environment.NewLine +
             "Features: " + string.Join(", ", decision.Features.Order());
-        var d = _licenseDevice;
-        d.Text += Environment.NewLine + "Plan: " + details.Edition +
+        _licenseDevice.Text += Environment.NewLine + "Plan: " + details.Edition +
                   "; activated device: " + details.DeviceId + Environment.NewLine +
                   "Remaining: " + remaining + "; offline grace remaining: " + grace + Environment.NewLine +
                   "Last online validation: " +
