@@ -66,7 +66,7 @@ public static class EvidencePresentation
             ProcessEscapeRate = Percent(value.TerminationFailureCount, value.TerminationObservationCount),
             EvidenceReady = StabilityMetricsPolicy.HasRouteOptimizationEvidence(value)
                 ? "Evidence is sufficient (not the same as automatic authorization)"
-                : $"Observing (at least {20} terminal states)"
+                : $"Observing (at least {StabilityMetricsPolicy.MinimumRouteOptimizationSamples} terminal states)"
         };
     }
     public static CompatibilityAttestationViewRow Attestation(CompatibilityQualificationAttestation value)

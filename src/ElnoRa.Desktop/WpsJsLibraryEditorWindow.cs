@@ -177,7 +177,7 @@ internal sealed class WpsJsLibraryEditorWindow : Window
     {
         var source = _source.Text;
         var bytes = Encoding.UTF8.GetByteCount(source);
-        _metrics.Text = $"字符 {source.Length:N0}；UTF-8 {bytes:N0} / {1048576:N0} 字节";
+        _metrics.Text = $"字符 {source.Length:N0}；UTF-8 {bytes:N0} / {WpsJsLibraryRules.MaximumSourceUtf8Bytes:N0} 字节";
         try
         {
             var parsed = WpsJsLibraryRules.Parse(source);
