@@ -517,7 +517,7 @@ public static class WpsComRegistration
             {
                 using var baseKey = RegistryKey.OpenBaseKey(hive, view);
                 using var key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\et.exe");
-                var value = Convert.ToString(key?.GetValue((string?)null));
+                var value = Convert.ToString(key?.GetValue(null));
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     candidates.Add(value.Trim().Trim('"'));
