@@ -1,7 +1,7 @@
 namespace ElnoRa.Core;
 
 /// <summary>
-/// Applies the final Drareria 4.2.2 default-deny controls for cross-engine selection.
+/// Applies the final Drareria default-deny controls for cross-engine selection.
 /// A true result is permission to enter a controlled next phase, never permission
 /// to fall back or execute an R2/R3/R4 task.
 /// </summary>

@@ -2,7 +2,7 @@ namespace ElnoRa.Core;
 
 /// <summary>
 /// Explicit inputs to the only allowed long-task timeout path. The signed
-/// engine/version budget remains the contract minimum, while 4.2.2 permits a
+/// engine/version budget remains the contract minimum, while Drareria permits a
 /// stricter future budget based on representative same-class historical p95
 /// evidence and forbids a shorter budget without that evidence.
 /// </summary>

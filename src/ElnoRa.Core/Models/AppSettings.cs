@@ -17,13 +17,13 @@ public sealed record AppSettings
     public bool StartAgentAtLogin { get; init; } = true;
     public bool DeveloperModeEnabled { get; init; } = false;
 
-    // ── DRARERIA (Phase F4) ──
+    // ── DRARERIA ──
     public DrareriaControlMode DrareriaRouteDecisionMode { get; init; } = DrareriaControlMode.Off;
     public DrareriaControlMode DrareriaUiErrorControlMode { get; init; } = DrareriaControlMode.Off;
     public DrareriaControlMode DrareriaRecoveryControlMode { get; init; } = DrareriaControlMode.Off;
-    public bool DrareriaKillSwitchEngaged { get; init; } = true; // F4.0 默认安全开启
+    public bool DrareriaKillSwitchEngaged { get; init; } = true; // 默认安全开启
 
-    // ── DRARERIA 动作开关 (Phase F4) ──
+    // ── DRARERIA 动作开关 ──
     public bool DrareriaDynamicTimeoutEnabled { get; init; } = false;
     public bool DrareriaSameEngineRecoveryEnabled { get; init; } = false;
     public bool DrareriaSameRouteRetryEnabled { get; init; } = false;
@@ -34,8 +34,8 @@ public sealed record AppSettings
     public bool DrareriaFileIsolationEnabled { get; init; } = false;
     public bool DrareriaCrossEngineShadowEnabled { get; init; } = false;
     public bool DrareriaCrossEngineControlledEnabled { get; init; } = false;
-    public bool DrareriaCrossEngineKillSwitchEngaged { get; init; } = true; // F4.8 默认安全开启
-    public bool DrareriaCrossEngineR2Enabled { get; init; } = false; // F4.8 跨引擎控制正式开放
+    public bool DrareriaCrossEngineKillSwitchEngaged { get; init; } = true; // 默认安全开启
+    public bool DrareriaCrossEngineR2Enabled { get; init; } = false; // 跨引擎控制正式开放
 
     // ── DRARERIA 安全限流 ──
     public int DrareriaCrossEngineMinimumShadowObservations { get; init; } = 100;

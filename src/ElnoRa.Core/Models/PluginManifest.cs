@@ -3,7 +3,7 @@ namespace ElnoRa.Core;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Schema v2.0 plugin manifest (spec C11 §4). v1.x manifests are rejected by the parser;
+/// Schema v2.0 plugin manifest. v1.x manifests are rejected by the parser;
 /// there is deliberately no compatibility shim so a v1.0 plugin never silently runs.
 /// </summary>
 public sealed record PluginManifest

@@ -3,7 +3,7 @@ namespace ElnoRa.Core;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// <c>INSTALLED_PLUGINS</c> row plus its manifest (spec C11 §3.3).
+/// <c>INSTALLED_PLUGINS</c> row plus its manifest.
 /// </summary>
 public sealed record PluginRecord
 {
@@ -23,10 +23,10 @@ public sealed record PluginRecord
     public DateTimeOffset UpdatedAtUtc { get; init; } = DateTimeOffset.UtcNow;
     public PluginManifest Manifest { get; init; } = new();
 
-    /// <summary>Number of TASK_CONFIG rows currently referencing this plugin · M-NEW-F22.</summary>
+    /// <summary>Number of TASK_CONFIG rows currently referencing this plugin.</summary>
     public int ReferencingTaskCount { get; init; }
 
-    /// <summary>Label for a task "specific plugin" combo: <c>Name (Id, vVersion, Enabled|Disabled)</c> · U12.</summary>
+    /// <summary>Label for a task "specific plugin" combo: <c>Name (Id, vVersion, Enabled|Disabled)</c>.</summary>
     [JsonIgnore]
     public string DisplayLabel => $"{Name} ({Id}, v{Version}, {(IsEnabled ? "Enabled" : "Disabled")})";
 
