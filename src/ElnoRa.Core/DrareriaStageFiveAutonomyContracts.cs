@@ -114,9 +114,9 @@ public static class DrareriaStageFivePolicyScopeVerifier
         ArgumentNullException.ThrowIfNull(trustedKey);
 
         var reasons = new List<string>();
-        var seatOk = DrareriaStageFivePolicyScopeBuilder.VerifySeal(grant);
-        Add(!seatOk, "DRARERIA_POLICY_SCOPE_SEAL_INVALID");
-        if (!seatOk)
+        var sealOk = DrareriaStageFivePolicyScopeBuilder.VerifySeal(grant);
+        Add(!sealOk, "DRARERIA_POLICY_SCOPE_SEAL_INVALID");
+        if (!sealOk)
         {
             return new DrareriaStageFivePolicyScopeVerification
             {
