@@ -10,7 +10,7 @@ public static class DrareriaDynamicTimeoutPolicy
         Validate(input);
 
         var baseline = input.HistoricalP95 ?? input.ColdStartFallback;
-        var scaled = (decimal)baseline.Ticks * input.SafetyFactor;
+        var scaled = baseline.Ticks * input.SafetyFactor;
         var ticks = scaled >= long.MaxValue
             ? long.MaxValue
             : (long)decimal.Ceiling(scaled);
