@@ -137,7 +137,7 @@ public static class DrareriaArtifactReceiptService
             string.IsNullOrWhiteSpace(request.ValidatorSetVersion) || request.CommittedAtUtc == default ||
             request.ValidationResults is null || request.ValidationResults.Count == 0 ||
             request.ValidationResults.Any(item => item is null || !item.Succeeded) ||
-            request.Artifacts is null || request.Artifacts.Count > 10000)
+            request.Artifacts is null || request.Artifacts.Count > DrareriaArtifactValidationService.MaximumArtifactCount)
         {
             var invalid = new List<string>();
             if (request.TaskRunId == Guid.Empty) invalid.Add("taskRunId");
@@ -148,7 +148,7 @@ public static class DrareriaArtifactReceiptService
             if (request.CommittedAtUtc == default) invalid.Add("committedAtUtc");
             if (request.ValidationResults is null || request.ValidationResults.Count == 0) invalid.Add("validationResults");
             if (request.ValidationResults?.Any(item => item is null || !item.Succeeded) == true) invalid.Add("validationFailure");
-            if (request.Artifacts is null || request.Artifacts.Count > 10000) invalid.Add("artifacts");
+            if (request.Artifacts is null || request.Artifacts.Count > DrareriaArtifactValidationService.MaximumArtifactCount) invalid.Add("artifacts");
             throw new InvalidDataException("The artifact receipt build request is invalid: " + string.Join(",", invalid));
         }
         if (!ValidValidationResults(request.ValidationResults) || !ValidArtifacts(request.Artifacts))
@@ -164,7 +164,7 @@ public static class DrareriaArtifactReceiptService
             string.IsNullOrWhiteSpace(receipt.ValidatorSetVersion) || receipt.CommittedAtUtc == default ||
             receipt.ValidationResults is null || receipt.ValidationResults.Count == 0 ||
             receipt.ValidationResults.Any(item => item is null || !item.Succeeded) ||
-            receipt.Artifacts is null || receipt.Artifacts.Count > 10000 || !ValidValidationResults(receipt.ValidationResults) ||
+            receipt.Artifacts is null || receipt.Artifacts.Count > DrareriaArtifactValidationService.MaximumArtifactCount || !ValidValidationResults(receipt.ValidationResults) ||
             !ValidArtifacts(receipt.Artifacts))
         {
             message = "The artifact receipt structure is invalid.";

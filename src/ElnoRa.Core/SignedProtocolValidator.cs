@@ -514,7 +514,7 @@ public static partial class SignedProtocolValidator
         {
             Fail("SIGNED_PROTOCOL_CONTRACT_INVALID", "Artifact summaries are required.");
         }
-        if (result.ArtifactSummaries.Count > 128)
+        if (result.ArtifactSummaries.Count > SignedResultProtocolV1.MaximumArtifactSummaries)
         {
             Fail("RESULT_ARTIFACT_NOT_ALLOWED", "Artifact summary limit exceeded.");
         }

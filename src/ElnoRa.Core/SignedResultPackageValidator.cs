@@ -39,7 +39,7 @@ public static class SignedResultPackageValidator
     public static void Validate(SignedResultEvidenceBundleV1 evidence)
     {
         ArgumentNullException.ThrowIfNull(evidence);
-        if (evidence.SchemaVersion != 1 || evidence.ResultPolicy != "MetadataOnly" || string.IsNullOrWhiteSpace(evidence.ResultId) || !IsRfc4122Uuid(evidence.TaskRunId) || !IsRfc4122Uuid(evidence.AttemptId) || string.IsNullOrWhiteSpace(evidence.FinalStatus) || string.IsNullOrWhiteSpace(evidence.StableResultCode) || evidence.Events is null || evidence.Events.Count > 2000) Invalid("Signed result evidence is invalid.");
+        if (evidence.SchemaVersion != 1 || evidence.ResultPolicy != "MetadataOnly" || string.IsNullOrWhiteSpace(evidence.ResultId) || !IsRfc4122Uuid(evidence.TaskRunId) || !IsRfc4122Uuid(evidence.AttemptId) || string.IsNullOrWhiteSpace(evidence.FinalStatus) || string.IsNullOrWhiteSpace(evidence.StableResultCode) || evidence.Events is null || evidence.Events.Count > SignedResultProtocolV1.MaximumEvidenceEvents) Invalid("Signed result evidence is invalid.");
         foreach (var item in evidence.Events)
         {
             if (item is null || !SignedProtocolValidator.IsIso8601Timestamp(item.TimestampUtc) || !EvidenceLevels.Contains(item.Level) || !StableCodePattern.IsMatch(item.EventCode) || item.AttemptId is not null && !IsRfc4122Uuid(item.AttemptId) || item.ErrorCode is not null && !StableCodePattern.IsMatch(item.ErrorCode) || item.ErrorPatternId is not null && !CatalogTokenPattern.IsMatch(item.ErrorPatternId) || item.ErrorFingerprint is not null && !Sha256Pattern.IsMatch(item.ErrorFingerprint) || item.ProcessedCount is < 0 || item.TotalCount is < 0 || item.ProcessedCount is { } processed && item.TotalCount is { } total && processed > total) Invalid("Signed result evidence event is invalid.");
@@ -51,7 +51,7 @@ public static class SignedResultPackageValidator
     public static void Validate(IReadOnlyList<SignedExternalActionReceiptSummaryV1> receipts)
     {
         ArgumentNullException.ThrowIfNull(receipts);
-        if (receipts.Count > 128) Invalid("External action receipt summary limit exceeded.");
+        if (receipts.Count > SignedResultProtocolV1.MaximumExternalActionReceipts) Invalid("External action receipt summary limit exceeded.");
         var actionIds = new HashSet<string>(StringComparer.Ordinal);
         foreach (var receipt in receipts)
         {

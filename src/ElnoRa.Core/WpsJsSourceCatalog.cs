@@ -46,7 +46,7 @@ public static class WpsJsSourceCatalog
                 continue;
             }
             var parameters = ParseParameters(source, masked, functionName, parametersStart + 1, parametersEnd, jsDoc);
-            if (parameters.Count > 30)
+            if (parameters.Count > WpsJsArgumentRules.MaximumArgumentCount)
             {
                 throw new InvalidDataException($"JS 顶层 function“{functionName}”超过 30 个位置参数。");
             }
