@@ -53,6 +53,12 @@ public sealed partial class AgentService : IAsyncDisposable
             await Task.Delay(250, cancellationToken).ConfigureAwait(false);
         }
 
+        if (File.Exists(resultPath))
+        {
+            CompleteFromResultFile(run, attempt, resultPath);
+            return;
+        }
+
         var ownershipPath = Path.Combine(context.RuntimeDirectory, "ownership.json");
         TerminationResult terminated;
         if (File.Exists(ownershipPath))
