@@ -95,7 +95,7 @@ public sealed class OwnedProcessTerminator
                 detail = $"Process {identity.ProcessId} was terminated.";
                 return true;
             }
-            catch (Exception exception) when (exception is InvalidOperationException or Win32Exception or NotSupportedException)
+            catch (Exception exception) when (exception is InvalidOperationException or Win32Exception or NotSupportedException or AggregateException)
             {
                 detail = $"Process {identity.ProcessId} could not be terminated: {exception.Message}";
                 return null;

@@ -121,17 +121,17 @@ public sealed partial class ElnoRaRepository : IDisposable
                 new Es256PublicJwk(publisher.KeyId, publisher.Curve, publisher.X, publisher.Y)) !=
             publisher.PublicKeyThumbprint)
             throw new InvalidDataException("Signed task publisher thumbprint is invalid.");
-        var existing = GetSignedTaskPublisher(publisher.PublisherId, publisher.KeyId);
-        if (existing is not null &&
-            (existing.PublicKeyThumbprint != publisher.PublicKeyThumbprint ||
-             existing.Curve != publisher.Curve || existing.X != publisher.X ||
-             existing.Y != publisher.Y ||
-             (existing.TrustState == SignedTaskPublisherTrustState.Revoked &&
-              publisher.TrustState != SignedTaskPublisherTrustState.Revoked)))
-            throw new InvalidDataException(
-                "Signed task publisher keys are immutable and revocation is permanent.");
         lock (_transactionGate)
         {
+            var existing = GetSignedTaskPublisher(publisher.PublisherId, publisher.KeyId);
+            if (existing is not null &&
+                (existing.PublicKeyThumbprint != publisher.PublicKeyThumbprint ||
+                 existing.Curve != publisher.Curve || existing.X != publisher.X ||
+                 existing.Y != publisher.Y ||
+                 (existing.TrustState == SignedTaskPublisherTrustState.Revoked &&
+                  publisher.TrustState != SignedTaskPublisherTrustState.Revoked)))
+                throw new InvalidDataException(
+                    "Signed task publisher keys are immutable and revocation is permanent.");
             var revokedAt = publisher.RevokedAtUtc is null ? "NULL" : Q(Iso(publisher.RevokedAtUtc.Value));
             _database.Execute(
                 "INSERT OR IGNORE INTO signed_task_publishers(" +
